@@ -7,7 +7,6 @@ using Norvilin.Robobase.Component.Coordinate;
 using Norvilin.Robobase.Component.Tools.Logical;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
 using Norvilin.Robobase.Geometry;
-using Norvilin.Robobase.Robot;
 using Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc.DateType;
 using Norvilin.Robobase.Component.Driver.ChassisComponent;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;

@@ -5,11 +5,9 @@ using Norvilin.Robobase.Component.Algorithm.PathTracker.Horizonal;
 using Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc;
 using Norvilin.Robobase.Component.Algorithm.PathTracker.Vertical;
 using Norvilin.Robobase.Component.Coordinate;
-using Norvilin.Robobase.Component.Tools.Computational;
 using Norvilin.Robobase.Component.Tools.Logical;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
 using Norvilin.Robobase.Geometry;
-using Norvilin.Robobase.Robot;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
 
 namespace Norvilin.Robobase.Component.Algorithm

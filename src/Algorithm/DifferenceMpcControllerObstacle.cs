@@ -4,7 +4,6 @@ using Norvilin.Robobase.Component.Coordinate;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
-using Norvilin.Robobase.Robot;
 using System;
 
 namespace Norvilin.Robobase.Component.Algorithm

@@ -1,10 +1,8 @@
 using System.ComponentModel;
 using Norvilin.Robobase.Component.Algorithm.TrackPointManage;
-using Norvilin.Robobase.Component.ProcessValueCheck;
 using Norvilin.Robobase.Component.Tools.Logical;
 using Norvilin.Robobase.Geometry;
 using System.Numerics;
-using Norvilin.Robobase.Component.Maps.Level2;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
 
 namespace Norvilin.Robobase.Component.Algorithm

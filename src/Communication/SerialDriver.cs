@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Norvilin.Robobase.Serialization;
 using Newtonsoft.Json.Linq;
 using System.Threading;
 using System.Threading.Tasks;

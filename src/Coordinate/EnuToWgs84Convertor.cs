@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Coordinate.Tools;
 using Norvilin.Robobase.Component.Driver.Rtk.DataType;
-using Norvilin.Robobase.Interface;
 
 // ReSharper disable once CheckNamespace
 

@@ -1,6 +1,5 @@
 using Norvilin.Robobase.Component.Driver.Rtk.DataType;
 using Norvilin.Robobase.Geometry;
-using Norvilin.Robobase.Interface;
 using System;
 using System.Linq;
 using System.Numerics;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Coordinate.Tools;
 using Norvilin.Robobase.Geometry;
-using Norvilin.Robobase.Interface;
 
 namespace Norvilin.Robobase.Component.Coordinate {
     /// <summary>

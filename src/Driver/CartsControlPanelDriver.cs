@@ -1,5 +1,4 @@
 using Norvilin.Robobase.Component.Communication;
-using Norvilin.Robobase.Component.Driver.ControlPanel;
 using Norvilin.Robobase.Component.Driver.DataType;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
 

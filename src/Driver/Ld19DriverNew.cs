@@ -1,5 +1,4 @@
 using System;
-using Norvilin.Robobase.Base;
 using Norvilin.Robobase.Component.Communication;
 using Norvilin.Robobase.Component.Communication.Udp;
 using Norvilin.Robobase.Component.Coordinate;
@@ -9,7 +8,6 @@ using Norvilin.Robobase.Component.Driver.Lidar;
 using Norvilin.Robobase.Component.Simulator.Lidar;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
 using Norvilin.Robobase.Geometry;
-using Norvilin.Robobase.Type;
 
 namespace Norvilin.Robobase.Component.Driver {
     /// <summary>

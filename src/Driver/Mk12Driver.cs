@@ -8,7 +8,6 @@ using Norvilin.Robobase.Component.Driver.Mk12;
 using Norvilin.Robobase.Component.Driver.PantilCamera;
 using Norvilin.Robobase.Component.Tools.Logical;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
-using Norvilin.Robobase.Type;
 
 namespace Norvilin.Robobase.Component.Driver {
     /// <summary>

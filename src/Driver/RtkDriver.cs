@@ -1,4 +1,3 @@
-using Norvilin.Robobase.Base;
 using Norvilin.Robobase.Component.Communication;
 using Norvilin.Robobase.Component.Communication.Json;
 using Norvilin.Robobase.Component.Communication.Udp;
@@ -10,7 +9,6 @@ using Norvilin.Robobase.Component.Tools.Logical;
 using Norvilin.Robobase.Component.Tools.SerializerData;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
 using Norvilin.Robobase.Geometry;
-using Norvilin.Robobase.Type;
 
 namespace Norvilin.Robobase.Component.Driver {
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Component.Tools.Adapter;
 
 namespace Norvilin.Robobase.Component.Business.AirPortPrj {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Component.Tools.Adapter;
 
 namespace Norvilin.Robobase.Component.Business.AirPortPrj {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Component.Algorithm.DataType;
 using Norvilin.Robobase.Component.Driver.SerialRelay.DataType;
 
 namespace Norvilin.Robobase.Component.Business.Dorberio {

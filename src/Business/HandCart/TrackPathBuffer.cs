@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Component.Algorithm.DataType;
 using Norvilin.Robobase.Geometry;
 
 namespace Norvilin.Robobase.Component.Business.HandCart {

@@ -1,5 +1,4 @@
 using System;
-using Norvilin.Robobase.Base;
 using Norvilin.Robobase.Component.Communication.Udp;
 using Norvilin.Robobase.Component.Tools.Channel;
 using Norvilin.Robobase.Component.Tools.Channel.DataType;

@@ -1,11 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Base;
-using Norvilin.Robobase.Base.NetMessage;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
-using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.McuMessage;
-using Norvilin.Robobase.Component.IO.SerialPortComponent;
 
 namespace Norvilin.Robobase.Component.Driver.ChassisComponent
 {

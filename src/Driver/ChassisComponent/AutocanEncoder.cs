@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.Linq;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
-using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan;
 
 namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
     /// <summary>

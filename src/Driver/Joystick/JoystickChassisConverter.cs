@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Runtime;
 
 namespace Norvilin.Robobase.Component.Driver.Joystick
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Runtime;
 using SDL2;
 
 namespace Norvilin.Robobase.Component.Driver.Logitech

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Driver.DataType;
 using Norvilin.Robobase.Component.Tools.SerializerData;
-using Norvilin.Robobase.Runtime;
 
 namespace Norvilin.Robobase.Component.Driver.Logitech
 {

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Threading;
 using Norvilin.Robobase.Component.Communication.ByteStream;
-using Trigger = Norvilin.Robobase.Component.Basic.Trigger;
 using static Norvilin.Robobase.Component.Driver.PantilCamera.PantilCameraUtils;
 /// <summary>
 /// 将云台摄像机通讯消息编码成

@@ -1,4 +1,3 @@
-using Norvilin.Robobase.Component.Historical;
 using System;
 using System.Text;
 using System.Threading;

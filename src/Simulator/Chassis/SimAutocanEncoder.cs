@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Communication;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
-using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan;
 
 namespace Norvilin.Robobase.Component.Simulator.Chassis
 {

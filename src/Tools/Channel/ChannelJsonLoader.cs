@@ -47,7 +47,7 @@ namespace Norvilin.Robobase.Component.Tools.Channel
             string line = await _reader.ReadLineAsync();
             if (line == null)
             {
-                await Task.Delay(TimeSpan.MaxValue, cancellationToken);
+                await Task.Delay(Timeout.InfiniteTimeSpan, cancellationToken);
                 return;
             }
             T data = JsonConvert.DeserializeObject<T>(line);

@@ -1,8 +1,8 @@
+using Norvilin.Robobase.Component.Tools.SerializerData.Tools;
 using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Protocol;
 
 namespace Norvilin.Robobase.Component.Tools.Channel
 {
@@ -84,7 +84,7 @@ namespace Norvilin.Robobase.Component.Tools.Channel
                     var timestamp = _reader.ReadInt64();
                     var dataLength = _reader.ReadInt32();
                     var datagram = _reader.ReadBytes(dataLength);
-                    var data = Serializer.BinraryDeserializeObject<T>(datagram);
+                    var data = BinarySerializeUtils.Deserialize<T>(datagram);
                     
                     var delta = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - _startTime;
                     var wait = timestamp - _timeOffset - delta;

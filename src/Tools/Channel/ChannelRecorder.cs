@@ -1,8 +1,8 @@
+using Norvilin.Robobase.Component.Tools.SerializerData.Tools;
 using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Protocol;
 
 namespace Norvilin.Robobase.Component.Tools.Channel
 {
@@ -51,7 +51,7 @@ namespace Norvilin.Robobase.Component.Tools.Channel
             await Output.WriteAsync(data, cancellationToken);
             
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            var datagram = Serializer.BinrarySerializeObject(data.Data);
+            var datagram = BinarySerializeUtils.Serialize(data.Data);
             
             _writer.Write(timestamp);
             _writer.Write(datagram.Length);

@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Component.Tools.Logical.Tools;
-using Norvilin.Robobase.Protocol;
 
 namespace Norvilin.Robobase.Component.Tools.Logical
 {

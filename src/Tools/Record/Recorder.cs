@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Tools.SerializerData.Tools;
-using Norvilin.Robobase.Protocol;
 using Newtonsoft.Json;
 
 namespace Norvilin.Robobase.Component.Tools.Record
@@ -100,7 +99,7 @@ namespace Norvilin.Robobase.Component.Tools.Record
         {
             var data = await Input.ReadAsync(token);
             await Output.WriteAsync(data, token);
-            var bytes = Serializer.BinrarySerializeObject(data.Data);
+            var bytes = BinarySerializeUtils.Serialize(data.Data);
             try
             {
                 _dataWriter.Write(bytes);
@@ -152,7 +151,7 @@ namespace Norvilin.Robobase.Component.Tools.Record
 
                 var stamp = new Stamp<T>
                 {
-                    Data = Serializer.BinraryDeserializeObject<T>(data),
+                    Data = BinarySerializeUtils.Deserialize<T>(data),
                     BornTime = currentTime
                 };
 

@@ -1,7 +1,7 @@
+using Norvilin.Robobase.Component.Tools.SerializerData.Tools;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Protocol;
 
 namespace Norvilin.Robobase.Component.Tools.SerializerData
 {
@@ -14,7 +14,7 @@ namespace Norvilin.Robobase.Component.Tools.SerializerData
         public override async Task ExecuteAsync(CancellationToken token)
         {
             var data = await Input.ReadAsync(token);
-            var result = Serializer.BinraryDeserializeObject<T>(data.Data);
+            var result = BinarySerializeUtils.Deserialize<T>(data.Data);
             await Output.WriteAsync(StampFactory.Make(result), token);
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using Norvilin.Robobase.Component.Mapping;
 
 namespace Norvilin.Robobase.Component.Tools.TimeComponent
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Component.Mapping;
 
 namespace Norvilin.Robobase.Component.Tools.TimeComponent
 {

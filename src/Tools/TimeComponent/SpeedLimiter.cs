@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Component.Mapping;
 
 namespace Norvilin.Robobase.Component.Tools.TimeComponent
 {

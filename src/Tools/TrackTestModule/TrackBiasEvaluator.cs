@@ -1,5 +1,4 @@
 using Norvilin.Robobase.Component.Coordinate.Frenet;
-using Norvilin.Robobase.Component.Mapping;
 using Norvilin.Robobase.Geometry;
 using System;
 using System.Collections.Generic;
@@ -58,7 +57,7 @@ namespace Norvilin.Robobase.Component.Tools.TrackTestModule
                 // value is the bias.
                 var bias = Math.Abs(posFrenet.Position.Y);
                 
-                await OutputBias.WriteAsync(StampFactory.Make(bias),token);
+                await OutputBias.WriteAsync(StampFactory.Make<double>(bias),token);
                 
             }
             else if (task == recFinishTask)

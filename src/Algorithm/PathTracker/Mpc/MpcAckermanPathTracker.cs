@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
 using Norvilin.Robobase.Geometry;
-using Norvilin.Robobase.Infrastructure;
 
 namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc {
     /// <summary>

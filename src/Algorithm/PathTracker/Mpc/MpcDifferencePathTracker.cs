@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
 using Norvilin.Robobase.Geometry;
-using Norvilin.Robobase.Infrastructure;
 using Norvilin.Robobase.Component.Coordinate.Frenet;
 
 namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc

@@ -1,6 +1,5 @@
 using Norvilin.Robobase.Component.Driver.Rtk.DataType;
 using Norvilin.Robobase.Component.Tools.FileOperate.DataType;
-using Norvilin.Robobase.Runtime;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,10 +1,7 @@
 using System.Numerics;
-using Norvilin.Robobase.Single.Architecture;
 using System.Net;
 using Norvilin.Robobase.Component.Communication.Json;
-using Norvilin.Robobase.Component.Communication.IP;
 using Norvilin.Robobase.Component.Driver.Rtk;
-using Norvilin.Robobase.Component.Base;
 using Norvilin.Robobase.Component.Tools.FileOperate.DataType;
 using Norvilin.Robobase.Component.Driver.Rtk.DataType;
 using Norvilin.Robobase.Component.Driver.DataType;

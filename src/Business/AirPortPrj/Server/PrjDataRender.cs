@@ -1,6 +1,5 @@
 using Norvilin.Robobase.Component.Tools;
 using Norvilin.Robobase.Geometry;
-using Norvilin.Robobase.Tools.DataRender;
 using NLog;
 using System.ComponentModel;
 

@@ -1,6 +1,5 @@
 using Norvilin.Robobase.Component.Communication;
 using Norvilin.Robobase.Component.Communication.Udp;
-using Norvilin.Robobase.Component.Driver.Common;
 using Norvilin.Robobase.Component.Driver.DataType;
 using Norvilin.Robobase.Component.Tools.Logical;
 using System;

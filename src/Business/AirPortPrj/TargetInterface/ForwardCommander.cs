@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Numerics;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Component.Tools.Adapter;
 using Norvilin.Robobase.Geometry;
 
 namespace Norvilin.Robobase.Component.Business.AirPortPrj.TargetInterface {

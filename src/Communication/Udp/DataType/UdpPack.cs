@@ -1,5 +1,4 @@
 using System;
-using Norvilin.Robobase.Component.Communication.Tcp.DataType;
 using System.Linq;
 using System.Net;
 using System.IO;

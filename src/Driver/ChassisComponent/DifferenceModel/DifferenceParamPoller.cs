@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
-using Norvilin.Robobase.Port;
 
 namespace Norvilin.Robobase.Component.Driver.ChassisComponent.DifferenceModel {
     [Serializable]

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Driver.Joystick.Mk12.DataType;
 using Norvilin.Robobase.Component.Driver.PantilCamera;
-using Norvilin.Robobase.Runtime;
 
 namespace Norvilin.Robobase.Component.Driver.Joystick.Mk12
 {

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Communication.ByteStream;
 using Norvilin.Robobase.Component.Driver.Joystick.Mk12.DataType;
-using Norvilin.Robobase.Runtime;
 
 namespace Norvilin.Robobase.Component.Driver.Joystick.Mk12
 {

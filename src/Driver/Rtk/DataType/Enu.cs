@@ -1,5 +1,7 @@
 using System;
 
+using Norvilin.Robobase.Geometry;
+
 namespace Norvilin.Robobase.Component.Driver.Rtk.DataType
 {
     [Serializable]

@@ -1,4 +1,3 @@
-using Norvilin.Robobase.Component.Driver.ChassisComponent.Components;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
 using System;
 using System.Threading.Tasks;

@@ -2,7 +2,6 @@ using System;
 using Norvilin.Robobase.Component.Tools.Logical;
 using Norvilin.Robobase.Component.Communication.Udp;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
-using Norvilin.Robobase.Component.Driver.ChassisComponent.Components;
 
 namespace Norvilin.Robobase.Component.Simulator.Chassis.Difference
 {

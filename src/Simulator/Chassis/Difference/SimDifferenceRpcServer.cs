@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using Norvilin.Robobase.Component.Tools.Io;
 using StreamJsonRpc;
 
 namespace Norvilin.Robobase.Component.Simulator.Chassis.Difference

@@ -4,7 +4,6 @@ using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Component.Driver.WellanixChassis.DataType;
 
-using Norvilin.Robobase.Component.Driver.ChassisComponent.Components;
 using Norvilin.Robobase.Component.Tools.Logical;
 using System.Net.Sockets;
 using System.Threading.Tasks;

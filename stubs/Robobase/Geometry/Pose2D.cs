@@ -1,0 +1,146 @@
+// Part of the stand-in of the Robobase host geometry: a planar pose (position in metres, heading in radians).
+using System.Numerics;
+
+namespace Norvilin.Robobase.Geometry
+{
+    /// <summary>
+    /// Planar pose: Position (x, y) and Direction, the heading in radians measured counter-clockwise
+    /// from the x axis. A mutable reference type; Equals compares values.
+    /// </summary>
+    [Serializable]
+    public class Pose2D
+    {
+        // Kept as plain floats so BinaryFormatter never has to serialize a Vector2.
+        private float _x;
+        private float _y;
+
+        public Vector2 Position
+        {
+            get => new Vector2(_x, _y);
+            set { _x = value.X; _y = value.Y; }
+        }
+
+        public double Direction { get; set; }
+
+        public Pose2D()
+        {
+        }
+
+        public Pose2D(double x, double y, double direction = 0)
+        {
+            _x = (float)x;
+            _y = (float)y;
+            Direction = direction;
+        }
+
+        public Pose2D(Vector2 position, double direction)
+        {
+            Position = position;
+            Direction = direction;
+        }
+
+        /// <summary>A new pose at the origin with heading 0 on every call.</summary>
+        public static Pose2D Zero => new Pose2D(0, 0, 0);
+
+        public Pose2D Copy() => new Pose2D(Position, Direction);
+
+        public double DistanceTo(Pose2D other)
+        {
+            double dx = other._x - _x;
+            double dy = other._y - _y;
+            return Math.Sqrt(dx * dx + dy * dy);
+        }
+
+        /// <summary>The pose moved distance along its own heading (negative moves backwards).</summary>
+        public Pose2D MoveForward(double distance)
+        {
+            return new Pose2D(_x + distance * Math.Cos(Direction), _y + distance * Math.Sin(Direction), Direction);
+        }
+
+        /// <summary>Signed heading change from this pose to other, in (-π, π]; positive is counter-clockwise.</summary>
+        public double DirectionAngleTo(Pose2D other) => NormalizeAngle(other.Direction - Direction);
+
+        /// <summary>
+        /// Cross product of (p2 - this) and (p3 - this): positive when p3 lies counter-clockwise of the
+        /// ray this→p2, negative when clockwise, zero when collinear.
+        /// </summary>
+        public double CrossProduct(Pose2D p2, Pose2D p3)
+        {
+            return ((double)p2._x - _x) * ((double)p3._y - _y) - ((double)p2._y - _y) * ((double)p3._x - _x);
+        }
+
+        /// <summary>
+        /// Distance from this point to the segment lineStart→lineEnd. IsInside is true when the foot of
+        /// the perpendicular falls on the segment (endpoints included); otherwise Distance is measured
+        /// to the nearer endpoint.
+        /// </summary>
+        public (double Distance, bool IsInside) PerpendicularDistance(Pose2D lineStart, Pose2D lineEnd)
+        {
+            double k1 = (double)lineEnd._x - lineStart._x;
+            double k2 = (double)lineEnd._y - lineStart._y;
+            double n0 = (double)_x - lineStart._x;
+            double n1 = (double)_y - lineStart._y;
+            double ratio = (n0 * k1 + n1 * k2) / (k1 * k1 + k2 * k2);
+            if (ratio < 0) return (Math.Sqrt(n0 * n0 + n1 * n1), false);
+            if (ratio > 1) return (DistanceTo(lineEnd), false);
+            if (double.IsNaN(ratio)) return (Math.Sqrt(n0 * n0 + n1 * n1), false);
+            double px = n0 - ratio * k1;
+            double py = n1 - ratio * k2;
+            return (Math.Sqrt(px * px + py * py), true);
+        }
+
+        /// <summary>
+        /// True when the position lies inside or on the convex polygon (either winding order); fewer than
+        /// three vertices gives false.
+        /// </summary>
+        public bool IsPointInConvexHull(Pose2D[] convexHull)
+        {
+            if (convexHull == null || convexHull.Length < 3) return false;
+            bool? sign = null;
+            for (int i = 0; i < convexHull.Length; i++)
+            {
+                var cross = convexHull[i].CrossProduct(convexHull[(i + 1) % convexHull.Length], this);
+                if (Math.Abs(cross) < 1e-3) continue;
+                if (sign == null) sign = cross > 0;
+                else if ((cross > 0) != sign.Value) return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Interpolates from start (t = 0) to end (t = 1): position linearly, heading along the shorter
+        /// arc; the heading is normalized to (-π, π].
+        /// </summary>
+        public static Pose2D Slerp(Pose2D start, Pose2D end, double t)
+        {
+            var position = Vector2.Lerp(start.Position, end.Position, (float)t);
+            var direction = start.Direction + NormalizeAngle(end.Direction - start.Direction) * t;
+            return new Pose2D(position, NormalizeAngle(direction));
+        }
+
+        /// <summary>A pose uniformly distributed over the disc of the given radius around center, with a uniform heading in [-π, π).</summary>
+        public static Pose2D GetRandomPose2D(Vector2 center, double radius)
+        {
+            var r = radius * Math.Sqrt(Random.Shared.NextDouble());
+            var angle = 2 * Math.PI * Random.Shared.NextDouble();
+            var direction = -Math.PI + 2 * Math.PI * Random.Shared.NextDouble();
+            return new Pose2D(center.X + r * Math.Cos(angle), center.Y + r * Math.Sin(angle), direction);
+        }
+
+        internal static double NormalizeAngle(double angle)
+        {
+            angle = Math.IEEERemainder(angle, 2 * Math.PI);
+            return angle <= -Math.PI ? angle + 2 * Math.PI : angle;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is Pose2D other && _x.Equals(other._x) && _y.Equals(other._y) && Direction.Equals(other.Direction);
+        }
+
+        public override int GetHashCode() => HashCode.Combine(_x, _y, Direction);
+
+        public override string ToString() => $"X:{_x}, Y:{_y}, Direction:{Direction}";
+    }
+}
