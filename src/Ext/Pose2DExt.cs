@@ -7,7 +7,7 @@ namespace Norvilin.Robobase.Component.Ext
 
     public static class Pose2DExt
     {
-        public static double CrossProduct(Pose2D p1, Pose2D p2, Pose2D p3)
+        public static double CrossProduct(this Pose2D p1, Pose2D p2, Pose2D p3)
         {
             // The result is positive when p3 lies counter-clockwise of p1→p2, negative when
             // clockwise, and zero when the three points are collinear. Example: (0,0),(1,0),(0,1)
@@ -36,7 +36,7 @@ namespace Norvilin.Robobase.Component.Ext
             return cos * dy - sin * dx < 0;
         }
 
-        public static ProjectionResult PerpendicularDistance(Pose2D point, Pose2D lineStart, Pose2D lineEnd)
+        public static ProjectionResult PerpendicularDistance(this Pose2D point, Pose2D lineStart, Pose2D lineEnd)
         {
             var pointX = point.Position.X;
             var pointY = point.Position.Y;
@@ -93,7 +93,7 @@ namespace Norvilin.Robobase.Component.Ext
         /// Headings are averaged arithmetically, so angles near the ±π wrap can average to the
         /// opposite direction. An empty array yields the origin pose.
         /// </summary>
-        public static Pose2D Average(Pose2D[] poses)
+        public static Pose2D Average(this Pose2D[] poses)
         {
             if (poses.Length == 0) return new Pose2D(0, 0, 0);
 

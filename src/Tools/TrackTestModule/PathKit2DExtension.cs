@@ -76,7 +76,7 @@ public static class PathKit2DExtension
     /// <param name="path">原始路径列表。</param>
     /// <param name="splitNum">要划分的子路径数量。</param>
     /// <returns>划分后的子路径数组，每个子路径至少包含两个点以保证重叠。</returns>
-    public static Pose2D[][] SplitPathWithOverlap(Pose2D[] path, int splitNum)
+    public static Pose2D[][] SplitPathWithOverlap(this Pose2D[] path, int splitNum)
     {
         // 检查输入的有效性
         if (splitNum <= 0)

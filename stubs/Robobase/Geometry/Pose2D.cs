@@ -61,54 +61,6 @@ namespace Norvilin.Robobase.Geometry
         public double DirectionAngleTo(Pose2D other) => NormalizeAngle(other.Direction - Direction);
 
         /// <summary>
-        /// Cross product of (p2 - this) and (p3 - this): positive when p3 lies counter-clockwise of the
-        /// ray this→p2, negative when clockwise, zero when collinear.
-        /// </summary>
-        public double CrossProduct(Pose2D p2, Pose2D p3)
-        {
-            return ((double)p2._x - _x) * ((double)p3._y - _y) - ((double)p2._y - _y) * ((double)p3._x - _x);
-        }
-
-        /// <summary>
-        /// Distance from this point to the segment lineStart→lineEnd. IsInside is true when the foot of
-        /// the perpendicular falls on the segment (endpoints included); otherwise Distance is measured
-        /// to the nearer endpoint.
-        /// </summary>
-        public (double Distance, bool IsInside) PerpendicularDistance(Pose2D lineStart, Pose2D lineEnd)
-        {
-            double k1 = (double)lineEnd._x - lineStart._x;
-            double k2 = (double)lineEnd._y - lineStart._y;
-            double n0 = (double)_x - lineStart._x;
-            double n1 = (double)_y - lineStart._y;
-            double ratio = (n0 * k1 + n1 * k2) / (k1 * k1 + k2 * k2);
-            if (ratio < 0) return (Math.Sqrt(n0 * n0 + n1 * n1), false);
-            if (ratio > 1) return (DistanceTo(lineEnd), false);
-            if (double.IsNaN(ratio)) return (Math.Sqrt(n0 * n0 + n1 * n1), false);
-            double px = n0 - ratio * k1;
-            double py = n1 - ratio * k2;
-            return (Math.Sqrt(px * px + py * py), true);
-        }
-
-        /// <summary>
-        /// True when the position lies inside or on the convex polygon (either winding order); fewer than
-        /// three vertices gives false.
-        /// </summary>
-        public bool IsPointInConvexHull(Pose2D[] convexHull)
-        {
-            if (convexHull == null || convexHull.Length < 3) return false;
-            bool? sign = null;
-            for (int i = 0; i < convexHull.Length; i++)
-            {
-                var cross = convexHull[i].CrossProduct(convexHull[(i + 1) % convexHull.Length], this);
-                if (Math.Abs(cross) < 1e-3) continue;
-                if (sign == null) sign = cross > 0;
-                else if ((cross > 0) != sign.Value) return false;
-            }
-
-            return true;
-        }
-
-        /// <summary>
         /// Interpolates from start (t = 0) to end (t = 1): position linearly, heading along the shorter
         /// arc; the heading is normalized to (-π, π].
         /// </summary>

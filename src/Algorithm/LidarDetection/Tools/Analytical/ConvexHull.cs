@@ -147,7 +147,7 @@ namespace Norvilin.Robobase.Component.Algorithm.LidarDetection.Tools.Analytical
         /// <summary>
         /// 判断点是否在凸包内
         /// </summary>
-        public static bool IsPointInConvexHull(Pose2D pose, Pose2D[] convexHull, double tolerance = 1e-3)
+        public static bool IsPointInConvexHull(this Pose2D pose, Pose2D[] convexHull, double tolerance = 1e-3)
         {
             // Accepts either winding order. Every edge that is not nearly collinear with the point
             // must give a cross product of the same sign, and points on an edge pass.
