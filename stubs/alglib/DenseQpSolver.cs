@@ -286,11 +286,23 @@ internal static class DenseQpSolver
             }
             Array.Copy(sol, x, n);
         }
-        for (int i = 0; i < mi; i++)
+        // The same solve gives a dual estimate z = -(Gx - h); both are shifted to be positive.
+        if (mi > 0)
         {
-            double r = G[i].Dot(x) - G[i].Rhs;
-            s[i] = System.Math.Max(r, 1.0);
-            z[i] = 1.0;
+            double minS = double.PositiveInfinity, maxS = double.NegativeInfinity;
+            for (int i = 0; i < mi; i++)
+            {
+                s[i] = G[i].Dot(x) - G[i].Rhs;
+                minS = System.Math.Min(minS, s[i]);
+                maxS = System.Math.Max(maxS, s[i]);
+            }
+            double shiftS = minS >= 1e-8 ? 0 : 1 - minS;
+            double shiftZ = -maxS >= 1e-8 ? 0 : 1 + maxS;
+            for (int i = 0; i < mi; i++)
+            {
+                z[i] = -s[i] + shiftZ;
+                s[i] += shiftS;
+            }
         }
 
         double[] rd = new double[n], rp = new double[me], ri = new double[mi];

@@ -159,6 +159,7 @@ public partial class alglib
         private readonly double[,] _jacBuf;
         private int _nfev;
         private double _rhoAL;   // weight of the Je'Je term added to the current Hessian model
+        private double _radius;  // trust-region radius (scaled infinity norm) that bounds each step
 
         public NlcSqpSolver(minnlcstate st, ndimensional_jac cb, ndimensional_rep rep, object obj)
         {
@@ -430,6 +431,7 @@ public partial class alglib
             public double[] Mu;
             public double LinViol;
             public bool Ok;
+            public bool Elastic;
         }
 
         /// <summary>
@@ -440,7 +442,6 @@ public partial class alglib
         private Step SolveSubproblem(Point p, double[] cc, double[,] B, double elasticWeight)
         {
             var step = SolveQp(p, cc, B, false, elasticWeight);
-            if (Environment.GetEnvironmentVariable("NLCDBG") != null) Console.WriteLine($"  plain ok={step.Ok} d={string.Join(",", step.D.Take(4))} lin={step.LinViol}");
             if (!step.Ok) step = SolveQp(p, cc, B, true, elasticWeight);
             return step;
         }
@@ -468,8 +469,9 @@ public partial class alglib
             {
                 for (int b = 0; b < _n; b++) prob.H[a, b] = B[a, b];
                 prob.C[a] = p.G[a];
-                prob.Lb[a] = _lb[a] - p.X[a];
-                prob.Ub[a] = _ub[a] - p.X[a];
+                // shifted box, intersected with the trust region |d_a| <= radius * s_a
+                prob.Lb[a] = System.Math.Max(_lb[a] - p.X[a], -_radius * _s[a]);
+                prob.Ub[a] = System.Math.Min(_ub[a] - p.X[a], _radius * _s[a]);
                 if (_lb[a] == _ub[a])
                 {
                     prob.Lb[a] = 0;
@@ -526,8 +528,8 @@ public partial class alglib
             }
 
             var r = DenseQpSolver.Solve(prob, 1e-9);
-            if (Environment.GetEnvironmentVariable("NLCDBG") != null) Console.WriteLine($"  qp elastic={elastic} status={r.Status} its={r.Iterations}");
-            var step = new Step { Ok = r.Status >= 0, D = new double[_n], Mu = new double[_m] };
+            if (Environment.GetEnvironmentVariable("NLCDBG") != null) Console.WriteLine($"  qp elastic={elastic} status={r.Status} its={r.Iterations} radius={_radius} w={elasticWeight} n={nt}");
+            var step = new Step { Ok = r.Status >= 0, Elastic = elastic, D = new double[_n], Mu = new double[_m] };
             if (!step.Ok) return step;
             Array.Copy(r.X, step.D, _n);
             for (int e = 0; e < eqIndex.Count; e++)
@@ -574,6 +576,13 @@ public partial class alglib
 
             var mu = new double[_m];
             double rho = 0;
+            double plainMuNorm = 0;
+            if (p != null)
+            {
+                double xNorm = 0;
+                for (int j = 0; j < _n; j++) xNorm = System.Math.Max(xNorm, System.Math.Abs(p.X[j]) / _s[j]);
+                _radius = 10 * System.Math.Max(1.0, xNorm);
+            }
             while (term == 0)
             {
                 if (it >= maxits)
@@ -584,7 +593,9 @@ public partial class alglib
                 var B = Hessian(p, mu);
                 double gNorm = 0;
                 foreach (var v in p.G) gNorm = System.Math.Max(gNorm, System.Math.Abs(v));
-                double elasticWeight = 1e3 * System.Math.Max(1.0, System.Math.Max(gNorm, rho));
+                // Penalty on the elastic slacks; based on the gradient and on multipliers of
+                // consistent subproblems only, so that it does not feed on its own multipliers.
+                double elasticWeight = 1e3 * System.Math.Max(1.0, System.Math.Max(gNorm, plainMuNorm));
                 var step = SolveSubproblem(p, p.C, B, elasticWeight);
                 if (!step.Ok)
                 {
@@ -595,9 +606,11 @@ public partial class alglib
 
                 double stepNorm = 0;
                 for (int j = 0; j < _n; j++) stepNorm = System.Math.Max(stepNorm, System.Math.Abs(step.D[j]) / _s[j]);
+                bool atRadius = stepNorm >= 0.999 * _radius;
 
                 double muNorm = 0;
                 foreach (var v in step.Mu) muNorm = System.Math.Max(muNorm, System.Math.Abs(v));
+                if (!step.Elastic) plainMuNorm = System.Math.Max(plainMuNorm, muNorm);
                 double need = 1.5 * muNorm + 1e-8 * (1 + System.Math.Abs(p.F));
                 if (rho < need) rho = System.Math.Max(need, 2 * rho);
 
@@ -657,10 +670,28 @@ public partial class alglib
 
                 if (accepted == null)
                 {
-                    // No merit decrease along the step: the current point is as good as this method gets.
-                    term = stepNorm <= epsx ? 2 : 7;
-                    break;
+                    // No merit decrease along the step: retry with a smaller trust region, and stop
+                    // once the region is below the step tolerance.
+                    if (stepNorm <= epsx)
+                    {
+                        term = 2;
+                        break;
+                    }
+                    _radius = 0.1 * System.Math.Min(_radius, stepNorm);
+                    if (_radius <= epsx)
+                    {
+                        term = 7;
+                        break;
+                    }
+                    continue;
                 }
+
+                // trust-region update: shrink to the length actually accepted, grow after a full
+                // step that was limited by the region
+                if (!fullStep)
+                    _radius = System.Math.Max(alpha * stepNorm, 0.1 * _radius);
+                else if (atRadius)
+                    _radius *= 4;
 
                 double taken = 0;
                 for (int j = 0; j < _n; j++) taken = System.Math.Max(taken, System.Math.Abs(accepted.X[j] - x[j]) / _s[j]);
@@ -669,7 +700,7 @@ public partial class alglib
                 for (int i = 0; i < _m; i++) mu[i] += alpha * (step.Mu[i] - mu[i]);
                 _rep?.Invoke((double[])x.Clone(), p.F, _obj);
 
-                if (stepNorm <= epsx || (fullStep && taken <= epsx))
+                if (!atRadius && (stepNorm <= epsx || (fullStep && taken <= epsx)))
                 {
                     term = 2;
                     break;

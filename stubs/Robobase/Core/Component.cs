@@ -167,7 +167,7 @@ namespace Norvilin.Robobase
             _resume?.TrySetResult(true);
             try
             {
-                _loop?.Wait(TimeSpan.FromSeconds(2));
+                _loop?.Wait(TimeSpan.FromMilliseconds(500));
             }
             catch (AggregateException)
             {
@@ -186,7 +186,7 @@ namespace Norvilin.Robobase
                 {
                     await ExecuteAsync(token);
                 }
-                catch (OperationCanceledException) when (token.IsCancellationRequested)
+                catch (Exception) when (token.IsCancellationRequested)
                 {
                     break;
                 }
