@@ -36,13 +36,13 @@ namespace Norvilin.Robobase.Component.Algorithm
             var keyPacker = new PathKeyPacker();
             var keySplitter = new PathKeySplitter();
             var fileJsonPacker = new JsonTransformer<FileList>();
-            folderOperator.SetProperty(nameof(FolderOperator.FolderLocation), "{path.loader.folder}");
-            loader.SetProperty(nameof(PathDataLoader.FolderLocation), "{path.loader.folder}");
-            folderOperator.SetProperty(nameof(FolderOperator.FileExtension), "{path.loader.extension}");
+            folderOperator.SetProperty("FolderLocation", "{path.loader.folder}");
+            loader.SetProperty("FolderLocation", "{path.loader.folder}");
+            folderOperator.SetProperty("FileExtension", "{path.loader.extension}");
             // The reference point has a configured default, but InputWgs84Refer can also supply
             // one at run time.
-            enu2Wgs84.SetProperty(nameof(Wgs84ToEnuConvertor.Wgs84Refer), "{path.loader.refer}");
-            keySplitter.SetProperty(nameof(PathKeySplitter.SplitCount), "{path.loader.split}");
+            enu2Wgs84.SetProperty("Wgs84Refer", "{path.loader.refer}");
+            keySplitter.SetProperty("SplitCount", "{path.loader.split}");
 
             loader.OutputWgs84Path.Connect(enu2Wgs84.InputWgs84Array);
             loader.OutputYawArray.Connect(pose2DCvt.InputYawArray);

@@ -47,11 +47,11 @@ namespace Norvilin.Robobase.Component.Algorithm
             Add(poseJson);
             Add(reportJson);
 
-            recorder.SetProperty(nameof(PathRecorder.IntervalDistance), "{recorder.interval}");
-            enu2Wgs84.SetProperty(nameof(EnuToWgs84Convertor.Wgs84Refer), "{recorder.wgs84Refer}");
-            dataSaver.SetProperty(nameof(PathDataSaver.FolderLocation), "{recorder.folderLocation}");
+            recorder.SetProperty("IntervalDistance", "{recorder.interval}");
+            enu2Wgs84.SetProperty("Wgs84Refer", "{recorder.wgs84Refer}");
+            dataSaver.SetProperty("FolderLocation", "{recorder.folderLocation}");
             // DiffYaw is fixed at 0, so yaw is saved with no offset.
-            pose2DCvt.SetProperty(nameof(Pose2DToEnuYawConvertor.DiffYaw), 0d);
+            pose2DCvt.SetProperty("DiffYaw", 0d);
 
             // The recorded path is split into path and key indices. The indices go straight to the
             // saver, while the poses go through the conversions first.

@@ -1,7 +1,9 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad.DataType;
+using Norvilin.Robobase.Component.Coordinate.Tools;
 using Norvilin.Robobase.Component.Driver.Rtk.DataType;
 
 namespace Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad
@@ -49,9 +51,12 @@ namespace Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad
             }
             else if (task == recPathTask)
             {
-                // A received path bundle is read and discarded, so nothing is written to
-                // OutputWgs84PathKey.
-                await InputPathKey.ReadAsync(cancellationToken);
+                // Poses map to ENU and yaw as Pose2DToEnuYawConvertor does (east = -Y, north = X,
+                // yaw = -heading), then to WGS84 against the current reference.
+                var pathKey = (await InputPathKey.ReadAsync(cancellationToken)).Data;
+                var path = pathKey.Path.Select(p => CoordinateConverter.EnuToWgs84(new Enu(-p.Position.Y, p.Position.X, 0), _refer)).ToArray();
+                var yaw = pathKey.Path.Select(p => -p.Direction).ToArray();
+                await OutputWgs84PathKey.WriteAsync(StampFactory.Make(new Wgs84PathKey(path, yaw, pathKey.KeyIndex)), cancellationToken);
             }
         }
     }
