@@ -1,5 +1,6 @@
 using Norvilin.Robobase.Component.Communication;
 using Norvilin.Robobase.Component.Driver.DataType;
+using Norvilin.Robobase.Component.Driver.ControlPanel;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
 
 namespace Norvilin.Robobase.Component.Driver

@@ -123,17 +123,20 @@ namespace Norvilin.Robobase.Component.Driver {
 
             #region 连接端口
 
-            // Only the encoder carries the simulator flag and is added. The simulator supplies
-            // Mk12Data through InputSimMk12Data.
+            // The simulator supplies Mk12Data through InputSimMk12Data; the trigger stands in for
+            // the serial link, reporting it connected once.
             simMk12Encoder.IsRequireSimulator = true;
+            boolTrigger.IsRequireSimulator = true;
 
             simMk12Encoder.OutputSerial.Connect(mk12Decoder.InputSerial);
+            boolTrigger.OutputSignal.Connect(dataConnectSignal.InputSerialConnect);
 
             #endregion
 
             #region 将组件添加到驱动组合下
 
             Add(simMk12Encoder);
+            Add(boolTrigger);
 
             #endregion
 
@@ -153,8 +156,6 @@ namespace Norvilin.Robobase.Component.Driver {
             #region 配置属性
 
             serialDriver.SetProperty("port", "{mk12.port}");
-            // The serial connect signal reaches the monitor only on hardware. In simulation that
-            // monitor input has no source here.
             serialDriver.SetProperty("baud", 115200);
             serialDriver.IsRequireHardware = true;
 

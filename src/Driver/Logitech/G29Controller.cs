@@ -154,7 +154,7 @@ namespace Norvilin.Robobase.Component.Driver.Logitech
                     // Hat 云台相机控制
                     var status = hatEvent.Hat;
                     // Disable first, so a return to Center also clears the camera values below.
-                    if (status == G29HatEnum.Center)
+                    if (status == G29HatEnum.Off)
                     {
                         _controlCache.CameraControlStatus = false;
                     }
@@ -164,7 +164,7 @@ namespace Norvilin.Robobase.Component.Driver.Logitech
                     _controlCache.CameraHorizontalControl = status.HasFlag(G29HatEnum.Left) ? 1 : status.HasFlag(G29HatEnum.Right) ? -1 : 0;
                     _controlCache.CameraVerticalControl = status.HasFlag(G29HatEnum.Up) ? 1 : status.HasFlag(G29HatEnum.Down) ? -1 : 0;
 
-                    if (status != G29HatEnum.Center)
+                    if (status != G29HatEnum.Off)
                     {
                         _controlCache.CameraControlStatus = true;
                     }

@@ -18,6 +18,13 @@ namespace Norvilin.Robobase.Component.Driver.Logitech
     }
 
     /// <summary>
+    /// 设备移除事件
+    /// </summary>
+    public struct G29DeviceRemoveEvent : IG29Event
+    {
+    }
+
+    /// <summary>
     /// 按键按下事件
     /// </summary>
     public struct G29ButtonDownEvent : IG29Event

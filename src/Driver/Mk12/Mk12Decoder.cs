@@ -58,7 +58,7 @@ namespace Norvilin.Robobase.Component.Driver.Mk12
             // A receive error is reported but does not stop processing; frames already buffered
             // are still parsed.
             var result = _parser.NotifyReceived(serialPacket.Data);
-            if (result != ByteStreamPackerError.None)
+            if (result != ByteStreamPackerError.Success)
             {
                 await OutputDecodeError.WriteAsync(StampFactory.Make(result), token);
             }
@@ -68,7 +68,7 @@ namespace Norvilin.Robobase.Component.Driver.Mk12
             {
                 // The first bad frame ends this cycle, and any frames after it in this batch are
                 // not sent out.
-                if (error != ByteStreamPackerError.None)
+                if (error != ByteStreamPackerError.Success)
                 {
                     await OutputDecodeError.WriteAsync(StampFactory.Make(error), token);
                     return;

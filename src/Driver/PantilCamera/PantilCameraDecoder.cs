@@ -34,7 +34,7 @@ namespace Norvilin.Robobase.Component.Driver.PantilCamera
             var parseError = _parser.NotifyReceived(recByte.Data);
             // A rejected chunk is reported and nothing is parsed in this cycle; already buffered
             // data waits for the next call.
-            if(parseError != ByteStreamPackerError.NoError){
+            if(parseError != ByteStreamPackerError.Success){
                 await OutputDecodeError.WriteAsync(StampFactory.Make<ByteStreamPackerError>(parseError),token);
                 return;
             }
@@ -46,7 +46,7 @@ namespace Norvilin.Robobase.Component.Driver.PantilCamera
             foreach (var pkg in packages)
             {
                 //report error event
-                if (pkg.Item2 != ByteStreamPackerError.NoError)
+                if (pkg.Item2 != ByteStreamPackerError.Success)
                 {
                     // The first bad package ends the cycle, so packages after it in this batch are
                     // not decoded or forwarded.
