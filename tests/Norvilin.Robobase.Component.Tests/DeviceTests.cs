@@ -242,6 +242,42 @@ namespace Norvilin.Robobase.Component.Tests
                 Assert.Contains(commands, c => c.SequenceEqual(new byte[] { 0x05, 0x05, 0x01, 0x2C, 0, 0, 0xFF, 0x9C, 0x01 }));
         }
 
+        [Fact]
+        public async Task PantilCameraErrorReplyAndCorruptFrameReachDiagnostics()
+        {
+            using var harness = new GraphHarness();
+            using var pty = new PtyPair(harness.Folder);
+            var graph = new
+            {
+                mode = "hardware",
+                components = new[]
+                {
+                    new { id = "cam", type = Ns + "Driver.PantilCameraDriver", properties = (object)new Dictionary<string, object> { ["pantil.port"] = pty.DriverEnd } },
+                    DiagRecorder(harness)
+                },
+                connections = new[] { new[] { "cam.OutputDiagnostics", "diag.Input" } }
+            };
+            var reply = new ByteStreamBuilder(PantilCameraUtils.ParserRule, PantilCameraUtils.CrcValidator);
+            await RunAsync(harness, graph, async (_, token) =>
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    // The camera answers "length error", then sends a frame whose check byte is damaged.
+                    pty.Write(reply.Build([0x00, (byte)PantilCameraErrorType.ErrorLength]));
+                    var damaged = reply.Build([0x00, 0x05, 0x01, 0x01]);
+                    damaged[^1] ^= 0xFF;
+                    pty.Write(damaged);
+                    await Task.Delay(50, token);
+                }
+            }, () => Codes(harness.ReadLines("diag.jsonl")).Contains(LengthError) && Codes(harness.ReadLines("diag.jsonl")).Contains(DecodeCrc));
+
+            Assert.Contains(LengthError, Codes(harness.ReadLines("diag.jsonl")));
+            Assert.Contains(DecodeCrc, Codes(harness.ReadLines("diag.jsonl")));
+        }
+
+        private const int LengthError = (int)Driver.DataType.DriverErrorCode.PantilCameraErrorLength;
+        private const int DecodeCrc = (int)Driver.DataType.DriverErrorCode.ByteStreamDecodeCrcError;
+
         private static byte[] PanelFrame(int left, int right, int speed, byte buttons, byte status = 0) =>
             new ByteStreamBuilder(CartsControlPanelDecoder.Rule, CartsControlPanelDecoder.CrcValidator).Build(
                 [(byte)(left >> 8), (byte)left, (byte)(right >> 8), (byte)right, (byte)(speed >> 8), (byte)speed, buttons, status]);
