@@ -263,7 +263,7 @@ internal static class DenseQpSolver
         foreach (var r in E) bNorm = System.Math.Max(bNorm, System.Math.Abs(r.Rhs));
         foreach (var r in G) bNorm = System.Math.Max(bNorm, System.Math.Abs(r.Rhs));
         double regP = 1e-11 * (1 + hNorm);
-        double regD = 1e-11 * (1 + hNorm);
+        double regD = 1e-14 * (1 + hNorm);
 
         double[] x = new double[n], y = new double[me], z = new double[mi], s = new double[mi];
         double[] w = new double[mi];
@@ -801,12 +801,21 @@ internal static class DenseQpSolver
             int dim = _dim;
             var sol = SolveRaw(rhs);
             var r = new double[dim];
-            for (int pass = 0; pass < 2; pass++)
+            double target = 1e-15 * (1 + MaxAbs(rhs));
+            double res = Residual(rhs, sol, r);
+            for (int pass = 0; pass < 10 && res > target; pass++)
             {
-                double res = Residual(rhs, sol, r);
-                if (res <= 1e-15 * (1 + MaxAbs(rhs))) break;
                 var corr = SolveRaw(r);
-                for (int i = 0; i < dim; i++) sol[i] += corr[i];
+                var trial = new double[dim];
+                for (int i = 0; i < dim; i++) trial[i] = sol[i] + corr[i];
+                var rt = new double[dim];
+                double resT = Residual(rhs, trial, rt);
+                if (!(resT < res)) break;
+                bool slow = resT > 0.5 * res;
+                sol = trial;
+                r = rt;
+                res = resT;
+                if (slow && pass >= 2) break;
             }
             foreach (var v in sol)
                 if (double.IsNaN(v) || double.IsInfinity(v)) return null;

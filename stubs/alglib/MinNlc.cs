@@ -3,11 +3,14 @@
 // NMpcMotionControl. The problem is
 //     min f(x)   s.t.  bndl <= x <= bndu,   nl[i] <= c_i(x) <= nu[i]  (nl[i] == nu[i] is an equality)
 // where the user callback fills fi[0] = f(x), fi[1+i] = c_i(x) and their gradients in jac.
-// It is solved by a line-search SQP method: the Hessian of the Lagrangian is formed by finite
-// differences of the user-supplied gradients (and made positive definite), each step solves a
-// convex QP with the interior-point solver in DenseQpSolver.cs (falling back to an elastic QP when
-// the linearised constraints are inconsistent), and steps are globalised with an l1 merit function
-// with a second-order correction.
+// It is solved by a trust-region-safeguarded line-search SQP method:
+//  - the Hessian of the Lagrangian is formed by finite differences of the user-supplied gradients,
+//    convexified along the equality constraints (rho * Je'Je) and by a modified Cholesky
+//    diagonal shift, which keeps it sparse;
+//  - each step solves a convex QP with the interior-point solver in DenseQpSolver.cs, falling back
+//    to an elastic (l1-penalised) QP when the linearised constraints are inconsistent;
+//  - steps are globalised with an l1 merit function, a second-order correction and a box trust
+//    region that shrinks when steps are rejected.
 
 public partial class alglib
 {
@@ -528,7 +531,6 @@ public partial class alglib
             }
 
             var r = DenseQpSolver.Solve(prob, 1e-9);
-            if (Environment.GetEnvironmentVariable("NLCDBG") != null) Console.WriteLine($"  qp elastic={elastic} status={r.Status} its={r.Iterations} radius={_radius} w={elasticWeight} n={nt}");
             var step = new Step { Ok = r.Status >= 0, Elastic = elastic, D = new double[_n], Mu = new double[_m] };
             if (!step.Ok) return step;
             Array.Copy(r.X, step.D, _n);
@@ -577,6 +579,8 @@ public partial class alglib
             var mu = new double[_m];
             double rho = 0;
             double plainMuNorm = 0;
+            double[,] hessian = null;
+            Point hessianPoint = null;
             if (p != null)
             {
                 double xNorm = 0;
@@ -590,17 +594,29 @@ public partial class alglib
                     term = 5;
                     break;
                 }
-                var B = Hessian(p, mu);
+                // the model Hessian is kept while retrying from the same point
+                if (!ReferenceEquals(hessianPoint, p))
+                {
+                    hessian = Hessian(p, mu);
+                    hessianPoint = p;
+                }
+                var B = hessian;
                 double gNorm = 0;
                 foreach (var v in p.G) gNorm = System.Math.Max(gNorm, System.Math.Abs(v));
                 // Penalty on the elastic slacks; based on the gradient and on multipliers of
                 // consistent subproblems only, so that it does not feed on its own multipliers.
-                double elasticWeight = 1e3 * System.Math.Max(1.0, System.Math.Max(gNorm, plainMuNorm));
+                double elasticWeight = System.Math.Max(1e3 * System.Math.Max(1.0, gNorm), 10 * plainMuNorm);
                 var step = SolveSubproblem(p, p.C, B, elasticWeight);
                 if (!step.Ok)
                 {
-                    term = -8;
-                    break;
+                    // The subproblem could not be solved: retry in a smaller trust region.
+                    _radius *= 0.1;
+                    if (_radius <= epsx)
+                    {
+                        term = -8;
+                        break;
+                    }
+                    continue;
                 }
                 it++;
 
@@ -610,7 +626,7 @@ public partial class alglib
 
                 double muNorm = 0;
                 foreach (var v in step.Mu) muNorm = System.Math.Max(muNorm, System.Math.Abs(v));
-                if (!step.Elastic) plainMuNorm = System.Math.Max(plainMuNorm, muNorm);
+                if (!step.Elastic) plainMuNorm = muNorm;
                 double need = 1.5 * muNorm + 1e-8 * (1 + System.Math.Abs(p.F));
                 if (rho < need) rho = System.Math.Max(need, 2 * rho);
 
