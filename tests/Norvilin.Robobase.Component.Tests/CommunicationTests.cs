@@ -24,7 +24,8 @@ namespace Norvilin.Robobase.Component.Tests
             harness.WriteLines("lines.jsonl", "hello", "robot 2");
             var graph = $$"""
                 { "components": [
-                    { "id": "receiver", "type": "{{Ns}}Communication.Udp.UdpReceiver", "properties": { "listenPort": 47311 } },
+                    { "id": "receiver", "type": "{{Ns}}Communication.Udp.UdpReceiver",
+                      "properties": { "listenPort": 47311, "outputType": "System.String" } },
                     {{Io(harness, "received", Recorder + "<string>", "received.jsonl")}},
                     {{Io(harness, "lines", Loader + "<string>", "lines.jsonl")}},
                     { "id": "sender", "type": "{{Ns}}Communication.Udp.UdpSender", "properties": { "remoteAddress": "127.0.0.1", "remotePort": 47311 } },
@@ -198,9 +199,23 @@ namespace Norvilin.Robobase.Component.Tests
                     {{Io(harness, "connected", Recorder + "<bool>", "connected.jsonl")}} ],
                   "connections": [ [ "can.OutputConnected", "connected.Input" ] ] }
                 """;
-            await harness.RunAsync(graph, () => harness.ReadLines("connected.jsonl").Length == 1);
+            long start = 0, allocated = 0;
+            var idle = new Stopwatch();
+            await harness.RunAsync(graph, () =>
+            {
+                if (!idle.IsRunning && harness.ReadLines("connected.jsonl").Length == 1)
+                {
+                    start = GC.GetTotalAllocatedBytes();
+                    idle.Start();
+                }
+                if (idle.ElapsedMilliseconds < 500) return false;
+                allocated = GC.GetTotalAllocatedBytes() - start;
+                return true;
+            });
 
             Assert.False((bool)harness.ReadLines("connected.jsonl").Single());
+            // Without a device the driver waits on its input rather than spinning.
+            Assert.InRange(allocated, 0, 20_000_000);
         }
     }
 }

@@ -269,12 +269,12 @@ namespace Norvilin.Robobase.Component.Communication.Can
         {
             int frameSize = Marshal.SizeOf(typeof(CanFrame));
             // 读取数据并发送
-            var stampedMessage = Input.ReadAsync(cancellationToken);
+            var stampedMessage = await Input.ReadAsync(cancellationToken);
             if (!_initSuccess)
             {
                 return;
             }
-            var message = await stampedMessage;
+            var message = stampedMessage;
             if (message != null)
             {
                 // Sets the top bit of the id, the SocketCAN extended-frame flag, so every frame

@@ -253,6 +253,8 @@ namespace Norvilin.Robobase
                     return value is string s ? Enum.Parse(target, s, true) : Enum.ToObject(target, value);
                 if (value is string address && target == typeof(System.Net.IPAddress))
                     return System.Net.IPAddress.Parse(address);
+                if (value is string typeName && target == typeof(System.Type))
+                    return System.Type.GetType(typeName, true);
                 if (value is string text && target != typeof(string))
                 {
                     if (target.IsPrimitive || target == typeof(decimal))
