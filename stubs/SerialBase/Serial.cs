@@ -26,8 +26,11 @@ namespace Norvilin.SerialBase
         /// <summary>Completes when received bytes wait to be read; faults when the port is gone.</summary>
         public async Task AvailableAsync(CancellationToken token)
         {
-            while (_port.BytesToRead == 0)
+            int count;
+            while ((count = _port.BytesToRead) == 0)
                 await Task.Delay(5, token);
+            // A pseudo-terminal whose other end has closed reports a negative count.
+            if (count < 0) throw new IOException($"{Port} is gone");
         }
 
         /// <summary>Everything received so far.</summary>

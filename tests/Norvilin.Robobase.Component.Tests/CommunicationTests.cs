@@ -177,14 +177,19 @@ namespace Norvilin.Robobase.Component.Tests
                         [ "far.ByteOutputPort", "extracter.InputByteArray" ], [ "extracter.OutputFrame", "frames.Input" ],
                         [ "near.OutputConnectSignal", "connected.Input" ] ] }
                     """;
-                await harness.RunAsync(graph, () => harness.ReadLines("frames.jsonl").Length == 2);
+                // Once both frames are through, the pair goes away and the near driver must say so.
+                await harness.RunAsync(graph, () =>
+                {
+                    if (harness.ReadLines("frames.jsonl").Length == 2 && !socat.HasExited) socat.Kill();
+                    return harness.ReadLines("connected.jsonl").Length == 2;
+                });
             }
             finally
             {
-                socat.Kill();
+                if (!socat.HasExited) socat.Kill();
             }
 
-            Assert.True((bool)harness.ReadLines("connected.jsonl").First());
+            Assert.Equal(new[] { true, false }, harness.ReadLines("connected.jsonl").Select(t => (bool)t));
             Assert.Equal(new[] { "050002FF00", "0500030000" },
                 harness.ReadLines("frames.jsonl").Select(t => Convert.ToHexString(Convert.FromBase64String((string)t))));
         }
