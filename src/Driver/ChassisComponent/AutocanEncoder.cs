@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.Linq;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
+using static Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan;
 
 namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
     /// <summary>
@@ -70,11 +71,11 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
 
         /// <summary>
         /// Broadcast messages are framed with type 63, id 15 and cmd 255; any type other than
-        /// NodeState is dropped without output.
+        /// SoftEmergencySet is dropped without output.
         /// </summary>
         private async Task ProcessBroadMsgAsync(IAcMessage broadMsg, CancellationToken token) {
             switch ((BroadMsgType) broadMsg.Type) {
-                case BroadMsgType.NodeState:
+                case BroadMsgType.SoftEmergencySet:
                 {
                     // Any McuState other than Stop maps to Running, so unknown states are sent as
                     // Running.

@@ -22,13 +22,13 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
         }
 
         /// <summary>
-        /// Only McuStateReply messages are handled. Every other broadcast type is read and then
+        /// Only SoftEmergencySet messages are handled. Every other broadcast type is read and then
         /// dropped.
         /// </summary>
         public override async Task ExecuteAsync(CancellationToken token)
         {
             var msg = (await InputBroadMsg.ReadAsync(token)).Data;
-            if ((BroadMsgType)msg.Type == BroadMsgType.McuStateReply)
+            if ((BroadMsgType)msg.Type == BroadMsgType.SoftEmergencySet)
             {
                 // Any state other than Stop counts as running and clears the soft emergency. Both
                 // outputs are written each time, so downstream always receives a paired update.

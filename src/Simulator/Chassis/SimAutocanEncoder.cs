@@ -278,7 +278,7 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
         }
 
         /// <summary>
-        /// The broadcast stop uses type 63, id 0x0F and command 255. Only BroadMsgType.Stop is
+        /// The broadcast stop uses type 63, id 0x0F and command 255. Only BroadMsgType.SoftEmergencySet is
         /// encoded.
         /// </summary>
         private async Task BroadMsgEncodeAsync(Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.IAcMessage msg, CancellationToken token)
@@ -289,7 +289,7 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
                     {
                         switch (type)
                         {
-                            case BroadMsgType.Stop:
+                            case BroadMsgType.SoftEmergencySet:
                                 {
                                     Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState mcuState =
                                         (McuState)msg.Content == McuState.Stop ? Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState.Stop : Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState.Running;

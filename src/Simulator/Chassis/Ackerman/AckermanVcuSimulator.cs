@@ -107,15 +107,15 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Ackerman
                             await WriteVcuRequestAsync(McuMsgType.BatteryCurrentReq, Convert.ToInt32(_robotBatteryInfo.BatteryCurrent * 1000), token);
                             break;
                         case McuMsgType.EmergencyButtonReq:
-                            var emgState = _mcuStateReport.IsEmergencyButtonPressed ? EmergencyState.Trigger : EmergencyState.Release;
+                            var emgState = _mcuStateReport.IsEmergencyButtonPressed ? EmergencyState.Stop : EmergencyState.Release;
                             await WriteVcuRequestAsync(McuMsgType.EmergencyButtonReq, emgState, token);
                             break;
                         case McuMsgType.SoftEmergencyReq:
-                            var softEmgState = _mcuStateReport.IsSoftEmergencyPressed ? EmergencyState.Trigger : EmergencyState.Release;
+                            var softEmgState = _mcuStateReport.IsSoftEmergencyPressed ? EmergencyState.Stop : EmergencyState.Release;
                             await WriteVcuRequestAsync(McuMsgType.SoftEmergencyReq, softEmgState, token);
                             break;
                         case McuMsgType.GamepadEmergencyReq:
-                            var gamepadEmgState = _mcuStateReport.IsGamepadEmergencyPressed ? EmergencyState.Trigger : EmergencyState.Release;
+                            var gamepadEmgState = _mcuStateReport.IsGamepadEmergencyPressed ? EmergencyState.Stop : EmergencyState.Release;
                             await WriteVcuRequestAsync(McuMsgType.GamepadEmergencyReq, gamepadEmgState, token);
                             break;
                         case McuMsgType.MaxLinearVelocityReq:

@@ -100,19 +100,19 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Difference
                             break;
                         case McuMsgType.EmergencyButtonReq:
                             {
-                                var emgState = _mcuStateReport.IsEmergencyButtonPressed ? EmergencyState.Active : EmergencyState.Released;
+                                var emgState = _mcuStateReport.IsEmergencyButtonPressed ? EmergencyState.Stop : EmergencyState.Release;
                                 await WriteVcuRequestAsync(McuMsgType.EmergencyButtonReq, emgState, token);
                             }
                             break;
                         case McuMsgType.SoftEmergencyReq:
                             {
-                                var emgState = _mcuStateReport.IsSoftEmergencyPressed ? EmergencyState.Active : EmergencyState.Released;
+                                var emgState = _mcuStateReport.IsSoftEmergencyPressed ? EmergencyState.Stop : EmergencyState.Release;
                                 await WriteVcuRequestAsync(McuMsgType.SoftEmergencyReq, emgState, token);
                             }
                             break;
                         case McuMsgType.GamepadEmergencyReq:
                             {
-                                var emgState = _mcuStateReport.IsGamepadEmergencyPressed ? EmergencyState.Active : EmergencyState.Released;
+                                var emgState = _mcuStateReport.IsGamepadEmergencyPressed ? EmergencyState.Stop : EmergencyState.Release;
                                 await WriteVcuRequestAsync(McuMsgType.GamepadEmergencyReq, emgState, token);
                             }
                             break;
