@@ -105,7 +105,7 @@ namespace Norvilin.Robobase.Host
 
         private static object ToValue(JToken token) => token.Type switch
         {
-            JTokenType.Integer => (long)token is >= int.MinValue and <= int.MaxValue ? (int)token : (long)token,
+            JTokenType.Integer => (long)token is >= int.MinValue and <= int.MaxValue ? (object)(int)token : (long)token,
             JTokenType.Float => (double)token,
             JTokenType.String => (string)token,
             JTokenType.Boolean => (bool)token,
@@ -113,7 +113,7 @@ namespace Norvilin.Robobase.Host
             _ => token
         };
 
-        private BasePort FindPort(string reference)
+        private BasePort FindPort(string reference, bool input)
         {
             var dot = reference.IndexOf('.');
             if (dot < 0 || !_components.TryGetValue(reference[..dot], out var component))
@@ -124,15 +124,15 @@ namespace Norvilin.Robobase.Host
             {
                 FieldInfo field => field.GetValue(component) as BasePort,
                 PropertyInfo property => property.GetValue(component) as BasePort,
-                _ => component.InputPorts.Concat(component.OutputPorts).FirstOrDefault(p => p.Name == name)
+                _ => (input ? component.InputPorts : component.OutputPorts).FirstOrDefault(p => p.Name == name)
             };
             return port ?? throw new InvalidDataException($"no port '{reference}'");
         }
 
         private void Connect(string from, string to)
         {
-            var output = FindPort(from);
-            var input = FindPort(to);
+            var output = FindPort(from, false);
+            var input = FindPort(to, true);
             var connect = output.GetType().GetMethod("Connect");
             if (connect == null || !connect.GetParameters()[0].ParameterType.IsInstanceOfType(input))
                 throw new InvalidDataException($"cannot connect {from} ({output.GetType().Name}) to {to} ({input.GetType().Name})");
@@ -211,7 +211,8 @@ namespace Norvilin.Robobase.Host
         {
             if (Aliases.TryGetValue(name, out var alias)) return alias;
             var assemblies = AppDomain.CurrentDomain.GetAssemblies()
-                .Prepend(typeof(Norvilin.Robobase.Component.Tools.Channel.ChannelJsonLoader<>).Assembly);
+                .Prepend(typeof(Norvilin.Robobase.Component.Tools.Channel.ChannelJsonLoader<>).Assembly)
+                .Append(typeof(SimScene.ChassisBody<>).Assembly);
             return assemblies.Select(a => a.GetType(name)).FirstOrDefault(t => t != null)
                    ?? System.Type.GetType(name)
                    ?? throw new InvalidDataException($"unknown type '{name}'");

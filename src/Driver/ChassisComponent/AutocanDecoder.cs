@@ -114,90 +114,90 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent
         {
             switch (message.Header.MsgType)
             {
-                case (byte) McuMsgType.StateReq:
+                case Autocan.State:
                     var stateReq = new McuMsg<McuState>(McuMsgType.StateReq,
                                                         message.Data[0] == 255 ? McuState.Stop : McuState.Running);
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(stateReq as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.BatteryPercentReq:
+                case Autocan.DifferenceVcu.BatteryPercent:
                     // BitConverter uses the host byte order, which is little-endian on the usual
                     // .NET Framework targets, so the bytes 0x64 0x00 0x00 0x00 give 100.
                     var batteryPercent = new McuMsg<int>(McuMsgType.BatteryPercentReq,
                                                          BitConverter.ToInt32(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(batteryPercent as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.RemainSecReq:
+                case Autocan.DifferenceVcu.RemainSec:
                     var remainSec = new McuMsg<int>(McuMsgType.RemainSecReq,
                                                     BitConverter.ToInt32(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(remainSec as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.RemainMAhReq:
+                case Autocan.DifferenceVcu.RemainCapacity:
                     var remainMah = new McuMsg<int>(McuMsgType.RemainMAhReq,
                                                     BitConverter.ToInt32(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(remainMah as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.BatteryVoltageReq:
+                case Autocan.DifferenceVcu.BatteryVoltage:
                     // Voltage is read as a 16-bit value here, while the node 17 and 18 decoders
                     // read message type 17 as a 32-bit float.
                     var batteryVoltage = new McuMsg<short>(McuMsgType.BatteryVoltageReq,
                                                     BitConverter.ToInt16(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(batteryVoltage as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.BatteryCurrentReq:
+                case Autocan.DifferenceVcu.BatteryCurrent:
                     var batteryCurrent = new McuMsg<int>(McuMsgType.BatteryCurrentReq,
                                                          BitConverter.ToInt32(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(batteryCurrent as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.EmergencyButtonReq:
+                case Autocan.DifferenceVcu.HardEmergency:
                     // Only a zero byte counts as released; any nonzero value is reported as
                     // pressed.
                     var emergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
                     var emergencyReq = new McuMsg<EmergencyState>(McuMsgType.EmergencyButtonReq,emergencyState);
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(emergencyReq as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.SoftEmergencyReq:
+                case Autocan.DifferenceVcu.SoftEmergency:
                     var softEmergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
                     var softEmergencyReq = new McuMsg<EmergencyState>(McuMsgType.SoftEmergencyReq, softEmergencyState);
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(softEmergencyReq as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.GamepadEmergencyReq:
+                case Autocan.DifferenceVcu.GamepadEmergency:
                     var gamepadEmergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
                     var gamepadEmergencyReq = new McuMsg<EmergencyState>(McuMsgType.GamepadEmergencyReq, gamepadEmergencyState);
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(gamepadEmergencyReq as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.OdomXY:
+                case Autocan.DifferenceVcu.OdomXy:
                     // The whole Data array is handed to OdomXYData, so its layout and length rules
                     // are whatever that constructor applies.
                     var odomXY = new McuMsg<OdomXYData>(McuMsgType.OdomXY, new OdomXYData(message.Data));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(odomXY as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.OdomTheta:
+                case Autocan.DifferenceVcu.OdomTheta:
                     var odomTheta = new McuMsg<float>(McuMsgType.OdomTheta, BitConverter.ToSingle(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(odomTheta as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.MaxLinearVelocityReq:
+                case Autocan.DifferenceVcu.MaxSpeed:
                     var maxLinearVelocity = new McuMsg<float>(McuMsgType.MaxLinearVelocityReq, BitConverter.ToSingle(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(maxLinearVelocity as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.MaxAngularVelocityReq:
+                case Autocan.DifferenceVcu.MaxOmega:
                     var maxAngularVelocity = new McuMsg<float>(McuMsgType.MaxAngularVelocityReq, BitConverter.ToSingle(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(maxAngularVelocity as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.RobotWidthReq:
+                case Autocan.DifferenceVcu.RobotWidth:
                     var robotWidth = new McuMsg<float>(McuMsgType.RobotWidthReq, BitConverter.ToSingle(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(robotWidth as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.WheelRadiusReq:
+                case Autocan.DifferenceVcu.WheelRadius:
                     var wheelRadius = new McuMsg<float>(McuMsgType.WheelRadiusReq, BitConverter.ToSingle(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(wheelRadius as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.CtrlPeriodReq:
+                case Autocan.DifferenceVcu.CtrlPeriod:
                     var ctrlPeriod = new McuMsg<short>(McuMsgType.CtrlPeriodReq, BitConverter.ToInt16(message.Data, 0));
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(ctrlPeriod as IAcMessage), token);
                     break;
                 // Two consecutive floats: linear velocity in bytes 0 to 3 and angular velocity in
                 // bytes 4 to 7, so Data needs at least 8 bytes.
-                case (byte) McuMsgType.DifferenceMotionFeedback:
+                case Autocan.DifferenceVcu.VelFeedback:
                     var vLinerNow = BitConverter.ToSingle(message.Data, 0);
                     var vAngularNow = BitConverter.ToSingle(message.Data, 4);
                     var differenceMotion = new McuMsg<RobotDifferenceMotion>(McuMsgType.DifferenceMotionFeedback,
@@ -221,98 +221,98 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent
         {
             switch (message.Header.MsgType)
             {
-                case (byte) McuMsgType.StateReq:
+                case Autocan.State:
                     var stateReq = new McuMsg<McuState>(McuMsgType.StateReq,
                                                         message.Data[0] == 255 ? McuState.Stop : McuState.Running);
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(stateReq as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.BatteryPercentReq:
+                case Autocan.AckermanVcu.BatteryPercent:
                     var batteryPercent = new McuMsg<int>(McuMsgType.BatteryPercentReq,
                                                          BitConverter.ToInt32(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(batteryPercent as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.RemainSecReq:
+                case Autocan.AckermanVcu.RemainSec:
                     var remainSec = new McuMsg<int>(McuMsgType.RemainSecReq,
                                                     BitConverter.ToInt32(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(remainSec as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.RemainMAhReq:
+                case Autocan.AckermanVcu.RemainCapacity:
                     var remainMah = new McuMsg<int>(McuMsgType.RemainMAhReq,
                                                     BitConverter.ToInt32(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(remainMah as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.BatteryVoltageReq:
+                case Autocan.AckermanVcu.BatteryVoltage:
                     var batteryVoltage = new McuMsg<short>(McuMsgType.BatteryVoltageReq,
                                                     BitConverter.ToInt16(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(batteryVoltage as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.BatteryCurrentReq:
+                case Autocan.AckermanVcu.BatteryCurrent:
                     var batteryCurrent = new McuMsg<int>(McuMsgType.BatteryCurrentReq,
                                                          BitConverter.ToInt32(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(batteryCurrent as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.EmergencyButtonReq:
+                case Autocan.AckermanVcu.HardEmergency:
                     var emergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
                     var emergencyReq = new McuMsg<EmergencyState>(McuMsgType.EmergencyButtonReq, emergencyState);
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(emergencyReq as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.SoftEmergencyReq:
+                case Autocan.AckermanVcu.SoftEmergency:
                     var softEmergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
                     var softEmergencyReq = new McuMsg<EmergencyState>(McuMsgType.SoftEmergencyReq, softEmergencyState);
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(softEmergencyReq as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.GamepadEmergencyReq:
+                case Autocan.AckermanVcu.GamepadEmergency:
                     var gamepadEmergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
                     var gamepadEmergencyReq = new McuMsg<EmergencyState>(McuMsgType.GamepadEmergencyReq, gamepadEmergencyState);
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(gamepadEmergencyReq as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.MaxLinearVelocityReq:
+                case Autocan.AckermanVcu.MaxSpeed:
                     var maxLinearVelocity = new McuMsg<float>(McuMsgType.MaxLinearVelocityReq, BitConverter.ToSingle(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(maxLinearVelocity as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.MaxSteerReq:
+                case Autocan.AckermanVcu.MaxSteer:
                     var maxSteer = new McuMsg<float>(McuMsgType.MaxSteerReq, BitConverter.ToSingle(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(maxSteer as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.RobotWidthReq:
+                case Autocan.AckermanVcu.RobotWidth:
                     var robotWidth = new McuMsg<float>(McuMsgType.RobotWidthReq, BitConverter.ToSingle(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(robotWidth as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.RobotLengthReq:
+                case Autocan.AckermanVcu.RobotLength:
                     var robotLength = new McuMsg<float>(McuMsgType.RobotLengthReq, BitConverter.ToSingle(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(robotLength as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.WheelRadiusReq:
+                case Autocan.AckermanVcu.WheelRadius:
                     var wheelRadius = new McuMsg<float>(McuMsgType.WheelRadiusReq, BitConverter.ToSingle(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(wheelRadius as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.CtrlPeriodReq:
+                case Autocan.AckermanVcu.CtrlPeriod:
                     var ctrlPeriod = new McuMsg<short>(McuMsgType.CtrlPeriodReq, BitConverter.ToInt16(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(ctrlPeriod as IAcMessage), token);
                     break;
                 // Bytes 0 to 3 hold linear velocity and bytes 4 to 7 hold the steering value, so
                 // Data needs at least 8 bytes.
-                case (byte) McuMsgType.AckermanMotionFeedback:
+                case Autocan.AckermanVcu.VelFeedback:
                     var vLinerNow = BitConverter.ToSingle(message.Data, 0);
                     var vSteerNow = BitConverter.ToSingle(message.Data, 4);
                     var AckMotion = new McuMsg<RobotAckermanMotion>(McuMsgType.AckermanMotionFeedback, 
                                                               new RobotAckermanMotion(vLinerNow, vSteerNow));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(AckMotion as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.OdomXY:
+                case Autocan.AckermanVcu.OdomXy:
                     var odomXY = new McuMsg<OdomXYData>(McuMsgType.OdomXY, new OdomXYData(message.Data));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(odomXY as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.OdomTheta:
+                case Autocan.AckermanVcu.OdomTheta:
                     var odomTheta = new McuMsg<float>(McuMsgType.OdomTheta, BitConverter.ToSingle(message.Data, 0));
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(odomTheta as IAcMessage), token);
                     break;
                 // The timeout notice carries no payload, so Data is never read for this type.
-                case (byte) McuMsgType.CtrlTimeout:
+                case Autocan.AckermanVcu.CtrlTimeout:
                     var ctrlTimeout = new McuInfoMsg(McuMsgType.CtrlTimeout);
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(ctrlTimeout as IAcMessage), token);
                     break;
-                case (byte) McuMsgType.CtrlMonitor:
+                case Autocan.AckermanVcu.ControllerMonitor:
                     // The full payload goes to CtrlMonitorMsg, which does its own field layout.
                     var ctrlMonitor = new McuMsg<CtrlMonitorMsg>(McuMsgType.CtrlMonitor,
                                                                  new CtrlMonitorMsg(message.Data));
@@ -342,7 +342,7 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent
                                                                  BitConverter.ToSingle(message.Data, 0));
                     await OutputRawMsg.WriteAsync(StampFactory.Make(batteryVoltage as IAcRawMessage), token);
                     break;
-                case (byte) McuMsgType.StateReq:
+                case Autocan.State:
                     // As in the other decoders, 255 is the only value read as stop.
                     var state = message.Data[0] == 255 ? McuState.Stop : McuState.Running;
                     var stateReq = new AcRawMessage<McuState>(
@@ -417,7 +417,7 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent
                                                                  BitConverter.ToSingle(message.Data, 0));
                     await OutputRawMsg.WriteAsync(StampFactory.Make(batteryVoltage as IAcRawMessage), token);
                     break;
-                case (byte) McuMsgType.StateReq:
+                case Autocan.State:
                     var state = message.Data[0] == 255 ? McuState.Stop : McuState.Running;
                     var stateReq = new AcRawMessage<McuState>(message.Header.NodeType,
                                                               message.Header.NodeID,

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using StreamJsonRpc;
+using Norvilin.Robobase.Component.Tools.Logical;
 
 namespace Norvilin.Robobase.Component.Simulator.Chassis.Ackerman
 {
@@ -99,11 +100,16 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Ackerman
             _simAckermanComposite.SetProperty("remote.port", _udpSendPort);
             _simAckermanComposite.SetProperty("remote.ip", clientIp);
 
-            // These assignments replace the port objects created at field initialisation, so
-            // anything connected to the old ports before Start is not wired to the composite.
-            InputAckermanMotionFeedBack = _simAckermanComposite.InputAckermanMotionFeedBack;
-            OutputEmergencySignal = _simAckermanComposite.OutputEmergencySignal;
-            OutputAckermanMotionCtrl = _simAckermanComposite.OutputAckermanMotionCtrl;
+            // The server's own ports, which the graph connects, are handed on to the composite's.
+            var feedBack = new Passthrough<RobotAckermanMotion> { Input = InputAckermanMotionFeedBack };
+            var emergencySignal = new Passthrough<bool> { Output = OutputEmergencySignal };
+            var motionCtrl = new Passthrough<RobotAckermanMotion> { Output = OutputAckermanMotionCtrl };
+            feedBack.Output.Connect(_simAckermanComposite.InputAckermanMotionFeedBack);
+            _simAckermanComposite.OutputEmergencySignal.Connect(emergencySignal.Input);
+            _simAckermanComposite.OutputAckermanMotionCtrl.Connect(motionCtrl.Input);
+            _simAckermanComposite.Add(feedBack);
+            _simAckermanComposite.Add(emergencySignal);
+            _simAckermanComposite.Add(motionCtrl);
             // Enable is set last so the composite starts only after all its properties are in
             // place.
             _simAckermanComposite.Enable = true;

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using StreamJsonRpc;
+using Norvilin.Robobase.Component.Tools.Logical;
 
 namespace Norvilin.Robobase.Component.Simulator.Chassis.Difference
 {
@@ -98,11 +99,16 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Difference
             _simDifferenceComposite.SetProperty("battery.info", _batteryInfo);
             _simDifferenceComposite.SetProperty("difference.parameters", _differenceParameters);
 
-            // These assignments replace the port objects created at field initialisation, so
-            // anything connected to the old ports before Start is not wired to the composite.
-            InputDiffMotionUnity = _simDifferenceComposite.InputDiffMotionFeedBack;
-            OutputEmergencySignal = _simDifferenceComposite.OutputEmergencySignal;
-            OutputDiffMotion = _simDifferenceComposite.OutputDiffMotion;
+            // The server's own ports, which the graph connects, are handed on to the composite's.
+            var feedBack = new Passthrough<RobotDifferenceMotion> { Input = InputDiffMotionUnity };
+            var emergencySignal = new Passthrough<bool> { Output = OutputEmergencySignal };
+            var diffMotion = new Passthrough<RobotDifferenceMotion> { Output = OutputDiffMotion };
+            feedBack.Output.Connect(_simDifferenceComposite.InputDiffMotionFeedBack);
+            _simDifferenceComposite.OutputEmergencySignal.Connect(emergencySignal.Input);
+            _simDifferenceComposite.OutputDiffMotion.Connect(diffMotion.Input);
+            _simDifferenceComposite.Add(feedBack);
+            _simDifferenceComposite.Add(emergencySignal);
+            _simDifferenceComposite.Add(diffMotion);
             // Enable is set last so the composite starts only after all its properties are in
             // place.
             _simDifferenceComposite.Enable = true;

@@ -83,10 +83,13 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Wellanix
             _simWellanixComposite.SetProperty("remote.ip", clientIp);
             _simWellanixComposite.SetProperty("battery.info", _batteryInfo);
 
-            // These fields are swapped for the composite's own ports, so connections made to the
-            // old port objects before a start no longer reach the composite.
-            InputDiffMotion = _simWellanixComposite.InputDiffMotionFeedBack;
-            OutputDiffMotion = _simWellanixComposite.OutputDiffMotion;
+            // The server's own ports, which the graph connects, are handed on to the composite's.
+            var feedBack = new Passthrough<RobotDifferenceMotion> { Input = InputDiffMotion };
+            var diffMotion = new Passthrough<RobotDifferenceMotion> { Output = OutputDiffMotion };
+            feedBack.Output.Connect(_simWellanixComposite.InputDiffMotionFeedBack);
+            _simWellanixComposite.OutputDiffMotion.Connect(diffMotion.Input);
+            _simWellanixComposite.Add(feedBack);
+            _simWellanixComposite.Add(diffMotion);
 
             _simWellanixComposite.Enable = true;
         }
