@@ -40,6 +40,7 @@ namespace Norvilin.Robobase.Host
     public class Graph
     {
         private readonly Dictionary<string, BaseComponent> _components = new Dictionary<string, BaseComponent>();
+        private readonly Dictionary<(string, string), (BasePort, BasePort)> _wired = new Dictionary<(string, string), (BasePort, BasePort)>();
 
         public double Seconds { get; private set; }
         public IReadOnlyDictionary<string, BaseComponent> Components => _components;
@@ -105,7 +106,7 @@ namespace Norvilin.Robobase.Host
 
         private static object ToValue(JToken token) => token.Type switch
         {
-            JTokenType.Integer => (long)token is >= int.MinValue and <= int.MaxValue ? (int)token : (long)token,
+            JTokenType.Integer => (long)token is >= int.MinValue and <= int.MaxValue ? (object)(int)token : (long)token,
             JTokenType.Float => (double)token,
             JTokenType.String => (string)token,
             JTokenType.Boolean => (bool)token,
@@ -137,6 +138,18 @@ namespace Norvilin.Robobase.Host
             if (connect == null || !connect.GetParameters()[0].ParameterType.IsInstanceOfType(input))
                 throw new InvalidDataException($"cannot connect {from} ({output.GetType().Name}) to {to} ({input.GetType().Name})");
             connect.Invoke(output, new object[] { input });
+            _wired[(from, to)] = (output, input);
+        }
+
+        /// <summary>
+        /// A component may rebind a port field to an inner part it builds while running (a simulator
+        /// server to its new pipeline): the connections made to that field follow the change.
+        /// </summary>
+        private void FollowRebound()
+        {
+            foreach (var ((from, to), (output, input)) in _wired.ToArray())
+                if (FindPort(from) != output || FindPort(to) != input)
+                    Connect(from, to);
         }
 
         /// <summary>Enables every component, waits for the graph's seconds or the token, then disables all.</summary>
@@ -149,6 +162,7 @@ namespace Norvilin.Robobase.Host
                 {
                     component.Enable = true;
                     enabled.Add(component);
+                    FollowRebound();
                 }
                 try
                 {

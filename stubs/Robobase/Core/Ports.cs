@@ -12,6 +12,8 @@ namespace Norvilin.Robobase
         public abstract bool IsInput { get; }
         public void SetProperty(string name, object value) => _properties[name] = value;
         public object GetProperty(string name) => _properties.TryGetValue(name, out var value) ? value : null;
+        /// <summary>Drops what the port holds and has not been read yet.</summary>
+        public abstract void CleanCache();
     }
 
     public class InputPort<T> : BasePort
@@ -25,7 +27,7 @@ namespace Norvilin.Robobase
         public Task WriteAsync(T item, CancellationToken token = default) => _channel.Writer.WriteAsync(item, token).AsTask();
 
         /// <summary>Drops everything buffered and not yet read.</summary>
-        public void CleanCache()
+        public override void CleanCache()
         {
             while (_channel.Reader.TryRead(out _)) { }
         }
@@ -43,7 +45,7 @@ namespace Norvilin.Robobase
         }
 
         /// <summary>Drops what the connected input ports hold and have not read yet.</summary>
-        public void CleanCache()
+        public override void CleanCache()
         {
             lock (_targets)
                 foreach (var target in _targets) target.CleanCache();

@@ -1,0 +1,201 @@
+using System.Diagnostics;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Norvilin.Robobase.Component.Coordinate.Tools;
+using Norvilin.Robobase.Component.Driver.Rtk.DataType;
+using Xunit;
+
+namespace Norvilin.Robobase.Component.Tests
+{
+    public class RtkTests : IDisposable
+    {
+        private const string R = "Norvilin.Robobase.Component.";
+        private const string Pose = "Norvilin.Robobase.Geometry.Pose2D";
+        private static readonly Wgs84 Refer = new Wgs84(39.8415866, 116.3233647, 0);
+
+        private readonly GraphHarness _harness = new GraphHarness();
+
+        /// <summary>A copy of the shipped user data with the given keys changed; graphs point at it.</summary>
+        private string UserData(object overrides = null)
+        {
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "userdata.json")));
+            if (overrides != null) data.Merge(JObject.FromObject(overrides));
+            File.WriteAllText(_harness.PathOf("userdata.json"), data.ToString());
+            return _harness.PathOf("userdata.json");
+        }
+
+        private object Component(string id, string type, object properties = null) =>
+            new { id, type = type.StartsWith("Norvilin") ? type : R + type, properties = properties ?? new { } };
+
+        private object Recorder(string id, string type, string file) =>
+            Component(id, $"Tools.Channel.ChannelJsonRecorder<{type}>", new { Directory = _harness.Folder, FileName = file });
+
+        private object Loader(string id, string type, string file, params object[] lines)
+        {
+            _harness.WriteLines(file, lines);
+            return Component(id, $"Tools.Channel.ChannelJsonLoader<{type}>", new { Directory = _harness.Folder, FileName = file });
+        }
+
+        private static object PoseOf(double x, double y, double direction) => new { Position = new { X = x, Y = y }, Direction = direction };
+
+        /// <summary>The simulator server and the driver of the given type, the pose given handed to the simulator every 200 ms.</summary>
+        private object SimulatorGraph(string driver) => new
+        {
+            mode = "simulator",
+            userdata = UserData(),
+            components = new[]
+            {
+                Component("tcp", "Simulator.SimulatorTcpServer", new { RpcPort = 50100 }),
+                Component("sim", "Simulator.Rtk.SimRtkRpcServer", new
+                {
+                    UdpRtkSendPort = 40100, UdpRealPoseSendPort = 40200, Wgs84Refer = "{sim.rtk.refer}", DiffYaw = "{sim.rtk.diffYaw}"
+                }),
+                Component("rtk", driver),
+                Component("refer", "Driver.Rtk.SetRtkRefer", new { DiffDistance = 2000.0 }),
+                Recorder("recPose", Pose, "pose.jsonl"),
+                Recorder("recReal", Pose, "real.jsonl"),
+                Recorder("recDiag", R + "Driver.DataType.Diagnostics", "diag.jsonl"),
+                Recorder("recGpgga", "string", "gpgga.jsonl"),
+                Loader("poses", Pose, "poses.jsonl", Enumerable.Repeat(PoseOf(3, 4, 0.5), 50).ToArray()),
+                Component("pace", $"Tools.Logical.WhenAll3<Norvilin.Robobase.Trigger,{Pose},Norvilin.Robobase.Trigger>"),
+                Component("timer", "Tools.TimeComponent.TimerTrigger", new { IntervalMs = 200 })
+            },
+            connections = new[]
+            {
+                new[] { "tcp.OutputTcpClient", "sim.InputTcpClient" },
+                new[] { "poses.Output", "pace.Input2" }, new[] { "timer.OutputTrigger", "pace.Input1" }, new[] { "timer.OutputTrigger", "pace.Input3" },
+                new[] { "pace.Output2", "sim.InputRtkPose" }, new[] { "pace.Output2", "sim.InputRealPose" },
+                new[] { "rtk.OutputWgs84RefPushTrigger", "refer.InputPushTrigger" }, new[] { "refer.Output", "rtk.InputWgs84Refer" },
+                new[] { "rtk.OutputGpgga", "refer.InputGpgga" },
+                new[] { "rtk.OutputRtkPose2D", "recPose.Input" }, new[] { "rtk.OutputRealPose2D", "recReal.Input" },
+                new[] { "rtk.OutputRtkDiagnostics", "recDiag.Input" }, new[] { "rtk.OutputJsonGpgga", "recGpgga.Input" }
+            }
+        };
+
+        private async Task AssertSimulatedPoseComesBack(string driver)
+        {
+            bool Healthy() => _harness.ReadLines("diag.jsonl").LastOrDefault()?["Success"]?.Value<bool>() == true;
+            await _harness.RunAsync(SimulatorGraph(driver), () => _harness.ReadLines("pose.jsonl").Length >= 2 && Healthy());
+
+            var pose = _harness.ReadLines("pose.jsonl").Last();
+            Assert.Equal(3.0, (double)pose["Position"]["X"], 2);
+            Assert.Equal(4.0, (double)pose["Position"]["Y"], 2);
+            Assert.Equal(0, MathExtend.AngleDifference((double)pose["Direction"], 0.5), 2);
+            Assert.Equal(3.0, (double)_harness.ReadLines("real.jsonl").Last()["Position"]["X"], 6);
+            Assert.True(Healthy());
+            // The GPGGA position is the pose placed on the reference point: north is x, west is y.
+            var gpgga = JObject.Parse((string)_harness.ReadLines("gpgga.jsonl").Last());
+            var enu = CoordinateConverter.Wgs84ToEnu(new Wgs84((double)gpgga["Latitude"], (double)gpgga["Longitude"], 0), Refer);
+            Assert.Equal(3.0, enu.N, 2);
+            Assert.Equal(-4.0, enu.E, 2);
+            Assert.Equal(4, (int)gpgga["FixQuality"]);
+        }
+
+        [Fact]
+        public Task RtkDriverTurnsSimulatedPoseIntoPoseDiagnosticsAndJson() => AssertSimulatedPoseComesBack("Driver.RtkDriver");
+
+        [Fact]
+        public Task RtkDriverCustomStationTurnsSimulatedPoseIntoPoseAndDiagnostics() => AssertSimulatedPoseComesBack("Driver.RtkDriverCustomStation");
+
+        [Fact]
+        public async Task RtkDriverRelaysCasterCorrectionsToReceiver()
+        {
+            var corrections = new byte[] { 0xD3, 0x00, 0x04, 0x4C, 0xE0, 0x00, 0x80, 0x11, 0x22, 0x33 };
+            using var caster = new NtripCaster.NtripCaster(41151, "AUTO", "rover", "secret", corrections, 100);
+            caster.Start();
+            using var receiver = new PtyPeer(_harness.PathOf("ttyRtk"));
+            var gga = Encoding.ASCII.GetBytes(Gga(3954.495196, 11619.401882, 4));
+            var graph = new
+            {
+                mode = "hardware",
+                userdata = UserData(new Dictionary<string, object>
+                {
+                    ["rtk.device.port"] = _harness.PathOf("ttyRtk"), ["qxwz.port"] = 41151,
+                    ["qxwz.account"] = "rover", ["qxwz.password"] = "secret"
+                }),
+                components = new[] { Component("rtk", "Driver.RtkDriver") }
+            };
+            using var feed = new CancellationTokenSource();
+            var feeding = receiver.FeedAsync(gga, 200, feed.Token);
+            await _harness.RunAsync(graph, () => receiver.Saw(corrections), 15000);
+            feed.Cancel();
+            await feeding;
+
+            Assert.True(receiver.Saw(corrections));
+            Assert.StartsWith(Encoding.ASCII.GetString(gga).TrimEnd(), caster.ReceivedGga.First());
+            Assert.Contains("MODE ROVER\r\n", receiver.Text);
+        }
+
+        /// <summary>A GPGGA sentence at the given ddmm.mmmm position, with its checksum.</summary>
+        private static string Gga(double latitude, double longitude, int fix)
+        {
+            var body = FormattableString.Invariant($"GPGGA,120000.00,{latitude:0000.000000},N,{longitude:00000.000000},E,{fix},20,0.8,10.0,M,1.0,M,1.0,0000");
+            return $"${body}*{Gpgga.CalculateChecksum(body):X2}\r\n";
+        }
+
+        public void Dispose()
+        {
+            UserDataManager.Instance.Load(Path.Combine(AppContext.BaseDirectory, "userdata.json"));
+            _harness.Dispose();
+        }
+
+        /// <summary>The far end of a pseudo-terminal pair whose near end is linked at the given path.</summary>
+        private sealed class PtyPeer : IDisposable
+        {
+            private readonly Process _socat;
+            private readonly List<byte> _received = new List<byte>();
+
+            public PtyPeer(string link)
+            {
+                _socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={link} STDIO")
+                {
+                    RedirectStandardInput = true, RedirectStandardOutput = true
+                });
+                _ = Task.Run(async () =>
+                {
+                    var buffer = new byte[4096];
+                    int count;
+                    while ((count = await _socat.StandardOutput.BaseStream.ReadAsync(buffer)) > 0)
+                        lock (_received) _received.AddRange(buffer.Take(count));
+                });
+                var watch = Stopwatch.StartNew();
+                while (!File.Exists(link) && watch.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+            }
+
+            public string Text
+            {
+                get
+                {
+                    lock (_received) return Encoding.ASCII.GetString(_received.ToArray());
+                }
+            }
+
+            public bool Saw(byte[] pattern)
+            {
+                lock (_received) return _received.ToArray().AsSpan().IndexOf(pattern) >= 0;
+            }
+
+            public void Write(byte[] bytes)
+            {
+                _socat.StandardInput.BaseStream.Write(bytes);
+                _socat.StandardInput.BaseStream.Flush();
+            }
+
+            public async Task FeedAsync(byte[] bytes, int intervalMs, CancellationToken token)
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    Write(bytes);
+                    await Task.Delay(intervalMs, CancellationToken.None);
+                }
+            }
+
+            public void Dispose()
+            {
+                if (!_socat.HasExited) _socat.Kill();
+                _socat.WaitForExit(2000);
+                _socat.Dispose();
+            }
+        }
+    }
+}
