@@ -126,6 +126,90 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.Contains("MODE ROVER\r\n", receiver.Text);
         }
 
+        [Fact]
+        public async Task BeaconPositionAndMockHeadingBecomeLocalPose()
+        {
+            using var beacon = new PtyPeer(_harness.PathOf("ttyBeacon"));
+            var graph = new
+            {
+                mode = "hardware",
+                userdata = UserData(),
+                components = new[]
+                {
+                    Component("serial", "Communication.SerialDriver", new { port = _harness.PathOf("ttyBeacon"), baud = 115200 }),
+                    Component("beacon", "Driver.Rtk.Beacon.MarvelMindGNSS"),
+                    Component("mock", "Driver.Monitor.RTKMonitorMock", new { NormalGnths = true }),
+                    Component("pair", "Tools.Logical.Synthesizer<" + R + "Driver.Rtk.DataType.Gpgga," + R + "Driver.Rtk.DataType.Gnhdt>"),
+                    Component("toPose", "Driver.Rtk.GpggaToPose2D"),
+                    Component("refer", "Driver.Rtk.SetRtkRefer", new { DiffDistance = 2000.0 }),
+                    Recorder("recPose", Pose, "pose.jsonl")
+                },
+                connections = new[]
+                {
+                    new[] { "serial.ByteOutputPort", "beacon.InputSerial" }, new[] { "beacon.OutputGpgga", "pair.Input1" },
+                    new[] { "beacon.OutputGpgga", "refer.InputGpgga" }, new[] { "mock.OutputGnths", "pair.Input2" },
+                    new[] { "pair.Output", "toPose.InputPortNmea" }, new[] { "refer.Output", "toPose.InputWgs84Refer" },
+                    new[] { "toPose.OutputWgs84RefPushTrigger", "refer.InputPushTrigger" }, new[] { "toPose.OutputPortPose2D", "recPose.Input" }
+                }
+            };
+            // 0.0054' north and 0.007' west of the reference point; a sentence with a broken checksum lies far away.
+            var bytes = Encoding.ASCII.GetBytes(Gga(3950.500596, 11619.394882, 4) + Gga(3951.0, 11620.0, 4).Replace("*", "0*"));
+            using var feed = new CancellationTokenSource();
+            var feeding = beacon.FeedAsync(bytes, 200, feed.Token);
+            await _harness.RunAsync(graph, () => _harness.ReadLines("pose.jsonl").Length >= 2);
+            feed.Cancel();
+            await feeding;
+
+            var expected = CoordinateConverter.Wgs84ToEnu(new Wgs84(39 + 50.500596 / 60, 116 + 19.394882 / 60, 10), Refer);
+            var poses = _harness.ReadLines("pose.jsonl");
+            Assert.True(poses.Length >= 2);
+            Assert.All(poses, pose =>
+            {
+                Assert.Equal(expected.N, (double)pose["Position"]["X"], 2);
+                Assert.Equal(-expected.E, (double)pose["Position"]["Y"], 2);
+                Assert.Equal(-Math.PI, (double)pose["Direction"], 6);
+            });
+            Assert.InRange(expected.N, 9.9, 10.1);
+        }
+
+        [Fact]
+        public async Task ValidatorsMeasureHeadingOffsetAndTurnSense()
+        {
+            var graph = new
+            {
+                mode = "simulator",
+                components = new[]
+                {
+                    // Driving along x while the heading reads 0.3; standing still while the heading grows.
+                    Loader("straight", Pose, "straight.jsonl", Enumerable.Range(0, 40).Select(i => PoseOf(0.2 * i, 0, 0.3)).ToArray()),
+                    Loader("turning", Pose, "turning.jsonl", Enumerable.Range(0, 40).Select(i => PoseOf(0, 0, 0.05 * i)).ToArray()),
+                    Loader("verify", "bool", "verify.jsonl", true),
+                    Component("pace", $"Tools.Logical.WhenAll3<{Pose},{Pose},Norvilin.Robobase.Trigger>"),
+                    Component("timer", "Tools.TimeComponent.TimerTrigger", new { IntervalMs = 50 }),
+                    Component("angle", "Algorithm.Localization.RtkAngleValidator", new { AheadTimeMs = 500, IntervalMs = 50 }),
+                    Component("hand", "Algorithm.Localization.RtkHandValidator", new { TurnTimeMs = 500, IntervalMs = 50 }),
+                    Recorder("recDiff", "double", "diff.jsonl"),
+                    Recorder("recHand", "bool", "hand.jsonl"),
+                    Recorder("recTurn", R + "Driver.ChassisComponent.Datatype.RobotAckermanMotion", "turn.jsonl")
+                },
+                connections = new[]
+                {
+                    new[] { "straight.Output", "pace.Input1" }, new[] { "turning.Output", "pace.Input2" }, new[] { "timer.OutputTrigger", "pace.Input3" },
+                    new[] { "pace.Output1", "angle.InputRtkPose2D" }, new[] { "pace.Output2", "hand.InputRtkPose2D" },
+                    new[] { "verify.Output", "angle.InputAngleVerify" }, new[] { "verify.Output", "hand.InputHandVerify" },
+                    new[] { "angle.OutputAngleDiff", "recDiff.Input" }, new[] { "hand.OutputLeftHandVerify", "recHand.Input" },
+                    new[] { "hand.OutputVThetaCtrl", "recTurn.Input" }
+                }
+            };
+            await _harness.RunAsync(graph, () => _harness.ReadLines("diff.jsonl").Length == 1 && _harness.ReadLines("hand.jsonl").Length == 1);
+
+            Assert.Equal(0.3, (double)_harness.ReadLines("diff.jsonl").Single(), 6);
+            Assert.True((bool)_harness.ReadLines("hand.jsonl").Single());
+            var turn = _harness.ReadLines("turn.jsonl").First();
+            Assert.Equal(0.5, (double)turn["V"], 6);
+            Assert.Equal(Math.PI / 9, (double)turn["Theta"], 5);
+        }
+
         /// <summary>A GPGGA sentence at the given ddmm.mmmm position, with its checksum.</summary>
         private static string Gga(double latitude, double longitude, int fix)
         {

@@ -182,6 +182,9 @@ namespace Norvilin.Robobase
                 var resume = _resume;
                 if (resume != null) await resume.Task;
                 if (token.IsCancellationRequested) break;
+                // A round that ends without waiting (a polling loop) does not hold its thread: the
+                // next round queues behind the other components' work.
+                await Task.Yield();
                 try
                 {
                     await ExecuteAsync(token);
