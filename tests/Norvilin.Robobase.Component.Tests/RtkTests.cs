@@ -210,6 +210,70 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.Equal(Math.PI / 9, (double)turn["Theta"], 5);
         }
 
+        [Fact]
+        public async Task ReferenceMovesOnlyForFixFartherThanDiffDistanceAndIsSaved()
+        {
+            object Fix(double north, double east) => new
+            {
+                Latitude = Refer.Latitude + north / 111000, Longitude = Refer.Longitude + east / 85400, FixQuality = 4
+            };
+            var graph = new
+            {
+                mode = "simulator",
+                userdata = UserData(),
+                components = new[]
+                {
+                    // About 1.9 km away, then 1.5 km north and 1.5 km east: farther than 2 km only together.
+                    Loader("fixes", R + "Driver.Rtk.DataType.Gpgga", "fixes.jsonl", Fix(1900, 0), Fix(1500, 1500)),
+                    Component("refer", "Driver.Rtk.SetRtkRefer", new { DiffDistance = 2000.0 }),
+                    Recorder("recRefer", R + "Driver.Rtk.DataType.Wgs84", "refer.jsonl")
+                },
+                connections = new[] { new[] { "fixes.Output", "refer.InputGpgga" }, new[] { "refer.Output", "recRefer.Input" } }
+            };
+            await _harness.RunAsync(graph, () => _harness.ReadLines("refer.jsonl").Length == 2);
+
+            var refers = _harness.ReadLines("refer.jsonl");
+            Assert.Equal(2, refers.Length);
+            Assert.Equal(Refer.Latitude, (double)refers[0]["Latitude"], 9);
+            var moved = CoordinateConverter.Wgs84ToEnu(refers[1].ToObject<Wgs84>(), Refer);
+            Assert.Equal(1500, moved.N, 10.0);
+            Assert.Equal(1500, moved.E, 10.0);
+            var saved = JObject.Parse(File.ReadAllText(_harness.PathOf("userdata.json")))["rtk.refer"];
+            Assert.Equal((double)refers[1]["Longitude"], (double)saved["Longitude"], 9);
+        }
+
+        [Fact]
+        public async Task MonitorReportsEachFixChangeAndServiceFailure()
+        {
+            var graph = new
+            {
+                mode = "simulator",
+                components = new[]
+                {
+                    Component("mock", "Driver.Monitor.RTKMonitorMock", new { NormalGpgga = true, NoFixtureGpgga = true, RTKServiceConnectError = true }),
+                    Component("monitor", "Driver.Rtk.RtkMonitor"),
+                    Recorder("recDiag", R + "Driver.DataType.Diagnostics", "diag.jsonl")
+                },
+                connections = new[]
+                {
+                    new[] { "mock.OutputGpgga", "monitor.InputGpgga" },
+                    new[] { "mock.OutputRtkQxwzServiceConnectSignal", "monitor.InputRtkServiceConnectSignal" },
+                    new[] { "monitor.OutputRtkDiagnostic", "recDiag.Input" }
+                }
+            };
+            var notFix = (int)Driver.DataType.DriverErrorCode.RtkNotFix;
+            bool HasNotFix(JToken diag) => diag["ErrorInfos"].Any(e => (int)e["Code"] == notFix);
+            await _harness.RunAsync(graph, () => _harness.ReadLines("diag.jsonl").Count(d => !HasNotFix(d)) >= 2);
+
+            // Each round brings a fixed and then a single-point position: the fix error comes and goes.
+            var diags = _harness.ReadLines("diag.jsonl");
+            var serviceError = (int)Driver.DataType.DriverErrorCode.RtkServerConnectError;
+            Assert.Contains(diags, d => HasNotFix(d));
+            Assert.True(diags.Count(d => !HasNotFix(d)) >= 2);
+            Assert.All(diags, d => Assert.False((bool)d["Success"]));
+            Assert.Contains(diags.Last()["ErrorInfos"], e => (int)e["Code"] == serviceError);
+        }
+
         /// <summary>A GPGGA sentence at the given ddmm.mmmm position, with its checksum.</summary>
         private static string Gga(double latitude, double longitude, int fix)
         {
