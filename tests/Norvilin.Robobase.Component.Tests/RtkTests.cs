@@ -38,53 +38,31 @@ namespace Norvilin.Robobase.Component.Tests
 
         private static object PoseOf(double x, double y, double direction) => new { Position = new { X = x, Y = y }, Direction = direction };
 
-        /// <summary>The simulator server and the driver of the given type, the pose given handed to the simulator every 200 ms.</summary>
-        private object SimulatorGraph(string driver) => new
+        /// <summary>The example graph (a pose handed to the RTK simulator every 200 ms) with the driver of the given type.</summary>
+        private string SimulatorGraph(string driver)
         {
-            mode = "simulator",
-            userdata = UserData(),
-            components = new[]
-            {
-                Component("tcp", "Simulator.SimulatorTcpServer", new { RpcPort = 50100 }),
-                Component("sim", "Simulator.Rtk.SimRtkRpcServer", new
-                {
-                    UdpRtkSendPort = 40100, UdpRealPoseSendPort = 40200, Wgs84Refer = "{sim.rtk.refer}", DiffYaw = "{sim.rtk.diffYaw}"
-                }),
-                Component("rtk", driver),
-                Component("refer", "Driver.Rtk.SetRtkRefer", new { DiffDistance = 2000.0 }),
-                Recorder("recPose", Pose, "pose.jsonl"),
-                Recorder("recReal", Pose, "real.jsonl"),
-                Recorder("recDiag", R + "Driver.DataType.Diagnostics", "diag.jsonl"),
-                Recorder("recGpgga", "string", "gpgga.jsonl"),
-                Loader("poses", Pose, "poses.jsonl", Enumerable.Repeat(PoseOf(3, 4, 0.5), 50).ToArray()),
-                Component("pace", $"Tools.Logical.WhenAll3<Norvilin.Robobase.Trigger,{Pose},Norvilin.Robobase.Trigger>"),
-                Component("timer", "Tools.TimeComponent.TimerTrigger", new { IntervalMs = 200 })
-            },
-            connections = new[]
-            {
-                new[] { "tcp.OutputTcpClient", "sim.InputTcpClient" },
-                new[] { "poses.Output", "pace.Input2" }, new[] { "timer.OutputTrigger", "pace.Input1" }, new[] { "timer.OutputTrigger", "pace.Input3" },
-                new[] { "pace.Output2", "sim.InputRtkPose" }, new[] { "pace.Output2", "sim.InputRealPose" },
-                new[] { "rtk.OutputWgs84RefPushTrigger", "refer.InputPushTrigger" }, new[] { "refer.Output", "rtk.InputWgs84Refer" },
-                new[] { "rtk.OutputGpgga", "refer.InputGpgga" },
-                new[] { "rtk.OutputRtkPose2D", "recPose.Input" }, new[] { "rtk.OutputRealPose2D", "recReal.Input" },
-                new[] { "rtk.OutputRtkDiagnostics", "recDiag.Input" }, new[] { "rtk.OutputJsonGpgga", "recGpgga.Input" }
-            }
-        };
+            var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+            var graph = JObject.Parse(File.ReadAllText(Path.Combine(root, "examples/rtk-simulator.graph.json")));
+            graph["userdata"] = UserData();
+            foreach (var properties in graph["components"].Select(c => c["properties"]).Where(p => p?["Directory"] != null))
+                properties["Directory"] = (string)properties["Directory"] == "out" ? _harness.Folder : Path.Combine(root, "examples");
+            graph["components"].Single(c => (string)c["id"] == "rtk")["type"] = R + driver;
+            return graph.ToString();
+        }
 
         private async Task AssertSimulatedPoseComesBack(string driver)
         {
-            bool Healthy() => _harness.ReadLines("diag.jsonl").LastOrDefault()?["Success"]?.Value<bool>() == true;
-            await _harness.RunAsync(SimulatorGraph(driver), () => _harness.ReadLines("pose.jsonl").Length >= 2 && Healthy());
+            bool Healthy() => _harness.ReadLines("rtk-diag.jsonl").LastOrDefault()?["Success"]?.Value<bool>() == true;
+            await _harness.RunAsync(SimulatorGraph(driver), () => _harness.ReadLines("rtk-pose.jsonl").Length >= 2 && Healthy());
 
-            var pose = _harness.ReadLines("pose.jsonl").Last();
+            var pose = _harness.ReadLines("rtk-pose.jsonl").Last();
             Assert.Equal(3.0, (double)pose["Position"]["X"], 2);
             Assert.Equal(4.0, (double)pose["Position"]["Y"], 2);
             Assert.Equal(0, MathExtend.AngleDifference((double)pose["Direction"], 0.5), 2);
-            Assert.Equal(3.0, (double)_harness.ReadLines("real.jsonl").Last()["Position"]["X"], 6);
+            Assert.Equal(3.0, (double)_harness.ReadLines("rtk-real.jsonl").Last()["Position"]["X"], 6);
             Assert.True(Healthy());
             // The GPGGA position is the pose placed on the reference point: north is x, west is y.
-            var gpgga = JObject.Parse((string)_harness.ReadLines("gpgga.jsonl").Last());
+            var gpgga = JObject.Parse((string)_harness.ReadLines("rtk-gpgga.jsonl").Last());
             var enu = CoordinateConverter.Wgs84ToEnu(new Wgs84((double)gpgga["Latitude"], (double)gpgga["Longitude"], 0), Refer);
             Assert.Equal(3.0, enu.N, 2);
             Assert.Equal(-4.0, enu.E, 2);
@@ -122,7 +100,7 @@ namespace Norvilin.Robobase.Component.Tests
             await feeding;
 
             Assert.True(receiver.Saw(corrections));
-            Assert.StartsWith(Encoding.ASCII.GetString(gga).TrimEnd(), caster.ReceivedGga.First());
+            Assert.Equal(Encoding.ASCII.GetString(gga).TrimEnd(), caster.ReceivedGga.First());
             Assert.Contains("MODE ROVER\r\n", receiver.Text);
         }
 
