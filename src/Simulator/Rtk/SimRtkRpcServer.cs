@@ -9,6 +9,7 @@ using Norvilin.Robobase.Component.Driver.Rtk.DataType;
 using StreamJsonRpc;
 using ISimulatorRpc = Norvilin.Robobase.Component.Communication.ISimulatorRpc;
 using Norvilin.Robobase.Geometry;
+using Norvilin.Robobase.Component.Tools.Logical;
 
 namespace Norvilin.Robobase.Component.Simulator.Rtk
  {
@@ -157,11 +158,16 @@ namespace Norvilin.Robobase.Component.Simulator.Rtk
              _simRtkComposite.SetProperty("sim.rtk.refer",_refer);
              _simRtkComposite.SetProperty("sim.rtk.diffYaw",_diffYaw);
 
-             // Only the fields are reassigned here, so anything wired to the earlier port objects
-             // does not reach the new pipeline.
-             InputRtkPose = _simRtkComposite.InputRtkPose;
-             InputRealPose = _simRtkComposite.InputRtkRealPose;
-             InputFixQuality = _simRtkComposite.InputRtkFixQuality;
+             // The server's own ports, which the graph connects, are handed on to the new pipeline.
+             var rtkPose = new Passthrough<Pose2D> { Input = InputRtkPose };
+             var realPose = new Passthrough<Pose2D> { Input = InputRealPose };
+             var fixQuality = new Passthrough<int> { Input = InputFixQuality };
+             rtkPose.Output.Connect(_simRtkComposite.InputRtkPose);
+             realPose.Output.Connect(_simRtkComposite.InputRtkRealPose);
+             fixQuality.Output.Connect(_simRtkComposite.InputRtkFixQuality);
+             _simRtkComposite.Add(rtkPose);
+             _simRtkComposite.Add(realPose);
+             _simRtkComposite.Add(fixQuality);
              //使能
              _simRtkComposite.Enable = true;
          }
