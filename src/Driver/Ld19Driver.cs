@@ -66,6 +66,7 @@ namespace Norvilin.Robobase.Component.Driver
             packer.SetProperty("StartRad", "{lidar.startRad}");
             packer.SetProperty("RangeRad", "{lidar.rangeRad}");
             packer.SetProperty("IntensityLevel", "{lidar.intensityLevel}");
+            packer.SetProperty("OriginName", "{lidar.originName}");
 
             rawSpeedLimiter.SetProperty("OutputIntervalMs", 1000);
 

@@ -67,7 +67,7 @@ namespace Norvilin.Robobase.Component.Driver.Lidar
             // If the received bytes are rejected, nothing is parsed this round. The error is
             // logged and forwarded.
             var err = _parser.NotifyReceived(receiveStamp.Data);
-            if (err != ByteStreamPackerError.OK)
+            if (err != ByteStreamPackerError.Success)
             {
                 TestKit.Logger.Error($"Ld19 Serial Buffer Error: {err}");
                 await OutputDecodeError.WriteAsync(StampFactory.Make(err), token);
@@ -81,7 +81,7 @@ namespace Norvilin.Robobase.Component.Driver.Lidar
             {
                 // Only frames that arrive OK are decoded. Each bad frame is reported separately,
                 // and the frames after it are still processed.
-                if (msg.Item2 == ByteStreamPackerError.OK)
+                if (msg.Item2 == ByteStreamPackerError.Success)
                 {
                     var decodeMessage = Ld19MessageUtils.Decode(msg.Item1,
                         _rotation,

@@ -12,18 +12,19 @@ namespace Norvilin.Robobase.Component.Simulator.Lidar
     [Serializable]
     public class SimLidarRpcServer : BaseComponent, ISimulatorLidarRpc
     {
-        private SimLd19Composite _simLd19Composite;
+        private readonly SimLd19Composite _simLd19Composite = new SimLd19Composite();
 
         public InputPort<Stamp<System.Net.Sockets.TcpClient>> InputTcpClient =
             new InputPort<Stamp<System.Net.Sockets.TcpClient>>();
 
-        public InputPort<Stamp<PolarPoint[]>> InputPolarArray = new InputPort<Stamp<PolarPoint[]>>();
+        public InputPort<Stamp<PolarPoint[]>> InputPolarArray;
 
         public OutputPort<Stamp<bool>> OutputConnectSignal = new OutputPort<Stamp<bool>>();
 
 
         public SimLidarRpcServer()
         {
+            InputPolarArray = _simLd19Composite.InputPolarArray;
             Constraints.Add(new Constraint
             {
                 Type = ConstraintType.N,
@@ -54,20 +55,17 @@ namespace Norvilin.Robobase.Component.Simulator.Lidar
 
 
         /// <summary>
-        /// A new composite is built for each activation so that scans go to whichever client is
-        /// active right now. InputPolarArray is rebound to the composite's port, so whatever is
-        /// wired to it must follow the change.
+        /// The composite is set up again for each activation so that scans go to whichever client
+        /// is active right now. InputPolarArray is the composite's own port.
         /// </summary>
         private void InitializeComposite(IPAddress clientIp)
         {
-            _simLd19Composite = new SimLd19Composite();
             _simLd19Composite.SetProperty("remote.ip", clientIp);
             _simLd19Composite.SetProperty("remote.port", _udpSendPort);
             _simLd19Composite.SetProperty("lidar.startRad", (double)_simLidarConfig.StartRad);
             _simLd19Composite.SetProperty("lidar.rangeRad", (double)_simLidarConfig.RangeRad);
             _simLd19Composite.SetProperty("lidar.rotation", (double)_simLidarConfig.Rotation);
             _simLd19Composite.SetProperty("lidar.flip", _simLidarConfig.Flip);
-            InputPolarArray = _simLd19Composite.InputPolarArray;
             _simLd19Composite.Enable = true;
         }
 

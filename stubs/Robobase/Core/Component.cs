@@ -248,7 +248,7 @@ namespace Norvilin.Robobase
             try
             {
                 if (target.IsInstanceOfType(value)) return value;
-                if (value is JToken token) return token.ToObject(target);
+                if (value is JToken token) return FromJson(token, target);
                 if (target.IsEnum)
                     return value is string s ? Enum.Parse(target, s, true) : Enum.ToObject(target, value);
                 if (value is string address && target == typeof(System.Net.IPAddress))
@@ -268,6 +268,18 @@ namespace Norvilin.Robobase
                 throw new InvalidOperationException(
                     $"Component {Id}: property '{name}' value '{value}' is not a {type.Name}", e);
             }
+        }
+
+        /// <summary>An object from JSON; a class with several constructors and no parameterless one is filled in member by member.</summary>
+        private static object FromJson(JToken token, System.Type target)
+        {
+            if (token is not JObject || !target.IsClass || target.GetConstructor(System.Type.EmptyTypes) != null ||
+                target.GetConstructors().Length < 2)
+                return token.ToObject(target);
+            var value = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(target);
+            using var reader = token.CreateReader();
+            Newtonsoft.Json.JsonSerializer.CreateDefault().Populate(reader, value);
+            return value;
         }
 
         public virtual void Dispose()

@@ -1,0 +1,69 @@
+using Newtonsoft.Json.Linq;
+using Norvilin.Robobase.Component.Coordinate.DataType;
+using Xunit;
+
+namespace Norvilin.Robobase.Component.Tests
+{
+    public class LidarTests
+    {
+        private const string Ns = "Norvilin.Robobase.Component.";
+
+        private static object Part(string id, string type, object properties = null) =>
+            new { id, type = type.StartsWith("Norvilin") ? type : Ns + type, properties = properties ?? new { } };
+
+        private static double Length(JToken pose) => Math.Sqrt(Math.Pow((double)pose["Position"]["X"], 2) + Math.Pow((double)pose["Position"]["Y"], 2));
+
+        [Theory]
+        [InlineData("Driver.Ld19Driver", 47141, 47102)]
+        [InlineData("Driver.Ld19DriverNew", 47241, 47202)]
+        public async Task Ld19DriverTurnsSimulatedPolarScansIntoPointClouds(string driver, int rpcPort, int udpPort)
+        {
+            var saves = driver.EndsWith("New");
+            using var harness = new GraphHarness();
+            // Three turns at 1 degree: 1.5 m on the left half, 3 m on the right half.
+            var scans = Enumerable.Range(0, 3).Select(_ => Enumerable.Range(0, 360)
+                .Select(d => new PolarPoint(d < 180 ? 1.5 : 3.0, d * Math.PI / 180)).ToArray()).ToArray();
+            harness.WriteLines("polar.jsonl", scans.Cast<object>().ToArray());
+            var graph = new
+            {
+                mode = "simulator",
+                components = new[]
+                {
+                    Part("tcp", "Simulator.SimulatorTcpServer", new { RpcPort = rpcPort }),
+                    Part("sim", "Simulator.Lidar.SimLidarRpcServer", new
+                    {
+                        SendPort = udpPort,
+                        LidarConfig = new { StartRad = 0.0, RangeRad = 2 * Math.PI, Rotation = 0.0, Flip = false }
+                    }),
+                    Part("scan", $"Tools.Channel.ChannelJsonLoader<{Ns}Coordinate.DataType.PolarPoint[]>",
+                        new { Directory = harness.Folder, FileName = "polar.jsonl" }),
+                    Part("lidar", driver, new JObject { ["sim.lidar.rpc.port"] = rpcPort, ["sim.lidar.listen.port"] = udpPort }),
+                    Part("points", "Tools.Channel.ChannelJsonRecorder<Norvilin.Robobase.Geometry.Pose2D[]>",
+                        new { Directory = harness.Folder, FileName = "points.jsonl" }),
+                    // The new driver's raw scans go through the frame saver and back through the loader.
+                    Part("saver", "Driver.Lidar.Ld19FrameSaver", new { FolderLocation = "frames", FrameCount = 1 }),
+                    Part("loader", "Driver.Lidar.Ld19FrameLoader"),
+                    Part("raw", $"Tools.Channel.ChannelJsonRecorder<System.ValueTuple<{Ns}Coordinate.DataType.PolarPoint[],double[]>>",
+                        new { Directory = harness.Folder, FileName = "raw.jsonl" })
+                },
+                connections = new[]
+                {
+                    new[] { "tcp.OutputTcpClient", "sim.InputTcpClient" },
+                    new[] { "scan.Output", "sim.InputPolarArray" },
+                    new[] { "lidar.OutputLocalLidarPose2D", "points.Input" }
+                }.Concat(saves ? new[] { new[] { "lidar.OutputRawData", "saver.InputLd19Polars" }, new[] { "saver.OutputFileName", "loader.InputFileName" },
+                    new[] { "loader.OutputLd19Polars", "raw.Input" } } : []).ToArray()
+            };
+            await harness.RunAsync(graph, () => harness.ReadLines("points.jsonl").Length > 0 && (!saves || harness.ReadLines("raw.jsonl").Length > 0));
+            var cloud = harness.ReadLines("points.jsonl")[0];
+            Assert.True(cloud.Count() > 300);
+            foreach (var point in cloud.Where(p => Math.Abs((double)p["Position"]["Y"]) > 0.2))
+                Assert.Equal((double)point["Position"]["Y"] > 0 ? 1.5 : 3.0, Length(point), 1);
+            if (!saves) return;
+            Assert.Single(Directory.GetFiles(Path.Combine(harness.Folder, "data", "frames")));
+            var raw = harness.ReadLines("raw.jsonl")[0];
+            Assert.Equal(raw["Item1"].Count(), raw["Item2"].Count());
+            Assert.Contains(raw["Item1"], p => Math.Abs((double)p["Radius"] - 3.0) < 0.01);
+        }
+    }
+}
