@@ -105,7 +105,7 @@ namespace Norvilin.Robobase.Host
 
         private static object ToValue(JToken token) => token.Type switch
         {
-            JTokenType.Integer => (long)token is >= int.MinValue and <= int.MaxValue ? (int)token : (long)token,
+            JTokenType.Integer => (long)token is >= int.MinValue and <= int.MaxValue ? (object)(int)token : (long)token,
             JTokenType.Float => (double)token,
             JTokenType.String => (string)token,
             JTokenType.Boolean => (bool)token,

@@ -1,5 +1,10 @@
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Norvilin.Robobase.Host;
+using Norvilin.Robobase.Component.Driver.Lidar.DataType;
+using System.Runtime.InteropServices;
 using Norvilin.Robobase.Component.Coordinate.DataType;
+using Norvilin.Robobase.Component.Driver.Lidar.LivoxMid360;
 using Xunit;
 
 namespace Norvilin.Robobase.Component.Tests
@@ -64,6 +69,71 @@ namespace Norvilin.Robobase.Component.Tests
             var raw = harness.ReadLines("raw.jsonl")[0];
             Assert.Equal(raw["Item1"].Count(), raw["Item2"].Count());
             Assert.Contains(raw["Item1"], p => Math.Abs((double)p["Radius"] - 3.0) < 0.01);
+        }
+    
+        private static byte[] Bytes<T>(T value) where T : struct
+        {
+            var data = new byte[Marshal.SizeOf<T>()];
+            var handle = GCHandle.Alloc(data, GCHandleType.Pinned);
+            Marshal.StructureToPtr(value, handle.AddrOfPinnedObject(), false);
+            handle.Free();
+            return data;
+        }
+
+        private static byte[] LivoxPacket(byte dataType, params byte[][] body) =>
+            Bytes(new LivoxPointCloudFrameHeader
+            {
+                DataType = dataType, DotNum = (ushort)(dataType == 1 ? body.Length : 1), Reserved = new byte[12],
+                Timestamp = 5_000_000_000
+            }).Concat(body.SelectMany(b => b)).ToArray();
+
+        [Fact]
+        public async Task LivoxMid360DriverParsesPointCloudAndImuPackets()
+        {
+            using var harness = new GraphHarness();
+            // The device stand-in: packets built from the driver's own structures, sent over UDP by the project's sender.
+            harness.WriteLines("packets.jsonl",
+                LivoxPacket(1, Bytes(new LivoxPointCloud { X = 1000, Y = -2000, Z = 500, Reflectivity = 80 }),
+                    Bytes(new LivoxPointCloud { X = 3000, Y = 0, Z = 0, Reflectivity = 7 })),
+                LivoxPacket(0, Bytes(new LivoxImu { GyroZ = 0.5f, AccZ = 1f })));
+            var graph = new
+            {
+                components = new[]
+                {
+                    Part("receive", "Communication.Udp.UdpReceiver", new { listenPort = 47301 }),
+                    Part("livox", "Driver.Lidar.LivoxMid360.LivoxMid360Driver"),
+                    Part("cloud", $"Tools.Channel.ChannelJsonRecorder<{Ns}Driver.Lidar.DataType.PointCloudFrame>",
+                        new { Directory = harness.Folder, FileName = "cloud.jsonl" }),
+                    Part("send", "Communication.Udp.UdpSender", new { remoteAddress = "127.0.0.1", remotePort = 47301 }),
+                    Part("device", "Tools.Channel.ChannelJsonLoader<byte[]>", new { Directory = harness.Folder, FileName = "packets.jsonl" })
+                },
+                connections = new[]
+                {
+                    new[] { "device.Output", "send.BytesInputPort" },
+                    new[] { "receive.OutputBytes", "livox.InputLidar" },
+                    new[] { "receive.OutputBytes", "livox.InputImu" },
+                    new[] { "livox.OutputPointCloud", "cloud.Input" }
+                }
+            };
+            // IMU vectors do not serialize to JSON, so the test reads the IMU port itself.
+            File.WriteAllText(harness.PathOf("livox.graph.json"), JsonConvert.SerializeObject(graph));
+            var loaded = Graph.Load(harness.PathOf("livox.graph.json"));
+            var imuPort = new InputPort<Stamp<ImuFrame>>();
+            ((LivoxMid360Driver)loaded.Components["livox"]).OutputImu.Connect(imuPort);
+            using (var stop = new CancellationTokenSource())
+            {
+                var run = loaded.RunAsync(stop.Token);
+                var imu = (await imuPort.ReadAsync(new CancellationTokenSource(10000).Token)).Data;
+                while (harness.ReadLines("cloud.jsonl").Length == 0 && !run.IsCompleted) await Task.Delay(50);
+                stop.Cancel();
+                await run;
+                Assert.Equal(0.5, imu.Gyro.Z, 6);
+                Assert.Equal(1.0, imu.Acc.Z, 6);
+            }
+            var points = harness.ReadLines("cloud.jsonl")[0]["Points"];
+            Assert.Equal(2, points.Count());
+            Assert.Equal(new[] { 1.0, -2.0, 0.5 }, new[] { "X", "Y", "Z" }.Select(a => (double)points[0]["Point"][a]));
+            Assert.Equal(7, (int)points[1]["Intensity"]);
         }
     }
 }

@@ -58,8 +58,8 @@ public class LivoxMid360Driver : BaseComponent
             return;
         }
 
-        // The IMU struct is parsed from the packet's start, the same bytes as the header.
-        var imu = LivoxDataParser.ByteArrayToStruct<LivoxImu>(imuBytes.Data);
+        // The IMU values follow the header.
+        var imu = LivoxDataParser.ByteArrayToStruct<LivoxImu>(imuBytes.Data.AsSpan(_frameSize).ToArray());
 
         var imuFrame = new ImuFrame()
         {
