@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Norvilin.Robobase.Component.Driver.Lidar.DataType;
 using System.Runtime.InteropServices;
@@ -134,6 +135,82 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.Equal(2, points.Count());
             Assert.Equal(new[] { 1.0, -2.0, 0.5 }, new[] { "X", "Y", "Z" }.Select(a => (double)points[0]["Point"][a]));
             Assert.Equal(7, (int)points[1]["Intensity"]);
+        }
+
+        [Fact]
+        public async Task LocalOccupancyMapMarksTheEndOfEachRayInTheVehicleFrame()
+        {
+            using var harness = new GraphHarness();
+            // The lidar sits 0.55 m ahead and 0.05 m left of the centre, turned to the left.
+            harness.WriteLines("origin.jsonl", new Pose2D(0.55, 0.05, Math.PI / 2));
+            harness.WriteLines("pose.jsonl", new Pose2D(10, 5, 0.3));
+            harness.WriteLines("polar.jsonl", (object)new[] { new PolarPoint(1.0, 0), new PolarPoint(0.1, 1) });
+            var vertex = new[] { new Pose2D(-0.4, -0.3), new Pose2D(0.4, -0.3), new Pose2D(0.4, 0.3), new Pose2D(-0.4, 0.3) };
+            var graph = new
+            {
+                components = new[]
+                {
+                    Part("map", "Algorithm.GridMap.LocalOccupancyMapBuilder", new
+                    {
+                        LocalWidth = 4.0, LocalHeight = 4.0, Resolution = 0.1, OccupyProbability = 0.8, FreeProbability = 0.2,
+                        ObstacleThreshold = 0.7, MinValidRange = 0.2, VehicleVertex = vertex
+                    }),
+                    Part("origin", "Tools.Channel.ChannelJsonLoader<Norvilin.Robobase.Geometry.Pose2D>", new { Directory = harness.Folder, FileName = "origin.jsonl" }),
+                    Part("pose", "Tools.Channel.ChannelJsonLoader<Norvilin.Robobase.Geometry.Pose2D>", new { Directory = harness.Folder, FileName = "pose.jsonl" }),
+                    Part("scan", $"Tools.Channel.ChannelJsonLoader<{Ns}Coordinate.DataType.PolarPoint[]>", new { Directory = harness.Folder, FileName = "polar.jsonl" }),
+                    // The scan comes after the poses, as it does from a running driver.
+                    Part("later", $"Tools.TimeComponent.SpeedLimiter<{Ns}Coordinate.DataType.PolarPoint[]>", new { OutputIntervalMs = 300 }),
+                    Part("out", "Tools.Channel.ChannelJsonRecorder<Norvilin.Robobase.Geometry.GridMap2D>", new { Directory = harness.Folder, FileName = "map.jsonl" })
+                },
+                connections = new[]
+                {
+                    new[] { "origin.Output", "map.InputLidarOrigin" },
+                    new[] { "pose.Output", "map.InputCurPose" },
+                    new[] { "scan.Output", "later.Input" },
+                    new[] { "later.Output", "map.InputPolarPoints" },
+                    new[] { "map.OutputLocalOccupancyMap", "out.Input" }
+                }
+            };
+            await harness.RunAsync(graph, () => harness.ReadLines("map.jsonl").Length > 0);
+            var map = harness.ReadLines("map.jsonl")[0].ToObject<GridMap2D>();
+            Assert.Equal(new Pose2D(10, 5, 0.3), map.WorldOrigin);
+            var occupied = new List<(int, int)>();
+            map.Each((cell, value) => { if (value == 1.0) occupied.Add((cell.X, cell.Y)); });
+            // The ray from cell (25, 20) ends at (0.55, 1.05): its last three cells are occupied, the short return is skipped.
+            Assert.Equal(new[] { (25, 28), (25, 29), (25, 30) }, occupied);
+        }
+
+        [Fact]
+        public async Task SceneObstacleClientHandsCubePosesToTheSimulatorServer()
+        {
+            using var harness = new GraphHarness();
+            harness.WriteLines("abs.jsonl", (object)new[] { new Pose2D(3, 4, 0.5), new Pose2D(-1, 2) });
+            harness.WriteLines("rel.jsonl", (object)new[] { new Pose2D(1, 0) });
+            var graph = new
+            {
+                components = new[]
+                {
+                    Part("tcp", "Simulator.SimulatorTcpServer", new { RpcPort = 47441 }),
+                    Part("scene", "Simulator.Scene.SimObstacleRpcServer"),
+                    Part("client", "Simulator.Scene.SimObstacleRpcClient", new { ServerIp = "127.0.0.1", RpcPort = 47441, TimeoutMs = 3000 }),
+                    Part("abs", "Tools.Channel.ChannelJsonLoader<Norvilin.Robobase.Geometry.Pose2D[]>", new { Directory = harness.Folder, FileName = "abs.jsonl" }),
+                    Part("rel", "Tools.Channel.ChannelJsonLoader<Norvilin.Robobase.Geometry.Pose2D[]>", new { Directory = harness.Folder, FileName = "rel.jsonl" }),
+                    Part("absOut", "Tools.Channel.ChannelJsonRecorder<Norvilin.Robobase.Geometry.Pose2D[]>", new { Directory = harness.Folder, FileName = "absOut.jsonl" }),
+                    Part("relOut", "Tools.Channel.ChannelJsonRecorder<Norvilin.Robobase.Geometry.Pose2D[]>", new { Directory = harness.Folder, FileName = "relOut.jsonl" })
+                },
+                connections = new[]
+                {
+                    new[] { "tcp.OutputTcpClient", "scene.InputTcpClient" },
+                    new[] { "abs.Output", "client.InputAbsCubePoses" },
+                    new[] { "rel.Output", "client.InputRelativeCubePoses" },
+                    new[] { "scene.OutputAbsCubePoses", "absOut.Input" },
+                    new[] { "scene.OutputRelativeCubePoses", "relOut.Input" }
+                }
+            };
+            await harness.RunAsync(graph, () => harness.ReadLines("absOut.jsonl").Length > 0 && harness.ReadLines("relOut.jsonl").Length > 0);
+            var abs = harness.ReadLines("absOut.jsonl")[0].ToObject<Pose2D[]>();
+            Assert.Equal(new[] { new Pose2D(3, 4, 0.5), new Pose2D(-1, 2) }, abs);
+            Assert.Equal(new Pose2D(1, 0), harness.ReadLines("relOut.jsonl")[0].ToObject<Pose2D[]>().Single());
         }
     }
 }

@@ -99,7 +99,7 @@ namespace Norvilin.Robobase.Component.Algorithm.GridMap.Tools
                     continue;
                 }
 
-                var globalPointPose = CoordinateTransform2D.LocalToGlobal(new Pose2D(polarPoint.ToCartesian(), 0), lidarOrigin);
+                var globalPointPose = CoordinateTransform2D.LocalToGlobal(lidarOrigin, new Pose2D(polarPoint.ToCartesian(), 0));
                 var obsPoint = gridMap2D.LocalToGrid(globalPointPose.Position);
                 var bresenham = BresenhamSearch.GetLine((GridCell)originPoint, (GridCell)obsPoint);
 
