@@ -45,11 +45,11 @@ namespace Norvilin.Robobase.Component.Algorithm
 
             // Warning and emergency distances are configured separately for the front and the
             // rear.
-            frontDetection.SetProperty(nameof(DistanceDetection.WarningDistance), "{lidar.front.warning}");
-            frontDetection.SetProperty(nameof(DistanceDetection.EmergencyDistance), "{lidar.front.emergency}");
+            frontDetection.SetProperty("WarningDistance", "{lidar.front.warning}");
+            frontDetection.SetProperty("EmergencyDistance", "{lidar.front.emergency}");
 
-            rearDetection.SetProperty(nameof(DistanceDetection.WarningDistance), "{lidar.rear.warning}");
-            rearDetection.SetProperty(nameof(DistanceDetection.EmergencyDistance), "{lidar.rear.emergency}");
+            rearDetection.SetProperty("WarningDistance", "{lidar.rear.warning}");
+            rearDetection.SetProperty("EmergencyDistance", "{lidar.rear.emergency}");
 
             // Each warning and emergency signal fans out to both the guard and the reporter.
             // Dropping one connection leaves the two of them out of step.

@@ -17,6 +17,11 @@ namespace Norvilin.Robobase.Component.Tests
         private static object Part(string id, string type, object properties = null) =>
             new { id, type = type.StartsWith("Norvilin") ? type : Ns + type, properties = properties ?? new { } };
 
+        /// <summary>A JSON lines loader or recorder of the given data type on a file in the harness folder.</summary>
+        private static object Lines(GraphHarness harness, string id, string kind, string type, string file) =>
+            Part(id, $"Tools.Channel.ChannelJson{kind}<{(type.StartsWith("DataType.") ? Ns + "Algorithm.LidarDetection." + type : type)}>",
+                new { Directory = harness.Folder, FileName = file });
+
         private static double Length(JToken pose) => Math.Sqrt(Math.Pow((double)pose["Position"]["X"], 2) + Math.Pow((double)pose["Position"]["Y"], 2));
 
         [Theory]
@@ -211,6 +216,72 @@ namespace Norvilin.Robobase.Component.Tests
             var abs = harness.ReadLines("absOut.jsonl")[0].ToObject<Pose2D[]>();
             Assert.Equal(new[] { new Pose2D(3, 4, 0.5), new Pose2D(-1, 2) }, abs);
             Assert.Equal(new Pose2D(1, 0), harness.ReadLines("relOut.jsonl")[0].ToObject<Pose2D[]>().Single());
+        }
+
+        [Fact]
+        public async Task ObstacleDetectionGuardsMotionAndDetectorsFindObstaclesAndCollisions()
+        {
+            using var harness = new GraphHarness();
+            const string Motion = Ns + "Driver.ChassisComponent.Datatype.RobotAckermanMotion", Poses = "Norvilin.Robobase.Geometry.Pose2D[]";
+            PolarPoint[] Scan(double near) => Enumerable.Range(0, 30).Select(i => new PolarPoint(i < 4 ? near : 3.0, i * 0.2)).ToArray();
+            harness.WriteLines("front.jsonl", (object)Scan(0.1));
+            harness.WriteLines("rear.jsonl", (object)Scan(0.4));
+            harness.WriteLines("motion.jsonl", new { V = 0.5, Theta = 0.1 });
+            // A cluster of five inside the region of interest, one stray point inside, a cluster outside.
+            var cluster = new[] { new Pose2D(2.0, 0), new Pose2D(2.06, 0), new Pose2D(2.06, 0.06), new Pose2D(2.0, 0.06), new Pose2D(2.03, 0.03) };
+            harness.WriteLines("points.jsonl", (object)cluster.Append(new Pose2D(1, -0.5)).Concat(cluster.Select(p => new Pose2D(p.Position.X, p.Position.Y + 3))).ToArray());
+            harness.WriteLines("path.jsonl", (object)new[] { new Pose2D(0, 0), new Pose2D(1, 0), new Pose2D(2, 0) });
+            harness.WriteLines("grid.jsonl", (object)new[] { new { Center = new Pose2D(2, 0), Radius = 0.2, RawPoints = new[] { new Pose2D(2.1, 0.1), new Pose2D(1.9, -0.1), new Pose2D(5, 5) } } });
+            var graph = new
+            {
+                components = new[]
+                {
+                    Part("detect", "Algorithm.ObstacleDetection", new JObject
+                    {
+                        ["lidar.front.warning"] = 0.5, ["lidar.front.emergency"] = 0.2, ["lidar.rear.warning"] = 0.5, ["lidar.rear.emergency"] = 0.2
+                    }),
+                    Part("later", $"Tools.TimeComponent.SpeedLimiter<{Motion}>", new { OutputIntervalMs = 300 }),
+                    Part("roi", "Algorithm.LidarDetection.LidarRoiFilter", new { roiArray = new[] { new { Vertices = new[] { new Pose2D(0, -1), new Pose2D(4, -1), new Pose2D(4, 1), new Pose2D(0, 1) } } } }),
+                    Part("obstacles", "Algorithm.LidarDetection.ObstacleDetector", new { MinClusterDistance = 0.1, MinClusterSize = 3, MaxPrjDistance = 0.05, GuessDistance = 0.5 }),
+                    Part("collide", "Algorithm.LidarDetection.AckermanCollisionDetect", new
+                    {
+                        VehicleVertex = new[] { new Pose2D(-0.4, -0.3), new Pose2D(0.4, -0.3), new Pose2D(0.4, 0.3), new Pose2D(-0.4, 0.3) },
+                        MinCollisionPointNumber = 2, ExamineStep = 10
+                    }),
+                    Lines(harness, "front", "Loader", $"{Ns}Coordinate.DataType.PolarPoint[]", "front.jsonl"),
+                    Lines(harness, "rear", "Loader", $"{Ns}Coordinate.DataType.PolarPoint[]", "rear.jsonl"),
+                    Lines(harness, "motion", "Loader", Motion, "motion.jsonl"),
+                    Lines(harness, "points", "Loader", Poses, "points.jsonl"),
+                    Lines(harness, "path", "Loader", Poses, "path.jsonl"),
+                    Lines(harness, "grid", "Loader", "DataType.GridObstacle[]", "grid.jsonl"),
+                    Lines(harness, "report", "Recorder", "string", "report.jsonl"),
+                    Lines(harness, "guarded", "Recorder", Motion, "guarded.jsonl"),
+                    Lines(harness, "found", "Recorder", "DataType.Obstacle[]", "found.jsonl"),
+                    Lines(harness, "stop", "Recorder", Motion, "stop.jsonl"),
+                    Lines(harness, "hits", "Recorder", "DataType.Collision[]", "hits.jsonl")
+                },
+                connections = new[]
+                {
+                    new[] { "front.Output", "detect.InputFrontLidarPolar" }, new[] { "rear.Output", "detect.InputRearLidarPolar" },
+                    new[] { "motion.Output", "later.Input" }, new[] { "later.Output", "detect.InputAckermanMotion" },
+                    new[] { "detect.OutputJsonReport", "report.Input" }, new[] { "detect.OutputAckermanMotion", "guarded.Input" },
+                    new[] { "points.Output", "roi.InputLidarPoints" }, new[] { "roi.OutputFilteredPoints", "obstacles.InputLidarPoints" },
+                    new[] { "obstacles.OutputObstacles", "found.Input" },
+                    new[] { "path.Output", "collide.InputEstimatePoses" }, new[] { "grid.Output", "collide.InputObstacles" },
+                    new[] { "motion.Output", "collide.InputEstimateMotion" },
+                    new[] { "collide.OutputRobotMotion", "stop.Input" }, new[] { "collide.OutputCollisions", "hits.Input" }
+                }
+            };
+            await harness.RunAsync(graph, () => harness.ReadLines("report.jsonl").Length == 3 && harness.ReadLines("guarded.jsonl").Length > 0 &&
+                                                harness.ReadLines("found.jsonl").Length > 0 && harness.ReadLines("hits.jsonl").Length > 0);
+            var report = JObject.Parse((string)harness.ReadLines("report.jsonl").Last());
+            Assert.Equal(new[] { true, true, true, false }, new[] { "IsFrontLidarWarning", "IsFrontLidarEmergency", "IsRearLidarWarning", "IsRearLidarEmergency" }.Select(k => (bool)report[k]));
+            Assert.Equal(0.0, (double)harness.ReadLines("guarded.jsonl")[0]["V"]);
+            var obstacle = harness.ReadLines("found.jsonl")[0].Single();
+            Assert.InRange((double)obstacle["Center"]["Position"]["X"], 2.0, 2.56);
+            Assert.InRange((double)obstacle["Center"]["Position"]["Y"], 0.0, 0.06);
+            Assert.Equal(0.0, (double)harness.ReadLines("stop.jsonl")[0]["V"]);
+            Assert.Equal(2.0, (double)harness.ReadLines("hits.jsonl")[0].Single()["CurPose"]["Position"]["X"]);
         }
     }
 }
