@@ -46,16 +46,16 @@ namespace Norvilin.Robobase.Component.Communication
 
 
             var sessionId = NextSessionId();
+            var clientIp = remoteIpEndPoint.Address;
+            _sessionList.Add((rpcComplete, sessionId, clientIp));
             // The writer is opened with leaveOpen true so disposing it does not close the client's
             // network stream.
             using (var binaryWriter = new BinaryWriter(clientStream, Encoding.UTF8, true))
             {
-                // The id goes to the client as a 4-byte integer before the session is recorded.
+                // The session is recorded before its id goes to the client as a 4-byte integer,
+                // so a Start that follows the id at once finds it.
                 binaryWriter.Write(sessionId);
             }
-
-            var clientIp = remoteIpEndPoint.Address;
-            _sessionList.Add((rpcComplete, sessionId, clientIp));
         }
 
         private int NextSessionId()

@@ -4,6 +4,7 @@ using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Norvilin.Robobase.Component.Driver.Lidar.DataType;
 using System.Runtime.InteropServices;
+using Norvilin.Robobase.Component.Communication.ByteStream;
 using Norvilin.Robobase.Component.Coordinate.DataType;
 using Norvilin.Robobase.Component.Driver.Lidar.LivoxMid360;
 using Xunit;
@@ -282,6 +283,70 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.InRange((double)obstacle["Center"]["Position"]["Y"], 0.0, 0.06);
             Assert.Equal(0.0, (double)harness.ReadLines("stop.jsonl")[0]["V"]);
             Assert.Equal(2.0, (double)harness.ReadLines("hits.jsonl")[0].Single()["CurPose"]["Position"]["X"]);
+        }
+
+        [Fact]
+        public async Task Ld19DecoderPassesGoodFramesAndReportsCrcFailures()
+        {
+            using var harness = new GraphHarness();
+            var message = Ld19MessageFactory.FromPolar(Enumerable.Range(1, 12).Select(i => new PolarPoint(i * 0.5, 0.01 * i)).ToArray(),
+                Enumerable.Repeat(200.0, 12).ToArray(), 40.0, 1234);
+            var frame = new ByteStreamBuilder(Ld19MessageUtils.Rule, Ld19MessageUtils.CrcValidator).Build(Ld19MessageUtils.Encode(message, 0, false));
+            var broken = (byte[])frame.Clone();
+            broken[10] ^= 0x01;
+            harness.WriteLines("bytes.jsonl", frame.Concat(broken).ToArray());
+            var graph = new
+            {
+                components = new[]
+                {
+                    Lines(harness, "bytes", "Loader", "byte[]", "bytes.jsonl"),
+                    Part("decode", "Driver.Lidar.Ld19Decoder", new { BufferSize = 4096, Rotation = 0.0, Flip = false }),
+                    Lines(harness, "frames", "Recorder", $"{Ns}Driver.Lidar.DataType.Ld19Message", "frames.jsonl"),
+                    Lines(harness, "errors", "Recorder", $"{Ns}Communication.ByteStream.ByteStreamPackerError", "errors.jsonl")
+                },
+                connections = new[]
+                {
+                    new[] { "bytes.Output", "decode.InputByteArray" },
+                    new[] { "decode.OutputLdMsg", "frames.Input" },
+                    new[] { "decode.OutputDecodeError", "errors.Input" }
+                }
+            };
+            await harness.RunAsync(graph, () => harness.ReadLines("errors.jsonl").Length > 0);
+            var decoded = harness.ReadLines("frames.jsonl").Single().ToObject<Ld19Message>();
+            Assert.Equal(message.LdPointsRaw.Select(p => p.distance), decoded.LdPointsRaw.Select(p => p.distance));
+            Assert.Equal(0.01, decoded.StartAngle, 3);
+            Assert.Equal(ByteStreamPackerError.CrcFailure, harness.ReadLines("errors.jsonl").Single().ToObject<ByteStreamPackerError>());
+        }
+
+        [Fact]
+        public void SceneSimulatorServesOneClientAtATime()
+        {
+            var tcp = new Simulator.SimulatorTcpServer();
+            var scene = new Simulator.Scene.SimObstacleRpcServer();
+            tcp.SetProperty("RpcPort", 47541);
+            tcp.OutputTcpClient.Connect(scene.InputTcpClient);
+            var clients = Enumerable.Range(0, 2).Select(_ => new Simulator.Scene.SimObstacleRpcClient()).ToArray();
+            foreach (var client in clients)
+            {
+                client.SetProperty("ServerIp", "127.0.0.1");
+                client.SetProperty("RpcPort", 47541);
+                client.SetProperty("TimeoutMs", 3000);
+            }
+            tcp.Enable = scene.Enable = true;
+            try
+            {
+                clients[0].Enable = true;
+                var refused = Assert.Throws<TimeoutException>(() => clients[1].Enable = true);
+                Assert.Contains("启动失败", refused.Message);
+                // Stopping the first client frees the simulator for the next one.
+                clients[0].Enable = false;
+                clients[1].Enable = true;
+                Assert.True(clients[1].Enable);
+            }
+            finally
+            {
+                foreach (var component in clients.Reverse().Append<BaseComponent>(scene).Append(tcp)) component.Enable = false;
+            }
         }
     }
 }

@@ -152,7 +152,7 @@ namespace Norvilin.Robobase
             catch (Exception e)
             {
                 Logger.Error($"{Id}: enable failed: {e.Message}");
-                _globalTokenSource.Cancel();
+                _globalTokenSource?.Cancel();
                 throw;
             }
             _enabled = true;
