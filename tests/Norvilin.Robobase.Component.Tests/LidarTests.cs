@@ -348,5 +348,36 @@ namespace Norvilin.Robobase.Component.Tests
                 foreach (var component in clients.Reverse().Append<BaseComponent>(scene).Append(tcp)) component.Enable = false;
             }
         }
+
+        [Fact]
+        public async Task Ld19PackerKeepsWholePacketsInsideTheSectorAndSplitsThoseOnItsEdges()
+        {
+            const double Degree = Math.PI / 180;
+            var packer = new Driver.Lidar.Ld19FramePacker();
+            packer.SetProperty("StartRad", 5 * Degree);
+            packer.SetProperty("RangeRad", 80 * Degree);
+            packer.SetProperty("OriginName", "lidar.origin");
+            var scans = new InputPort<Stamp<PolarPoint[]>>();
+            packer.OutputPolarPoints.Connect(scans);
+            // 37 packets of 12 points, each spanning 9.9 degrees from k * 10 degrees: a scan closes past a full turn.
+            for (var k = 0; k < 37; k++)
+                await packer.InputLdMsg.WriteAsync(new Ld19Message
+                {
+                    Angular = 40, StartAngle = k * 10 * Degree, EndAngle = (k * 10 + 9.9) * Degree,
+                    LdPointsRaw = Enumerable.Range(0, 12).Select(_ => new LdPoint { distance = 6, intensity = 230 }).ToArray()
+                }.MakeStamp());
+            packer.Enable = true;
+            try
+            {
+                var scan = (await scans.ReadAsync(new CancellationTokenSource(5000).Token)).Data;
+                // Packets 1-7 whole, the six points past 5 degrees of packets 0 and 36, the six up to 85 degrees of packet 8.
+                Assert.Equal(7 * 12 + 6 + 6 + 6, scan.Length);
+                Assert.All(scan, p => Assert.InRange(p.Theta, 5 * Degree, 85 * Degree));
+            }
+            finally
+            {
+                packer.Enable = false;
+            }
+        }
     }
 }
