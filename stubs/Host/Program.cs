@@ -113,7 +113,7 @@ namespace Norvilin.Robobase.Host
             _ => token
         };
 
-        private BasePort FindPort(string reference)
+        private BasePort FindPort(string reference, bool output)
         {
             var dot = reference.IndexOf('.');
             if (dot < 0 || !_components.TryGetValue(reference[..dot], out var component))
@@ -124,15 +124,15 @@ namespace Norvilin.Robobase.Host
             {
                 FieldInfo field => field.GetValue(component) as BasePort,
                 PropertyInfo property => property.GetValue(component) as BasePort,
-                _ => component.InputPorts.Concat(component.OutputPorts).FirstOrDefault(p => p.Name == name)
+                _ => (output ? component.OutputPorts : component.InputPorts).FirstOrDefault(p => p.Name == name)
             };
             return port ?? throw new InvalidDataException($"no port '{reference}'");
         }
 
         private void Connect(string from, string to)
         {
-            var output = FindPort(from);
-            var input = FindPort(to);
+            var output = FindPort(from, true);
+            var input = FindPort(to, false);
             var connect = output.GetType().GetMethod("Connect");
             if (connect == null || !connect.GetParameters()[0].ParameterType.IsInstanceOfType(input))
                 throw new InvalidDataException($"cannot connect {from} ({output.GetType().Name}) to {to} ({input.GetType().Name})");

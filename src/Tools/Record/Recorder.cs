@@ -157,7 +157,7 @@ namespace Norvilin.Robobase.Component.Tools.Record
 
                 await Output.WriteAsync(stamp, token);
 
-                while (_playStopWatch.ElapsedTicks < TimeSpan.FromMilliseconds(waitTime).Ticks)
+                while (_playStopWatch.Elapsed.Ticks < TimeSpan.FromMilliseconds(waitTime).Ticks)
                 {
                     Thread.SpinWait(1);
                 }

@@ -28,6 +28,9 @@ namespace Norvilin.Robobase
         private bool _enabled;
         private Task _loop;
         private TaskCompletionSource<bool> _resume;
+        private CancellationTokenSource _round;
+        private readonly ManualResetEventSlim _idle = new ManualResetEventSlim(true);
+        private static readonly AsyncLocal<BaseComponent> Running = new AsyncLocal<BaseComponent>();
 
         protected CancellationTokenSource _globalTokenSource;
         protected readonly List<BasePort> _inputPorts = new List<BasePort>();
@@ -177,29 +180,48 @@ namespace Norvilin.Robobase
 
         private async Task RunAsync(CancellationToken token)
         {
+            Running.Value = this;
+            var round = _round = CancellationTokenSource.CreateLinkedTokenSource(token);
             while (!token.IsCancellationRequested)
             {
                 var resume = _resume;
                 if (resume != null) await resume.Task;
                 if (token.IsCancellationRequested) break;
+                if (round.IsCancellationRequested) round = _round = CancellationTokenSource.CreateLinkedTokenSource(token);
+                _idle.Reset();
                 try
                 {
-                    await ExecuteAsync(token);
+                    if (Volatile.Read(ref _resume) == null) await ExecuteAsync(round.Token);
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {
                     break;
+                }
+                catch (OperationCanceledException) when (round.IsCancellationRequested)
+                {
                 }
                 catch (Exception e)
                 {
                     Logger.Error($"{Id}: {e}");
                     break;
                 }
+                finally
+                {
+                    _idle.Set();
+                }
             }
         }
 
-        /// <summary>Holds the execution loop before its next round until Resume.</summary>
-        public void Pause() => Interlocked.CompareExchange(ref _resume, new TaskCompletionSource<bool>(), null);
+        /// <summary>
+        /// Cancels the running round and holds the execution loop until Resume; called from outside
+        /// the loop, it returns once the round has ended.
+        /// </summary>
+        public void Pause()
+        {
+            Interlocked.CompareExchange(ref _resume, new TaskCompletionSource<bool>(), null);
+            _round?.Cancel();
+            if (Running.Value != this) _idle.Wait(TimeSpan.FromSeconds(2));
+        }
 
         public void Resume() => Interlocked.Exchange(ref _resume, null)?.TrySetResult(true);
 
