@@ -54,5 +54,56 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.True(values.Length >= 6);
             Assert.Equal(new[] { 1.5, 2.5, 3.5 }, values.Where((v, i) => i == 0 || v != values[i - 1]));
         }
+
+        [Fact]
+        public async Task RecorderRecordsValidatesAndPlaysBackInRealTime()
+        {
+            using var harness = new GraphHarness();
+            var folder = harness.PathOf("rec");
+            File.WriteAllText(harness.PathOf("g.json"), Graph(new[]
+                {
+                    Part("rec", "Record.Recorder<bool>", new { RecordName = "run", SavePath = folder }),
+                    Part("beat", "Logical.BoolTrigger", new { delayMs = 100, triggerNum = 5, triggerValue = false }),
+                    Sink(harness, "out", "bool", "out.jsonl")
+                },
+                new[] { "beat.OutputSignal", "rec.Input" }, new[] { "rec.Output", "out.Input" }));
+            var graph = Host.Graph.Load(harness.PathOf("g.json"));
+            var recorder = (Tools.Record.Recorder<bool>)graph.Components["rec"];
+            recorder.Enable = true;
+            recorder.Record();
+            using var stop = new CancellationTokenSource();
+            var run = graph.RunAsync(stop.Token);
+            try
+            {
+                await WaitUntil(() => harness.ReadLines("out.jsonl").Length == 5);
+                recorder.Stop();
+                var info = Tools.Record.RecordValidator.Validate("run", folder);
+                Assert.Equal(5, info.FrameCount);
+                Assert.InRange(info.EndTimestamp - info.StartTimestamp, 250, 2000);
+
+                var played = new InputPort<Stamp<bool>>();
+                recorder.Output.Connect(played);
+                recorder.Play();
+                var stamps = new List<Stamp<bool>>();
+                using var timeout = new CancellationTokenSource(5000);
+                while (stamps.Count < 5) stamps.Add(await played.ReadAsync(timeout.Token));
+                Assert.All(stamps, s => Assert.False(s.Data));
+                Assert.InRange(stamps[4].BornTime - stamps[0].BornTime, 200, 2000);
+            }
+            finally
+            {
+                stop.Cancel();
+                await run;
+            }
+            File.AppendAllText(Path.Combine(folder, "run.data"), "x");
+            var error = Assert.Throws<Tools.Record.ValidateFailedException>(() => Tools.Record.RecordValidator.Validate("run", folder));
+            Assert.Equal("MD5 not match", error.Message);
+        }
+
+        private static async Task WaitUntil(Func<bool> done, int timeoutMs = 8000)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < timeoutMs) await Task.Delay(20);
+        }
     }
 }

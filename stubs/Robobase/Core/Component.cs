@@ -218,7 +218,7 @@ namespace Norvilin.Robobase
         /// </summary>
         public void Pause()
         {
-            Interlocked.CompareExchange(ref _resume, new TaskCompletionSource<bool>(), null);
+            Interlocked.CompareExchange(ref _resume, new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously), null);
             _round?.Cancel();
             if (Running.Value != this) _idle.Wait(TimeSpan.FromSeconds(2));
         }
