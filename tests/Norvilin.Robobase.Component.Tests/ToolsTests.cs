@@ -1,4 +1,7 @@
 using Newtonsoft.Json;
+using Norvilin.Robobase.Component.Driver.DataType;
+using Norvilin.Robobase.Component.Tools.Channel.DataType;
+using Norvilin.Robobase.Component.Tools.SerializerData.Tools;
 using Xunit;
 
 namespace Norvilin.Robobase.Component.Tests
@@ -98,6 +101,71 @@ namespace Norvilin.Robobase.Component.Tests
             File.AppendAllText(Path.Combine(folder, "run.data"), "x");
             var error = Assert.Throws<Tools.Record.ValidateFailedException>(() => Tools.Record.RecordValidator.Validate("run", folder));
             Assert.Equal("MD5 not match", error.Message);
+        }
+
+        [Fact]
+        public async Task FlowLogicRoutesPacedSignalsAndData()
+        {
+            using var harness = new GraphHarness();
+            var start = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 500;
+            WritePacks(harness.PathOf("flow.bin"), start, 80, ("a", 1), ("b", 101), ("diag", new Diagnostics(true)), ("sig", true),
+                ("a", 2), ("b", 102), ("diag", new Diagnostics(true)), ("sig", false), ("a", 3), ("b", 103),
+                ("diag", new Diagnostics(false, DriverErrorCode.SomeError, "x")), ("a", 4));
+            var counts = new Dictionary<string, int> { ["a"] = 4, ["s"] = 3, ["b"] = 9, ["y"] = 3, ["w"] = 2, ["t"] = 2, ["d"] = 2, ["and"] = 3 };
+            await harness.RunAsync(Graph(new[]
+                {
+                    Part("src", "Channel.ChannelLoader<Norvilin.Robobase.Component.Tools.Channel.DataType.ChannelPack>",
+                        new { Directory = harness.Folder, FileName = "flow.bin", StartTime = start }),
+                    Part("un", "Channel.ChannelNameUnPacker", ports: new[] { Port("a", false, "int"), Port("b", false, "int"),
+                        Port("sig", false, "bool"), Port("diag", false, "Norvilin.Robobase.Component.Driver.DataType.Diagnostics") }),
+                    Part("no", "Logical.NOSwitch<int>"), Part("nc", "Logical.NCSwitch<int>"), Part("m4", "Logical.Four2OneMerger<int>"),
+                    Part("pt", "Logical.Passthrough<int>"), Part("sp", "Logical.SpdtSwitch<int>", new { DefaultSwitch = 2 }),
+                    Part("m2", "Logical.Merger<int>"), Part("bt", "Logical.BoolTranslator<int,int>"), Part("rv", "Logical.BooleanReverser"),
+                    Part("mn", "Logical.MergerN<bool>", args: new object[] { 2 }), Part("sy", "Logical.Synthesizer<int,int>"),
+                    Part("w3", "Logical.WhenAll3<int,int,bool>"), Part("tt", "Logical.TriggerTranslator<bool>"),
+                    Part("ds", "Logical.DiagnosticSwitch<int>"), Part("and", "Logical.DiagnosticAND", args: new object[] { 2 }),
+                    Sink(harness, "ra", "int", "a.jsonl"), Sink(harness, "rs", "int", "s.jsonl"), Sink(harness, "rb", "bool", "b.jsonl"),
+                    Sink(harness, "ry", "System.ValueTuple<int,int>", "y.jsonl"), Sink(harness, "rw", "bool", "w.jsonl"),
+                    Sink(harness, "rt", "Norvilin.Robobase.Trigger", "t.jsonl"), Sink(harness, "rd", "int", "d.jsonl"),
+                    Sink(harness, "rand", "Norvilin.Robobase.Component.Driver.DataType.Diagnostics", "and.jsonl")
+                },
+                new[] { "src.Output", "un.InputPortData" },
+                new[] { "un.a", "no.Input" }, new[] { "un.sig", "no.InputSignal" }, new[] { "un.a", "nc.Input" }, new[] { "un.sig", "nc.InputSignal" },
+                new[] { "no.Output", "m4.Input1" }, new[] { "nc.Output", "m4.Input4" }, new[] { "m4.Output", "pt.Input" }, new[] { "pt.Output", "ra.Input" },
+                new[] { "un.a", "sp.Input1" }, new[] { "un.b", "sp.Input2" }, new[] { "un.sig", "sp.InputSignal" }, new[] { "sp.Output", "m2.Input1" },
+                new[] { "m2.Output", "rs.Input" },
+                new[] { "un.a", "bt.InputTrue" }, new[] { "un.b", "bt.InputFalse" }, new[] { "un.sig", "rv.Input" },
+                new[] { "bt.OutputBoolean", "mn.Input0" }, new[] { "rv.Output", "mn.Input1" }, new[] { "mn.Output", "rb.Input" },
+                new[] { "un.a", "sy.Input1" }, new[] { "un.b", "sy.Input2" }, new[] { "sy.Output", "ry.Input" },
+                new[] { "un.a", "w3.Input1" }, new[] { "un.b", "w3.Input2" }, new[] { "un.sig", "w3.Input3" }, new[] { "w3.Output3", "rw.Input" },
+                new[] { "un.sig", "tt.Input" }, new[] { "tt.Output", "rt.Input" },
+                new[] { "un.a", "ds.Input" }, new[] { "un.diag", "ds.InputSignal" }, new[] { "ds.Output", "rd.Input" },
+                new[] { "un.diag", "and.Input0" }, new[] { "ds.OuputSignal", "and.Input1" }, new[] { "and.Output", "rand.Input" }),
+                () => counts.All(c => harness.ReadLines(c.Key + ".jsonl").Length >= c.Value));
+
+            int[] Ints(string name) => harness.ReadLines(name + ".jsonl").Select(t => (int)t).ToArray();
+            bool[] Bools(string name, string field = null) =>
+                harness.ReadLines(name + ".jsonl").Select(t => (bool)(field == null ? t : t[field])).ToArray();
+            Assert.Equal(new[] { 1, 2, 3, 4 }, Ints("a"));
+            Assert.Equal(new[] { 101, 2, 103 }, Ints("s"));
+            Assert.Equal(new[] { true, false, false, true, false, true, true, false, true }, Bools("b"));
+            Assert.Equal(new[] { "1,101", "2,102", "3,103" }, harness.ReadLines("y.jsonl").Select(t => $"{t["Item1"]},{t["Item2"]}"));
+            Assert.Equal(new[] { true, false }, Bools("w"));
+            Assert.Equal(2, harness.ReadLines("t.jsonl").Length);
+            Assert.Equal(new[] { 2, 3 }, Ints("d"));
+            Assert.Equal(new[] { false, true, false }, Bools("and", "Success"));
+        }
+
+        private static void WritePacks(string path, long start, int stepMs, params (string Name, object Data)[] packs)
+        {
+            using var writer = new BinaryWriter(File.Create(path));
+            for (var i = 0; i < packs.Length; i++)
+            {
+                var bytes = BinarySerializeUtils.Serialize(new ChannelPack { PortName = packs[i].Name, Data = packs[i].Data });
+                writer.Write(start + i * stepMs);
+                writer.Write(bytes.Length);
+                writer.Write(bytes);
+            }
         }
 
         private static async Task WaitUntil(Func<bool> done, int timeoutMs = 8000)
