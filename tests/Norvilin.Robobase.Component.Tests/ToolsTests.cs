@@ -1,7 +1,10 @@
 using Newtonsoft.Json;
 using Norvilin.Robobase.Component.Driver.DataType;
+using Norvilin.Robobase.Component.Communication.Udp.DataType;
 using Norvilin.Robobase.Component.Tools.Channel.DataType;
+using Norvilin.Robobase.Component.Tools.FileOperate.DataType;
 using Norvilin.Robobase.Component.Tools.SerializerData.Tools;
+using Norvilin.Robobase.Geometry;
 using Xunit;
 
 namespace Norvilin.Robobase.Component.Tests
@@ -154,6 +157,147 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.Equal(2, harness.ReadLines("t.jsonl").Length);
             Assert.Equal(new[] { 2, 3 }, Ints("d"));
             Assert.Equal(new[] { false, true, false }, Bools("and", "Success"));
+        }
+
+        [Fact]
+        public async Task TimingLimitsRateKeepsLatestAndReportsLostLink()
+        {
+            using var harness = new GraphHarness();
+            harness.WriteLines("in.jsonl", 1, 2, 3, 4, 5);
+            await harness.RunAsync(Graph(new[]
+                {
+                    Part("tick", "TimeComponent.TimerTrigger", new { IntervalMs = 50 }),
+                    Part("lim", "TimeComponent.SpeedLimiter<Norvilin.Robobase.Trigger>", new { OutputIntervalMs = 250 }),
+                    Sink(harness, "rraw", "Norvilin.Robobase.Trigger", "raw.jsonl"), Sink(harness, "rlim", "Norvilin.Robobase.Trigger", "lim.jsonl"),
+                    Source(harness, "jl", "int", "in.jsonl"),
+                    Part("last", "TimeComponent.SpeedLimiter<int>", new { OutputIntervalMs = 300 }), Sink(harness, "rlast", "int", "last.jsonl"),
+                    Part("cm", "TimeComponent.ConnectMonitor<bool>", new { TimeoutMs = 300 }),
+                    Part("beat", "Logical.BoolTrigger", new { delayMs = 50, triggerNum = 3, triggerValue = true }),
+                    Sink(harness, "rconn", "bool", "conn.jsonl")
+                },
+                new[] { "tick.OutputTrigger", "lim.Input" }, new[] { "tick.OutputTrigger", "rraw.Input" }, new[] { "lim.Output", "rlim.Input" },
+                new[] { "jl.Output", "last.Input" }, new[] { "last.Output", "rlast.Input" },
+                new[] { "beat.OutputSignal", "cm.Input" }, new[] { "cm.OutputConnectSignal", "rconn.Input" }),
+                () => harness.ReadLines("conn.jsonl").Length == 2 && harness.ReadLines("lim.jsonl").Length >= 2);
+
+            Assert.Equal(new[] { true, false }, harness.ReadLines("conn.jsonl").Select(t => (bool)t));
+            Assert.Equal(new[] { 5 }, harness.ReadLines("last.jsonl").Select(t => (int)t));
+            Assert.True(harness.ReadLines("raw.jsonl").Length > 2 * harness.ReadLines("lim.jsonl").Length);
+        }
+
+        [Fact]
+        public async Task SerializersRoundTripThroughSplitPackagesJsonAndGzip()
+        {
+            using var harness = new GraphHarness();
+            harness.WriteLines("poses.jsonl", new Pose2D(1, 2, 0.5), new Pose2D(3, -4, 1));
+            harness.WriteLines("d.jsonl", 2.5);
+            harness.WriteLines("s.jsonl", "hi");
+            await harness.RunAsync(Graph(new[]
+                {
+                    Source(harness, "jp", "Norvilin.Robobase.Geometry.Pose2D", "poses.jsonl"),
+                    Part("bs", "SerializerData.BinarySerializer<Norvilin.Robobase.Geometry.Pose2D>"),
+                    Part("split", "SerializerData.BinaryPackageSplit", new { maxPackageSize = 64 }),
+                    Part("comb", "SerializerData.BinaryPackageCombiner", new { timeoutMs = 2000 }),
+                    Part("bd", "SerializerData.BinaryDeserializer<Norvilin.Robobase.Geometry.Pose2D>"),
+                    Part("js", "JsonSerializer.JsonSerializer<Norvilin.Robobase.Geometry.Pose2D>"),
+                    Part("jd", "JsonSerializer.JsonDeserializer<Norvilin.Robobase.Geometry.Pose2D>"),
+                    Part("jcs", "JsonSerializer.JsonCompressSerializer<Norvilin.Robobase.Geometry.Pose2D>"),
+                    Part("jcd", "JsonSerializer.JsonCompressDeserializer<Norvilin.Robobase.Geometry.Pose2D>"),
+                    Sink(harness, "rp", "Norvilin.Robobase.Geometry.Pose2D", "poses.out.jsonl"),
+                    Source(harness, "jd2", "double", "d.jsonl"), Source(harness, "js2", "string", "s.jsonl"),
+                    Part("bsn", "SerializerData.BinarySerializerN", ports: new[] { Port("d", true, "double"), Port("s", true, "string") }),
+                    Part("bdn", "SerializerData.BinaryDeserializeN", ports: new[] { Port("d", false, "double"), Port("s", false, "string") }),
+                    Sink(harness, "rd", "double", "d.out.jsonl"), Sink(harness, "rs", "string", "s.out.jsonl")
+                },
+                new[] { "jp.Output", "bs.Input" }, new[] { "bs.Output", "split.InputData" }, new[] { "split.OutputPackage", "comb.InputPackage" },
+                new[] { "comb.OutputData", "bd.Input" }, new[] { "bd.Output", "js.Input" }, new[] { "js.Output", "jd.Input" },
+                new[] { "jd.Output", "jcs.Input" }, new[] { "jcs.Output", "jcd.Input" }, new[] { "jcd.Output", "rp.Input" },
+                new[] { "jd2.Output", "bsn.d" }, new[] { "js2.Output", "bsn.s" }, new[] { "bsn.OutputBinary", "bdn.InputBinary" },
+                new[] { "bdn.d", "rd.Input" }, new[] { "bdn.s", "rs.Input" }),
+                () => harness.ReadLines("poses.out.jsonl").Length == 2 && harness.ReadLines("d.out.jsonl").Length == 1 &&
+                      harness.ReadLines("s.out.jsonl").Length == 1);
+
+            var poses = harness.ReadLines("poses.out.jsonl").Select(t => t.ToObject<Pose2D>()).ToArray();
+            Assert.Equal(new Pose2D(1, 2, 0.5), poses[0]);
+            Assert.Equal(new Pose2D(3, -4, 1), poses[1]);
+            Assert.Equal(2.5, (double)harness.ReadLines("d.out.jsonl")[0]);
+            Assert.Equal("hi", (string)harness.ReadLines("s.out.jsonl")[0]);
+        }
+
+        [Fact]
+        public async Task PackageCombinerReportsCorruptAndIncompletePackages()
+        {
+            using var harness = new GraphHarness();
+            var first = new UdpPacket { Id = 7, TotalPackets = 2, TotalLength = 8, CurrentPacketNumber = 0, DataLength = 4, Data = new byte[4] }.ToBytes();
+            var corrupt = (byte[])first.Clone();
+            corrupt[2] ^= 0xFF;
+            harness.WriteLines("packages.jsonl", corrupt, first);
+            await harness.RunAsync(Graph(new[]
+                {
+                    Source(harness, "jl", "byte[]", "packages.jsonl"),
+                    Part("comb", "SerializerData.BinaryPackageCombiner", new { timeoutMs = 200 }),
+                    Sink(harness, "re", "Norvilin.Robobase.Component.Tools.SerializerData.BinaryCombinerErrorEventArgs", "errors.jsonl")
+                },
+                new[] { "jl.Output", "comb.InputPackage" }, new[] { "comb.OutputError", "re.Input" }),
+                () => harness.ReadLines("errors.jsonl").Length == 2);
+
+            Assert.Equal(new[] { "-1 CrcCheckFailed", "7 Timeout" },
+                harness.ReadLines("errors.jsonl").Select(t => $"{t["PacketId"]} {(Tools.SerializerData.UdpCombinerErrorType)(int)t["ErrorType"]}"));
+        }
+
+        [Fact]
+        public async Task FolderOperatorScansRenamesAndRemovesFiles()
+        {
+            using var harness = new GraphHarness();
+            var folder = Path.Combine(harness.Folder, "data", "paths");
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            foreach (var name in new[] { "a.txt", "c.txt", "d.txt", "e.log", "sub/f.txt" })
+                File.WriteAllText(Path.Combine(folder, name), name);
+            harness.WriteLines("ops.jsonl", PathOperation.CreateScanOperation(), PathOperation.CreateRenameOperation("a.txt", "d.txt"),
+                PathOperation.CreateRemoveSingleOperation("c.txt"), PathOperation.CreateScanOperation(),
+                PathOperation.CreateRemoveAllOperation(), PathOperation.CreateScanOperation());
+            await harness.RunAsync(Graph(new[]
+                {
+                    Source(harness, "jl", "Norvilin.Robobase.Component.Tools.FileOperate.DataType.PathOperation", "ops.jsonl"),
+                    Part("fo", "FileOperate.FolderOperator", new { FolderLocation = "paths", FileExtension = ".txt" }),
+                    Sink(harness, "rf", "Norvilin.Robobase.Component.Tools.FileOperate.DataType.FileList", "lists.jsonl")
+                },
+                new[] { "jl.Output", "fo.InputPathOperation" }, new[] { "fo.OutputFileList", "rf.Input" }),
+                () => harness.ReadLines("lists.jsonl").Length == 3);
+
+            var lists = harness.ReadLines("lists.jsonl").Select(t => string.Join(",", t["Files"].Select(f => (string)f).Order())).ToArray();
+            Assert.Equal(new[] { "a.txt,c.txt,d.txt,f.txt", "d.txt,f.txt", "" }, lists);
+            Assert.Equal(new[] { "e.log" }, Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public async Task TrackBiasEvaluatorMeasuresLateralOffsetFromPath()
+        {
+            using var harness = new GraphHarness();
+            var path = Enumerable.Range(0, 11).Select(i => new Pose2D(i, 0, 0)).ToArray();
+            var start = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 300;
+            WritePacks(harness.PathOf("track.bin"), start, 20, ("path", path), ("pose", new Pose2D(1, 0.5, 0)),
+                ("pose", new Pose2D(2, -0.25, 0)), ("pose", new Pose2D(3, 0.125, 0)), ("finish", new Trigger()));
+            await harness.RunAsync(Graph(new[]
+                {
+                    Part("src", "Channel.ChannelLoader<Norvilin.Robobase.Component.Tools.Channel.DataType.ChannelPack>",
+                        new { Directory = harness.Folder, FileName = "track.bin", StartTime = start }),
+                    Part("un", "Channel.ChannelNameUnPacker", ports: new[] { Port("path", false, "Norvilin.Robobase.Geometry.Pose2D[]"),
+                        Port("pose", false, "Norvilin.Robobase.Geometry.Pose2D"), Port("finish", false, "Norvilin.Robobase.Trigger") }),
+                    Part("eval", "TrackTestModule.TrackBiasEvaluator"),
+                    Sink(harness, "rb", "double", "bias.jsonl"),
+                    Sink(harness, "rs", "Norvilin.Robobase.Component.Tools.TrackTestModule.TrackBiasStatistic", "stat.jsonl")
+                },
+                new[] { "src.Output", "un.InputPortData" }, new[] { "un.path", "eval.InputTargetPath" }, new[] { "un.pose", "eval.InputCurrentPose" },
+                new[] { "un.finish", "eval.InputFinishTrigger" }, new[] { "eval.OutputBias", "rb.Input" }, new[] { "eval.OutputStatisticResult", "rs.Input" }),
+                () => harness.ReadLines("stat.jsonl").Length == 1);
+
+            Assert.Equal(new[] { 0.5, 0.25, 0.125 }, harness.ReadLines("bias.jsonl").Select(t => Math.Round((double)t, 6)));
+            var statistic = harness.ReadLines("stat.jsonl")[0];
+            Assert.Equal(0.875 / 3, (double)statistic["AverageBias"], 6);
+            Assert.Equal(0.5, (double)statistic["MaxBias"], 6);
+            Assert.Equal(0.125, (double)statistic["MinBias"], 6);
+            Assert.Equal(3, statistic["CurrentPose"].Count());
         }
 
         private static void WritePacks(string path, long start, int stepMs, params (string Name, object Data)[] packs)
