@@ -160,6 +160,30 @@ namespace Norvilin.Robobase.Component.Tests
         }
 
         [Fact]
+        public async Task WhenAll3PortDefaultStandsInAndMustMatchPortType()
+        {
+            var whenAll = new Tools.Logical.WhenAll3<int, int, bool>();
+            whenAll.Input3.SetProperty("Default", true);
+            var output = new InputPort<Stamp<bool>>();
+            whenAll.Output3.Connect(output);
+            whenAll.Enable = true;
+            try
+            {
+                await whenAll.Input1.WriteAsync(StampFactory.Make(1));
+                await whenAll.Input2.WriteAsync(StampFactory.Make(2));
+                using var timeout = new CancellationTokenSource(5000);
+                Assert.True((await output.ReadAsync(timeout.Token)).Data);
+            }
+            finally
+            {
+                whenAll.Enable = false;
+            }
+            var mismatched = new Tools.Logical.WhenAll3<int, int, bool>();
+            mismatched.Input1.SetProperty("Default", 1.5);
+            Assert.Throws<ArgumentException>(() => mismatched.Enable = true);
+        }
+
+        [Fact]
         public async Task TimingLimitsRateKeepsLatestAndReportsLostLink()
         {
             using var harness = new GraphHarness();
