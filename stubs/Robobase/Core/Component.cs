@@ -28,6 +28,9 @@ namespace Norvilin.Robobase
         private bool _enabled;
         private Task _loop;
         private TaskCompletionSource<bool> _resume;
+        private CancellationTokenSource _round;
+        private readonly ManualResetEventSlim _idle = new ManualResetEventSlim(true);
+        private static readonly AsyncLocal<BaseComponent> Running = new AsyncLocal<BaseComponent>();
 
         protected CancellationTokenSource _globalTokenSource;
         protected readonly List<BasePort> _inputPorts = new List<BasePort>();
@@ -177,6 +180,8 @@ namespace Norvilin.Robobase
 
         private async Task RunAsync(CancellationToken token)
         {
+            Running.Value = this;
+            var round = _round = CancellationTokenSource.CreateLinkedTokenSource(token);
             while (!token.IsCancellationRequested)
             {
                 var resume = _resume;
@@ -185,24 +190,41 @@ namespace Norvilin.Robobase
                 // A round that ends without waiting (a polling loop) does not hold its thread: the
                 // next round queues behind the other components' work.
                 await Task.Yield();
+                if (round.IsCancellationRequested) round = _round = CancellationTokenSource.CreateLinkedTokenSource(token);
+                _idle.Reset();
                 try
                 {
-                    await ExecuteAsync(token);
+                    if (Volatile.Read(ref _resume) == null) await ExecuteAsync(round.Token);
                 }
                 catch (Exception) when (token.IsCancellationRequested)
                 {
                     break;
+                }
+                catch (OperationCanceledException) when (round.IsCancellationRequested)
+                {
                 }
                 catch (Exception e)
                 {
                     Logger.Error($"{Id}: {e}");
                     break;
                 }
+                finally
+                {
+                    _idle.Set();
+                }
             }
         }
 
-        /// <summary>Holds the execution loop before its next round until Resume.</summary>
-        public void Pause() => Interlocked.CompareExchange(ref _resume, new TaskCompletionSource<bool>(), null);
+        /// <summary>
+        /// Cancels the running round and holds the execution loop until Resume; called from outside
+        /// the loop, it returns once the round has ended.
+        /// </summary>
+        public void Pause()
+        {
+            Interlocked.CompareExchange(ref _resume, new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously), null);
+            _round?.Cancel();
+            if (Running.Value != this) _idle.Wait(TimeSpan.FromSeconds(2));
+        }
 
         public void Resume() => Interlocked.Exchange(ref _resume, null)?.TrySetResult(true);
 
@@ -262,7 +284,9 @@ namespace Norvilin.Robobase
                 {
                     if (target.IsPrimitive || target == typeof(decimal))
                         return System.Convert.ChangeType(text, target, CultureInfo.InvariantCulture);
-                    return JToken.Parse(text).ToObject(target);
+                    return text.TrimStart().StartsWith('{') || text.TrimStart().StartsWith('[')
+                        ? FromJson(JToken.Parse(text), target)
+                        : new JValue(text).ToObject(target);
                 }
                 if (value is IConvertible && (target.IsPrimitive || target == typeof(decimal) || target == typeof(string)))
                     return System.Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
