@@ -1,5 +1,6 @@
 using Norvilin.Robobase.Component.Algorithm.GridMap;
 using Norvilin.Robobase.Component.Algorithm.PathTracker;
+using Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc;
 using Norvilin.Robobase.Component.Coordinate;
 using Norvilin.Robobase.Component.Tools.TimeComponent;
 using Norvilin.Robobase.Geometry;

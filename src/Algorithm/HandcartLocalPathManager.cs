@@ -41,14 +41,14 @@ namespace Norvilin.Robobase.Component.Algorithm
 
             // The on-path distance, search distance and circle radius all read the same setting,
             // so changing tracker.circleRadius moves all three together.
-            onPathChecker.SetProperty(nameof(OnPathChecker.OnPathDistance), "{tracker.circleRadius}");
-            pointFinder.SetProperty(nameof(TrackPointFinder.MaximumDistance), "{tracker.circleRadius}");
-            intersectPointFinder.SetProperty(nameof(LightRayValidator.CircleRadius), "{tracker.circleRadius}");
-            intersectPointFinder.SetProperty(nameof(LightRayValidator.AheadDistance), "{tracker.lookAheadDistance}");
+            onPathChecker.SetProperty("OnPathDistance", "{tracker.circleRadius}");
+            pointFinder.SetProperty("MaximumDistance", "{tracker.circleRadius}");
+            intersectPointFinder.SetProperty("CircleRadius", "{tracker.circleRadius}");
+            intersectPointFinder.SetProperty("AheadDistance", "{tracker.lookAheadDistance}");
             // Progress goes out through the limiter with a 1000 ms interval rather than on every
             // update.
-            speedLimiter.SetProperty(nameof(SpeedLimiter<double>.OutputIntervalMs), 1000);
-            indexUpdater.SetProperty(nameof(TrackPointUpdaterNew.WindowSize), "{track.windowSize}");
+            speedLimiter.SetProperty("OutputIntervalMs", 1000);
+            indexUpdater.SetProperty("WindowSize", "{track.windowSize}");
 
             passthrough1.Output.Connect(onPathChecker.InputTargetPath);
             passthrough3.Output.Connect(indexUpdater.InputTrackSignal);

@@ -50,17 +50,17 @@ namespace Norvilin.Robobase.Component.Algorithm
 
             // Four values come from the same tracker settings as in HandcartLocalPathManager. Keep
             // both classes in step when changing keys.
-            onPathChecker.SetProperty(nameof(OnPathChecker.OnPathDistance), "{tracker.circleRadius}");
-            pointFinder.SetProperty(nameof(TrackPointFinder.MaximumDistance), "{tracker.circleRadius}");
-            intersectPointFinder.SetProperty(nameof(LightRayValidator.CircleRadius), "{tracker.circleRadius}");
-            intersectPointFinder.SetProperty(nameof(LightRayValidator.AheadDistance), "{tracker.lookAheadDistance}");
+            onPathChecker.SetProperty("OnPathDistance", "{tracker.circleRadius}");
+            pointFinder.SetProperty("MaximumDistance", "{tracker.circleRadius}");
+            intersectPointFinder.SetProperty("CircleRadius", "{tracker.circleRadius}");
+            intersectPointFinder.SetProperty("AheadDistance", "{tracker.lookAheadDistance}");
             // The stop bias, spread and observe time come from the track.* settings. No defaults
             // are set here.
-            stopPointChecker.SetProperty(nameof(StopPointChecker.StopBias), "{track.stopBias}");
-            stopPointChecker.SetProperty(nameof(StopPointChecker.StopStd), "{track.stopStd}");
-            stopPointChecker.SetProperty(nameof(StopPointChecker.ObserveTimeMs), "{track.observeTimeMs}");
-            speedLimiter.SetProperty(nameof(SpeedLimiter<double>.OutputIntervalMs), 1000);
-            indexFinder.SetProperty(nameof(TrackPointUpdater.WindowSize), "{track.windowSize}");
+            stopPointChecker.SetProperty("StopBias", "{track.stopBias}");
+            stopPointChecker.SetProperty("StopStd", "{track.stopStd}");
+            stopPointChecker.SetProperty("ObserveTimeMs", "{track.observeTimeMs}");
+            speedLimiter.SetProperty("OutputIntervalMs", 1000);
+            indexFinder.SetProperty("WindowSize", "{track.windowSize}");
 
             passthrough1.Output.Connect(onPathChecker.InputTargetPath);
             passthrough1.Output.Connect(stopPointChecker.InputTargetPath);

@@ -47,13 +47,13 @@ namespace Norvilin.Robobase.Component.Algorithm
             Add(twoPointToPose2d);
             Add(targetVector);
 
-            forwardCommand.SetProperty(nameof(ForwardCommander.InterpolateNumber), "{target.interpolateNumber}");
-            transformer.SetProperty(nameof(FixLocalToGlobalTransformer.LocalX), "{target.localX}");
-            transformer.SetProperty(nameof(FixLocalToGlobalTransformer.LocalY), "{target.localY}");
-            transformer.SetProperty(nameof(FixLocalToGlobalTransformer.LocalTheta), "{target.localTheta}");
-            transformer1.SetProperty(nameof(FixLocalToGlobalTransformer.LocalX), "{target.localX}");
-            transformer1.SetProperty(nameof(FixLocalToGlobalTransformer.LocalY), "{target.localY}");
-            transformer1.SetProperty(nameof(FixLocalToGlobalTransformer.LocalTheta), "{target.localTheta}");
+            forwardCommand.SetProperty("InterpolateNumber", "{target.interpolateNumber}");
+            transformer.SetProperty("LocalX", "{target.localX}");
+            transformer.SetProperty("LocalY", "{target.localY}");
+            transformer.SetProperty("LocalTheta", "{target.localTheta}");
+            transformer1.SetProperty("LocalX", "{target.localX}");
+            transformer1.SetProperty("LocalY", "{target.localY}");
+            transformer1.SetProperty("LocalTheta", "{target.localTheta}");
 
             // The interpolation count is either produced by the forward commander or given on
             // InputInterpolateNumber, and the merger forwards whichever one arrives.

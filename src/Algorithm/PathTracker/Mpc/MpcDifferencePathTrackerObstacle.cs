@@ -8,6 +8,7 @@ using Norvilin.Robobase.Component.Algorithm.LidarDetection.Tools.Discrete;
 using Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc;
 using Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc.DateType;
 using Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc.Tools;
+using Norvilin.Robobase.Component.Algorithm.GridMap;
 using System.Threading;
 using System.Threading.Channels;
 
