@@ -274,7 +274,9 @@ public class FrenetBase
     /// </summary>
     public bool GetFrenetIndexByDistance(double startIndex, double distance, out double endIndex)
     {
-        var targetIndex = FindIndexByDistance(startIndex, distance);
+        // FindIndexByDistance measures from floor(startIndex), so the part of the segment already
+        // behind a fractional start is added to the walk.
+        var targetIndex = FindIndexByDistance(startIndex, distance + GetDistance(startIndex) - GetDistance(Math.Floor(startIndex)));
         if (targetIndex < 0)
         {
             endIndex = -1;

@@ -1,0 +1,195 @@
+using Newtonsoft.Json;
+using Norvilin.Robobase.Component.Algorithm;
+using Norvilin.Robobase.Component.Algorithm.PathTracker;
+using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
+using Norvilin.Robobase.Geometry;
+using Norvilin.Robobase.Host;
+using Xunit;
+
+namespace Norvilin.Robobase.Component.Tests
+{
+    public class MotionTests
+    {
+        private const string Loader = "Norvilin.Robobase.Component.Tools.Channel.ChannelJsonLoader";
+        private const string Types = "Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.";
+
+        /// <summary>3 m straight along x, then a left arc of radius 3 m over 60 degrees, a pose every 0.2 m.</summary>
+        private static readonly Pose2D[] Route = Enumerable.Range(0, 15).Select(i => new Pose2D(i * 0.2, 0, 0))
+            .Concat(Enumerable.Range(0, 16).Select(i => i * 0.2 / 3).Select(a => new Pose2D(3 + 3 * Math.Sin(a), 3 - 3 * Math.Cos(a), a)))
+            .ToArray();
+
+        /// <summary>The robot starts 0.5 m to the right of the route, turned 0.2 rad off it.</summary>
+        private static readonly Pose2D Start = new Pose2D(0.2, -0.5, 0.2);
+
+        private static readonly RobotAckermanParameters Ackerman = new RobotAckermanParameters(1.0, 0.6, 0.1, 0.5, 0.6, 0.05);
+
+        /// <summary>Position weighs more than steering; full speed until the slow-down 1 m before the end.</summary>
+        private static readonly Dictionary<string, object> MpcTuning = new Dictionary<string, object>
+        {
+            ["mpc.positionWeight"] = 10.0, ["mpc.sigmaWight"] = 0.1, ["mpc.decentDistance"] = 1.0, ["mpc.targetSpeedRatio"] = 1.0
+        };
+
+        /// <summary>The stop point checker judges the robot settled over 0.5 s rather than 3 s.</summary>
+        private static readonly Dictionary<string, object> ShortStopWindow = new Dictionary<string, object> { ["track.observeTimeMs"] = 500 };
+
+        private static readonly RobotDifferenceParameters Difference = new RobotDifferenceParameters(1.0, 1.0, 0.1, 0.5, 0.05);
+
+        [Fact]
+        public async Task AckermanMotionControllerDrivesTheRobotToTheRouteEnd()
+        {
+            using var harness = new GraphHarness();
+            harness.WriteLines("param.jsonl", Ackerman);
+            var graph = Load(harness, new object[]
+            {
+                new { id = "manager", type = "Norvilin.Robobase.Component.Algorithm.LocalPathManager", properties = ShortStopWindow },
+                new { id = "ctl", type = "Norvilin.Robobase.Component.Algorithm.AckermanMotionController" },
+                new { id = "param", type = Loader + "<" + Types + "RobotAckermanParameters>", properties = Files(harness, "param.jsonl") }
+            }, new[]
+            {
+                new[] { "param.Output", "ctl.InputRobotParameters" }, new[] { "manager.OutputTrackIndex", "ctl.InputTrackIndex" }
+            });
+            var manager = (LocalPathManager)graph.Components["manager"];
+            var ctl = (AckermanMotionController)graph.Components["ctl"];
+            var indexes = Listen(manager.OutputTrackIndex);
+            var stops = Listen(manager.OutputStopTrigger);
+            var end = await DriveAsync(graph, new[] { manager.InputCurPose, ctl.InputCurPose },
+                new[] { manager.InputLocalPath, ctl.InputLocalPath }, new[] { manager.InputTrackSignal, ctl.InputTrackSignal },
+                Listen(ctl.OutputRobotMotion), (pose, motion, dt) => OdometerUtils.AckermanMoveByOdometer(pose, motion, Ackerman.RobotLength, dt),
+                () => stops.TryRead(out _));
+
+            // The stop point checker fired, near the end within its bias of 0.2 m.
+            Assert.True(end.DistanceTo(Route[^1]) < 0.2, $"stopped at {end}");
+            Assert.Equal(Route.Length - 1, Drain(indexes).Last());
+        }
+
+        [Fact]
+        public async Task DifferenceMotionControllerDrivesTheRobotToTheRouteEnd()
+        {
+            using var harness = new GraphHarness();
+            harness.WriteLines("param.jsonl", Difference);
+            var graph = Load(harness, new object[]
+            {
+                new { id = "manager", type = "Norvilin.Robobase.Component.Algorithm.LocalPathManager", properties = ShortStopWindow },
+                new { id = "ctl", type = "Norvilin.Robobase.Component.Algorithm.DifferenceMotionController" },
+                new { id = "param", type = Loader + "<" + Types + "RobotDifferenceParameters>", properties = Files(harness, "param.jsonl") }
+            }, new[]
+            {
+                new[] { "param.Output", "ctl.InputRobotParameters" }, new[] { "manager.OutputTrackIndex", "ctl.InputTrackIndex" }
+            });
+            var manager = (LocalPathManager)graph.Components["manager"];
+            var ctl = (DifferenceMotionController)graph.Components["ctl"];
+            var stops = Listen(manager.OutputStopTrigger);
+            var predicted = Listen(ctl.OutputPredictPath);
+            var end = await DriveAsync(graph, new[] { manager.InputCurPose, ctl.InputCurPose },
+                new[] { manager.InputLocalPath, ctl.InputLocalPath }, new[] { manager.InputTrackSignal, ctl.InputTrackSignal },
+                Listen(ctl.OutputRobotMotion), (pose, motion, dt) => OdometerUtils.DifferenceMoveByOdometer(pose, motion, dt),
+                () => stops.TryRead(out _));
+
+            Assert.True(end.DistanceTo(Route[^1]) < 0.2, $"stopped at {end}");
+            // 15 predicted poses of 0.2 s each, placed in the route frame from a pose on the way.
+            var lastPrediction = Drain(predicted).Last();
+            Assert.Equal(15, lastPrediction.Length);
+            Assert.True(lastPrediction[0].DistanceTo(Route[^1]) < 1.0);
+        }
+
+        [Fact]
+        public async Task AckermanMpcControllerDrivesTheRobotToTheRouteEndAndReportsArrival()
+        {
+            using var harness = new GraphHarness();
+            harness.WriteLines("param.jsonl", Ackerman);
+            var graph = Load(harness, new object[]
+            {
+                new { id = "manager", type = "Norvilin.Robobase.Component.Algorithm.HandcartLocalPathManager" },
+                new { id = "ctl", type = "Norvilin.Robobase.Component.Algorithm.AckermanMpcController", properties = MpcTuning },
+                new { id = "param", type = Loader + "<" + Types + "RobotAckermanParameters>", properties = Files(harness, "param.jsonl") }
+            }, new[]
+            {
+                new[] { "param.Output", "ctl.InputRobotParameters" }, new[] { "manager.OutputTrackIndex", "ctl.InputTrackIndex" }
+            });
+            var manager = (HandcartLocalPathManager)graph.Components["manager"];
+            var ctl = (AckermanMpcController)graph.Components["ctl"];
+            var arrived = Listen(ctl.OutputArriveTrigger);
+            var end = await DriveAsync(graph, new[] { manager.InputCurPose, ctl.InputCurPose },
+                new[] { manager.InputLocalPath, ctl.InputLocalPath }, new[] { manager.InputTrackSignal, ctl.InputTrackSignal },
+                Listen(ctl.OutputRobotMotion), (pose, motion, dt) => OdometerUtils.AckermanMoveByOdometer(pose, motion, Ackerman.RobotLength, dt));
+
+            Assert.True(end.DistanceTo(Route[^1]) < 0.3, $"stopped at {end}");
+            Assert.Single(Drain(arrived));
+        }
+
+        internal static InputPort<Stamp<T>> Listen<T>(OutputPort<Stamp<T>> output)
+        {
+            var input = new InputPort<Stamp<T>>();
+            output.Connect(input);
+            return input;
+        }
+
+        internal static T[] Drain<T>(InputPort<Stamp<T>> port)
+        {
+            var list = new List<T>();
+            while (port.TryRead(out var item)) list.Add(item.Data);
+            return list.ToArray();
+        }
+
+        private static Dictionary<string, object> Files(GraphHarness harness, string file) =>
+            new Dictionary<string, object> { ["Directory"] = harness.Folder, ["FileName"] = file };
+
+        private static Graph Load(GraphHarness harness, object[] components, string[][] connections)
+        {
+            var file = harness.PathOf("motion.graph.json");
+            File.WriteAllText(file, JsonConvert.SerializeObject(new { mode = "simulator", components, connections }));
+            return Graph.Load(file);
+        }
+
+        /// <summary>
+        /// Runs the graph as a closed loop: gives the start pose, the route and the track signal, then
+        /// moves the robot by each command for dt = 0.2 s and feeds the new pose back, until the
+        /// robot stands still near the end, done holds or time runs out. Returns the last pose.
+        /// </summary>
+        private static async Task<Pose2D> DriveAsync<TMotion>(Graph graph, InputPort<Stamp<Pose2D>>[] poseInputs,
+            InputPort<Stamp<Pose2D[]>>[] pathInputs, InputPort<Stamp<bool>>[] signalInputs,
+            InputPort<Stamp<TMotion>> motions, Func<Pose2D, TMotion, double, Pose2D> move, Func<bool> done = null, Pose2D[] route = null)
+        {
+            route ??= Route;
+            using var stop = new CancellationTokenSource();
+            var run = graph.RunAsync(stop.Token);
+            var pose = Start;
+            try
+            {
+                foreach (var input in poseInputs) await input.WriteAsync(StampFactory.Make(pose));
+                await Task.Delay(100);
+                foreach (var input in pathInputs) await input.WriteAsync(StampFactory.Make(route));
+                await Task.Delay(200);
+                foreach (var input in signalInputs) await input.WriteAsync(StampFactory.Make(true));
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                var still = 0;
+                while (watch.ElapsedMilliseconds < 8000 && still < 5 && done?.Invoke() != true)
+                {
+                    foreach (var input in poseInputs) await input.WriteAsync(StampFactory.Make(pose));
+                    Drain(motions);
+                    using var timeout = new CancellationTokenSource(300);
+                    TMotion motion;
+                    try
+                    {
+                        motion = (await motions.ReadAsync(timeout.Token)).Data;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        // A controller that has arrived sends nothing more.
+                        still = pose.DistanceTo(route[^1]) < 0.5 ? still + 1 : 0;
+                        continue;
+                    }
+                    var next = move(pose, motion, 0.2);
+                    still = next.DistanceTo(pose) < 0.002 && pose.DistanceTo(route[^1]) < 0.5 ? still + 1 : 0;
+                    pose = next;
+                }
+            }
+            finally
+            {
+                stop.Cancel();
+                await run;
+            }
+            return pose;
+        }
+    }
+}
