@@ -26,7 +26,8 @@ namespace Norvilin.Robobase.Component.Tests
         /// <summary>Position weighs more than steering; full speed until the slow-down 1 m before the end.</summary>
         private static readonly Dictionary<string, object> MpcTuning = new Dictionary<string, object>
         {
-            ["mpc.positionWeight"] = 10.0, ["mpc.sigmaWight"] = 0.1, ["mpc.decentDistance"] = 1.0, ["mpc.targetSpeedRatio"] = 1.0
+            ["mpc.positionWeight"] = 10.0, ["mpc.sigmaWight"] = 0.1, ["mpc.decentDistance"] = 1.0, ["mpc.targetSpeedRatio"] = 1.0,
+            ["mpc.predictStep"] = 10
         };
 
         /// <summary>The stop point checker judges the robot settled over 0.5 s rather than 3 s.</summary>
@@ -97,24 +98,70 @@ namespace Norvilin.Robobase.Component.Tests
         {
             using var harness = new GraphHarness();
             harness.WriteLines("param.jsonl", Ackerman);
+            var end = await DriveMpcAsync(harness, "AckermanMpcController", true, "InputLocalPath", false);
+            Assert.True(end.DistanceTo(Route[^1]) < 0.3, $"stopped at {end}");
+        }
+
+        [Theory]
+        [InlineData("AckermanNMpcController")]
+        [InlineData("DifferenceNMpcController")]
+        public async Task NMpcControllersDriveTheRobotToTheRouteEndAndReportArrival(string controller)
+        {
+            using var harness = new GraphHarness();
+            var ackerman = controller.StartsWith("Ackerman");
+            harness.WriteLines("param.jsonl", ackerman ? Ackerman : Difference);
+            var end = await DriveMpcAsync(harness, controller, ackerman, "InputTargetPath", true);
+            Assert.True(end.DistanceTo(Route[^1]) < 0.3, $"stopped at {end}");
+        }
+
+        [Theory]
+        [InlineData("DifferenceMpcController")]
+        [InlineData("DifferenceMpcControllerObstacle")]
+        public async Task DifferenceMpcControllersDriveTheRobotToTheRouteEndAndReportArrival(string controller)
+        {
+            using var harness = new GraphHarness();
+            harness.WriteLines("param.jsonl", Difference);
+            var end = await DriveMpcAsync(harness, controller, false, "InputLocalPath", controller.EndsWith("Obstacle"));
+            Assert.True(end.DistanceTo(Route[^1]) < 0.3, $"stopped at {end}");
+        }
+
+        /// <summary>
+        /// Drives a predictive controller group named controller with a HandcartLocalPathManager for its
+        /// track index, param.jsonl for its chassis parameters and, when it takes one, an empty obstacle
+        /// map, until it reports arrival.
+        /// </summary>
+        private static async Task<Pose2D> DriveMpcAsync(GraphHarness harness, string controller, bool ackerman, string pathPort, bool takesMap)
+        {
+            // An empty 20 m x 20 m obstacle map centred on the route.
+            harness.WriteLines("map.jsonl", new GridMap2D(20, 20, 0.1, new Pose2D(3, 0, 0)));
+            var connections = new List<string[]>
+            {
+                new[] { "param.Output", "ctl.InputRobotParameters" }, new[] { "manager.OutputTrackIndex", "ctl.InputTrackIndex" }
+            };
+            if (takesMap) connections.Add(new[] { "map.Output", "ctl.InputObstacleMap" });
             var graph = Load(harness, new object[]
             {
                 new { id = "manager", type = "Norvilin.Robobase.Component.Algorithm.HandcartLocalPathManager" },
-                new { id = "ctl", type = "Norvilin.Robobase.Component.Algorithm.AckermanMpcController", properties = MpcTuning },
-                new { id = "param", type = Loader + "<" + Types + "RobotAckermanParameters>", properties = Files(harness, "param.jsonl") }
-            }, new[]
-            {
-                new[] { "param.Output", "ctl.InputRobotParameters" }, new[] { "manager.OutputTrackIndex", "ctl.InputTrackIndex" }
-            });
+                new { id = "ctl", type = "Norvilin.Robobase.Component.Algorithm." + controller, properties = MpcTuning },
+                new { id = "param", type = Loader + "<" + Types + (ackerman ? "RobotAckermanParameters>" : "RobotDifferenceParameters>"), properties = Files(harness, "param.jsonl") },
+                new { id = "map", type = Loader + "<Norvilin.Robobase.Geometry.GridMap2D>", properties = Files(harness, "map.jsonl") }
+            }, connections.ToArray());
             var manager = (HandcartLocalPathManager)graph.Components["manager"];
-            var ctl = (AckermanMpcController)graph.Components["ctl"];
-            var arrived = Listen(ctl.OutputArriveTrigger);
-            var end = await DriveAsync(graph, new[] { manager.InputCurPose, ctl.InputCurPose },
-                new[] { manager.InputLocalPath, ctl.InputLocalPath }, new[] { manager.InputTrackSignal, ctl.InputTrackSignal },
-                Listen(ctl.OutputRobotMotion), (pose, motion, dt) => OdometerUtils.AckermanMoveByOdometer(pose, motion, Ackerman.RobotLength, dt));
-
-            Assert.True(end.DistanceTo(Route[^1]) < 0.3, $"stopped at {end}");
-            Assert.Single(Drain(arrived));
+            var ctl = graph.Components["ctl"];
+            T Port<T>(string name) => (T)ctl.GetType().GetField(name).GetValue(ctl);
+            var arrivals = Listen(Port<OutputPort<Stamp<Trigger>>>("OutputArriveTrigger"));
+            var arrived = false;
+            bool Arrived() => arrived |= arrivals.TryRead(out _);
+            var poses = new[] { manager.InputCurPose, Port<InputPort<Stamp<Pose2D>>>("InputCurPose") };
+            var paths = new[] { manager.InputLocalPath, Port<InputPort<Stamp<Pose2D[]>>>(pathPort) };
+            var signals = new[] { manager.InputTrackSignal, Port<InputPort<Stamp<bool>>>("InputTrackSignal") };
+            var end = ackerman
+                ? await DriveAsync(graph, poses, paths, signals, Listen(Port<OutputPort<Stamp<RobotAckermanMotion>>>("OutputRobotMotion")),
+                    (pose, motion, dt) => OdometerUtils.AckermanMoveByOdometer(pose, motion, Ackerman.RobotLength, dt), Arrived)
+                : await DriveAsync(graph, poses, paths, signals, Listen(Port<OutputPort<Stamp<RobotDifferenceMotion>>>("OutputRobotMotion")),
+                    (pose, motion, dt) => OdometerUtils.DifferenceMoveByOdometer(pose, motion, dt), Arrived);
+            Assert.True(Arrived(), "no arrival reported");
+            return end;
         }
 
         internal static InputPort<Stamp<T>> Listen<T>(OutputPort<Stamp<T>> output)
@@ -165,7 +212,7 @@ namespace Norvilin.Robobase.Component.Tests
                 var still = 0;
                 while (watch.ElapsedMilliseconds < 8000 && still < 5 && done?.Invoke() != true)
                 {
-                    foreach (var input in poseInputs) await input.WriteAsync(StampFactory.Make(pose));
+                        foreach (var input in poseInputs) await input.WriteAsync(StampFactory.Make(pose));
                     Drain(motions);
                     using var timeout = new CancellationTokenSource(300);
                     TMotion motion;
