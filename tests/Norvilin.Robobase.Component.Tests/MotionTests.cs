@@ -125,6 +125,81 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.True(end.DistanceTo(Route[^1]) < 0.3, $"stopped at {end}");
         }
 
+        [Fact]
+        public async Task ForwardTargetIsTrackedToItsStopPointAndReported()
+        {
+            using var harness = new GraphHarness();
+            var graph = Load(harness, new object[]
+            {
+                new { id = "gen", type = "Norvilin.Robobase.Component.Algorithm.TargetGenerator", properties = new Dictionary<string, object> { ["target.interpolateNumber"] = 17 } },
+                new { id = "manager", type = "Norvilin.Robobase.Component.Algorithm.LocalPathManager", properties = ShortStopWindow },
+                new { id = "reporter", type = "Norvilin.Robobase.Component.Algorithm.TrackTaskReporter" }
+            }, new[]
+            {
+                new[] { "gen.OutputTargets", "manager.InputLocalPath" }, new[] { "manager.OutputTrackIndex", "reporter.InputNextIndex" },
+                new[] { "manager.OutputProgress", "reporter.InputProgress" }, new[] { "manager.OutputStopTrigger", "reporter.InputStopTrigger" },
+                new[] { "manager.OutputOffPath", "reporter.InputOffPathTrigger" }, new[] { "manager.OutputPointFindFailed", "reporter.InputTrackPointFindFailed" }
+            });
+            var gen = (TargetGenerator)graph.Components["gen"];
+            var manager = (LocalPathManager)graph.Components["manager"];
+            var reporter = (TrackTaskReporter)graph.Components["reporter"];
+            var targets = Listen(gen.OutputTargets);
+            var messages = Listen(reporter.OutputJsonTrackMsg);
+            var progress = Listen(reporter.OutputJsonTrackProgress);
+            var stops = Listen(manager.OutputStopTrigger);
+            using var stop = new CancellationTokenSource();
+            var run = graph.RunAsync(stop.Token);
+            try
+            {
+                // The manager needs a pose before the route. Then 4 m forward from (0, 1) facing +y,
+                // in 17 interpolated poses, made at the generator's next pose.
+                var start = new Pose2D(0, 1, Math.PI / 2);
+                await manager.InputCurPose.WriteAsync(StampFactory.Make(start));
+                await Task.Delay(100);
+                await gen.InputForwardDistance.WriteAsync(StampFactory.Make(4.0));
+                Pose2D[] path = null;
+                for (var i = 0; i < 50 && path == null; i++)
+                {
+                    await manager.InputCurPose.WriteAsync(StampFactory.Make(start));
+                    await gen.InputCurPose.WriteAsync(StampFactory.Make(start));
+                    await Task.Delay(50);
+                    path = Drain(targets).LastOrDefault();
+                }
+                Assert.NotNull(path);
+                Assert.Equal(17, path.Length);
+                Assert.True(path[8].DistanceTo(new Pose2D(0, 3)) < 1e-6 && path[16].DistanceTo(new Pose2D(0, 5)) < 1e-6);
+                await Task.Delay(200);
+                await manager.InputTrackSignal.WriteAsync(StampFactory.Make(true));
+                for (var y = 1.0; y <= 5.0; y += 0.2)
+                {
+                    await manager.InputCurPose.WriteAsync(StampFactory.Make(new Pose2D(0, y, Math.PI / 2)));
+                    await Task.Delay(50);
+                }
+                var last = new List<Newtonsoft.Json.Linq.JObject>();
+                var progressed = 0.0;
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                // The robot stands at the end until the stop point checker fires and progress reaches 1.
+                var stopped = false;
+                while (watch.ElapsedMilliseconds < 5000 && (!stopped || progressed < 1))
+                {
+                    await manager.InputCurPose.WriteAsync(StampFactory.Make(new Pose2D(0, 5, Math.PI / 2)));
+                    await Task.Delay(50);
+                    last.AddRange(Drain(messages).Select(Newtonsoft.Json.Linq.JObject.Parse));
+                    stopped |= stops.TryRead(out _);
+                    progressed = Drain(progress).Select(m => (double)Newtonsoft.Json.Linq.JObject.Parse(m)["Progress"]).DefaultIfEmpty(progressed).Last();
+                }
+                Assert.Equal(16, (int)last[^1]["NextPointIndex"]);
+                Assert.True(stopped);
+                Assert.DoesNotContain(last, m => (bool)m["IsError"]);
+                Assert.Equal(1.0, progressed);
+            }
+            finally
+            {
+                stop.Cancel();
+                await run;
+            }
+        }
+
         /// <summary>
         /// Drives a predictive controller group named controller with a HandcartLocalPathManager for its
         /// track index, param.jsonl for its chassis parameters and, when it takes one, an empty obstacle
