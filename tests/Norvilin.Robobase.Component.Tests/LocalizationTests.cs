@@ -76,10 +76,11 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.True(MathExtend.AngleDifference(Math.PI / 2, truth.Direction) > 0.5);
             Assert.True(estimate.DistanceTo(truth) < 0.3, $"estimate {estimate}, truth {truth}");
             Assert.InRange(MathExtend.AngleDifference(estimate.Direction, truth.Direction), -0.2, 0.2);
-            // A directed fix gives every particle its heading, and all turn alike after it.
+            // A directed fix gives every particle its heading (new ones within a hundredth of a
+            // radian), and all turn alike after it.
             var single1 = Drain(singleEstimates).Last();
             Assert.True(single1.DistanceTo(singleTruth) < 0.3, $"estimate {single1}, truth {singleTruth}");
-            Assert.Equal(singleTruth.Direction, single1.Direction, 3);
+            Assert.InRange(MathExtend.AngleDifference(singleTruth.Direction, single1.Direction), -0.02, 0.02);
         }
 
         private static Dictionary<string, object> Files(GraphHarness harness, string file) =>

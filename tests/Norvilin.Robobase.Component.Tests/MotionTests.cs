@@ -200,6 +200,76 @@ namespace Norvilin.Robobase.Component.Tests
             }
         }
 
+        [Fact]
+        public async Task OtherTrackersSteerTowardsTheirLookAheadPoints()
+        {
+            using var harness = new GraphHarness();
+            const string Tracker = "Norvilin.Robobase.Component.Algorithm.PathTracker.";
+            var graph = Load(harness, new object[]
+            {
+                new { id = "ahead", type = Tracker + "Horizonal.LookAheadTracker" },
+                new { id = "pid", type = Tracker + "Horizonal.DoublePidTracker" },
+                new { id = "fix", type = Tracker + "FixMotionSender", properties = new Dictionary<string, object> { ["V"] = 0.3, ["Theta"] = 0.1 } },
+                new { id = "corrector", type = Tracker + "DifferenceRadiusCorrector", properties = new Dictionary<string, object> { ["PredictTimeMs"] = 1000 } }
+            }, Array.Empty<string[]>());
+            var ahead = (Algorithm.PathTracker.Horizonal.LookAheadTracker)graph.Components["ahead"];
+            var pid = (Algorithm.PathTracker.Horizonal.DoublePidTracker)graph.Components["pid"];
+            var fix = (FixMotionSender)graph.Components["fix"];
+            var corrector = (DifferenceRadiusCorrector)graph.Components["corrector"];
+            var aheadMotions = Listen(ahead.OutputTargetVM);
+            var pidMotions = Listen(pid.OutputTargetVM);
+            var pidTargets = Listen(pid.OutputTargetPose);
+            var fixMotions = Listen(fix.OutputMotion);
+            var radii = Listen(corrector.OutputCorrectedRadius);
+            // A straight route along x, a pose every 0.1 m; the robot at x = 2, 0.5 m right of it, heading 0.2 rad right.
+            var line = Enumerable.Range(0, 101).Select(i => new Pose2D(i * 0.1, 0, 0)).ToArray();
+            var pose = new Pose2D(2, -0.5, -0.2);
+            using var stop = new CancellationTokenSource();
+            var run = graph.RunAsync(stop.Token);
+            try
+            {
+                // Without a route and a pose the corrector passes the radius on.
+                await corrector.InputTurnRadius.WriteAsync(StampFactory.Make(5.0));
+                Assert.Equal(5.0, await NextAsync(radii));
+                foreach (var input in new[] { ahead.InputTargetPath, pid.InputTargetPath, corrector.InputTargetPath })
+                    await input.WriteAsync(StampFactory.Make(line));
+                await corrector.InputCurrentPose.WriteAsync(StampFactory.Make(pose));
+                await Task.Delay(100);
+                await ahead.InputCurPos.WriteAsync(StampFactory.Make(pose));
+                await pid.InputCurPos.WriteAsync(StampFactory.Make(pose));
+                await fix.InputTrigger.WriteAsync(StampFactory.Make(new Trigger()));
+                await corrector.InputTurnRadius.WriteAsync(StampFactory.Make(5.0));
+
+                // Look-ahead point 20 poses on, (4, 0): an arc through it, in degrees, on a 0.65 m base.
+                var chord = Math.Sqrt(2 * 2 + 0.5 * 0.5);
+                var aheadMotion = await NextAsync(aheadMotions);
+                Assert.Equal(1.0, aheadMotion.V);
+                Assert.Equal(Math.Atan(0.65 / (chord / (2 * Math.Sin(0.1)))) * 180 / Math.PI, aheadMotion.Theta, 3);
+                // 50 poses on, (7, 0), lies 7 sin 0.2 + 0.5 cos 0.2 - 2 sin 0.2 to the left of the heading line; P = 1.
+                Assert.True((await NextAsync(pidTargets)).DistanceTo(new Pose2D(7, 0)) < 1e-6);
+                var pidMotion = await NextAsync(pidMotions);
+                Assert.Equal(0.5f, pidMotion.V);
+                Assert.Equal(5 * Math.Sin(0.2) + 0.5 * Math.Cos(0.2), pidMotion.Theta, 4);
+                var fixMotion = await NextAsync(fixMotions);
+                Assert.Equal((0.3f, 0.1f), (fixMotion.V, fixMotion.Theta));
+                // One second at 1 m/s on a 5 m left arc turns the heading from -0.2 to 0, ending
+                // 0.5 + 5 (1 - cos 0.2) m right of the route.
+                var offset = -(0.5 + 5 * (1 - Math.Cos(0.2)));
+                Assert.Equal(1.2 * (5 - offset), await NextAsync(radii), 2);
+            }
+            finally
+            {
+                stop.Cancel();
+                await run;
+            }
+        }
+
+        private static async Task<T> NextAsync<T>(InputPort<Stamp<T>> port)
+        {
+            using var timeout = new CancellationTokenSource(5000);
+            return (await port.ReadAsync(timeout.Token)).Data;
+        }
+
         /// <summary>
         /// Drives a predictive controller group named controller with a HandcartLocalPathManager for its
         /// track index, param.jsonl for its chassis parameters and, when it takes one, an empty obstacle
