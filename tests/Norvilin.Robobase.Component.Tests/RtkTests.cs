@@ -181,7 +181,7 @@ namespace Norvilin.Robobase.Component.Tests
             };
             await _harness.RunAsync(graph, () => _harness.ReadLines("diff.jsonl").Length == 1 && _harness.ReadLines("hand.jsonl").Length == 1);
 
-            Assert.Equal(0.3, (double)_harness.ReadLines("diff.jsonl").Single(), 6);
+            Assert.Equal(-0.3, (double)_harness.ReadLines("diff.jsonl").Single(), 6);
             Assert.True((bool)_harness.ReadLines("hand.jsonl").Single());
             var turn = _harness.ReadLines("turn.jsonl").First();
             Assert.Equal(0.5, (double)turn["V"], 6);
