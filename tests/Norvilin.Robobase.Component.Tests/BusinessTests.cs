@@ -1,5 +1,8 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Norvilin.Robobase.Component.Business.AirPortPrj;
+using Norvilin.Robobase.Geometry;
+using Norvilin.Robobase.Host;
 using Xunit;
 
 namespace Norvilin.Robobase.Component.Tests
@@ -140,6 +143,122 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.Equal(60, poses.Count());
             Assert.Equal(29.5, (double)poses[59]["Position"]["X"]);
             Assert.Equal(5.9, (double)poses[59]["Direction"], 9);
+        }
+
+        private static object Pose(double x, double y, double direction) => new { Position = new { X = x, Y = y }, Direction = direction };
+
+        [Fact]
+        public async Task AirportPathManagerHandsOutTheInterpolatedTargetsSegmentBySegment()
+        {
+            using var harness = new GraphHarness();
+            harness.WriteLines("targets.jsonl", (object)new[] { Pose(0, 0, 0), Pose(1, 0, 0), Pose(1, 1, Math.PI / 2) });
+            var poses = "Norvilin.Robobase.Geometry.Pose2D[]";
+            var graph = $$"""
+                { "components": [
+                    { "id": "manager", "type": "{{Airport}}AirportPrjPathManager" },
+                    { "id": "status", "type": "{{Airport}}PathManager.TrackStatusReporter" },
+                    {{Io(harness, "paths", Recorder + "<" + poses + ">", "paths.jsonl")}},
+                    {{Io(harness, "messages", Recorder + "<" + Airport + "DataType.TrackingMessage>", "messages.jsonl")}},
+                    {{Io(harness, "signals", Recorder + "<bool>", "signals.jsonl")}},
+                    {{Io(harness, "targets", Loader + "<" + poses + ">", "targets.jsonl")}},
+                    { "id": "continue", "type": "{{Ns}}Tools.TimeComponent.TimerTrigger", "properties": { "IntervalMs": 200 } } ],
+                  "connections": [
+                    [ "targets.Output", "manager.InputTargetPoses" ], [ "continue.OutputTrigger", "manager.InputContinueSignal" ],
+                    [ "manager.OutputLocalPath", "paths.Input" ], [ "manager.OutputTrackSignal", "signals.Input" ],
+                    [ "manager.OutputNextIndex", "status.InputNextIndex" ], [ "status.OutputTrackMessage", "messages.Input" ] ] }
+                """;
+            await harness.RunAsync(graph, () => harness.ReadLines("messages.jsonl").Length == 2);
+            await Task.Delay(500);
+
+            // 0.05 m spacing (path.intervalDistance): 21 poses per 1 m segment, sharing the corner; an open path stops at its end.
+            var paths = harness.ReadLines("paths.jsonl");
+            Assert.Equal(2, paths.Length);
+            Assert.All(paths, p => Assert.Equal(21, p.Count()));
+            Assert.Equal(0.5, (double)paths[0][10]["Position"]["X"], 5);
+            Assert.Equal(1.0, (double)paths[1][0]["Position"]["X"], 5);
+            Assert.Equal(1.0, (double)paths[1][20]["Position"]["Y"], 5);
+            Assert.Equal(new[] { 1, 2 }, harness.ReadLines("messages.jsonl").Select(m => (int)m["NextPointIndex"]));
+            Assert.All(harness.ReadLines("signals.jsonl"), s => Assert.True((bool)s));
+        }
+
+        [Fact]
+        public async Task AirportPathManagerAvoidsSidewaysReturnsToOriginAndFinishResets()
+        {
+            using var harness = new GraphHarness();
+            var file = harness.PathOf("manager.graph.json");
+            File.WriteAllText(file, JsonConvert.SerializeObject(new
+            {
+                components = new[] { new { id = "manager", type = Airport + "AirportPrjPathManager" } }
+            }));
+            var graph = Graph.Load(file);
+            var manager = (AirportPrjPathManager)graph.Components["manager"];
+            var paths = Listen(manager.OutputLocalPath);
+            var signals = Listen(manager.OutputTrackSignal);
+            using var stop = new CancellationTokenSource();
+            var run = graph.RunAsync(stop.Token);
+            try
+            {
+                await manager.InputTargetPoses.WriteAsync(StampFactory.Make(new[] { new Pose2D(0, 0, 0), new Pose2D(4, 0, 0) }));
+                await manager.InputCurPose.WriteAsync(StampFactory.Make(new Pose2D(2, 0, 0)));
+                await Task.Delay(200);
+                // A quarter circle to the left (path.avoidRadius 1 m), then 0.5 m straight on.
+                await manager.InputAvoidDistance.WriteAsync(StampFactory.Make(0.5));
+                var avoid = await NextAsync(paths);
+                Assert.Equal(32 + 10, avoid.Length);
+                Assert.True(avoid[0].DistanceTo(new Pose2D(2, 0)) < 1e-6);
+                Assert.True(avoid[^1].DistanceTo(new Pose2D(3, 1.5)) < 1e-4);
+                AssertDrivesForward(avoid);
+
+                await manager.InputCurPose.WriteAsync(StampFactory.Make(new Pose2D(3, 1.5, Math.PI / 2)));
+                await Task.Delay(200);
+                await manager.InputBackToOriginTrigger.WriteAsync(StampFactory.Make(new Trigger()));
+                var back = await NextAsync(paths);
+                Assert.True(back[0].DistanceTo(new Pose2D(3, 1.5)) < 1e-4);
+                Assert.True(back[^1].DistanceTo(new Pose2D(0, 0)) < 1e-6);
+                AssertDrivesForward(back);
+                Assert.True(await NextAsync(signals) && await NextAsync(signals));
+
+                // Finish drops the targets and the origin: later continue and back requests give nothing.
+                await manager.InputTargetPoses.WriteAsync(StampFactory.Make(new[] { new Pose2D(0, 0, 0), new Pose2D(4, 0, 0) }));
+                await Task.Delay(200);
+                await manager.InputFinishTrigger.WriteAsync(StampFactory.Make(new Trigger()));
+                Assert.False(await NextAsync(signals));
+                await manager.InputContinueSignal.WriteAsync(StampFactory.Make(new Trigger()));
+                await manager.InputBackToOriginTrigger.WriteAsync(StampFactory.Make(new Trigger()));
+                await Task.Delay(300);
+                Assert.False(paths.TryRead(out _));
+            }
+            finally
+            {
+                stop.Cancel();
+                await run;
+            }
+        }
+
+        /// <summary>Each pose faces the way the step reaching it goes, so the robot drives the path forwards.</summary>
+        private static void AssertDrivesForward(Pose2D[] path)
+        {
+            for (var i = 0; i + 1 < path.Length; i++)
+            {
+                var step = path[i + 1].Position - path[i].Position;
+                if (step.Length() < 1e-3) continue;
+                var heading = Math.Atan2(step.Y, step.X);
+                Assert.True(Math.Abs(MathExtend.NormalizeRadian(heading - path[i + 1].Direction)) < 0.1,
+                    $"pose {i + 1} {path[i + 1]} faces away from the step that reaches it");
+            }
+        }
+
+        private static InputPort<Stamp<T>> Listen<T>(OutputPort<Stamp<T>> output)
+        {
+            var input = new InputPort<Stamp<T>>();
+            output.Connect(input);
+            return input;
+        }
+
+        private static async Task<T> NextAsync<T>(InputPort<Stamp<T>> port)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            return (await port.ReadAsync(timeout.Token)).Data;
         }
     }
 }

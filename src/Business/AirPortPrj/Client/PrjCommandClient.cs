@@ -43,6 +43,7 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Client
         private IPAddress remoteIPAddress;
         private int remotePort;
         private int responsePort;
+        private Task responseTask;
 
         public PrjCommandClient()
         {
@@ -59,6 +60,7 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Client
 
             cmdSender = new UdpClient(AddressFamily.InterNetwork);
             cmdReceiver = new UdpClient(responsePort, AddressFamily.InterNetwork);
+            responseTask = null;
         }
 
         protected override void OnDisable()
@@ -71,6 +73,8 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Client
 
         public override async Task ExecuteAsync(CancellationToken token)
         {
+            // One receive stays pending across rounds: receives in parallel share the client's buffer.
+            responseTask ??= cmdReceiver.ReceiveAsync().ContinueWith(t => { HandleResponseAsync(t.Result, token); });
             var tasks = new Dictionary<Task, Func<Task>>
             {
                 [InputContinue.WaitToReadAsync(token)] = async () => await HandleInputContinueAsync(token),
@@ -92,7 +96,7 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Client
                 [InputRecordKeyTrigger.WaitToReadAsync(token)] = async () => await HandleInputRecordKeyTrigger(token),
                 [InputRecordSuspendSignal.WaitToReadAsync(token)] = async () => await HandleInputRecordSuspendSignal(token),
                 [InputRecordStartSignal.WaitToReadAsync(token)] = async () => await HandleInputRecordStartSignal(token),
-                [cmdReceiver.ReceiveAsync().ContinueWith(t => { HandleResponseAsync(t.Result, token); })] = async () => { }
+                [responseTask] = async () => { responseTask = null; }
             };
 
             var task = await Task.WhenAny(tasks.Keys);
