@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Norvilin.Robobase.Component.Business.AirPortPrj;
+using Norvilin.Robobase.Component.Business.HandCart;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Xunit;
@@ -227,6 +228,80 @@ namespace Norvilin.Robobase.Component.Tests
                 await manager.InputBackToOriginTrigger.WriteAsync(StampFactory.Make(new Trigger()));
                 await Task.Delay(300);
                 Assert.False(paths.TryRead(out _));
+            }
+            finally
+            {
+                stop.Cancel();
+                await run;
+            }
+        }
+
+        [Fact]
+        public async Task HandcartRouteIsRecordedLoadedAndTrackedToArrival()
+        {
+            using var harness = new GraphHarness();
+            var file = harness.PathOf("handcart.graph.json");
+            File.WriteAllText(file, JsonConvert.SerializeObject(new
+            {
+                components = new[]
+                {
+                    new { id = "record", type = Ns + "Business.HandCart.HandCartPathRecord" },
+                    new { id = "load", type = Ns + "Business.HandCart.HandCartPathLoader" },
+                    new { id = "track", type = Ns + "Business.HandCart.HandcartTrackManager" }
+                },
+                connections = new[] { new[] { "load.OutputTrackPath", "track.InputTrackPath" } }
+            }));
+            var graph = Graph.Load(file);
+            var record = (HandCartPathRecord)graph.Components["record"];
+            var load = (HandCartPathLoader)graph.Components["load"];
+            var track = (HandcartTrackManager)graph.Components["track"];
+            var reports = Listen(record.OutputRecordReport);
+            var recorded = Listen(record.OutputRecordPose);
+            var location = Listen(record.OutputRecordPathLocation);
+            var loaded = Listen(load.OutputTrackPath);
+            var globalPath = Listen(track.OutputGlobalPath);
+            var signals = Listen(track.OutputTrackSignal);
+            var messages = Listen(track.OutputTrackMessage);
+            Pose2D[] route = { new Pose2D(0, 0, 0), new Pose2D(0.5, 0, 0), new Pose2D(1, 0, 0), new Pose2D(1.5, 0.5, Math.PI / 4) };
+            using var stop = new CancellationTokenSource();
+            var run = graph.RunAsync(stop.Token);
+            try
+            {
+                await record.InputRecordPathName.WriteAsync(StampFactory.Make("cart.json"));
+                await NextAsync(reports);
+                foreach (var pose in route)
+                {
+                    await record.InputCurPose.WriteAsync(StampFactory.Make(pose));
+                    await NextAsync(recorded);
+                }
+                await record.InputRecordStopTrigger.WriteAsync(StampFactory.Make(new Trigger()));
+                Assert.True(File.Exists(await NextAsync(location)));
+
+                await load.InputPathName.WriteAsync(StampFactory.Make("cart.json"));
+                Assert.Equal("cart.json", (await NextAsync(loaded)).Name);
+                // An unknown name is dropped; the known one starts tracking its route.
+                await track.InputPathName.WriteAsync(StampFactory.Make("other.json"));
+                await track.InputPathName.WriteAsync(StampFactory.Make("cart.json"));
+                var path = await NextAsync(globalPath);
+                Assert.Equal(route.Length, path.Length);
+                for (var i = 0; i < route.Length; i++)
+                {
+                    Assert.True(route[i].DistanceTo(path[i]) < 1e-3, $"pose {i}: {path[i]}");
+                    Assert.Equal(route[i].Direction, path[i].Direction, 6);
+                }
+                Assert.True(await NextAsync(signals));
+                var message = await NextAsync(messages);
+                Assert.Equal("cart.json", message.PathName);
+                Assert.True(message.IsTracking);
+
+                await track.InputProgress.WriteAsync(StampFactory.Make(0.6));
+                await NextAsync(messages);
+                await track.InputArrivalTrigger.WriteAsync(StampFactory.Make(new Trigger()));
+                Assert.False(await NextAsync(signals));
+                message = await NextAsync(messages);
+                Assert.True(message.IsArrival);
+                Assert.False(message.IsTracking || message.IsError);
+                Assert.Equal(0.6, message.Progress);
             }
             finally
             {
