@@ -2,6 +2,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Norvilin.Robobase.Component.Business.AirPortPrj;
 using Norvilin.Robobase.Component.Business.HandCart;
+using Norvilin.Robobase.Component.Business.WellanixRemoteCtrl;
+using Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad.DataType;
+using Norvilin.Robobase.Component.Communication.Udp.DataType;
+using Norvilin.Robobase.Component.Driver.DataType;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Xunit;
@@ -302,6 +306,92 @@ namespace Norvilin.Robobase.Component.Tests
                 Assert.True(message.IsArrival);
                 Assert.False(message.IsTracking || message.IsError);
                 Assert.Equal(0.6, message.Progress);
+            }
+            finally
+            {
+                stop.Cancel();
+                await run;
+            }
+        }
+
+        [Fact]
+        public async Task RemoteControlSendersReachTheirReceivers()
+        {
+            using var harness = new GraphHarness();
+            var remote = Ns + "Business.WellanixRemoteCtrl.";
+            object Pair(string id, string type, string key, int port) =>
+                new { id, type = remote + type, properties = new Dictionary<string, object> { [key] = port } };
+            var file = harness.PathOf("remote.graph.json");
+            File.WriteAllText(file, JsonConvert.SerializeObject(new
+            {
+                components = new[]
+                {
+                    Pair("infoIn", "RemoteRobotInfoReceiver", "remote.info.listen.port", 47621),
+                    Pair("infoOut", "RemoteRobotInfoSender", "remote.info.send.port", 47621),
+                    Pair("configIn", "RemoteRobotConfigReceiver", "remote.config.listen.port", 47622),
+                    Pair("configOut", "RemoteRobotConfigSender", "remote.config.send.port", 47622),
+                    Pair("largeIn", "RemoteLargeDataReceiver", "remote.large.listen.port", 47623),
+                    Pair("largeOut", "RemoteLargeDataSender", "remote.large.send.port", 47623),
+                    Pair("cmdIn", "RemoteTrackCmdReceiver", "remote.trackcmd.listen.port", 47624),
+                    Pair("cmdOut", "RemoteTrackCmdSender", "remote.trackcmd.send.port", 47624),
+                    Pair("msgIn", "RemoteTrackMsgReceiver", "remote.trackmsg.listen.port", 47625),
+                    Pair("msgOut", "RemoteTrackMsgSender", "remote.trackmsg.send.port", 47625)
+                }
+            }));
+            var graph = Graph.Load(file);
+            T Get<T>(string id) => (T)(object)graph.Components[id];
+            var infoIn = Get<RemoteRobotInfoReceiver>("infoIn");
+            var infoOut = Get<RemoteRobotInfoSender>("infoOut");
+            var configOut = Get<RemoteRobotConfigSender>("configOut");
+            var largeOut = Get<RemoteLargeDataSender>("largeOut");
+            var cmdOut = Get<RemoteTrackCmdSender>("cmdOut");
+            var msgOut = Get<RemoteTrackMsgSender>("msgOut");
+            var rtkDiagnostic = Listen(infoIn.OutputRtkDiagnostic);
+            var pose = Listen(infoIn.OutputCurrentPose);
+            var boundary = Listen(Get<RemoteRobotConfigReceiver>("configIn").OutputMpcBoundaryLeft);
+            var lidar = Listen(Get<RemoteLargeDataReceiver>("largeIn").OutputFrontLidar);
+            var trackName = Listen(Get<RemoteTrackCmdReceiver>("cmdIn").OutputTrackPathName);
+            var trackPath = Listen(Get<RemoteTrackMsgReceiver>("msgIn").OutputTrackPath);
+            var trackMessage = Listen(Get<RemoteTrackMsgReceiver>("msgIn").OutputTrackingMessage);
+            var station = StampFactory.Make(new UdpDeviceStatus
+            {
+                UdpDeviceInfo = new UdpDeviceInfo { IpAddress = System.Net.IPAddress.Loopback }, IsOnline = true
+            });
+            var scan = Enumerable.Range(0, 300).Select(i => new Pose2D(i * 0.01, -i * 0.02, i * 0.001)).ToArray();
+            var route = Enumerable.Range(0, 200).Select(i => new Pose2D(i * 0.1, 0, 0)).ToArray();
+            using var stop = new CancellationTokenSource();
+            var run = graph.RunAsync(stop.Token);
+            try
+            {
+                // Diagnostics sent before the station connects are buffered and replayed on connection.
+                await infoOut.InputRtkDiagnostic.WriteAsync(StampFactory.Make(new Diagnostics(false, DriverErrorCode.SerialConnectError, "no fix")));
+                foreach (var sender in new[] { infoOut.InputConnectDevice, configOut.InputConnectDevice, largeOut.InputConnectDevice,
+                             cmdOut.InputConnectDevice, msgOut.InputConnectDevice })
+                    await sender.WriteAsync(station);
+                Assert.Equal("no fix", (await NextAsync(rtkDiagnostic)).ErrorInfos.Single().Message);
+                await Task.Delay(300);
+
+                await infoOut.InputCurrentPose.WriteAsync(StampFactory.Make(new Pose2D(2, 3, 0.5)));
+                await configOut.InputMpcBoundaryLeft.WriteAsync(StampFactory.Make(1.25));
+                await largeOut.InputFrontLidar.WriteAsync(StampFactory.Make(scan));
+                await cmdOut.InputTrackPathName.WriteAsync(StampFactory.Make("route.json"));
+                await msgOut.InputTrackPath.WriteAsync(StampFactory.Make(new TrackPath("route.json", new PathKeyPoints(route, new[] { 0, 199 }))));
+                var message = new HandcartTrackMessage();
+                message.Reset("route.json");
+                message.Progress = 0.25;
+                await msgOut.InputTrackingMessage.WriteAsync(StampFactory.Make(message));
+
+                Assert.Equal(new Pose2D(2, 3, 0.5), await NextAsync(pose));
+                Assert.Equal(1.25, await NextAsync(boundary));
+                Assert.Equal(scan, await NextAsync(lidar));
+                Assert.Equal("route.json", await NextAsync(trackName));
+                var path = await NextAsync(trackPath);
+                Assert.Equal("route.json", path.Name);
+                Assert.Equal(route, path.PathKey.Path);
+                Assert.Equal(new[] { 0, 199 }, path.PathKey.KeyIndex);
+                var received = await NextAsync(trackMessage);
+                Assert.True(received.IsTracking);
+                Assert.Equal(0.25, received.Progress);
             }
             finally
             {
