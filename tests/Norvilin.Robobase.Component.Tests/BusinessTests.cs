@@ -3,6 +3,9 @@ using Newtonsoft.Json.Linq;
 using Norvilin.Robobase.Component.Business.AirPortPrj;
 using Norvilin.Robobase.Component.Business.HandCart;
 using Norvilin.Robobase.Component.Business.WellanixRemoteCtrl;
+using Norvilin.Robobase.Component.Business.Dorberio;
+using Norvilin.Robobase.Component.Algorithm.LidarDetection.DataType;
+using Norvilin.Robobase.Component.Driver.SerialRelay.DataType;
 using Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad.DataType;
 using Norvilin.Robobase.Component.Communication.Udp.DataType;
 using Norvilin.Robobase.Component.Driver.DataType;
@@ -399,6 +402,66 @@ namespace Norvilin.Robobase.Component.Tests
                 await run;
             }
         }
+
+        [Fact]
+        public async Task DorberioSwitchesRelaysOnSteadyObstaclesAndRunsOnlyWithHealthyLidar()
+        {
+            using var harness = new GraphHarness();
+            var file = harness.PathOf("dorberio.graph.json");
+            File.WriteAllText(file, JsonConvert.SerializeObject(new
+            {
+                components = new[]
+                {
+                    new { id = "control", type = Ns + "Business.Dorberio.DorberioObstacleControl",
+                          properties = new { FoundObstacleThreshold = 3, LostObstacleThreshold = 2 } }
+                }
+            }));
+            var graph = Graph.Load(file);
+            var control = (DorberioObstacleControl)graph.Components["control"];
+            var queries = Listen(control.OutputRelayQuery);
+            var relays = Listen(control.OutputRelayControl);
+            var seen = new[] { new Obstacle(new[] { new Pose2D(1, 0), new Pose2D(1.2, 0.2) }) };
+            async Task FramesAsync(int count, Obstacle[] obstacles)
+            {
+                for (var i = 0; i < count; i++)
+                    await control.InputFrontObstacles.WriteAsync(StampFactory.Make(obstacles));
+            }
+            using var stop = new CancellationTokenSource();
+            var run = graph.RunAsync(stop.Token);
+            try
+            {
+                await control.InputLidarDiagnostics.WriteAsync(StampFactory.Make(new Diagnostics(true)));
+                await control.InputSerialConnect.WriteAsync(StampFactory.Make(true));
+                // The relay board is polled only once the serial link is up.
+                var query = await NextAsync(queries);
+                Assert.Equal((0, 6), (query.StartAddress, query.Number));
+
+                // The third frame in a row with an obstacle switches the front relay on, again each frame until it reports on.
+                await FramesAsync(4, seen);
+                Assert.Equal((FrontRelay, true), Of(await NextAsync(relays)));
+                Assert.Equal((FrontRelay, true), Of(await NextAsync(relays)));
+                await control.InputRelayStatus.WriteAsync(StampFactory.Make(new RelayOutputStatus(true, false, false, false, false, false)));
+                Assert.Equal((Running, true), Of(await NextAsync(relays)));
+                await FramesAsync(2, Array.Empty<Obstacle>());
+                Assert.Equal((FrontRelay, false), Of(await NextAsync(relays)));
+
+                // A failing lidar with the alarm relay on stops the running relay.
+                await control.InputLidarDiagnostics.WriteAsync(StampFactory.Make(new Diagnostics(false, DriverErrorCode.LidarConnectError, "lost")));
+                await control.InputRelayStatus.WriteAsync(StampFactory.Make(new RelayOutputStatus(false, false, true, false, false, false)));
+                Assert.Equal((Running, false), Of(await NextAsync(relays)));
+                Assert.False(relays.TryRead(out _));
+            }
+            finally
+            {
+                stop.Cancel();
+                await run;
+            }
+        }
+
+        private const ushort FrontRelay = DorberioObstacleControl.FrontRelayAddress;
+        private const ushort Running = DorberioObstacleControl.RunningAddress;
+
+        private static (ushort, bool) Of(RelayOutputControl control) => (control.Address, control.IsOn);
 
         /// <summary>Each pose faces the way the step reaching it goes, so the robot drives the path forwards.</summary>
         private static void AssertDrivesForward(Pose2D[] path)
