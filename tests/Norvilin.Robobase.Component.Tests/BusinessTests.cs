@@ -1,14 +1,14 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Norvilin.Robobase.Component.Algorithm.LidarDetection.DataType;
+using Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad.DataType;
 using Norvilin.Robobase.Component.Business.AirPortPrj;
+using Norvilin.Robobase.Component.Business.Dorberio;
 using Norvilin.Robobase.Component.Business.HandCart;
 using Norvilin.Robobase.Component.Business.WellanixRemoteCtrl;
-using Norvilin.Robobase.Component.Business.Dorberio;
-using Norvilin.Robobase.Component.Algorithm.LidarDetection.DataType;
-using Norvilin.Robobase.Component.Driver.SerialRelay.DataType;
-using Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad.DataType;
 using Norvilin.Robobase.Component.Communication.Udp.DataType;
 using Norvilin.Robobase.Component.Driver.DataType;
+using Norvilin.Robobase.Component.Driver.SerialRelay.DataType;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Xunit;
@@ -20,7 +20,7 @@ namespace Norvilin.Robobase.Component.Tests
         private const string Ns = "Norvilin.Robobase.Component.";
         private const string Loader = Ns + "Tools.Channel.ChannelJsonLoader";
         private const string Recorder = Ns + "Tools.Channel.ChannelJsonRecorder";
-        private const string Diagnostics = Ns + "Driver.DataType.Diagnostics";
+        private const string DiagnosticsType = Ns + "Driver.DataType.Diagnostics";
         private const string Airport = Ns + "Business.AirPortPrj.";
 
         private static string Io(GraphHarness harness, string id, string type, string file) =>
@@ -37,8 +37,8 @@ namespace Norvilin.Robobase.Component.Tests
             var graph = $$"""
                 { "components": [
                     { "id": "server", "type": "{{Airport}}Server.PrjAirportInterface", "properties": { "request.port": 47601, "response.port": 47602 } },
-                    {{Io(harness, "rtkDiag", Loader + "<" + Diagnostics + ">", "healthy.jsonl")}},
-                    {{Io(harness, "chassisDiag", Loader + "<" + Diagnostics + ">", "healthy.jsonl")}},
+                    {{Io(harness, "rtkDiag", Loader + "<" + DiagnosticsType + ">", "healthy.jsonl")}},
+                    {{Io(harness, "chassisDiag", Loader + "<" + DiagnosticsType + ">", "healthy.jsonl")}},
                     {{Io(harness, "targetsOut", Recorder + "<System.Numerics.Vector2[]>", "targetsOut.jsonl")}},
                     {{Io(harness, "pauseOut", Recorder + "<bool>", "pauseOut.jsonl")}},
                     {{Io(harness, "forwardOut", Recorder + "<double>", "forwardOut.jsonl")}},
@@ -78,8 +78,8 @@ namespace Norvilin.Robobase.Component.Tests
             var graph = $$"""
                 { "components": [
                     { "id": "server", "type": "{{Airport}}Server.PrjAirportInterface", "properties": { "request.port": 47603, "response.port": 47604 } },
-                    {{Io(harness, "rtkDiag", Loader + "<" + Diagnostics + ">", "healthy.jsonl")}},
-                    {{Io(harness, "chassisDiag", Loader + "<" + Diagnostics + ">", "fault.jsonl")}},
+                    {{Io(harness, "rtkDiag", Loader + "<" + DiagnosticsType + ">", "healthy.jsonl")}},
+                    {{Io(harness, "chassisDiag", Loader + "<" + DiagnosticsType + ">", "fault.jsonl")}},
                     {{Io(harness, "targetsOut", Recorder + "<System.Numerics.Vector2[]>", "targetsOut.jsonl")}},
                     {{Io(harness, "replies", Recorder + "<string>", "replies.jsonl")}},
                     { "id": "receiver", "type": "{{Ns}}Communication.Udp.UdpReceiver", "properties": { "listenPort": 47604, "outputType": "System.String" } },
@@ -123,12 +123,12 @@ namespace Norvilin.Robobase.Component.Tests
                     { "id": "longClient", "type": "{{Airport}}Client.PrjLongDataClient", "properties": { "listen.port": 47613, "listen.timeout": 2000 } },
                     { "id": "toJson", "type": "{{Ns}}Communication.Json.JsonTransformer<{{gpgga}}>" },
                     {{Io(harness, "gpggaOut", Recorder + "<" + gpgga + ">", "gpggaOut.jsonl")}},
-                    {{Io(harness, "rtkOut", Recorder + "<" + Diagnostics + ">", "rtkOut.jsonl")}},
-                    {{Io(harness, "chassisOut", Recorder + "<" + Diagnostics + ">", "chassisOut.jsonl")}},
+                    {{Io(harness, "rtkOut", Recorder + "<" + DiagnosticsType + ">", "rtkOut.jsonl")}},
+                    {{Io(harness, "chassisOut", Recorder + "<" + DiagnosticsType + ">", "chassisOut.jsonl")}},
                     {{Io(harness, "pathOut", Recorder + "<" + path + ">", "pathOut.jsonl")}},
                     {{Io(harness, "gpgga", Loader + "<" + gpgga + ">", "gpgga.jsonl")}},
-                    {{Io(harness, "rtkDiag", Loader + "<" + Diagnostics + ">", "healthy.jsonl")}},
-                    {{Io(harness, "chassisDiag", Loader + "<" + Diagnostics + ">", "fault.jsonl")}},
+                    {{Io(harness, "rtkDiag", Loader + "<" + DiagnosticsType + ">", "healthy.jsonl")}},
+                    {{Io(harness, "chassisDiag", Loader + "<" + DiagnosticsType + ">", "fault.jsonl")}},
                     {{Io(harness, "path", Loader + "<" + path + ">", "path.jsonl")}} ],
                   "connections": [
                     [ "gpgga.Output", "toJson.Input" ], [ "toJson.Output", "infoReporter.InputJsonGpgga" ],
