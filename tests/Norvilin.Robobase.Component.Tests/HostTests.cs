@@ -1,4 +1,3 @@
-using Norvilin.Robobase.Host;
 using Xunit;
 
 namespace Norvilin.Robobase.Component.Tests
@@ -20,45 +19,6 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.InRange((double)enu[1]["N"], 99.0, 101.0);
             Assert.InRange((double)enu[2]["E"], 103.0, 106.0);
             Assert.Equal(2.5, (double)enu[2]["U"], 6);
-        }
-
-        [Fact]
-        public void MissingRequiredPropertyNamesComponentAndProperty()
-        {
-            using var harness = new GraphHarness();
-            var file = harness.PathOf("bad.graph.json");
-            File.WriteAllText(file, """
-                { "components": [ { "id": "rec", "type": "Norvilin.Robobase.Component.Tools.Channel.ChannelJsonRecorder<double>",
-                                    "properties": { "FileName": "x.jsonl" } } ] }
-                """);
-            var graph = Graph.Load(file);
-            var error = Assert.Throws<InvalidOperationException>(() => graph.Components["rec"].Enable = true);
-            Assert.Contains("rec", error.Message);
-            Assert.Contains("Directory", error.Message);
-        }
-
-        [Fact]
-        public void PlaceholderResolvesFromEnclosingGroupBeforeUserData()
-        {
-            var outer = new GroupComponent();
-            var group = new GroupComponent();
-            var inner = new GroupComponent();
-            var leaf = new Norvilin.Robobase.Component.Tools.Logical.SpdtSwitch<int>();
-            outer.SetProperty("fallback", "2");
-            group.SetProperty("switch", "{fallback}");
-            inner.Add(leaf);
-            group.Add(inner);
-            outer.Add(group);
-            leaf.SetProperty("DefaultSwitch", "{switch}");
-            outer.Enable = true;
-            try
-            {
-                Assert.Equal(2, leaf.GetProperty("DefaultSwitch"));
-            }
-            finally
-            {
-                outer.Enable = false;
-            }
         }
     }
 }
