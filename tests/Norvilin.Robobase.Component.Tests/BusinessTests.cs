@@ -12,6 +12,7 @@ using Norvilin.Robobase.Component.Driver.SerialRelay.DataType;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Xunit;
+using static Norvilin.Robobase.Component.Tests.GraphHarness;
 
 namespace Norvilin.Robobase.Component.Tests
 {
@@ -476,19 +477,6 @@ namespace Norvilin.Robobase.Component.Tests
                 Assert.True(Math.Abs(MathExtend.NormalizeRadian(heading - path[i + 1].Direction)) < 0.1,
                     $"pose {i + 1} {path[i + 1]} faces away from the step that reaches it");
             }
-        }
-
-        private static InputPort<Stamp<T>> Listen<T>(OutputPort<Stamp<T>> output)
-        {
-            var input = new InputPort<Stamp<T>>();
-            output.Connect(input);
-            return input;
-        }
-
-        private static async Task<T> NextAsync<T>(InputPort<Stamp<T>> port)
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            return (await port.ReadAsync(timeout.Token)).Data;
         }
     }
 }

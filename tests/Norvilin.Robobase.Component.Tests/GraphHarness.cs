@@ -42,6 +42,21 @@ namespace Norvilin.Robobase.Component.Tests
             return loaded;
         }
 
+        /// <summary>An input port that receives what the output port sends.</summary>
+        public static InputPort<Stamp<T>> Listen<T>(OutputPort<Stamp<T>> output)
+        {
+            var input = new InputPort<Stamp<T>>();
+            output.Connect(input);
+            return input;
+        }
+
+        /// <summary>The next value on the port, failing after 5 s.</summary>
+        public static async Task<T> NextAsync<T>(InputPort<Stamp<T>> port)
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            return (await port.ReadAsync(timeout.Token)).Data;
+        }
+
         public void Dispose()
         {
             try

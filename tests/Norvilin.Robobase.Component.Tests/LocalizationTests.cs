@@ -6,6 +6,7 @@ using Norvilin.Robobase.Component.Driver.Rtk;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Xunit;
+using static Norvilin.Robobase.Component.Tests.GraphHarness;
 
 namespace Norvilin.Robobase.Component.Tests
 {
@@ -127,8 +128,6 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.True(all.Length > 5, $"only {all.Length} estimates");
             return (truth, all.Last());
         }
-
-        private static InputPort<Stamp<T>> Listen<T>(OutputPort<Stamp<T>> output) => MotionTests.Listen(output);
 
         private static T[] Drain<T>(InputPort<Stamp<T>> port) => MotionTests.Drain(port);
     }

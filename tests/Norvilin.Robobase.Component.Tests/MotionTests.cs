@@ -5,6 +5,7 @@ using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Xunit;
+using static Norvilin.Robobase.Component.Tests.GraphHarness;
 
 namespace Norvilin.Robobase.Component.Tests
 {
@@ -264,12 +265,6 @@ namespace Norvilin.Robobase.Component.Tests
             }
         }
 
-        private static async Task<T> NextAsync<T>(InputPort<Stamp<T>> port)
-        {
-            using var timeout = new CancellationTokenSource(5000);
-            return (await port.ReadAsync(timeout.Token)).Data;
-        }
-
         /// <summary>
         /// Drives a predictive controller group named controller with a HandcartLocalPathManager for its
         /// track index, param.jsonl for its chassis parameters and, when it takes one, an empty obstacle
@@ -307,13 +302,6 @@ namespace Norvilin.Robobase.Component.Tests
                     (pose, motion, dt) => OdometerUtils.DifferenceMoveByOdometer(pose, motion, dt), Arrived);
             Assert.True(Arrived(), "no arrival reported");
             return end;
-        }
-
-        internal static InputPort<Stamp<T>> Listen<T>(OutputPort<Stamp<T>> output)
-        {
-            var input = new InputPort<Stamp<T>>();
-            output.Connect(input);
-            return input;
         }
 
         internal static T[] Drain<T>(InputPort<Stamp<T>> port)

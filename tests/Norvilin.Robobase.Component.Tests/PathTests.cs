@@ -8,6 +8,7 @@ using Norvilin.Robobase.Component.Tools.FileOperate.DataType;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Xunit;
+using static Norvilin.Robobase.Component.Tests.GraphHarness;
 
 namespace Norvilin.Robobase.Component.Tests
 {
@@ -270,19 +271,6 @@ namespace Norvilin.Robobase.Component.Tests
             }
             await recorder.InputRecordSignal.WriteAsync(StampFactory.Make(false));
             return await NextAsync(location);
-        }
-
-        private static InputPort<Stamp<T>> Listen<T>(OutputPort<Stamp<T>> output)
-        {
-            var input = new InputPort<Stamp<T>>();
-            output.Connect(input);
-            return input;
-        }
-
-        private static async Task<T> NextAsync<T>(InputPort<Stamp<T>> port)
-        {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            return (await port.ReadAsync(timeout.Token)).Data;
         }
 
         private static void AssertPoses(Pose2D[] expected, Pose2D[] actual)

@@ -33,7 +33,7 @@ namespace Norvilin.Robobase.Geometry
             var x = Normal.Sample(Random.Shared, center.Position.X, posSigma);
             var y = Normal.Sample(Random.Shared, center.Position.Y, posSigma);
             var direction = Normal.Sample(Random.Shared, center.Direction, angleSigma);
-            return new Particle2D(x, y, Pose2D.NormalizeAngle(direction), weight);
+            return new Particle2D(x, y, MathExtend.NormalizeRadian(direction), weight);
         }
 
         public override string ToString() => $"Pose: {Pose}, Weight: {Weight}";

@@ -58,7 +58,7 @@ namespace Norvilin.Robobase.Geometry
         }
 
         /// <summary>Signed heading change from this pose to other, in (-π, π]; positive is counter-clockwise.</summary>
-        public double DirectionAngleTo(Pose2D other) => NormalizeAngle(other.Direction - Direction);
+        public double DirectionAngleTo(Pose2D other) => MathExtend.NormalizeRadian(other.Direction - Direction);
 
         /// <summary>
         /// Interpolates from start (t = 0) to end (t = 1): position linearly, heading along the shorter
@@ -67,8 +67,8 @@ namespace Norvilin.Robobase.Geometry
         public static Pose2D Slerp(Pose2D start, Pose2D end, double t)
         {
             var position = Vector2.Lerp(start.Position, end.Position, (float)t);
-            var direction = start.Direction + NormalizeAngle(end.Direction - start.Direction) * t;
-            return new Pose2D(position, NormalizeAngle(direction));
+            var direction = start.Direction + MathExtend.NormalizeRadian(end.Direction - start.Direction) * t;
+            return new Pose2D(position, MathExtend.NormalizeRadian(direction));
         }
 
         /// <summary>A pose uniformly distributed over the disc of the given radius around center, with a uniform heading in [-π, π).</summary>
@@ -78,12 +78,6 @@ namespace Norvilin.Robobase.Geometry
             var angle = 2 * Math.PI * Random.Shared.NextDouble();
             var direction = -Math.PI + 2 * Math.PI * Random.Shared.NextDouble();
             return new Pose2D(center.X + r * Math.Cos(angle), center.Y + r * Math.Sin(angle), direction);
-        }
-
-        internal static double NormalizeAngle(double angle)
-        {
-            angle = Math.IEEERemainder(angle, 2 * Math.PI);
-            return angle <= -Math.PI ? angle + 2 * Math.PI : angle;
         }
 
         public override bool Equals(object obj)
