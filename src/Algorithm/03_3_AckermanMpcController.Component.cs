@@ -3,6 +3,7 @@
   using Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc;
   using Norvilin.Robobase.Component.Coordinate;
   using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
+  using Norvilin.Robobase.Component.Tools.Logical;
   using Norvilin.Robobase.Component.Tools.TimeComponent;
   using Norvilin.Robobase.Geometry;
 
@@ -36,11 +37,13 @@
               // The current pose passes through the limiter, which paces it out every 45 ms before
               // the controller and the frame transform see it.
               var spdLimiter = new SpeedLimiter<Pose2D>();
+              var parameters = new Passthrough<RobotAckermanParameters>();
 
               Add(mpcCtrl);
               Add(trajectoryPredictor);
               Add(local2GlobalCoordTrans);
               Add(spdLimiter);
+              Add(parameters);
 
               spdLimiter.SetProperty("OutputIntervalMs", 45);
               // A 3000 ms horizon sampled every 200 ms gives 15 predicted poses.
@@ -65,13 +68,15 @@
               // relative to the pose the command came from.
               spdLimiter.Output.Connect(local2GlobalCoordTrans.InputBasePose); // 预测轨迹转换坐标系
 
+              parameters.Output.Connect(mpcCtrl.InputAckermanParameters);
+              parameters.Output.Connect(trajectoryPredictor.InputRobotParameters);
               mpcCtrl.OutputRobotMotion.Connect(trajectoryPredictor.InputRobotMotion);
               trajectoryPredictor.OutputPredictTraj.Connect(local2GlobalCoordTrans.InputTransPoses);
 
               InputTrackSignal = mpcCtrl.InputTrackSignal;
               InputLocalPath = mpcCtrl.InputTargetPath;
               InputTrackIndex = mpcCtrl.InputTrackIndex;
-              InputRobotParameters = mpcCtrl.InputAckermanParameters;
+              InputRobotParameters = parameters.Input;
               InputTargetSpeedRatio = mpcCtrl.InputTargetSpeedRatio;
               // The external pose input is the limiter's input, not the controller's, so every
               // pose is paced first.

@@ -76,6 +76,7 @@ namespace Norvilin.Robobase.Component.Algorithm
             // The passthrough exists because the current pose has to reach two inputs, the tracker
             // and the transformer, through one public port.
             Passthrough<Pose2D> passthrough = new Passthrough<Pose2D>();
+            Passthrough<RobotAckermanParameters> parameters = new Passthrough<RobotAckermanParameters>();
 
             Add(setter);
             Add(pathTracker);
@@ -83,6 +84,7 @@ namespace Norvilin.Robobase.Component.Algorithm
             Add(predictor);
             Add(transformer);
             Add(passthrough);
+            Add(parameters);
             
             // 3000 ms at 200 ms intervals gives 3000 / 200 = 15 predicted poses.
             predictor.SetProperty("PredictTimeMs", 3000);
@@ -118,6 +120,8 @@ namespace Norvilin.Robobase.Component.Algorithm
             
             passthrough.Output.Connect( pathTracker.InputCurPose);
             passthrough.Output.Connect(transformer.InputBasePose);
+            parameters.Output.Connect(setter.InputAckermanParameters);
+            parameters.Output.Connect(predictor.InputRobotParameters);
             setter.OutputNMpcParameter.Connect(pathTracker.InputNMpcParameter);
             pathTracker.OutputQueryNMpcParamTrigger.Connect(setter.InputQueryParamTrigger);
             pathTracker.OutputRobotMotion.Connect(predictor.InputRobotMotion);
@@ -131,7 +135,7 @@ namespace Norvilin.Robobase.Component.Algorithm
             InputTargetSpeedRatio = setter.InputTargetSpeedRatio;
             InputLeftBoundary = setter.InputLeftBoundary;
             InputRightBoundary = setter.InputRightBoundary;
-            InputRobotParameters = setter.InputAckermanParameters;
+            InputRobotParameters = parameters.Input;
             InputTrackSignal = pathTracker.InputTrackSignal;
             InputTargetPath = pathTracker.InputTargetPath;
             InputTrackIndex = pathTracker.InputTrackIndex;

@@ -122,6 +122,7 @@ namespace Norvilin.Robobase.Component.Driver
             parametersPoller.OutputMcuMsg.Connect(bufferMsg.InputN[2]);
             parametersPoller.OutputRobotParam.Connect(motionController.InputRobotParam);
             parametersPoller.OutputRobotParam.Connect(ackermanMotionControl.InputRobotParam);
+            parametersPoller.OutputRobotParam.Connect(predictor.InputRobotParameters);
             // The same current motion is also exposed directly on OutputCurMotion. Only the JSON
             // copy is rate limited.
             parametersPoller.OutputCurMotion.Connect(jsonLimit.Input);

@@ -2,8 +2,11 @@ using System.Diagnostics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Norvilin.Robobase.Component.Driver.ChassisComponent;
+using Norvilin.Robobase.Component.Driver;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
+using Norvilin.Robobase.Component.Driver.Joystick;
 using Norvilin.Robobase.Component.Simulator.Chassis;
+using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Xunit;
 
@@ -47,14 +50,19 @@ namespace Norvilin.Robobase.Component.Tests
         }
 
         [Fact]
-        public async Task AckermanChassisFollowsTargetMotionAndStopsOnEmergency()
+        public async Task AckermanChassisFollowsTargetMotionAndJoystickAndStopsOnEmergency()
         {
             using var harness = new GraphHarness();
             var stopped = false;
+            InputPort<Stamp<Pose2D[]>> trajectories = null;
             await RunExampleAsync(harness, "chassis-ackerman.graph.json", graph =>
             {
+                trajectories ??= GraphHarness.Listen(((ChassisAckermanDriver)graph.Components["driver"]).OutputPredictTrajectory);
                 var motion = harness.ReadLines("ackerman-motion.jsonl");
-                if (!stopped && motion.Any(m => Moves(m, 1.0, 0.2)))
+                // After the target motion, the joystick takes over while its frames keep coming.
+                if (motion.Any(m => Moves(m, 1.0, 0.2)) && !motion.Any(m => Moves(m, 0.6, 0.25)))
+                    Write(graph, "InputJoystickControl", new JoystickChassisControl(0.6, 0.5, 0.5));
+                else if (!stopped && motion.Any(m => Moves(m, 0.6, 0.25)))
                 {
                     Write(graph, "InputEmergencyStop", true);
                     stopped = true;
@@ -64,10 +72,14 @@ namespace Norvilin.Robobase.Component.Tests
             });
 
             var lines = harness.ReadLines("ackerman-motion.jsonl");
-            // The target 1.0 m/s is sent as half of MaxSpeed 2 and comes back as 1.0 m/s, then stops.
+            // The target 1.0 m/s is sent as half of MaxSpeed 2 and comes back as 1.0 m/s; joystick
+            // 0.6 forward at speed level 0.5 is 0.6 m/s, steering 0.5 of MaxSteer 0.5; then it stops.
             var moving = Array.FindIndex(lines, m => Moves(m, 1.0, 0.2));
             Assert.True(moving >= 0);
+            Assert.True(Array.FindIndex(lines, m => Moves(m, 0.6, 0.25)) > moving);
             Assert.True(Moves(lines.Last(), 0, 0));
+            // The joystick motion is predicted 3 s ahead, 15 poses of 0.2 s.
+            Assert.Equal(15, MotionTests.Drain(trajectories).LastOrDefault()?.Length);
             Assert.Equal(2.0, (double)harness.ReadLines("ackerman-parameters.jsonl")[0]["MaxSpeed"]);
             var battery = JObject.Parse((string)harness.ReadLines("ackerman-battery.jsonl")[0]);
             Assert.Equal(25.9, (double)battery["BatteryVoltage"], 3);

@@ -251,6 +251,9 @@ namespace Norvilin.Robobase.Component.Tests
                 var pidMotion = await NextAsync(pidMotions);
                 Assert.Equal(0.5f, pidMotion.V);
                 Assert.Equal(5 * Math.Sin(0.2) + 0.5 * Math.Cos(0.2), pidMotion.Theta, 4);
+                // The same pose again gives the same steering: the output does not add up.
+                await pid.InputCurPos.WriteAsync(StampFactory.Make(pose));
+                Assert.Equal(pidMotion.Theta, (await NextAsync(pidMotions)).Theta, 4);
                 var fixMotion = await NextAsync(fixMotions);
                 Assert.Equal((0.3f, 0.1f), (fixMotion.V, fixMotion.Theta));
                 // One second at 1 m/s on a 5 m left arc turns the heading from -0.2 to 0, ending
@@ -292,6 +295,7 @@ namespace Norvilin.Robobase.Component.Tests
             var arrivals = Listen(Port<OutputPort<Stamp<Trigger>>>("OutputArriveTrigger"));
             var arrived = false;
             bool Arrived() => arrived |= arrivals.TryRead(out _);
+            var predicted = ackerman ? Listen(Port<OutputPort<Stamp<Pose2D[]>>>("OutputLocalPredictPath")) : null;
             var poses = new[] { manager.InputCurPose, Port<InputPort<Stamp<Pose2D>>>("InputCurPose") };
             var paths = new[] { manager.InputLocalPath, Port<InputPort<Stamp<Pose2D[]>>>(pathPort) };
             var signals = new[] { manager.InputTrackSignal, Port<InputPort<Stamp<bool>>>("InputTrackSignal") };
@@ -301,6 +305,8 @@ namespace Norvilin.Robobase.Component.Tests
                 : await DriveAsync(graph, poses, paths, signals, Listen(Port<OutputPort<Stamp<RobotDifferenceMotion>>>("OutputRobotMotion")),
                     (pose, motion, dt) => OdometerUtils.DifferenceMoveByOdometer(pose, motion, dt), Arrived);
             Assert.True(Arrived(), "no arrival reported");
+            // The Ackerman groups also predict 3 s of the command, 15 poses of 0.2 s.
+            if (ackerman) Assert.Equal(15, Drain(predicted).LastOrDefault()?.Length);
             return end;
         }
 

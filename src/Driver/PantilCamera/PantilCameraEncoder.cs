@@ -45,28 +45,20 @@ namespace Norvilin.Robobase.Component.Driver.PantilCamera
                 //set query
                 var query = await InputQueryCommand.ReadAsync(cancellationToken);
                 commandBytes = QueryCommand(query.Data);
-            }
-            
-            if (completedTask == recBackCenterTask) {
+            } else if (completedTask == recBackCenterTask) {
                 //set back center
                 await InputBackCenter.ReadAsync(cancellationToken);
                 commandBytes = SetBackCenterCommand();
-            }
-
-            if (completedTask == recSetModeTask) {
+            } else if (completedTask == recSetModeTask) {
                 //set mode
                 var mode = await InputSetMode.ReadAsync(cancellationToken);
                 commandBytes = SetModeCommand(mode.Data);
-            }
-                        
-            if (completedTask == recSetAngleTask) {
+            } else if (completedTask == recSetAngleTask) {
                 //set angle
                 var target = await InputSetAngle.ReadAsync(cancellationToken);
                 // Target angles are always sent with the slow-speed flag.
                 commandBytes = SetAngleCommand(target.Data.Heading, target.Data.Roll, target.Data.Pitch, false);
-            }
-
-            if (completedTask == recJoystickControlTask) {
+            } else if (completedTask == recJoystickControlTask) {
                 //set motion
                 var motion = await InputJoystickControl.ReadAsync(cancellationToken);
                 commandBytes = SetSpeedCommand(motion.Data.Heading, motion.Data.Pitch);

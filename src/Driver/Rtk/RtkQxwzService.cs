@@ -241,6 +241,7 @@ namespace Norvilin.Robobase.Component.Driver.Rtk
                 return false;
             }
 
+            await OutputConnectSignal.WriteAsync(StampFactory.Make(false), token);
             return false;
         }
 

@@ -26,6 +26,8 @@ namespace Norvilin.Robobase
         private readonly Dictionary<string, object> _resolved = new Dictionary<string, object>();
         private IComponentLogger _logger;
         private bool _enabled;
+        // Set while OnEnable runs; cleared when the component turns itself off there.
+        private bool _enabling;
         private Task _loop;
         private TaskCompletionSource<bool> _resume;
         private CancellationTokenSource _round;
@@ -74,6 +76,7 @@ namespace Norvilin.Robobase
             get => _enabled;
             set
             {
+                if (_enabling && !value) _enabling = false;
                 if (value == _enabled) return;
                 if (value) EnableCore();
                 else DisableCore();
@@ -148,16 +151,24 @@ namespace Norvilin.Robobase
             ResolveProperties();
             CollectPorts();
             _globalTokenSource = new CancellationTokenSource();
+            _enabling = true;
             try
             {
                 OnEnable();
             }
             catch (Exception e)
             {
+                _enabling = false;
                 Logger.Error($"{Id}: enable failed: {e.Message}");
                 _globalTokenSource?.Cancel();
                 throw;
             }
+            if (!_enabling)
+            {
+                _globalTokenSource.Cancel();
+                return;
+            }
+            _enabling = false;
             _enabled = true;
             var token = _globalTokenSource.Token;
             _loop = Task.Run(() => RunAsync(token));
@@ -349,6 +360,7 @@ namespace Norvilin.Robobase
         {
             if (!IsInMode) return;
             base.EnableCore();
+            if (!Enable) return;
             var started = new List<BaseComponent>();
             try
             {

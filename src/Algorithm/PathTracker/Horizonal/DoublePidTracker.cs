@@ -133,7 +133,7 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Horizonal
                 {
                     distance = -distance;
                 }
-                var lateralOutput = _pidLateral.Calculate((float)distance);
+                var lateralOutput = _pidLateral.AbsCalculate((float)distance);
                 // The steering is clamped to ±30, the same limit given to the controllers.
                 var outputDelta = MathExtend.Clamp(headingOutput + lateralOutput, -30, 30);
                 var rm = new RobotAckermanMotion(0.5f, (float)outputDelta);

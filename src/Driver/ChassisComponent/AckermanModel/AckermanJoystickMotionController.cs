@@ -58,12 +58,12 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent.AckermanModel
                     StampFactory.Make(
                         new McuMsg<RobotAckermanMotion>(
                             McuMsgType.AckermanMotionCtrl,
-                            motion
+                            new RobotAckermanMotion(motion.V, motion.Theta, _parameters.MaxSpeed, _parameters.MaxSteer)
                         ) as IAcMessage
                     ), cancellationToken
                 );
-                // The same motion is sent first to the MCU output and then to the joystick motion
-                // output.
+                // The MCU message carries the speed as a fraction of MaxSpeed; the joystick motion
+                // output keeps it in m/s.
                 await OutputJoystickMotion.WriteAsync(StampFactory.Make(motion), cancellationToken);
             }
         }
