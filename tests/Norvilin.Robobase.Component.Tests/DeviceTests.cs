@@ -31,11 +31,13 @@ namespace Norvilin.Robobase.Component.Tests
         private static object DiagRecorder(GraphHarness harness) => Recorder(harness, "diag", Ns + "Driver.DataType.Diagnostics");
 
         /// <summary>Loads and enables the graph, lets the test drive it, waits for done, then disables it.</summary>
-        private static async Task RunAsync(GraphHarness harness, object graph, Func<Graph, CancellationToken, Task> drive, Func<bool> done)
+        private static async Task RunAsync(GraphHarness harness, object graph, Func<Graph, CancellationToken, Task> drive, Func<bool> done,
+            Action<Graph> before = null)
         {
             var file = harness.PathOf("device.graph.json");
             File.WriteAllText(file, JsonConvert.SerializeObject(graph));
             var loaded = Graph.Load(file);
+            before?.Invoke(loaded);
             using var stop = new CancellationTokenSource();
             var run = loaded.RunAsync(stop.Token);
             var driving = Task.Run(() => drive(loaded, stop.Token));
@@ -204,6 +206,8 @@ namespace Norvilin.Robobase.Component.Tests
                 }
             };
             var commands = new List<byte[]>();
+            byte[] backCenter = [0x05, 0x02], pitchUp = [0x05, 0x05, 0, 0, 0, 0, 0x00, 0xC8, 0x01];
+            bool Sent(byte[] command) { lock (commands) return commands.Any(c => c.SequenceEqual(command)); }
             await RunAsync(harness, graph, async (_, token) =>
             {
                 // The camera: commands come framed by the encoder's rule, replies go out framed by the decoder's.
@@ -227,7 +231,13 @@ namespace Norvilin.Robobase.Component.Tests
                         if (answer != null) pty.Write(reply.Build(answer));
                     }
                 }
-            }, () => harness.ReadLines("angle.jsonl").Length > 0);
+            }, () => harness.ReadLines("angle.jsonl").Length > 0 && Sent(backCenter) && Sent(pitchUp), loaded =>
+            {
+                // Back to centre and a new target, waiting together when the camera starts, both go out.
+                var cam = (PantilCameraDriver)loaded.Components["cam"];
+                cam.InputBackToCenter.WriteAsync(StampFactory.Make(new Trigger()));
+                cam.InputPantilAngle.WriteAsync(StampFactory.Make(new PantilCameraTarget(0, 0, 20)));
+            });
 
             var info = harness.ReadLines("info.jsonl").Single();
             Assert.Equal("CAM-2.1.0-A\0", (string)info["CameraVersion"]);
@@ -238,8 +248,7 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.Equal(-10.0, (double)angle["Pitch"], 6);
             Assert.Equal(1.5, (double)angle["BaseHeading"], 6);
             // Target 30 / 0 / -10 degrees goes out in tenths: heading, roll, pitch, then the slow-speed flag.
-            lock (commands)
-                Assert.Contains(commands, c => c.SequenceEqual(new byte[] { 0x05, 0x05, 0x01, 0x2C, 0, 0, 0xFF, 0x9C, 0x01 }));
+            Assert.True(Sent([0x05, 0x05, 0x01, 0x2C, 0, 0, 0xFF, 0x9C, 0x01]) && Sent(backCenter) && Sent(pitchUp));
         }
 
         [Fact]

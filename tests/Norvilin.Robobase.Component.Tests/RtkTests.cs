@@ -105,6 +105,35 @@ namespace Norvilin.Robobase.Component.Tests
         }
 
         [Fact]
+        public async Task RtkDriverReportsARefusedCorrectionAccount()
+        {
+            using var caster = new NtripCaster.NtripCaster(41151, "AUTO", "rover", "secret", new byte[] { 0xD3 }, 100);
+            caster.Start();
+            using var receiver = new PtyPeer(_harness.PathOf("ttyRtk"));
+            var graph = new
+            {
+                mode = "hardware",
+                userdata = UserData(new Dictionary<string, object>
+                {
+                    ["rtk.device.port"] = _harness.PathOf("ttyRtk"), ["qxwz.port"] = 41151,
+                    ["qxwz.account"] = "rover", ["qxwz.password"] = "wrong"
+                }),
+                components = new[] { Component("rtk", "Driver.RtkDriver"), Recorder("diag", R + "Driver.DataType.Diagnostics", "diag.jsonl") },
+                connections = new[] { new[] { "rtk.OutputRtkDiagnostics", "diag.Input" } }
+            };
+            var serviceError = (int)Driver.DataType.DriverErrorCode.RtkServerConnectError;
+            bool Reported() => _harness.ReadLines("diag.jsonl").Any(d => d["ErrorInfos"].Any(e => (int)e["Code"] == serviceError));
+            using var feed = new CancellationTokenSource();
+            var feeding = receiver.FeedAsync(Encoding.ASCII.GetBytes(Gga(3954.495196, 11619.401882, 4)), 200, feed.Token);
+            await _harness.RunAsync(graph, Reported, 10000);
+            feed.Cancel();
+            await feeding;
+
+            Assert.True(Reported());
+            Assert.False(receiver.Saw(new byte[] { 0xD3 }));
+        }
+
+        [Fact]
         public async Task BeaconPositionAndMockHeadingBecomeLocalPose()
         {
             using var beacon = new PtyPeer(_harness.PathOf("ttyBeacon"));
