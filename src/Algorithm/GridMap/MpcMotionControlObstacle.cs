@@ -100,7 +100,7 @@ namespace Norvilin.Robobase.Component.Algorithm.GridMap
                     x[MpcAckermanModel.N * (_param.T + 1) +
                       i * MpcAckermanModel.M + 1]))
                 .ToArray();
-            return true;
+            return report.terminationtype > 0;
         }
 
 
@@ -241,7 +241,7 @@ namespace Norvilin.Robobase.Component.Algorithm.GridMap
                 var (a0, b0, c0) = passAreas[i].RightBoundary.ConvertToLineEquation(true);
                 result[laserConstraintRow0 + 1, i * MpcAckermanModel.N] = a0;
                 result[laserConstraintRow0 + 1, i * MpcAckermanModel.N + 1] = b0;
-                result[laserConstraintRow0 + 1, MpcAckermanModel.N * (_param.T + 1) + (_param.T) * MpcAckermanModel.M + (i - 1) * 2 + 1] = -1;
+                result[laserConstraintRow0 + 1, MpcAckermanModel.N * (_param.T + 1) + (_param.T) * MpcAckermanModel.M + (i - 1) * 2 + 1] = 1;
                 result[laserConstraintRow0 + 1, varCount] = c0;
                 complement[laserConstraintRow0 + 1] = 1;
 
