@@ -139,8 +139,8 @@ public class GridPassAreaDetector
             }
         }
 
-        // 到达边界时未检查最小通行宽度
-        if (!isStart)
+        // 到达边界时检查最小通行宽度
+        if (!isStart && start > minGridPass - 1)
         {
             var lbp = _obstacleMap.GridToWorld(lsp);
             var rbp = _obstacleMap.GridToWorld(linePoints[^1]);
