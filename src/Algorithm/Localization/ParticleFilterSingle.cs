@@ -161,11 +161,12 @@ namespace Norvilin.Robobase.Component.Algorithm.Localization
 
             // The start cloud sits at the origin with random headings. It is only a placeholder
             // until the first fix scores it, and is usually wiped out then.
-            _particles = InitialParticles(center: Pose2D.Zero, _particleCount, _odomPosSigma, 0.5);
+            _particles = InitialParticles(center: Pose2D.Zero, _particleCount, _odomPosSigma, 0);
+            _isGetRtkPose = false;
         }
 
         /// <summary>
-        /// Set by either fix path. It is never cleared, including when the component is re-enabled.
+        /// Set by either fix path. It is cleared when the component is enabled.
         /// </summary>
         private bool _isGetRtkPose = false;
         private RobotAckermanParameters _ackermanParameters;
