@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Norvilin.Robobase.Geometry;
 
 namespace Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad.DataType {
@@ -39,15 +40,14 @@ namespace Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad.DataType {
         }
         
         public override bool Equals(object obj) {
-            // Equality compares only the two array lengths and the flag, never the poses or index
-            // values.
-            return obj is PathKeyPoints other && Path.Length == other.Path.Length &&
-                   KeyIndex.Length == other.KeyIndex.Length && isClosePath == other.isClosePath;
+            // Equality compares the poses, the index values and the flag.
+            return obj is PathKeyPoints other && Path.SequenceEqual(other.Path) &&
+                   KeyIndex.SequenceEqual(other.KeyIndex) && isClosePath == other.isClosePath;
         }
 
         public override int GetHashCode() {
-            // Uses the arrays' reference hashes.
-            return Path.GetHashCode() ^ KeyIndex.GetHashCode() ^ isClosePath.GetHashCode();
+            // Uses the arrays' lengths and the flag.
+            return Path.Length.GetHashCode() ^ (KeyIndex.Length.GetHashCode() * 397) ^ isClosePath.GetHashCode();
         }
     }
 }

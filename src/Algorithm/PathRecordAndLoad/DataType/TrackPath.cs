@@ -25,8 +25,7 @@ namespace Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad.DataType {
         }
         
         public override bool Equals(object obj) {
-            // Inherits PathKeyPoints equality, so it compares lengths and the flag rather than
-            // content.
+            // Uses PathKeyPoints equality, so it compares the poses, the key indices and the flag.
             return obj is TrackPath other && Name == other.Name && PathKey.Equals(other.PathKey);
         }
 
