@@ -188,8 +188,8 @@ namespace Norvilin.Robobase.Component.Tests
             {
                 var arc = Enumerable.Range(0, 6).Select(i => new Pose2D(5 * Math.Cos(i * 0.2), 5 * Math.Sin(i * 0.2), 0)).ToArray();
                 await smoother.InputPath.WriteAsync(StampFactory.Make(arc));
-                // Two windows of five points, every point near the fitted circle.
-                AssertPoses(arc.Take(5).Concat(arc.Skip(1)).ToArray(), await NextAsync(output));
+                // Two windows of five points, each middle point near the fitted circle.
+                AssertPoses(new[] { arc[2], arc[3] }, await NextAsync(output));
 
                 var line = Enumerable.Range(0, 6).Select(i => new Pose2D(i, 0, 0)).ToArray();
                 await smoother.InputPath.WriteAsync(StampFactory.Make(line));

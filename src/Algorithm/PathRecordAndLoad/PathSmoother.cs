@@ -41,8 +41,8 @@ namespace Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad {
             var inputPath = (await InputPath.ReadAsync(cancellationToken)).Data;
 
             List<Pose2D> outputPath = new List<Pose2D>();
-            // Windows overlap and step by one point, so a point can be added once for every window
-            // that contains it. For example, 10 points with a window of 5 give 6 windows, i =
+            // Windows overlap and step by one point, so only each window's middle point is judged
+            // and added, once at most. For example, 10 points with a window of 5 give 6 windows, i =
             // 0..5.
             for (int i = 0; i <= inputPath.Length - _windowSize; i++) {
                 Pose2D[] range = inputPath.Skip(i).Take(_windowSize).ToArray();
@@ -62,7 +62,8 @@ namespace Norvilin.Robobase.Component.Algorithm.PathRecordAndLoad {
                     // stdDev is computed but is not used by the keep or discard test below.
                     double stdDev = Math.Sqrt(residuals.Average(d => Math.Pow(d - meanRadius, 2)));
                     
-                    for (int j = 0; j < range.Length; j++) {
+                    int j = _windowSize / 2;
+                    {
                         // Points are kept when their distance is within 0.1 of the mean distance
                         // in this window. The fitted radius itself is not compared.
                         if (Math.Abs(residuals[j] - meanRadius) <= 0.1) {
