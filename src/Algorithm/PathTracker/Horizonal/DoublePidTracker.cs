@@ -162,6 +162,7 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Horizonal
             }
             else if (task == readResetSignal)
             {
+                await InputResetSignal.ReadAsync(token);
                 // Only the lateral controller's state is cleared.
                 _pidLateral.Reset();
             }
