@@ -95,7 +95,8 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Horizonal
         {
             var radius = 0.65f;
             var L = currentPosition.DistanceTo(lookAheadPoint);
-            var alpha = lookAheadPoint.Direction - currentPosition.Direction;
+            var rawAlpha = lookAheadPoint.Direction - currentPosition.Direction;
+            var alpha = Math.Atan2(Math.Sin(rawAlpha), Math.Cos(rawAlpha));
 
             // Turning radius from chord length and heading change; when alpha is zero, Sin is zero
             // and R becomes infinite, so Atan gives a zero steer angle.
