@@ -232,9 +232,11 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc {
                     if (distanceToEnd < 0.01 && averageSpeed < 0.001) { //当小于临界距离和速度的时候
                         await OutputArriveTrigger.WriteAsync(StampFactory.Make(new Trigger()), token); //发送到达终点消息
                         await OutputRobotMotion.WriteAsync(StampFactory.Make(new RobotAckermanMotion(0.0, 0.0)), token); //发送前进速度为0的消息
-                        // Only the tracking flag is cleared here. The path and index stay in
-                        // place, but later pose messages are ignored until tracking is re-enabled.
+                        // The tracking flag and the index are cleared here. The path stays in
+                        // place, but later pose messages are ignored until tracking is re-enabled
+                        // and a fresh index arrives.
                         _isTracking = false;
+                        _trackIndex = -1.0;
                         return;
                     }
                     var decentRatio = _mpcParameter.GetDecentRatio(distanceToEnd); //计算当前的减速比例
