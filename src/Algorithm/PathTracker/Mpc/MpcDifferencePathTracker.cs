@@ -235,9 +235,12 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc
                         TestKit.Logger.Trace("主动发出到达终点消息");
                         await OutputArriveTrigger.WriteAsync(StampFactory.Make(new Trigger()), token); //发送到达终点消息
                         await OutputRobotMotion.WriteAsync(StampFactory.Make(new RobotDifferenceMotion(0.0, 0.0)), token); //发送前进速度为0的消息
-                        // Only the flag is cleared. Re-enabling tracking without sending a new
-                        // path reuses the old path and index.
+                        // The flag, the index, the distances and the guesses are reset.
+                        // Re-enabling tracking without sending a new path reuses the old path.
                         _isTracking = false;
+                        _trackIndex = -1.0;
+                        _targetDistance = MpcUtils.GetTargetDistanceArray(_mpcParameter.T, _mpcParameter.MaxTargetSpeed, _ackermanModel.DeltaTime);
+                        _guessMotions = MpcUtils.GetGuessAckermanMotionArray(_mpcParameter.T, _mpcParameter.MaxTargetSpeed);
                         return;
                     }
                     var decentRatio = _mpcParameter.GetDecentRatio(distanceToEnd); //计算当前的减速比例
