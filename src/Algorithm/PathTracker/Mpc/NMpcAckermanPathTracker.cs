@@ -105,13 +105,12 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc
                 TestKit.Logger.Trace($"收到追踪指令:{_isTracking}，时间:{(DateTime.Now - _startTime).TotalMilliseconds}");
 
                 // Stopping clears the path, index and warm start so the next run starts fresh;
-                // this dereferences _nMpcParameter, so a stop signal before any parameter arrives
-                // will throw.
+                // the guess motions are rebuilt only once a parameter set has arrived.
                 if (!_isTracking)
                 {
                     _frenetBase = null;
                     _trackIndex = -1.0;
-                    _guessMotions = MpcUtils.GetGuessAckermanMotionArray(_nMpcParameter.T, _nMpcParameter.MaxTargetSpeed);
+                    _guessMotions = _nMpcParameter == null ? _guessMotions : MpcUtils.GetGuessAckermanMotionArray(_nMpcParameter.T, _nMpcParameter.MaxTargetSpeed);
                     _xInitial = null;
                     // Drops any queued index from the previous path so it cannot restart tracking
                     // on a new one.
@@ -213,7 +212,7 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc
                 await OutputReferencePoses.WriteAsync(StampFactory.Make(refPoseArray), token);
 
                 // 根据输入计算预测输入动作
-                _xInitial = MpcUtils.GetNMpcInitialState(curPose, _xInitial == null ? refPoseArray : _lastEstimatePoses, _guessMotions);
+                _xInitial = MpcUtils.GetNMpcInitialState(curPose, _xInitial == null || _lastEstimatePoses == null ? refPoseArray : _lastEstimatePoses, _guessMotions);
 
                 var pose2Ds = refPoseArray;
                 var referPath = MpcUtils.ConvertReferPathToArray(pose2Ds);
