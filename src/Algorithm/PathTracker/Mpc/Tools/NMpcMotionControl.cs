@@ -459,15 +459,15 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc.Tools
 				double leftBound = _param.LeftBoundary - (a * posX + b * posY + c); // 左边界约束
 				// With s = a*x + b*y + c, the product is LeftBoundary*RightBoundary +
 				// (LeftBoundary-RightBoundary)*s - s². The gradient assigned below is the
-				// derivative of only the -s² term.
+				// derivative of the whole product.
 				double rightBound = _param.RightBoundary + (a * posX + b * posY + c); // 右边界约束
 
 				// 将边界约束加入约束函数
 				fi[boundaryIndex] = leftBound * rightBound; // 左右边界约束的误差乘积
 
 				// 更新雅可比矩阵（梯度计算）
-				jac[boundaryIndex, posIndex] = -2 * (a * posX + b * posY + c) * a; // 对状态量 x 的梯度
-				jac[boundaryIndex, posIndex + 1] = -2 * (a * posX + b * posY + c) * b; // 对状态量 y 的梯度
+				jac[boundaryIndex, posIndex] = (_param.LeftBoundary - _param.RightBoundary - 2 * (a * posX + b * posY + c)) * a; // 对状态量 x 的梯度
+				jac[boundaryIndex, posIndex + 1] = (_param.LeftBoundary - _param.RightBoundary - 2 * (a * posX + b * posY + c)) * b; // 对状态量 y 的梯度
 
 				// 更新边界约束索引
 				boundaryIndex++;
