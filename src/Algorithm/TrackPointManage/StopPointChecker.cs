@@ -84,6 +84,8 @@ namespace Norvilin.Robobase.Component.Algorithm.TrackPointManage
                 _targetPath = stampedPath.Data;
                 // A new path stops tracking until a true tracking signal arrives.
                 _isTracking = false;
+                _isArrived = false;
+                _distanceQueue.Clear();
                 _trackIndex = -1; //清空循迹索引
             }
             else if (completedTask == readTrackSignal)
