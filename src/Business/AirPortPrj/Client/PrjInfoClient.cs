@@ -109,12 +109,21 @@
               var tasks = new Dictionary<Task, Func<Task>>
               {
                   {
-                      reportReceiver.ReceiveAsync().ContinueWith(t => { HandleReportAsync(t.Result, token); }),
+                      reportReceiver.ReceiveAsync().ContinueWith(t => HandleReportAsync(t.Result, token)).Unwrap(),
                       async () => { }
                   }
               };
 
               var task = await Task.WhenAny(tasks.Keys);
+              try
+              {
+                  await task;
+              }
+              catch (Exception e) when (!token.IsCancellationRequested)
+              {
+                  // A bad datagram or a failed write is logged, and the next datagram is still read.
+                  Logger.Error(e);
+              }
 
               if (tasks.TryGetValue(task, out var func)) await func();
           }
