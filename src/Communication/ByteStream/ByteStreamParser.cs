@@ -170,6 +170,13 @@ namespace Norvilin.Robobase.Component.Communication.ByteStream
                     continue;
                 }
 
+                // 帧长度超过缓存容量，分帧头错误 移位继续分帧
+                if (length > _buffer.Length)
+                {
+                    start++;
+                    continue;
+                }
+
                 //论证长度的正确性
                 //如果 读取的_cursor索引所代表的数据小于帧数据需要的长度 退出循环 代表目前可以读取的长度小于所需要的长度
                 //因为如果等于的话 结果为True 可以往后面继续操作  
