@@ -16,7 +16,6 @@ namespace Norvilin.Robobase.Component.Communication
     /// </summary>
     public class RpcSessionController
     {
-        private readonly object _lockClose = new object();
         private readonly object _lockConnect = new object();
         public int _activeSessionID = -1;
 
@@ -47,7 +46,10 @@ namespace Norvilin.Robobase.Component.Communication
 
             var sessionId = NextSessionId();
             var clientIp = remoteIpEndPoint.Address;
-            _sessionList.Add((rpcComplete, sessionId, clientIp));
+            lock (_lockConnect)
+            {
+                _sessionList.Add((rpcComplete, sessionId, clientIp));
+            }
             // The writer is opened with leaveOpen true so disposing it does not close the client's
             // network stream.
             using (var binaryWriter = new BinaryWriter(clientStream, Encoding.UTF8, true))
@@ -76,7 +78,7 @@ namespace Norvilin.Robobase.Component.Communication
         public bool CheckIsActiveClientClose(int id)
         {
             var isClose = false;
-            lock(_lockClose)
+            lock(_lockConnect)
             {
                 if (_activeSessionID != -1 && id == _activeSessionID)
                 {
@@ -105,17 +107,20 @@ namespace Norvilin.Robobase.Component.Communication
         {
             var isClose = false;
             
-            var session =
-                _sessionList.FirstOrDefault(s => s.task == completeTask);
-            var (task, id, clientIp) = session;
-            if (task != null || id != 0 || clientIp != null)
+            lock (_lockConnect)
             {
-                if (id == _activeSessionID)
+                var session =
+                    _sessionList.FirstOrDefault(s => s.task == completeTask);
+                var (task, id, clientIp) = session;
+                if (task != null || id != 0 || clientIp != null)
                 {
-                    _activeSessionID = -1;
-                    isClose = true;
+                    if (id == _activeSessionID)
+                    {
+                        _activeSessionID = -1;
+                        isClose = true;
+                    }
+                    _sessionList.Remove(session);
                 }
-                _sessionList.Remove(session);
             }
 
             return isClose;
