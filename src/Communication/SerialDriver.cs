@@ -146,8 +146,16 @@ public class SerialDriver : BaseComponent
                         Logger.Warn($"Reconnect Serial Port:{_serial.Port} After {_reconnectMs}ms Count:{_reconnectCount} ");
                         await Task.Delay(TimeSpan.FromMilliseconds(_reconnectMs));
                     }
-                    // A new Serial is created on every attempt, and an earlier instance is not
-                    // closed here.
+                    // A new Serial is created on every attempt, and an earlier instance is
+                    // closed here first.
+                    try
+                    {
+                        _serial?.Close();
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Warn("Serial Close Error:" + _serial.Port + ":" + e.Message);
+                    }
                     _connected = OpenSerial();
                     if (_connected)
                     {
