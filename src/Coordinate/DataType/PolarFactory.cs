@@ -19,9 +19,9 @@ public static class PolarFactory
     /// <returns>极坐标系上的等价的点</returns>
     public static PolarPoint MakePolarCoordinate(this Pose2D pose)
     {
-        // The radius is the distance of the position from the origin. Theta is the pose heading,
-        // not the bearing of the position.
-        return new PolarPoint(pose.Position.Length(), pose.Direction);
+        // The radius is the distance of the position from the origin. Theta is the bearing of the
+        // position from the origin.
+        return new PolarPoint(pose.Position.Length(), Math.Atan2(pose.Position.Y, pose.Position.X));
     }
 
     /// <summary>
