@@ -81,9 +81,8 @@ public class PolarPoint : IEquatable<PolarPoint>
     public static bool operator ==(PolarPoint left,
         PolarPoint right)
     {
-        // A null left side is never equal, even when the right side is null too, so null == null
-        // yields false here.
-        return left is not null && left.Equals(right);
+        // A null left side is equal only when the right side is null too.
+        return left is null ? right is null : left.Equals(right);
     }
 
     /// <summary>
