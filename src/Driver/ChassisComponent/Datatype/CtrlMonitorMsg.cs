@@ -92,10 +92,23 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype
         {
             return new byte[]
             {
-                (byte) Tcu,
-                (byte) LeftEcu,
-                (byte) RightEcu
+                ToByte(Tcu),
+                ToByte(LeftEcu),
+                ToByte(RightEcu)
             };
+        }
+
+        private static byte ToByte(ChassisRet ret)
+        {
+            switch (ret)
+            {
+                case ChassisRet.OK:
+                    return unchecked((byte) Autocan.RtResult.RtOk);
+                case ChassisRet.Timeout:
+                    return unchecked((byte) Autocan.RtResult.RtTimeout);
+                default:
+                    return unchecked((byte) Autocan.RtResult.RtError);
+            }
         }
     }
 }
