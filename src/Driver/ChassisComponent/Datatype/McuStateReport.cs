@@ -69,12 +69,12 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype
         }
 
         /// <summary>
-        /// The copy is rebuilt through the three-flag constructor, so its IsMcuRunning is derived
-        /// from the emergency flags.
+        /// The copy is rebuilt through the three-flag constructor, and its IsMcuRunning is copied
+        /// from this report.
         /// </summary>
         public object Clone()
         {
-            return new McuStateReport(IsSoftEmergencyPressed, IsEmergencyButtonPressed, IsGamepadEmergencyPressed);
+            return new McuStateReport(IsSoftEmergencyPressed, IsEmergencyButtonPressed, IsGamepadEmergencyPressed) { IsMcuRunning = IsMcuRunning };
         }
         
         public override string ToString()
