@@ -99,13 +99,13 @@ namespace Norvilin.Robobase.Component.Tests
                     pty.Write(builder.Build(Mk12Utils.EncodeToBytes(frame)));
                     await Task.Delay(30, token);
                 }
-            }, () => harness.ReadLines("stop.jsonl").Length >= 3 && Healthy(harness.ReadLines("diag.jsonl")));
+            }, () => harness.ReadLines("stop.jsonl").Length >= 2 && Healthy(harness.ReadLines("diag.jsonl")));
 
             var control = harness.ReadLines("control.jsonl")[^1];
             Assert.Equal(0.5, (double)control["Vertical"], 2);
             Assert.Equal(-0.25, (double)control["Horizontal"], 2);
             Assert.Equal(2.0 / 3, (double)control["SpeedLevel"], 6);
-            Assert.Equal(new[] { true, false, true }, harness.ReadLines("stop.jsonl").Select(s => (bool)s).ToArray());
+            Assert.Equal(new[] { true, true }, harness.ReadLines("stop.jsonl").Select(s => (bool)s).ToArray());
             var target = harness.ReadLines("target.jsonl")[0];
             Assert.Equal(80, (double)target["Heading"], 0);
             Assert.Equal(-45, (double)target["Pitch"], 0);

@@ -43,9 +43,10 @@ namespace Norvilin.Robobase.Component.Driver.Joystick.Mk12
             }
 
             var emergency = data.GetEmerge();
-            // Any change of the emerge value, in either direction, sends a stop; only a change of
-            // the release value sends a release.
-            if (_lastEmerge != emergency)
+            // Any change of the emerge value, in either direction, sends a stop; a change of the
+            // release value sends a release only in a frame where the emerge value holds.
+            var emergeChanged = _lastEmerge != emergency;
+            if (emergeChanged)
             {
                 //急停
                 await OutputEmergency.WriteAsync(StampFactory.Make(new JoystickChassisEmerge(true)), cancellationToken);
@@ -54,7 +55,7 @@ namespace Norvilin.Robobase.Component.Driver.Joystick.Mk12
             _lastEmerge = emergency;
 
             var release = data.GetRelease();
-            if (_lastRelease != release)
+            if (_lastRelease != release && !emergeChanged)
             {
                 //释放急停
                 await OutputEmergency.WriteAsync(StampFactory.Make(new JoystickChassisEmerge(false)), cancellationToken);
