@@ -23,7 +23,7 @@ public class Ld19FrameUnpacker : BaseComponent
         // Both angle properties are read in OnEnable, so they are declared required here.
         Constraints.Add(new Constraint
                         {
-                            Type = ConstraintType.Prohibited,
+                            Type = ConstraintType.Required,
                             PropertyName = "StartRad",
                             PropertyType = typeof(double),
                             Required = true
@@ -31,7 +31,7 @@ public class Ld19FrameUnpacker : BaseComponent
                             
         Constraints.Add(new Constraint
                         {
-                            Type = ConstraintType.Prohibited,
+                            Type = ConstraintType.Required,
                             PropertyName = "RangeRad",
                             PropertyType = typeof(double),
                             Required = true
