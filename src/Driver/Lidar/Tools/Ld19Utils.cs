@@ -27,10 +27,13 @@ public static class Ld19Utils
         var pendingPoints = new List<PolarPoint>();
         // 保存未被过滤点
         var result = new List<PolarPoint>();
+        // Index of each point in the input array, so its own intensity can be found after sorting.
+        var inputIndex = new Dictionary<PolarPoint, int>(ReferenceEqualityComparer.Instance);
 
         for (int i = 0; i < points.Length; i++)
         {
             PolarPoint point = points[i];
+            inputIndex[point] = i;
             // Only points nearer than 5 are grouped and tested; farther points always pass.
             if (point.Radius < 5)
             {
@@ -69,10 +72,9 @@ public static class Ld19Utils
                 if (group.Count < 3)
                 {
                     var total = 0.0;
-                    // This sums intensities by position in the group, not by the points' indices
-                    // in the input array.
+                    // This sums intensities by the points' indices in the input array.
                     for (int i = 0; i < group.Count; i++)
-                        total += intensities[i];
+                        total += intensities[inputIndex[group[i]]];
                     if (total / group.Count < intensityLevel)
                     {
                         foreach (var point in group)
@@ -90,9 +92,8 @@ public static class Ld19Utils
                 var tempTtl = 0.0;
                 foreach (var point in group)
                 {
-                    // IndexOf gives the position inside the group, so the first group.Count
-                    // intensities are used.
-                    tempTtl += intensities[group.IndexOf(point)];
+                    // Each point's own intensity is taken by its index in the input array.
+                    tempTtl += intensities[inputIndex[point]];
                 }
 
                 // The group is kept only if its mean intensity is above 15; otherwise its points
