@@ -177,6 +177,13 @@ namespace Norvilin.Robobase.Component.Driver.Logitech
                 {
                     // 设备下线
                     _controlCache.CameraControlStatus = false;
+                    var wasRight = _controlCache.RobotRightStatus;
+                    _controlCache.Reset();
+                    if (wasRight)
+                    {
+                        var jrOff = new JoystickChassisRight(false);
+                        await OutputRobotRight.WriteAsync(StampFactory.Make(jrOff), cancellationToken);
+                    }
                 }
                 else if (g29Event is G29AxisEvent axisEvent)
                 {
