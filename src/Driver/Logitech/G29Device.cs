@@ -55,6 +55,7 @@ namespace Norvilin.Robobase.Component.Driver.Logitech
             base.OnDisable();
 
             //2.关闭SDL
+            CloseG29();
             SDL.SDL_Quit();
         }
 
@@ -96,8 +97,11 @@ namespace Norvilin.Robobase.Component.Driver.Logitech
                     }
 
                     // The remove event is published before the handles are released, and for any
-                    // removed joystick, not only the opened wheel.
-                    CloseG29();
+                    // removed joystick; the handles are released only when the opened wheel is removed.
+                    if (_g29Ptr != IntPtr.Zero && SDL.SDL_JoystickInstanceID(_g29Ptr) == e.jdevice.which)
+                    {
+                        CloseG29();
+                    }
                     break;
                 case SDL.SDL_EventType.SDL_JOYAXISMOTION:
                     // The raw SDL axis index and hat value are cast straight to the enums, so the
