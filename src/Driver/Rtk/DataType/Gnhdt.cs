@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Norvilin.Robobase.Component.Driver.Rtk.DataType
@@ -27,7 +28,7 @@ namespace Norvilin.Robobase.Component.Driver.Rtk.DataType
             string[] parts = data.Split(',');
             return new Gnhdt
             {
-                Direction = double.Parse(parts[1]),
+                Direction = double.Parse(parts[1], CultureInfo.InvariantCulture),
             };
         }
 
@@ -38,9 +39,8 @@ namespace Norvilin.Robobase.Component.Driver.Rtk.DataType
                 throw new ArgumentNullException(nameof(gnhdt));
             }
 
-            // Formats with the current culture, so a culture that uses a comma as decimal
-            // separator adds an extra field.
-            string data = $"$GNHDT,{gnhdt.Direction:F2},T";
+            // Formats with the invariant culture, so the decimal separator is always a point.
+            string data = $"$GNHDT,{gnhdt.Direction.ToString("F2", CultureInfo.InvariantCulture)},T";
             // The checksum covers the text after '$' up to, but not including, '*'.
             byte checksum = CalculateChecksum(data.Substring(1));
             return $"{data}*{checksum:X2}"+"\r\n";
