@@ -55,7 +55,7 @@ namespace Norvilin.Robobase.Component.Driver.Rtk.DataType
 
         /// <summary>
         /// Throws on a wrong format. Returns null when the time field is empty or when fix quality
-        /// is not an integer, so callers have to handle both outcomes.
+        /// is not an integer or the position is empty, so callers have to handle both outcomes.
         /// </summary>
         public static Gpgga Parse(string data)
         {
@@ -71,9 +71,9 @@ namespace Norvilin.Robobase.Component.Driver.Rtk.DataType
             var gpgga = new Gpgga();
             if (string.IsNullOrEmpty(parts[1]))
                 return null;
-            // Fix quality is tried first so that a fix-less sentence gives null instead of an
-            // exception; the fields below can still throw when they are empty.
-            if (!int.TryParse(parts[6],out var fixQuality))
+            // Fix quality and position are tried first so that a fix-less sentence gives null
+            // instead of an exception; the fields below can still throw when they are empty.
+            if (!int.TryParse(parts[6],out var fixQuality) || parts[2] == "" || parts[4] == "")
             {
                 return null;
             }
