@@ -33,8 +33,8 @@ namespace Norvilin.Robobase.Component.Driver.Rtk.DataType
         }
 
         /// <summary>
-        /// Minutes are written with all their digits. For example, 39.5 becomes "0230,N" with the
-        /// minutes part "30"; a value such as 39.25 becomes "0215,N".
+        /// Minutes are written as two digits with eight decimals. For example, 39.5 becomes "0230.00000000,N" with the
+        /// minutes part "30.00000000"; a value such as 39.25 becomes "0215.00000000,N".
         /// </summary>
         private static string FormatLatitude(double latitude)
         {
@@ -43,16 +43,16 @@ namespace Norvilin.Robobase.Component.Driver.Rtk.DataType
             int degrees = (int)latitude;
             double minutes = (latitude - degrees) * 60;
             string direction = latitude >= 0 ? "N" : "S";
-            return $"{Math.Abs(degrees):D2}{Math.Abs(minutes)},{direction}";
+            return $"{Math.Abs(degrees):D2}{Math.Abs(minutes):00.00000000},{direction}";
         }
 
         private static string FormatLongitude(double longitude)
         {
-            // Three-digit degrees. For example, -116.5 becomes "11630,W".
+            // Three-digit degrees. For example, -116.5 becomes "11630.00000000,W".
             int degrees = (int)longitude;
             double minutes = (longitude - degrees) * 60;
             string direction = longitude >= 0 ? "E" : "W";
-            return $"{Math.Abs(degrees):D3}{Math.Abs(minutes)},{direction}";
+            return $"{Math.Abs(degrees):D3}{Math.Abs(minutes):00.00000000},{direction}";
         }
     }
 }
