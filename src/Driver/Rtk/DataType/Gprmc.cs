@@ -27,10 +27,10 @@ namespace Norvilin.Robobase.Component.Driver.Rtk.DataType
     public class Gprmc
     {
         /// <summary>
-        /// Matches only sentences with a six-digit time and status 'A'; sentences marked void fail
-        /// here, so Status is always "A" after parsing.
+        /// Matches only sentences with a six-digit time (optionally with fractional seconds) and status 'A';
+        /// sentences marked void fail here, so Status is always "A" after parsing.
         /// </summary>
-        private static readonly Regex GprmcPattern = new Regex(@"^(\$GPRMC,)(\d{6},)(A,).*?(\*[0-9A-Fa-f]{2})$",RegexOptions.Compiled);
+        private static readonly Regex GprmcPattern = new Regex(@"^(\$GPRMC,)(\d{6}(?:\.\d+)?,)(A,).*?(\*[0-9A-Fa-f]{2})$",RegexOptions.Compiled);
 
 
         public DateTime Datetimestamp { get; set; }
