@@ -323,7 +323,10 @@ namespace Norvilin.Robobase.Component.Driver.Rtk
                     }
                     if (receiveSize == 0)
                     {
-                        continue;
+                        await OutputConnectSignal.WriteAsync(StampFactory.Make(false), token);
+                        Logger.Error("RTK Service socket closed by server");
+                        _socket.Close();
+                        return;
                     }
                     var data = new byte[receiveSize];
                     Array.Copy(responseBuffer, 0, data, 0, receiveSize);
