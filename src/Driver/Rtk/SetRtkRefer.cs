@@ -76,8 +76,13 @@ namespace Norvilin.Robobase.Component.Driver.Rtk
             else if (completed == taskSaveTrigger)//将当前点设置为参考点
             {
                 await InputSaveReferTrigger.ReadAsync(token);//不关心内容
-                // If no position has arrived yet, receivedRefer is null, and null is what gets
-                // stored and sent.
+                // If no position has arrived yet, receivedRefer is null, and nothing is stored or
+                // sent.
+                if (receivedRefer == null)
+                {
+                    TestKit.Logger.Error("目前还没收到位置");
+                    return;
+                }
                 await UpdateAndSaveReferAsync(receivedRefer, token);
             }
             else if(completed == taskPushTrigger)
