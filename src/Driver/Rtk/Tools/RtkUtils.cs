@@ -19,7 +19,7 @@ namespace Norvilin.Robobase.Component.Driver.Rtk.Tools
             {
                 expectedCheckSum ^= splitedStrs[0][i];
             }
-            if (expectedCheckSum.ToString("X2") != splitedStrs[1].Substring(0,2).ToUpper())//判断语句的完整性
+            if (splitedStrs[1].Length < 2 || expectedCheckSum.ToString("X2") != splitedStrs[1].Substring(0,2).ToUpper())//判断语句的完整性
                      return null;
             // The type is the text between '$' and the first comma. A sentence with no comma makes
             // this throw.
