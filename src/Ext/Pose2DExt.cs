@@ -49,9 +49,9 @@ namespace Norvilin.Robobase.Component.Ext
             var k2 = lineEndY - lineStartY;
             var n0 = pointX - lineStartX;
             var n1 = pointY - lineStartY;
-            // The divisor is zero when the start and end positions coincide. The ratio is then NaN
-            // or infinite, and which branch runs depends on that value.
-            var ratio = (n0 * k1 + n1 * k2) / (k1 * k1 + k2 * k2); //ratio>=0:perpendicular to start point
+            // The divisor is zero when the start and end positions coincide. The ratio is then
+            // taken as 0, so the distance is measured to the start point.
+            var ratio = (k1 * k1 + k2 * k2) == 0 ? 0 : (n0 * k1 + n1 * k2) / (k1 * k1 + k2 * k2); //ratio>=0:perpendicular to start point
 
             double distance;
             Pose2D interPose;
@@ -164,9 +164,9 @@ namespace Norvilin.Robobase.Component.Ext
         {
             var poses = new Pose2D[num];
             // When the end is included, the step divides by num − 1 so the last sample lands on
-            // the end pose. With num = 1 that divisor is zero. Otherwise the end pose is never
-            // emitted.
-            var divisor = isEndInclusive ? num - 1 : num;
+            // the end pose. With num = 1 the divisor stays num, so only the start pose is emitted.
+            // Otherwise the end pose is never emitted.
+            var divisor = isEndInclusive && num > 1 ? num - 1 : num;
             // The heading is stepped by the signed angle difference rather than end minus start,
             // so interpolation follows whatever turn AngleDifference returns.
             var dirDiff = MathExtend.AngleDifference(start.Direction, end.Direction);
