@@ -93,6 +93,8 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Ackerman
         /// </summary>
         private void InitialAckermanComposite(IPAddress clientIp)
         {
+            if (_simAckermanComposite != null)
+                _simAckermanComposite.Enable = false;
             _simAckermanComposite = new SimAckermanComposite();
             _simAckermanComposite.SetProperty("battery.info", _batteryInfo);
             _simAckermanComposite.SetProperty("ackerman.parameters", _ackermanParameters);
