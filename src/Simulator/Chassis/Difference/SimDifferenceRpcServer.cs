@@ -92,6 +92,8 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Difference
         /// </summary>
         private void InitialDifferenceComposite(IPAddress clientIp)
         {
+            if (_simDifferenceComposite != null)
+                _simDifferenceComposite.Enable = false;
             _simDifferenceComposite = new SimDifferenceComposite();
             _simDifferenceComposite.SetProperty("listen.port", _udpListenPort);
             _simDifferenceComposite.SetProperty("remote.port", _udpSendPort);
