@@ -290,7 +290,7 @@ namespace Norvilin.Robobase.Component.Tests
                 () => harness.ReadLines("lists.jsonl").Length == 3);
 
             var lists = harness.ReadLines("lists.jsonl").Select(t => string.Join(",", t["Files"].Select(f => (string)f).Order())).ToArray();
-            Assert.Equal(new[] { "a.txt,c.txt,d.txt,f.txt", "d.txt,f.txt", "" }, lists);
+            Assert.Equal(new[] { "a.txt,c.txt,d.txt,sub/f.txt", "d.txt,sub/f.txt", "" }, lists);
             Assert.Equal(new[] { "e.log" }, Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
         }
 

@@ -59,7 +59,7 @@ namespace Norvilin.Robobase.Component.Tools.FileOperate
 
                     string[] files_rel_path = Directory
                         .GetFiles(_location, "*" + _extension, SearchOption.AllDirectories)
-                        .Select(Path.GetFileName)
+                        .Select(f => f.Substring(_location.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
                         .ToArray();
 
                     await OutputFileList.WriteAsync(StampFactory.Make(new FileList(files_rel_path, _location)), token);
