@@ -214,6 +214,23 @@ namespace Norvilin.Robobase.Component.Tools.Record
             Pause();
             Output.CleanCache();
             Input.CleanCache();
+            if (_currentStatus == Status.Play)
+            {
+                _fileStream.Close();
+                _dataReader.Close();
+                _indexReader.Close();
+            }
+
+            if (_currentStatus == Status.Record)
+            {
+                _dataWriter.Close();
+                _indexWriter.Close();
+                _fileStream.Close();
+                string md5 = RecordValidator.GetMD5HashFromFile(_dataFilePath);
+                _recordInfo.Md5 = md5;
+                SerializeRecordInfo(_infoFilePath, _recordInfo);
+            }
+
             if (nextStatus == Status.Record)
             {
                 _recordInfo = new RecordInfo();
@@ -232,23 +249,6 @@ namespace Norvilin.Robobase.Component.Tools.Record
                 _dataReader = new BinaryReader(_fileStream);
                 _indexReader = new BinaryReader(File.Open(_indexFilePath, FileMode.Open));
                 _frameCount = 0;
-            }
-
-            if (nextStatus == Status.Stop && _currentStatus == Status.Play)
-            {
-                _fileStream.Close();
-                _dataReader.Close();
-                _indexReader.Close();
-            }
-
-            if (nextStatus == Status.Stop && _currentStatus == Status.Record)
-            {
-                _dataWriter.Close();
-                _indexWriter.Close();
-                _fileStream.Close();
-                string md5 = RecordValidator.GetMD5HashFromFile(_dataFilePath);
-                _recordInfo.Md5 = md5;
-                SerializeRecordInfo(_infoFilePath, _recordInfo);
             }
 
             _currentStatus = nextStatus;
