@@ -64,6 +64,7 @@ namespace Norvilin.Robobase.Component.Tools.SerializerData
     public class PacketAssembler
     {
         private readonly Dictionary<int, PacketAssemblyInfo> _assemblies = new Dictionary<int, PacketAssemblyInfo>();
+        private readonly object _sync = new object();
         private readonly TimeSpan _timeoutDuration;
         public event EventHandler<BinaryCombinerErrorEventArgs> ErrorOccurred;
 
@@ -74,40 +75,50 @@ namespace Norvilin.Robobase.Component.Tools.SerializerData
 
         public byte[] AddPacket(int id, int totalPackets, int totalLength, int packetNumber, byte[] data)
         {
-            if (!_assemblies.TryGetValue(id, out var assemblyInfo))
+            lock (_sync)
             {
-                assemblyInfo = new PacketAssemblyInfo
+                if (!_assemblies.TryGetValue(id, out var assemblyInfo))
                 {
-                    TotalPackets = totalPackets,
-                    TotalLength = totalLength,
-                    TimeoutTimer = new Timer(_timeoutDuration.TotalMilliseconds),
-                };
+                    assemblyInfo = new PacketAssemblyInfo
+                    {
+                        TotalPackets = totalPackets,
+                        TotalLength = totalLength,
+                        TimeoutTimer = new Timer(_timeoutDuration.TotalMilliseconds),
+                    };
 
-                assemblyInfo.TimeoutTimer.Elapsed += (sender, args) =>
+                    assemblyInfo.TimeoutTimer.Elapsed += (sender, args) =>
+                    {
+                        lock (_sync)
+                        {
+                            if (!_assemblies.TryGetValue(id, out var current) || current != assemblyInfo)
+                            {
+                                return;
+                            }
+                            RemoveAssembly(id);
+                        }
+                        ErrorOccurred?.Invoke(this, new BinaryCombinerErrorEventArgs(id, UdpCombinerErrorType.Timeout));
+                    };
+                    assemblyInfo.TimeoutTimer.AutoReset = false;
+
+                    assemblyInfo.TimeoutTimer.Start();
+
+                    _assemblies[id] = assemblyInfo;
+                }
+                else
                 {
-                    ErrorOccurred?.Invoke(this, new BinaryCombinerErrorEventArgs(id, UdpCombinerErrorType.Timeout));
-                    RemoveAssembly(id);
-                };
-                assemblyInfo.TimeoutTimer.AutoReset = false;
+                    assemblyInfo.TimeoutTimer.Stop();
+                    assemblyInfo.TimeoutTimer.Start();
+                }
 
-                assemblyInfo.TimeoutTimer.Start();
+                assemblyInfo.Packets[packetNumber] = data;
 
-                _assemblies[id] = assemblyInfo;
+                if (assemblyInfo.Packets.Count == totalPackets)
+                {
+                    return CompleteAssembly(assemblyInfo, id);
+                }
+
+                return null;
             }
-            else
-            {
-                assemblyInfo.TimeoutTimer.Stop();
-                assemblyInfo.TimeoutTimer.Start();
-            }
-
-            assemblyInfo.Packets[packetNumber] = data;
-
-            if (assemblyInfo.Packets.Count == totalPackets)
-            {
-                return CompleteAssembly(assemblyInfo, id);
-            }
-
-            return null;
         }
 
         private byte[] CompleteAssembly(PacketAssemblyInfo assemblyInfo, int id)
@@ -130,10 +141,13 @@ namespace Norvilin.Robobase.Component.Tools.SerializerData
 
         private void RemoveAssembly(int id)
         {
-            if (_assemblies.TryGetValue(id, out var assemblyInfo))
+            lock (_sync)
             {
-                assemblyInfo.TimeoutTimer.Stop();
-                _assemblies.Remove(id);
+                if (_assemblies.TryGetValue(id, out var assemblyInfo))
+                {
+                    assemblyInfo.TimeoutTimer.Stop();
+                    _assemblies.Remove(id);
+                }
             }
         }
 
