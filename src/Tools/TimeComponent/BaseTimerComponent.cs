@@ -27,6 +27,11 @@ namespace Norvilin.Robobase.Component.Tools.TimeComponent
         private System.Timers.Timer _timer;
 
         /// <summary>
+        /// 定时任务是否正在执行(0 否, 1 是)
+        /// </summary>
+        private int _tickRunning;
+
+        /// <summary>
         /// 当定时器触发时执行的异步任务。
         /// </summary>
         /// <param name="cancellationToken">取消令牌，用于控制任务的取消。</param>
@@ -102,9 +107,27 @@ namespace Norvilin.Robobase.Component.Tools.TimeComponent
             // 创建并启动定时器
             _timer = new System.Timers.Timer();
             _timer.Interval = interval;
-            // The Elapsed handler is async void, so ticks can overlap if a task takes longer than
-            // the interval, and exceptions are not observed here.
-            _timer.Elapsed += async (sender, args) => await TimerTaskAsync(_globalTokenSource.Token);
+            // The Elapsed handler is async void; a tick is skipped while the previous task is still
+            // running, and exceptions are caught and written out here.
+            _timer.Elapsed += async (sender, args) =>
+            {
+                if (Interlocked.CompareExchange(ref _tickRunning, 1, 0) != 0)
+                {
+                    return;
+                }
+                try
+                {
+                    await TimerTaskAsync(_globalTokenSource.Token);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e);
+                }
+                finally
+                {
+                    Interlocked.Exchange(ref _tickRunning, 0);
+                }
+            };
             _timer.Start();
         }
 
