@@ -279,9 +279,17 @@ public static class PathKit2DExtension
         var cy = -0.5 * b;
         var r = 0.5 * Math.Sqrt(a * a + b * b - 4 * f);
 
-        // The sign is negative when cy is below the line y = a·x + b evaluated at cx, and positive
-        // otherwise.
-        return 1.0 / r * (cy < a * cx + b ? -1 : 1);
+        // The sign follows the turn direction around the centre: negative when the path sweeps
+        // clockwise, and positive otherwise.
+        double sweep = 0;
+        for (var i = 0; i < n - 1; i++)
+        {
+            var q0 = path[i].Position;
+            var q1 = path[i + 1].Position;
+            sweep += (q0.X - cx) * (q1.Y - cy) - (q0.Y - cy) * (q1.X - cx);
+        }
+
+        return 1.0 / r * (sweep < 0 ? -1 : 1);
     }
 
     /// <summary>
