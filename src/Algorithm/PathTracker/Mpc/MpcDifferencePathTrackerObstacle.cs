@@ -210,12 +210,14 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc
           if (distance2End < 0.01 && averageSpeed < 0.1 )
           {
             TestKit.Logger.Trace("主动发出到达终点消息");
-            // The arrive trigger is sent before the zero-speed command. Tracking then turns off,
-            // so later poses return early until tracking is signalled again.
+            // The arrive trigger is sent before the zero-speed command. Tracking then turns off
+            // and the index is cleared, so later poses return early until tracking is signalled
+            // again and a fresh index arrives.
             await OutputArriveTrigger.WriteAsync(StampFactory.Make(new Trigger()), token);
             await OutputRobotMotion.WriteAsync(
                     StampFactory.Make(new RobotDifferenceMotion(0, 0)), token);
             _isTracking = false;
+            _trackIndex = -1;
             return;
           }
           double decentRatio = _mpcParameter.GetDecentRatio(distance2End);
