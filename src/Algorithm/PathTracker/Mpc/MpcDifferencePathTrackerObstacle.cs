@@ -248,8 +248,12 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc
 
         await OutputLeftBoundary.WriteAsync(StampFactory.Make(leftBoundary), token);
         await OutputRightBoundary.WriteAsync(StampFactory.Make(rightBoundary), token);
-        _mpcMotionControlObstacle.Calculate(refPoseArray, curPose, _guessMotions,passAreas,
-                                    out Pose2D[] estimatePoses, out RobotAckermanMotion[] resultMotions);
+        if (!_mpcMotionControlObstacle.Calculate(refPoseArray, curPose, _guessMotions,passAreas,
+                                    out Pose2D[] estimatePoses, out RobotAckermanMotion[] resultMotions))
+        {
+          TestKit.Logger.Error($"MPC优化失败！");
+          return;
+        }
         // The solved motions become the initial guess for the next step, and they also feed the
         // average speed used in the arrival check.
         _guessMotions = resultMotions;
