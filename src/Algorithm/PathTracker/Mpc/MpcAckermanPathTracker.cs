@@ -257,7 +257,10 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc {
                 _frenetBase.GetArrayByDistanceAndIndex(_trackIndex, _targetDistance,out var refPoseArray);
                 await OutputReferencePoses.WriteAsync(StampFactory.Make(refPoseArray), token);
 
-                _mpcMotionControl.Calculate(refPoseArray, curPose, _guessMotions, out var estimatePoses, out var diffrenceMotions); //计算Mpc
+                if (!_mpcMotionControl.Calculate(refPoseArray, curPose, _guessMotions, out var estimatePoses, out var diffrenceMotions)) { //计算Mpc
+                    TestKit.Logger.Error($"MPC优化失败！");
+                    return;
+                }
 
                 // The whole solved sequence becomes the next guess, and the arrival check reads
                 // its average speed.

@@ -258,7 +258,10 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc
                 _frenetBase.GetArrayByDistanceAndIndex(_trackIndex, _targetDistance,out var refPoseArray);
                 await OutputReferencePoses.WriteAsync(StampFactory.Make(refPoseArray), token);
 
-                _mpcMotionControl.Calculate(refPoseArray, curPose, _guessMotions, out var estimatePoses, out var diffrenceMotions); //计算Mpc
+                if (!_mpcMotionControl.Calculate(refPoseArray, curPose, _guessMotions, out var estimatePoses, out var diffrenceMotions)) { //计算Mpc
+                    TestKit.Logger.Error($"MPC优化失败！");
+                    return;
+                }
                 // The sequence is kept in car-like form so that the next solve can start from it.
                 _guessMotions = diffrenceMotions; //迭代，更新速度猜
                 // Conversion uses the same length that derived the steering limit, so that the

@@ -56,8 +56,6 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc.Tools
             //4.优化
             alglib.minqpsetalgodenseipm(state, 0);
             alglib.minqpoptimize(state);
-            // The report is not inspected, so the returned x is used whatever the solver's
-            // completion code.
             alglib.minqpresults(state, out var x, out var report);
             //x即为求解的预测状态包括控制量，提取出来返回
             estimatePoses = Enumerable.Range(0, _param.T + 1)
@@ -69,8 +67,7 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc.Tools
                     x[MpcAckermanModel.N * (_param.T + 1) + i * MpcAckermanModel.M + 1]
                     )).ToArray();
                 
-            // This always returns true. Solver failure is not reported to the caller.
-            return true;
+            return report.terminationtype > 0;
         }
 
         /// <summary>

@@ -183,8 +183,7 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Mpc.Tools
 			// 4. 获取优化结果
 			minnlcresults(_state, out xOpt, out rep);
 
-			// Always returns true. The termination status is available only through rep.
-			return true;
+			return rep.terminationtype > 0;
 		}
 
 		/// <summary>
