@@ -114,7 +114,8 @@ namespace Norvilin.Robobase.Component.Algorithm.Localization {
             // real position through weighting or reinitialising.
             _particles = ParticleFilterUtils.InitialParticles(
                 Pose2D.Zero,
-                _particleCount, _odomPosSigma, _odomAngleSigma, InitWeight);
+                _particleCount, _odomPosSigma, _odomAngleSigma, 0);
+            _isGetRtkPose = false;
         }
 
         public override async Task ExecuteAsync(CancellationToken token) {
