@@ -79,7 +79,10 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.InRange(MathExtend.AngleDifference(estimate.Direction, truth.Direction), -0.2, 0.2);
             // A directed fix gives every particle its heading (new ones within a hundredth of a
             // radian), and all turn alike after it.
-            var single1 = Drain(singleEstimates).Last();
+            var singleAll = Drain(singleEstimates);
+            // The start cloud at the origin does not outlive the first fix, 4.5 m away.
+            Assert.True(singleAll[0].DistanceTo(new Pose2D(-4, 2)) < 0.5, $"first estimate {singleAll[0]}");
+            var single1 = singleAll.Last();
             Assert.True(single1.DistanceTo(singleTruth) < 0.3, $"estimate {single1}, truth {singleTruth}");
             Assert.InRange(MathExtend.AngleDifference(singleTruth.Direction, single1.Direction), -0.02, 0.02);
         }

@@ -246,6 +246,11 @@ namespace Norvilin.Robobase.Component.Tests
                 var aheadMotion = await NextAsync(aheadMotions);
                 Assert.Equal(1.0, aheadMotion.V);
                 Assert.Equal(Math.Atan(0.65 / (chord / (2 * Math.Sin(0.1)))) * 180 / Math.PI, aheadMotion.Theta, 3);
+                // The mirror image along -x, headings either side of plus/minus pi, steers the other way as much.
+                await ahead.InputTargetPath.WriteAsync(StampFactory.Make(line.Select(p => new Pose2D(-p.Position.X, 0, Math.PI)).ToArray()));
+                await Task.Delay(100);
+                await ahead.InputCurPos.WriteAsync(StampFactory.Make(new Pose2D(-2, -0.5, 0.2 - Math.PI)));
+                Assert.Equal(-aheadMotion.Theta, (await NextAsync(aheadMotions)).Theta, 3);
                 // 50 poses on, (7, 0), lies 7 sin 0.2 + 0.5 cos 0.2 - 2 sin 0.2 to the left of the heading line; P = 1.
                 Assert.True((await NextAsync(pidTargets)).DistanceTo(new Pose2D(7, 0)) < 1e-6);
                 var pidMotion = await NextAsync(pidMotions);
