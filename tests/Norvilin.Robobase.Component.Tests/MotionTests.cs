@@ -193,6 +193,19 @@ namespace Norvilin.Robobase.Component.Tests
                 Assert.True(stopped);
                 Assert.DoesNotContain(last, m => (bool)m["IsError"]);
                 Assert.Equal(1.0, progressed);
+                // The route again, started without a false signal between: its stop fires too.
+                await manager.InputLocalPath.WriteAsync(StampFactory.Make(path));
+                await Task.Delay(200);
+                await manager.InputTrackSignal.WriteAsync(StampFactory.Make(true));
+                stopped = false;
+                watch.Restart();
+                for (var y = 1.0; watch.ElapsedMilliseconds < 8000 && !stopped; y = Math.Min(y + 0.2, 5.0))
+                {
+                    await manager.InputCurPose.WriteAsync(StampFactory.Make(new Pose2D(0, y, Math.PI / 2)));
+                    await Task.Delay(50);
+                    stopped |= stops.TryRead(out _);
+                }
+                Assert.True(stopped);
             }
             finally
             {
