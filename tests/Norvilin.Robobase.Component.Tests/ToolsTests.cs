@@ -95,6 +95,14 @@ namespace Norvilin.Robobase.Component.Tests
                 while (stamps.Count < 5) stamps.Add(await played.ReadAsync(timeout.Token));
                 Assert.All(stamps, s => Assert.False(s.Data));
                 Assert.InRange(stamps[4].BornTime - stamps[0].BornTime, 200, 2000);
+
+                // Playing straight after recording closes the recording first, so every frame plays back.
+                recorder.Record();
+                using var again = new CancellationTokenSource(5000);
+                for (var i = 0; i < 3; i++) await recorder.Input.WriteAsync(StampFactory.Make(true));
+                for (var i = 0; i < 3; i++) await played.ReadAsync(again.Token);
+                recorder.Play();
+                for (var i = 0; i < 3; i++) Assert.True((await played.ReadAsync(again.Token)).Data);
             }
             finally
             {
@@ -207,6 +215,27 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.Equal(new[] { true, false }, harness.ReadLines("conn.jsonl").Select(t => (bool)t));
             Assert.Equal(new[] { 5 }, harness.ReadLines("last.jsonl").Select(t => (int)t));
             Assert.True(harness.ReadLines("raw.jsonl").Length > 2 * harness.ReadLines("lim.jsonl").Length);
+
+            // A timer task that outlasts the interval is not started again before it ends.
+            var slow = new SlowTimer();
+            slow.SetProperty("IntervalMs", 10);
+            slow.Enable = true;
+            await Task.Delay(300);
+            slow.Enable = false;
+            Assert.Equal(1, slow.MostRunning);
+        }
+
+        private class SlowTimer : Tools.TimeComponent.BaseTimerComponent
+        {
+            private int _running;
+            public int MostRunning;
+
+            protected override async Task TimerTaskAsync(CancellationToken cancellationToken)
+            {
+                MostRunning = Math.Max(MostRunning, Interlocked.Increment(ref _running));
+                await Task.Delay(50);
+                Interlocked.Decrement(ref _running);
+            }
         }
 
         [Fact]
