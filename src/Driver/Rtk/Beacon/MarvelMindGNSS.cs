@@ -46,7 +46,8 @@ namespace Norvilin.Robobase.Component.Driver.Rtk.Beacon
                     try
                     {
                         var gpgga = Gpgga.Parse(line);
-                        // Parse may return null; that value is wrapped and sent as it is.
+                        // Parse returns null for a sentence without a position; that one is not sent.
+                        if (gpgga == null) continue;
                         await OutputGpgga.WriteAsync(StampFactory.Make(gpgga), token);
                     }
                     catch (Exception e)
