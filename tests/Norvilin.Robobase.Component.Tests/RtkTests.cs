@@ -93,14 +93,28 @@ namespace Norvilin.Robobase.Component.Tests
                 }),
                 components = new[] { Component("rtk", "Driver.RtkDriver") }
             };
+            // Once corrections came, the caster closes the connection: the service connects again.
+            using var second = new NtripCaster.NtripCaster(41151, "AUTO", "rover", "secret", corrections, 100);
+            var closed = false;
+            bool Reconnected()
+            {
+                if (!closed && receiver.Saw(corrections))
+                {
+                    closed = true;
+                    caster.Dispose();
+                    second.Start();
+                }
+                return second.ReceivedGga.Count > 0;
+            }
             using var feed = new CancellationTokenSource();
             var feeding = receiver.FeedAsync(gga, 200, feed.Token);
-            await _harness.RunAsync(graph, () => receiver.Saw(corrections), 15000);
+            await _harness.RunAsync(graph, Reconnected, 25000);
             feed.Cancel();
             await feeding;
 
             Assert.True(receiver.Saw(corrections));
             Assert.Equal(Encoding.ASCII.GetString(gga).TrimEnd(), caster.ReceivedGga.First());
+            Assert.Equal(Encoding.ASCII.GetString(gga).TrimEnd(), second.ReceivedGga.First());
             Assert.Contains("MODE ROVER\r\n", receiver.Text);
         }
 
@@ -159,8 +173,11 @@ namespace Norvilin.Robobase.Component.Tests
                     new[] { "toPose.OutputWgs84RefPushTrigger", "refer.InputPushTrigger" }, new[] { "toPose.OutputPortPose2D", "recPose.Input" }
                 }
             };
-            // 0.0054' north and 0.007' west of the reference point; a sentence with a broken checksum lies far away.
-            var bytes = Encoding.ASCII.GetBytes(Gga(3950.500596, 11619.394882, 4) + Gga(3951.0, 11620.0, 4).Replace("*", "0*"));
+            // 0.0054' north and 0.007' west of the reference point; a sentence with a broken checksum lies far away,
+            // and one cut after the first checksum digit and one without a fix follow.
+            const string noFix = "GPGGA,120000.00,,,,,0,00,99.9,,,,,,";
+            var bytes = Encoding.ASCII.GetBytes(Gga(3950.500596, 11619.394882, 4) + Gga(3951.0, 11620.0, 4).Replace("*", "0*")
+                + Gga(3951.0, 11620.0, 4)[..^3] + "\r\n" + $"${noFix}*{Gpgga.CalculateChecksum(noFix):X2}\r\n");
             using var feed = new CancellationTokenSource();
             var feeding = beacon.FeedAsync(bytes, 200, feed.Token);
             await _harness.RunAsync(graph, () => _harness.ReadLines("pose.jsonl").Length >= 2);
