@@ -74,7 +74,7 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Client
         public override async Task ExecuteAsync(CancellationToken token)
         {
             // One receive stays pending across rounds: receives in parallel share the client's buffer.
-            responseTask ??= cmdReceiver.ReceiveAsync().ContinueWith(t => { HandleResponseAsync(t.Result, token); });
+            responseTask ??= cmdReceiver.ReceiveAsync().ContinueWith(t => HandleResponseAsync(t.Result, token)).Unwrap();
             var tasks = new Dictionary<Task, Func<Task>>
             {
                 [InputContinue.WaitToReadAsync(token)] = async () => await HandleInputContinueAsync(token),
@@ -96,7 +96,20 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Client
                 [InputRecordKeyTrigger.WaitToReadAsync(token)] = async () => await HandleInputRecordKeyTrigger(token),
                 [InputRecordSuspendSignal.WaitToReadAsync(token)] = async () => await HandleInputRecordSuspendSignal(token),
                 [InputRecordStartSignal.WaitToReadAsync(token)] = async () => await HandleInputRecordStartSignal(token),
-                [responseTask] = async () => { responseTask = null; }
+                [responseTask] = async () =>
+                {
+                    var response = responseTask;
+                    responseTask = null;
+                    try
+                    {
+                        await response;
+                    }
+                    catch (Exception e) when (!token.IsCancellationRequested)
+                    {
+                        // A bad response or a failed write is logged, and the next response is still read.
+                        Logger.Error(e);
+                    }
+                }
             };
 
             var task = await Task.WhenAny(tasks.Keys);
