@@ -128,6 +128,13 @@ namespace Norvilin.Robobase.Component.Tests
                 }
                 Assert.Equal(new[] { "010203", "726F626F74" }, frames.Select(Convert.ToHexString));
             }
+
+            // A stray head whose length runs past the buffer is skipped even with no maximum length set.
+            var open = new ByteStreamRule { Head = 0xAA, LengthFieldSize = 2, CrcStartIndex = 1, CrcFieldSize = 1 };
+            var xor = new CrcXorValidator(0x5A);
+            var small = new ByteStreamParser(open, xor, 16);
+            small.NotifyReceived(new byte[] { 0xAA, 0x00, 0x01 }.Concat(new ByteStreamBuilder(open, xor).Build(new byte[] { 7 })).ToArray());
+            Assert.Equal("07", Convert.ToHexString(small.Process().Single().Item1));
         }
 
         [Fact]

@@ -180,6 +180,25 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.Equal(1.0, (double)camera["Heading"]);
             Assert.Equal(0.0, (double)camera["Pitch"]);
             Assert.True(Healthy(harness.ReadLines("diag.jsonl")));
+
+            // Unplugging the wheel in teaching mode hands the right back, so the chassis is no longer driven.
+            var controller = new G29Controller();
+            var rights = new InputPort<Stamp<Driver.Joystick.JoystickChassisRight>>();
+            controller.OutputRobotRight.Connect(rights);
+            controller.Enable = true;
+            try
+            {
+                using var timeout = new CancellationTokenSource(5000);
+                await controller.InputG29Event.WriteAsync(StampFactory.Make<IG29Event>(new G29ButtonDownEvent { Button = G29ButtonEnum.Cross }));
+                await controller.InputG29Event.WriteAsync(StampFactory.Make<IG29Event>(new G29AxisEvent { Axis = G29AxisEnum.Accelerator, Value = -15000 }));
+                await controller.InputG29Event.WriteAsync(StampFactory.Make<IG29Event>(new G29DeviceRemoveEvent()));
+                Assert.True((await rights.ReadAsync(timeout.Token)).Data.HasRight);
+                Assert.False((await rights.ReadAsync(timeout.Token)).Data.HasRight);
+            }
+            finally
+            {
+                controller.Enable = false;
+            }
         }
 
         [Fact]

@@ -378,6 +378,12 @@ namespace Norvilin.Robobase.Component.Tests
             {
                 packer.Enable = false;
             }
+
+            // A near object seen after weak far returns is judged by its own intensities and stays where it is.
+            var filtered = Driver.Lidar.Tools.Ld19Utils.FilterPoints(
+                new[] { new PolarPoint(8, 0), new PolarPoint(8, 0.01), new PolarPoint(8, 0.02), new PolarPoint(1, 0.1), new PolarPoint(1, 0.11), new PolarPoint(1, 0.12) },
+                new double[] { 10, 10, 10, 200, 200, 200 }, 3600, 15);
+            Assert.Equal(new[] { 8.0, 8, 8, 1, 1, 1 }, filtered.Select(p => p.Radius));
         }
     }
 }
