@@ -43,7 +43,7 @@ namespace Norvilin.Robobase.Component.Driver {
             var mk12Controller = new Mk12Controller();
             var joystickConverter = new JoystickChassisConverter();
             var spdt = new SpdtSwitch<JoystickChassisControl>();
-            var dataConnectSignal = new Mk12Monitor();
+            var mk12Monitor = new Mk12Monitor();
             var mk12DataLimiter = new SpeedLimiter<Mk12Data>();
 
             #region 配置属性
@@ -63,15 +63,15 @@ namespace Norvilin.Robobase.Component.Driver {
             mk12Decoder.OutputData.Connect(mk12DataLimiter.Input);
             // Decode errors go to the monitor directly, unthrottled, so a corrupt stream is
             // reported at once.
-            mk12Decoder.OutputDecodeError.Connect(dataConnectSignal.InputDecodeError);
-            mk12DataLimiter.Output.Connect(dataConnectSignal.InputMk12Data);
+            mk12Decoder.OutputDecodeError.Connect(mk12Monitor.InputDecodeError);
+            mk12DataLimiter.Output.Connect(mk12Monitor.InputMk12Data);
             mk12Controller.OutputControl.Connect(spdt.Input1);
             mk12Controller.OutputEmergency.Connect(joystickConverter.InputEmerge);
             mk12Controller.OutputRight.Connect(joystickConverter.InputRight);
             joystickConverter.OutputControlRight.Connect(spdt.InputSignal);
             // The same right signal both flips the switch and reports link state. Changing the
             // converter affects control routing and diagnostics together.
-            joystickConverter.OutputControlRight.Connect(dataConnectSignal.InputDataConnect);
+            joystickConverter.OutputControlRight.Connect(mk12Monitor.InputDataConnect);
 
             #endregion
 
@@ -81,7 +81,7 @@ namespace Norvilin.Robobase.Component.Driver {
             Add(mk12Controller);
             Add(joystickConverter);
             Add(spdt);
-            Add(dataConnectSignal);
+            Add(mk12Monitor);
             Add(mk12DataLimiter);
 
             #endregion
@@ -96,20 +96,20 @@ namespace Norvilin.Robobase.Component.Driver {
 
             OutputPantilTarget = mk12Controller.OutputPantilTarget;
             OutputPantilCenter = mk12Controller.OutputPantilCenter;
-            OutputDiagnostic = dataConnectSignal.OutputDiagnostics;
+            OutputDiagnostic = mk12Monitor.OutputDiagnostics;
 
             // Both sources feed mk12Decoder.InputSerial. The simulator encodes Mk12Data back into
             // serial bytes, so the decoder path is the same in both modes.
-            AssignedSimulator(mk12Decoder, dataConnectSignal);
-            AssignedPeripheralDriver(mk12Decoder, dataConnectSignal);
+            AssignedSimulator(mk12Decoder, mk12Monitor);
+            AssignedPeripheralDriver(mk12Decoder, mk12Monitor);
         }
 
         /// <summary>
         /// 配置了仿真器的属性
         /// </summary>
         /// <param name="mk12Decoder"></param>
-        /// <param name="dataConnectSignal"></param>
-        private void AssignedSimulator(Mk12Decoder mk12Decoder, Mk12Monitor dataConnectSignal) {
+        /// <param name="mk12Monitor"></param>
+        private void AssignedSimulator(Mk12Decoder mk12Decoder, Mk12Monitor mk12Monitor) {
             var boolTrigger = new BoolTrigger();
             var simMk12Encoder = new Mk12Encoder();
 
@@ -129,7 +129,7 @@ namespace Norvilin.Robobase.Component.Driver {
             boolTrigger.IsRequireSimulator = true;
 
             simMk12Encoder.OutputSerial.Connect(mk12Decoder.InputSerial);
-            boolTrigger.OutputSignal.Connect(dataConnectSignal.InputSerialConnect);
+            boolTrigger.OutputSignal.Connect(mk12Monitor.InputSerialConnect);
 
             #endregion
 

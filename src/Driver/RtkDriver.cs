@@ -205,23 +205,23 @@ namespace Norvilin.Robobase.Component.Driver {
             #region 组件实例化
 
             var serialDriver = new SerialDriver();
-            var sethemisService = new RtkQxwzService();
+            var qxwzService = new RtkQxwzService();
             var rtkInitializer = new RtkInitializer();
 
             #endregion
 
             #region 配置组件属性
 
-            sethemisService.IsRequireHardware = true;
+            qxwzService.IsRequireHardware = true;
             rtkInitializer.IsRequireHardware = true;
             serialDriver.IsRequireHardware = true;
 
             // The correction service host, port, account and password all come from configuration.
             // None are fixed in code.
-            sethemisService.SetProperty("host", "{qxwz.host}");
-            sethemisService.SetProperty("port", "{qxwz.port}");
-            sethemisService.SetProperty("account", "{qxwz.account}");
-            sethemisService.SetProperty("password", "{qxwz.password}");
+            qxwzService.SetProperty("host", "{qxwz.host}");
+            qxwzService.SetProperty("port", "{qxwz.port}");
+            qxwzService.SetProperty("account", "{qxwz.account}");
+            qxwzService.SetProperty("password", "{qxwz.password}");
             serialDriver.SetProperty("baud", 115200);
             serialDriver.SetProperty("port", "{rtk.device.port}");
 
@@ -242,24 +242,24 @@ namespace Norvilin.Robobase.Component.Driver {
 
             // The decoder passes receiver data meant for the service through this port. The
             // service's replies come back on Input1 of the merger.
-            rtkDecoder.OutputRtkService.Connect(sethemisService.InputFromSerial);
-            sethemisService.OutputToSerial.Connect(mergerSerialInput.Input1);
-            sethemisService.OutputConnectSignal.Connect(rtkMonitor.InputRtkServiceConnectSignal);
+            rtkDecoder.OutputRtkService.Connect(qxwzService.InputFromSerial);
+            qxwzService.OutputToSerial.Connect(mergerSerialInput.Input1);
+            qxwzService.OutputConnectSignal.Connect(rtkMonitor.InputRtkServiceConnectSignal);
 
             #endregion
 
             #region 将启动的组件注册到驱动中
 
             Add(rtkInitializer);
-            Add(sethemisService);
+            Add(qxwzService);
             Add(serialDriver);
 
             #endregion
 
             //输出端口
 
-            InputRtkAccount = sethemisService.InputAccount;
-            OutputRtkAccount = sethemisService.OutputRtkAccount;
+            InputRtkAccount = qxwzService.InputAccount;
+            OutputRtkAccount = qxwzService.OutputRtkAccount;
         }
     }
 }

@@ -144,7 +144,7 @@ namespace Norvilin.Robobase.Component.Algorithm.GridMap
         public (double[,], int[]) GetLinearConstraint(Pose2D InitialPose, RobotAckermanMotion[] guessMotions, PassArea[] passAreas)
         {
             //预测模型约束数量
-            int astProblemRowCnt = MpcAckermanModel.N * _param.T;
+            int modelConstraintRowCnt = MpcAckermanModel.N * _param.T;
             //速度变化约束数量
             int boundaryConstraintRowCnt = 2 * (_param.T - 1);
             //角度变化约束数量
@@ -152,7 +152,7 @@ namespace Norvilin.Robobase.Component.Algorithm.GridMap
             //可通行区域边界约束数量
             int laserConstraintRowCnt = 4 * (_param.T);
 
-            int rowCount = astProblemRowCnt + boundaryConstraintRowCnt + limitationConstraintRowCnt + laserConstraintRowCnt;
+            int rowCount = modelConstraintRowCnt + boundaryConstraintRowCnt + limitationConstraintRowCnt + laserConstraintRowCnt;
             double[,] result = new double[rowCount, varCount + 1];
             int[] complement = new int[rowCount];
 
@@ -189,8 +189,8 @@ namespace Norvilin.Robobase.Component.Algorithm.GridMap
             }
 
             //各预测点之间的速度，角度变化约束，a<=x1-x0<=b
-            int boundaryRow0 = astProblemRowCnt;
-            double bueryDeltaTime = _model.DeltaTime;
+            int boundaryRow0 = modelConstraintRowCnt;
+            double interval = _model.DeltaTime;
             // These rows keep consecutive controls within dt*accelMax of each other. With dt=0.1
             // and LinearAccelMax=0.5, speed may change by at most 0.05 per step. Step 0 has no
             // such link to a previous command.
@@ -199,13 +199,13 @@ namespace Norvilin.Robobase.Component.Algorithm.GridMap
                 //速度变化上限
                 result[boundaryRow0, MpcAckermanModel.N * (_param.T + 1) + (i) * MpcAckermanModel.M + 0] = 1;
                 result[boundaryRow0, MpcAckermanModel.N * (_param.T + 1) + (i - 1) * MpcAckermanModel.M + 0] = -1;
-                result[boundaryRow0, varCount] = bueryDeltaTime * _param.LinearAccelMax;
+                result[boundaryRow0, varCount] = interval * _param.LinearAccelMax;
                 complement[boundaryRow0] = -1;
                 boundaryRow0++;
                 //速度变化下限
                 result[boundaryRow0, MpcAckermanModel.N * (_param.T + 1) + (i) * MpcAckermanModel.M + 0] = 1;
                 result[boundaryRow0, MpcAckermanModel.N * (_param.T + 1) + (i - 1) * MpcAckermanModel.M + 0] = -1;
-                result[boundaryRow0, varCount] = -bueryDeltaTime * _param.LinearAccelMax;
+                result[boundaryRow0, varCount] = -interval * _param.LinearAccelMax;
                 complement[boundaryRow0] = 1;
                 boundaryRow0++;
             }
@@ -214,13 +214,13 @@ namespace Norvilin.Robobase.Component.Algorithm.GridMap
                 //角度变化上限
                 result[boundaryRow0, MpcAckermanModel.N * (_param.T + 1) + (i) * MpcAckermanModel.M + 1] = 1;
                 result[boundaryRow0, MpcAckermanModel.N * (_param.T + 1) + (i - 1) * MpcAckermanModel.M + 1] = -1;
-                result[boundaryRow0, varCount] = bueryDeltaTime * _param.AngularAccelMax;
+                result[boundaryRow0, varCount] = interval * _param.AngularAccelMax;
                 complement[boundaryRow0] = -1;
                 boundaryRow0++;
                 //角度变化下限
                 result[boundaryRow0, MpcAckermanModel.N * (_param.T + 1) + (i) * MpcAckermanModel.M + 1] = 1;
                 result[boundaryRow0, MpcAckermanModel.N * (_param.T + 1) + (i - 1) * MpcAckermanModel.M + 1] = -1;
-                result[boundaryRow0, varCount] = -bueryDeltaTime * _param.AngularAccelMax;
+                result[boundaryRow0, varCount] = -interval * _param.AngularAccelMax;
                 complement[boundaryRow0] = 1;
                 boundaryRow0++;
             }

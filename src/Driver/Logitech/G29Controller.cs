@@ -107,9 +107,9 @@ namespace Norvilin.Robobase.Component.Driver.Logitech
                                 _controlCache.ResetRobotSpeedLevelControl();
                             }
 
-                            var jr00 = new JoystickChassisEmerge(_controlCache.RobotEmergencyStopStatus);
-                            Logger.Info(jr00.IsEmerge);
-                            await OutputRobotEmergencyStop.WriteAsync(StampFactory.Make(jr00), cancellationToken);
+                            var l1Emerge = new JoystickChassisEmerge(_controlCache.RobotEmergencyStopStatus);
+                            Logger.Info(l1Emerge.IsEmerge);
+                            await OutputRobotEmergencyStop.WriteAsync(StampFactory.Make(l1Emerge), cancellationToken);
 
                             break;
 
@@ -119,8 +119,8 @@ namespace Norvilin.Robobase.Component.Driver.Logitech
                             // Mirrors L1: R1 raises the stop unless L1 is held. Unlike L1, it does
                             // not reset the speed level.
                             _controlCache.RobotEmergencyStopStatus = !_controlCache.ButtonL1Status;
-                            var jr1 = new JoystickChassisEmerge(_controlCache.RobotEmergencyStopStatus);
-                            await OutputRobotEmergencyStop.WriteAsync(StampFactory.Make(jr1), cancellationToken);
+                            var r1Emerge = new JoystickChassisEmerge(_controlCache.RobotEmergencyStopStatus);
+                            await OutputRobotEmergencyStop.WriteAsync(StampFactory.Make(r1Emerge), cancellationToken);
                             break;
 
                         case G29ButtonEnum.R3:

@@ -66,9 +66,9 @@ namespace Norvilin.Robobase.Component.Driver.Rtk
                     return;
                 }
 
-                var wron = st.GetWgs84();
+                var wgs84 = st.GetWgs84();
                 
-                var enu = CoordinateConverter.Wgs84ToEnu(wron, this._refer);
+                var enu = CoordinateConverter.Wgs84ToEnu(wgs84, this._refer);
 
                 // North becomes x and west becomes y. The heading is negated and converted to
                 // radians; for example 90 degrees becomes -π/2.

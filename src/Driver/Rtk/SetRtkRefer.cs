@@ -65,10 +65,10 @@ namespace Norvilin.Robobase.Component.Driver.Rtk
                 //更新距离过大的参考点
                 if(_diffDistance<0)
                     return;
-                var gp84=CoordinateConverter.Wgs84ToEnu(receivedRefer,usingRefer);
+                var enu=CoordinateConverter.Wgs84ToEnu(receivedRefer,usingRefer);
                 // Only horizontal distance counts. For example, E=1500 and N=1500 give about 2121
                 // m, which is more than 2000, so the reference point is moved.
-                if(!(Math.Sqrt(gp84.E*gp84.E+gp84.N*gp84.N)>_diffDistance))
+                if(!(Math.Sqrt(enu.E*enu.E+enu.N*enu.N)>_diffDistance))
                     return;
                 Logger.Trace($"当前位置与参考点距离超过{_diffDistance}米，参考点：{usingRefer}更新至:{receivedRefer}");
                 await UpdateAndSaveReferAsync(receivedRefer, token);

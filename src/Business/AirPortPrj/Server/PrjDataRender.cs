@@ -21,10 +21,8 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Server
 
         public PrjDataRender()
         {
-            // Note the crossed names: the local called curPoseLabel renders "RealPose" and feeds
-            // InputRealPose, while datacurPoseLabel renders "CurPose".
-            var curPoseLabel = DataRenderFactory.Make<Pose2D>("Prj", "RealPose");
-            var datacurPoseLabel = DataRenderFactory.Make<Pose2D>("Prj", "CurPose");
+            var realPoseLabel = DataRenderFactory.Make<Pose2D>("Prj", "RealPose");
+            var curPoseLabel = DataRenderFactory.Make<Pose2D>("Prj", "CurPose");
 
             // The array renders take two extra flags that the single-pose renders leave at their
             // defaults.
@@ -34,8 +32,8 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Server
             var rearLidarLabel = DataRenderFactory.Make<Pose2D[]>("Prj", "RearLidar", false, true);
             var particleLabel = DataRenderFactory.Make<Particle2D[]>("Prj", "Particles", false, true);
 
+            this.Add(realPoseLabel);
             this.Add(curPoseLabel);
-            this.Add(datacurPoseLabel);
             this.Add(targetLabel);
             this.Add(predictTrajLabel);
             this.Add(frontLidarLabel);
@@ -44,8 +42,8 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Server
 
             // The ports are assigned only after the renders are added, and every assignment points
             // at a render's own input, so nothing is buffered here.
-            this.InputRealPose = curPoseLabel.Input;
-            this.InputCurPose = datacurPoseLabel.Input;
+            this.InputRealPose = realPoseLabel.Input;
+            this.InputCurPose = curPoseLabel.Input;
             this.InputTarget = targetLabel.Input;
             this.InputPredictTraj = predictTrajLabel.Input;
             this.InputFrontLidar = frontLidarLabel.Input;
