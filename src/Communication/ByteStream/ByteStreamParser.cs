@@ -129,7 +129,7 @@ namespace Norvilin.Robobase.Component.Communication.ByteStream
                 {
                     if(_rule.LengthFieldSize == 1)
                     {
-                        length = (int)(_buffer[start + 1]);
+                        length = _buffer[start + 1];
                     }
                     else if (_rule.LengthFieldSize == 2)
                     {

@@ -151,17 +151,17 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent
                 case Autocan.DifferenceVcu.HardEmergency:
                     // Only a zero byte counts as released; any nonzero value is reported as
                     // pressed.
-                    var emergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
+                    var emergencyState = message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop;
                     var emergencyReq = new McuMsg<EmergencyState>(McuMsgType.EmergencyButtonReq,emergencyState);
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(emergencyReq as IAcMessage), token);
                     break;
                 case Autocan.DifferenceVcu.SoftEmergency:
-                    var softEmergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
+                    var softEmergencyState = message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop;
                     var softEmergencyReq = new McuMsg<EmergencyState>(McuMsgType.SoftEmergencyReq, softEmergencyState);
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(softEmergencyReq as IAcMessage), token);
                     break;
                 case Autocan.DifferenceVcu.GamepadEmergency:
-                    var gamepadEmergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
+                    var gamepadEmergencyState = message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop;
                     var gamepadEmergencyReq = new McuMsg<EmergencyState>(McuMsgType.GamepadEmergencyReq, gamepadEmergencyState);
                     await OutputDifferenceMsg.WriteAsync(StampFactory.Make(gamepadEmergencyReq as IAcMessage), token);
                     break;
@@ -252,17 +252,17 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(batteryCurrent as IAcMessage), token);
                     break;
                 case Autocan.AckermanVcu.HardEmergency:
-                    var emergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
+                    var emergencyState = message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop;
                     var emergencyReq = new McuMsg<EmergencyState>(McuMsgType.EmergencyButtonReq, emergencyState);
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(emergencyReq as IAcMessage), token);
                     break;
                 case Autocan.AckermanVcu.SoftEmergency:
-                    var softEmergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
+                    var softEmergencyState = message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop;
                     var softEmergencyReq = new McuMsg<EmergencyState>(McuMsgType.SoftEmergencyReq, softEmergencyState);
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(softEmergencyReq as IAcMessage), token);
                     break;
                 case Autocan.AckermanVcu.GamepadEmergency:
-                    var gamepadEmergencyState = (EmergencyState) (message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop);
+                    var gamepadEmergencyState = message.Data[0] == 0 ? EmergencyState.Release : EmergencyState.Stop;
                     var gamepadEmergencyReq = new McuMsg<EmergencyState>(McuMsgType.GamepadEmergencyReq, gamepadEmergencyState);
                     await OutputAckermanMsg.WriteAsync(StampFactory.Make(gamepadEmergencyReq as IAcMessage), token);
                     break;

@@ -19,8 +19,7 @@ namespace Norvilin.Robobase.Component.Tools.Record
             if (File.Exists(fileName))
             {
                 string json = File.ReadAllText(fileName);
-                var record = JsonConvert.DeserializeObject<RecordInfo>(json);
-                return record;
+                return JsonConvert.DeserializeObject<RecordInfo>(json);
             }
 
             return null;

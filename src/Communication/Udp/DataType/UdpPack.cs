@@ -184,7 +184,7 @@ namespace Norvilin.Robobase.Component.Communication.Udp.DataType
                 // The low byte of the running CRC XORed with the input byte picks the table entry
                 // for that byte.
                 byte index = (byte)(((crc) & 0xff) ^ bytes[i]);
-                crc = (uint)((crc >> 8) ^ table[index]);
+                crc = (crc >> 8) ^ table[index];
             }
             return ~crc;
         }

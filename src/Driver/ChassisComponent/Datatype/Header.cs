@@ -15,7 +15,7 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype {
             // E.g. node type 0x11 with index 2 gives 0x12 here, and 0x01 in byte 1's low bits.
             Data[2] = (byte)(((nodeType & 0xF) << 4) | nodeIndex);
             Data[3] = msgType;
-            Data[4] = (byte)(0x00);
+            Data[4] = 0x00;
         }
 
         public Header(byte[] data) {

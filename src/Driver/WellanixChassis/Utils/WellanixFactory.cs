@@ -31,7 +31,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis.Utils
         public static RobotDifferenceMotion ToRobotMotion(this CtrlCmd cmd)
         {
             // Converts degrees to radians. For example, 90 °/s becomes about 1.5708 rad/s.
-            return new RobotDifferenceMotion((double)cmd.XLinear, cmd.ZAngular * Math.PI / 180);
+            return new RobotDifferenceMotion(cmd.XLinear, cmd.ZAngular * Math.PI / 180);
         }
 
         public static CtrlFb ToCtrlFb(this RobotDifferenceMotion motion)
@@ -40,7 +40,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis.Utils
             return new CtrlFb()
             {
                 Gear = 0x06,
-                XLinear = (float)motion.V,
+                XLinear = motion.V,
                 ZAngular = Convert.ToSingle(motion.W * 180 / Math.PI)
             };
         }

@@ -92,11 +92,11 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Difference
                             // Volts are sent as hundredths in a 16-bit value, so 24.5 V becomes
                             // 2450. Convert.ToInt16 rounds and throws OverflowException above
                             // about 327.67 V.
-                            await WriteVcuRequestAsync(McuMsgType.BatteryVoltageReq, (short)Convert.ToInt16(_robotBatteryInfo.BatteryVoltage * 100f), token);
+                            await WriteVcuRequestAsync(McuMsgType.BatteryVoltageReq, Convert.ToInt16(_robotBatteryInfo.BatteryVoltage * 100f), token);
                             break;
                         case McuMsgType.BatteryCurrentReq:
                             // Amperes are sent as milliamps, so 1.25 A becomes 1250.
-                            await WriteVcuRequestAsync(McuMsgType.BatteryCurrentReq, (int)Convert.ToInt32(_robotBatteryInfo.BatteryCurrent * 1000f), token);
+                            await WriteVcuRequestAsync(McuMsgType.BatteryCurrentReq, Convert.ToInt32(_robotBatteryInfo.BatteryCurrent * 1000f), token);
                             break;
                         case McuMsgType.EmergencyButtonReq:
                             {
@@ -131,7 +131,7 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Difference
                         case McuMsgType.CtrlPeriodReq:
                             // The control period, in seconds, is sent as milliseconds in 16 bits,
                             // so 0.02 becomes 20.
-                            await WriteVcuRequestAsync(McuMsgType.CtrlPeriodReq, (short)Convert.ToInt16(_parameters.ControlPeriod * 1000), token);
+                            await WriteVcuRequestAsync(McuMsgType.CtrlPeriodReq, Convert.ToInt16(_parameters.ControlPeriod * 1000), token);
                             break;
                         default:
                             break;
