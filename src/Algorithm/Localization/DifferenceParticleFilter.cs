@@ -207,9 +207,9 @@ namespace Norvilin.Robobase.Component.Algorithm.Localization {
 
                 if (_particles.Count == 0) {
                     // The heading is unknown from a position fix, so this overload gets no angle
-                    // spread and 0.5 as its last argument.
+                    // spread and InitWeight as its last argument.
                     _particles = ParticleFilterUtils.InitialParticles(
-                        rtkPosition,_particleCount, _odomPosSigma,0.5);
+                        rtkPosition,_particleCount, _odomPosSigma,InitWeight);
                 }
                 else {
                     // No pose is passed because the fix carries no usable heading.

@@ -38,7 +38,7 @@ public class SerialRelayDecoder : BaseComponent
                 break;
             }
             // Function code 0x02 is the input coupler status reply.
-            case 0x02:
+            case RelayInputFeedback.Command:
             {
                 var feedback = RelayInputFeedback.FromBytes(bytes);
                 await OutputCouplerFeedback.WriteAsync(StampFactory.Make(feedback), token);
@@ -52,7 +52,7 @@ public class SerialRelayDecoder : BaseComponent
             }
             // Function code 0x0F is the reply to set all outputs, and any other code is silently
             // dropped.
-            case 0x0F:
+            case RelayControlAllAck.Command:
             {
                 var feedback = RelayControlAllAck.FromBytes(bytes);
                 await OutputRelayControlAllAck.WriteAsync(StampFactory.Make(feedback), token);

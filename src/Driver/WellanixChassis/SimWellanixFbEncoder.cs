@@ -46,7 +46,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
                 // The heartbeat is stamped before encoding so the frame carries the current count;
                 // each byte counter wraps 255 to 0 by byte overflow.
                 ctrlFb.SetHeartbeat(_ctrlFbHeartbeat);
-                var frame = new CanFrame {CanId = 0x18C4D1EF, Length = 8, Data = ctrlFb.ToBytes()};
+                var frame = new CanFrame {CanId = CtrlFb.CAN_ID, Length = 8, Data = ctrlFb.ToBytes()};
                 await OutputCanFrame.WriteAsync(StampFactory.Make(frame), cancellationToken);
                 _ctrlFbHeartbeat++;
             }
@@ -57,7 +57,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
             {
                 var steeringCtrlFb = (await InputSteeringCtrlFb.ReadAsync(cancellationToken)).Data;
                 steeringCtrlFb.SetHeartbeat(_steeringCtrlFbHeartbeat);
-                var frame = new CanFrame { CanId = 0x18C4D2EF, Length = 8, Data = steeringCtrlFb.ToBytes() };
+                var frame = new CanFrame { CanId = SteeringCtrlFb.CAN_ID, Length = 8, Data = steeringCtrlFb.ToBytes() };
                 await OutputCanFrame.WriteAsync(StampFactory.Make(frame), cancellationToken);
                 _steeringCtrlFbHeartbeat++;
             }
@@ -66,7 +66,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
             {
                 var ioFb = (await InputIoFb.ReadAsync(cancellationToken)).Data;
                 ioFb.SetHeartbeat(_ioFbHeartbeat);
-                var frame = new CanFrame { CanId = 0x18C4DAEF, Length = 8, Data = ioFb.ToBytes() };
+                var frame = new CanFrame { CanId = IoFb.CAN_ID, Length = 8, Data = ioFb.ToBytes() };
                 await OutputCanFrame.WriteAsync(StampFactory.Make(frame), cancellationToken);
                 _ioFbHeartbeat++;
             }
@@ -75,7 +75,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
             {
                 var bmsFb = (await InputBmsFb.ReadAsync(cancellationToken)).Data;
                 bmsFb.SetHeartbeat(_bmsFbHeartbeat);
-                var frame = new CanFrame { CanId = 0x18C4E1EF, Length = 8, Data = bmsFb.ToBytes() };
+                var frame = new CanFrame { CanId = BmsFb.CAN_ID, Length = 8, Data = bmsFb.ToBytes() };
                 await OutputCanFrame.WriteAsync(StampFactory.Make(frame), cancellationToken);
                 _bmsFbHeartbeat++;
             }
@@ -84,7 +84,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
             {
                 var bmsFlagFb = (await InputBmsFlagFb.ReadAsync(cancellationToken)).Data;
                 bmsFlagFb.SetHeartbeat(_bmsFlagFbHeartbeat);
-                var frame = new CanFrame { CanId = 0x18C4E2EF, Length = 8, Data = bmsFlagFb.ToBytes() };
+                var frame = new CanFrame { CanId = BmsFlagFb.CAN_ID, Length = 8, Data = bmsFlagFb.ToBytes() };
                 await OutputCanFrame.WriteAsync(StampFactory.Make(frame), cancellationToken);
                 _bmsFlagFbHeartbeat++;
             }

@@ -38,7 +38,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
                 // The heartbeat has to be set before ToBytes so that it is part of the encoded
                 // payload.
                 cmd.SetHeartbeat(_ctrlCmdHeartbeat);
-                var canFrame = new CanFrame { CanId = 0x18C4D1D0, Length = 8, Data = cmd.ToBytes() };
+                var canFrame = new CanFrame { CanId = CtrlCmd.CAN_ID, Length = 8, Data = cmd.ToBytes() };
                 await OutputCanFrame.WriteAsync(StampFactory.Make(canFrame), token);
                 // The counter is a byte, so it wraps from 255 to 0, and it advances only after the
                 // frame has been written.
@@ -50,7 +50,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
             {
                 var cmd = (await InputSteeringCtrlCmd.ReadAsync(token)).Data;
                 cmd.SetHeartbeat(_steeringCtrlCmdHeartbeat);
-                var canFrame = new CanFrame { CanId = 0x18C4D2D0, Length = 8, Data = cmd.ToBytes() };
+                var canFrame = new CanFrame { CanId = SteeringCtrlCmd.CAN_ID, Length = 8, Data = cmd.ToBytes() };
                 await OutputCanFrame.WriteAsync(StampFactory.Make(canFrame), token);
                 _steeringCtrlCmdHeartbeat += 1;
                 return;
@@ -61,7 +61,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
                 var cmd = (await InputIoCmd.ReadAsync(token)).Data;
                 cmd.SetHeartbeat(_ioCmdHeartbeat);
                 // This IO command id is the same id the decoder accepts as IO feedback.
-                var canFrame = new CanFrame { CanId = 0x18C4DAEF, Length = 8, Data = cmd.ToBytes() };
+                var canFrame = new CanFrame { CanId = IoCmd.CAN_ID, Length = 8, Data = cmd.ToBytes() };
                 await OutputCanFrame.WriteAsync(StampFactory.Make(canFrame), token);
                 _ioCmdHeartbeat += 1;
             }

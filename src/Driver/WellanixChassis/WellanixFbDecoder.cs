@@ -26,7 +26,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
         {
             // One frame is handled per call; each id matches at most one of the branches below.
             var canFrame = (await InputCanFrame.ReadAsync(token)).Data;
-            if (canFrame.CanId == 0x18C4D1EF)
+            if (canFrame.CanId == CtrlFb.CAN_ID)
             {
                 // Validation happens before parsing, so FromBytes is never given a frame that
                 // failed its checksum.
@@ -40,7 +40,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
                 await OutputCtrlFb.WriteAsync(StampFactory.Make(fb), token);
             }
 
-            if (canFrame.CanId == 0x18C4D2EF)
+            if (canFrame.CanId == SteeringCtrlFb.CAN_ID)
             {
                 if (!WellanixUtils.ValidateChecksum(canFrame.Data))
                 {
@@ -53,7 +53,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
             }
 
             // The IO feedback id is the same id the encoder uses to send IO commands.
-            if (canFrame.CanId == 0x18C4DAEF)
+            if (canFrame.CanId == IoFb.CAN_ID)
             {
                 if (!WellanixUtils.ValidateChecksum(canFrame.Data))
                 {
@@ -65,7 +65,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
                 await OutputIoFb.WriteAsync(StampFactory.Make(fb), token);
             }
 
-            if (canFrame.CanId == 0x18C4E1EF)
+            if (canFrame.CanId == BmsFb.CAN_ID)
             {
                 if (!WellanixUtils.ValidateChecksum(canFrame.Data))
                 {
@@ -77,7 +77,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
                 await OutputBmsFb.WriteAsync(StampFactory.Make(fb), token);
             }
 
-            if (canFrame.CanId == 0x18C4E2EF)
+            if (canFrame.CanId == BmsFlagFb.CAN_ID)
             {
                 if (!WellanixUtils.ValidateChecksum(canFrame.Data))
                 {
@@ -89,7 +89,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
                 await OutputBmsFlagFb.WriteAsync(StampFactory.Make(fb), token);
             }
 
-            if (canFrame.CanId == 0x18C4EAEF)
+            if (canFrame.CanId == ErrorFb.CAN_ID)
             {
                 if (!WellanixUtils.ValidateChecksum(canFrame.Data))
                 {

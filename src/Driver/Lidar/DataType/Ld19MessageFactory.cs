@@ -150,7 +150,7 @@ namespace Norvilin.Robobase.Component.Driver.Lidar.DataType
             foreach (var point in message.LdPointsRaw)
             {
                 // Distances in m become mm as signed shorts; more than 32.767 m overflows.
-                result.AddRange(BitConverter.GetBytes((short)(point.distance * 1000)));
+                result.AddRange(BitConverter.GetBytes((short)(point.distance * M2Mm)));
                 result.Add((byte)point.intensity);
             }
 

@@ -63,7 +63,7 @@ public class LivoxMid360Driver : BaseComponent
 
         var imuFrame = new ImuFrame()
         {
-            Timestamp = _startTime + (long)frame.Timestamp / 1000000,
+            Timestamp = _startTime + (long)frame.Timestamp / NsToMs,
             Gyro = new Vector3D(imu.GyroX, imu.GyroY, imu.GyroZ),
             Acc = new Vector3D(imu.AccX, imu.AccY, imu.AccZ)
         };
@@ -77,18 +77,18 @@ public class LivoxMid360Driver : BaseComponent
         {
             // _startTime is local ms minus device ms, so device 5,000,000,000 ns read at local
             // 12,000 gives 7,000.
-            _startTime = Time.GetRealTimeInMilliSeconds() - (long)frame.Timestamp / 1000000;
+            _startTime = Time.GetRealTimeInMilliSeconds() - (long)frame.Timestamp / NsToMs;
             _firstLidarFrame = false;
         }
 
         // Non-point-cloud packets return after the time base is set.
         if (frame.DataType != 1) return;
         // Packets too short for DotNum points are dropped whole, not cut short.
-        if ((long)lidarBytes.Data.Length < _frameSize + (long)frame.DotNum * _pointSize) return;
+        if (lidarBytes.Data.Length < _frameSize + (long)frame.DotNum * _pointSize) return;
         var index = _frameSize;
 
         var pointCloud = new PointCloudFrame();
-        pointCloud.Timestamp = _startTime + (long)frame.Timestamp / 1000000;
+        pointCloud.Timestamp = _startTime + (long)frame.Timestamp / NsToMs;
         // Integer ns-to-ms division: intervals under 1,000,000 ns become 0 and every point shares
         // the frame time.
         pointCloud.Interval = frame.TimeInterval / NsToMs;
