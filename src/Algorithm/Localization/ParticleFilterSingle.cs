@@ -264,7 +264,7 @@ namespace Norvilin.Robobase.Component.Algorithm.Localization
             {
                 // Headings here are drawn around the fix's direction with OdomAngleSigma, not
                 // uniformly.
-                _particles = InitialParticles(rtkPose, _particleCount, _odomPosSigma, _odomAngleSigma, 0.5);
+                _particles = InitialParticles(rtkPose, _particleCount, _odomPosSigma, _odomAngleSigma, InitWeight);
             }
             else
             {

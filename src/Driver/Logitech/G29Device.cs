@@ -161,18 +161,18 @@ namespace Norvilin.Robobase.Component.Driver.Logitech
         {
             var VID = SDL.SDL_JoystickGetDeviceVendor(deviceIndex);
             var PID = SDL.SDL_JoystickGetDeviceProduct(deviceIndex);
-            if (VID != 0x46D)
+            if (VID != G29Const.VendorId)
             {
                 return false;
             }
 
             switch (PID)
             {
-                case 0xC24F:
+                case G29Const.ProductIdPS3:
                     _driverMode = G29ModeEnum.PS3;
                     Logger.Info($"摇杆({deviceIndex}):G29模式:PS3");
                     return true;
-                case 0xC260:
+                case G29Const.ProductIdPS4:
                     _driverMode = G29ModeEnum.PS4;
                     Logger.Info($"摇杆({deviceIndex}):G29模式:PS4:该模式功能不全，请切换到PS3");
                     return true;

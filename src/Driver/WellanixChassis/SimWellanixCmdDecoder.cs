@@ -25,7 +25,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
         public override async Task ExecuteAsync(CancellationToken token)
         {
             var cmdFrame = (await InputCanFrame.ReadAsync(token)).Data;
-            if (cmdFrame.CanId == 0x18C4D1D0)
+            if (cmdFrame.CanId == CtrlCmd.CAN_ID)
             {
                 // A frame with a bad checksum is logged at trace level and dropped, so downstream
                 // keeps its last command.
@@ -38,7 +38,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
                 var ctrlCmd = CtrlCmd.FromBytes(cmdFrame.Data);
                 await OutputCtrlCmd.WriteAsync(StampFactory.Make(ctrlCmd), token);
             }
-            else if (cmdFrame.CanId == 0x18C4D2D0)
+            else if (cmdFrame.CanId == SteeringCtrlCmd.CAN_ID)
             {
                 if (!WellanixUtils.ValidateChecksum(cmdFrame.Data))
                 {
@@ -49,7 +49,7 @@ namespace Norvilin.Robobase.Component.Driver.WellanixChassis
                 var ctrlCmd = SteeringCtrlCmd.FromBytes(cmdFrame.Data);
                 await OutputSteeringCtrlCmd.WriteAsync(StampFactory.Make(ctrlCmd), token);
             }
-            else if (cmdFrame.CanId == 0x18C4DAEF)
+            else if (cmdFrame.CanId == IoCmd.CAN_ID)
             {
                 if (!WellanixUtils.ValidateChecksum(cmdFrame.Data))
                 {
