@@ -173,8 +173,8 @@ namespace Norvilin.Robobase.Component.Algorithm.PathTracker.Horizonal
 
         /// <summary>
         /// The centre is the current pose moved along its own heading, not a point on the route.
-        /// Its index is the rounded Frenet station, so it is only an index while the path has unit
-        /// spacing per station. It is -1 when projection fails.
+        /// Its index is the rounded Frenet X, which is a fractional path index. It is -1 when
+        /// projection fails.
         /// </summary>
         public static (Pose2D lookAheadCenter, int centerIndex) GetAheadCenter(Pose2D[] path,
                                                                                double aheadDistant,
