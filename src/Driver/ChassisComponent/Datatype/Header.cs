@@ -6,8 +6,8 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype {
     /// </summary>
     public class Header {
         public Header(byte network, bool dataField, byte priority, byte nodeType, byte nodeIndex, byte msgType) {
-            Data = new byte[5];
-            Data[0] = 0xFE;
+            Data = new byte[Autocan.HeadLength];
+            Data[0] = Autocan.StartFmx;
             // Byte 1 holds network in bits 7-6, the data flag in bit 5, priority in bits 4-2 and
             // the top two bits of the node type. Inputs are not masked, so out-of-range values
             // spill into other fields.
@@ -20,7 +20,7 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype {
 
         public Header(byte[] data) {
             // Validate input array
-            if (data == null || data.Length != 5) {
+            if (data == null || data.Length != Autocan.HeadLength) {
                 // The header is always exactly 5 bytes; any other length is rejected.
                 throw new ArgumentException($"The input data must be a byte array of length {5}.", nameof(data));
             }

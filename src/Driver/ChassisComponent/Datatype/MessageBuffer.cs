@@ -31,7 +31,7 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype {
             var start = 0;
             while (start < cursor) {
                 // 寻找帧头
-                while (start < cursor && buffer[start] != 0xFE) {
+                while (start < cursor && buffer[start] != Autocan.StartFmx) {
                     start++;
                 }
                 if (start >= cursor) {
@@ -43,10 +43,10 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype {
                     break;
                 }
                 var data = buffer.Skip(start).Take(size).ToArray();
-                var head = new Header(data.Take(5).ToArray());
+                var head = new Header(data.Take(Autocan.HeadLength).ToArray());
                 if (head.DataField) {
                     // A data frame carries 8 more payload bytes, 14 in all.
-                    size += 8;
+                    size += Autocan.DataLength;
                 }
                 if (cursor < start + size) {
                     break;
