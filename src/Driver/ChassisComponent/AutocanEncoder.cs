@@ -83,8 +83,8 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
                         NodeState.Running;
                     // State frames carry an 8-byte payload: the state byte first, then seven zero
                     // bytes.
-                    await PackDataFiledMessageToSerialAsync(63, 15,
-                        255, new byte[] {(byte) res, 0, 0, 0, 0, 0, 0, 0}, token);
+                    await PackDataFiledMessageToSerialAsync(Autocan.EveryType, Autocan.EveryIndex,
+                        Autocan.Emerge, new byte[] {(byte) res, 0, 0, 0, 0, 0, 0, 0}, token);
 
                     break;
                 }
@@ -101,70 +101,70 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
                 // CtrlPeriodReq to 31; types not listed produce no frame.
                 switch (vcuMsg.Type) {
                     case McuMsgType.StateReq:
-                        await PackRequestToSerialAsync(16, 0, 128,
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.State,
                             token);
                         break;
                     case McuMsgType.ResetOdom:
-                        await PackRequestToSerialAsync(16, 0,
-                            2, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.ResetOdom, token);
                         break;
                     case McuMsgType.BatteryPercentReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            17, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.BatteryPercent, token);
                         break;
                     case McuMsgType.RemainSecReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            18, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.RemainSec, token);
                         break;
                     case McuMsgType.RemainMAhReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            19, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.RemainCapacity, token);
                         break;
                     case McuMsgType.BatteryVoltageReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            20, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.BatteryVoltage, token);
                         break;
                     case McuMsgType.BatteryCurrentReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            21, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.BatteryCurrent, token);
                         break;
                     case McuMsgType.EmergencyButtonReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            23, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.HardEmergency, token);
                         break;
                     case McuMsgType.SoftEmergencyReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            24, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.SoftEmergency, token);
                         break;
                     case McuMsgType.GamepadEmergencyReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            25, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.GamepadEmergency, token);
                         break;
                     case McuMsgType.MaxLinearVelocityReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            26, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.MaxSpeed, token);
                         break;
                     // On this chassis cmd 27 is queried as MaxSteerReq, while the differential
                     // path uses the same 27 for MaxAngularVelocityReq.
                     case McuMsgType.MaxSteerReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            27, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.MaxSteer, token);
                         break;
                     case McuMsgType.RobotWidthReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            28, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.RobotWidth, token);
                         break;
                     case McuMsgType.RobotLengthReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            29, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.RobotLength, token);
                         break;
                     case McuMsgType.WheelRadiusReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            30, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.WheelRadius, token);
                         break;
                     case McuMsgType.CtrlPeriodReq:
-                        await PackRequestToSerialAsync(16, 0,
-                            31, token);
+                        await PackRequestToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.CtrlPeriod, token);
                         break;
                 }
             }
@@ -176,8 +176,8 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
                         var state = (McuState) vcuMsg.Content == McuState.Stop
                             ? NodeState.Stop
                             : NodeState.Running;
-                        await PackDataFiledMessageToSerialAsync(16, 0,
-                            255, new byte[] {(byte) state, 0, 0, 0, 0, 0, 0, 0}, token);
+                        await PackDataFiledMessageToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.Emerge, new byte[] {(byte) state, 0, 0, 0, 0, 0, 0, 0}, token);
                         break;
                     case McuMsgType.AckermanMotionCtrl:
                         var ackermanMotion = (RobotAckermanMotion) vcuMsg.Content;
@@ -189,8 +189,8 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
                         var thetaBytes = BitConverter.GetBytes(ackermanMotion.Theta);
                         var ackermanDataBytes = vBytes.Concat(thetaBytes).ToArray();
 
-                        await PackDataFiledMessageToSerialAsync(16, 0,
-                            1, ackermanDataBytes, token);
+                        await PackDataFiledMessageToSerialAsync(Autocan.AckermanVcu.Type, 0,
+                            Autocan.AckermanVcu.MotionCtrl, ackermanDataBytes, token);
                         break;
                 }
             }
@@ -204,64 +204,64 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
             if (handcartMsg.Content == null) {
                 switch (handcartMsg.Type) {
                     case McuMsgType.StateReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            128, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.State, token);
                         break;
                     case McuMsgType.ResetOdom:
-                        await PackRequestToSerialAsync(32, 0,
-                            2, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.ResetOdom, token);
                         break;
                     case McuMsgType.BatteryPercentReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            17, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.BatteryPercent, token);
                         break;
                     case McuMsgType.RemainSecReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            18, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.RemainSec, token);
                         break;
                     case McuMsgType.RemainMAhReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            19, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.RemainCapacity, token);
                         break;
                     case McuMsgType.BatteryVoltageReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            20, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.BatteryVoltage, token);
                         break;
                     case McuMsgType.BatteryCurrentReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            21, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.BatteryCurrent, token);
                         break;
                     case McuMsgType.EmergencyButtonReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            23, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.HardEmergency, token);
                         break;
                     case McuMsgType.SoftEmergencyReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            24, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.SoftEmergency, token);
                         break;
                     case McuMsgType.GamepadEmergencyReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            25, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.GamepadEmergency, token);
                         break;
                     case McuMsgType.MaxLinearVelocityReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            26, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.MaxSpeed, token);
                         break;
                     case McuMsgType.MaxAngularVelocityReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            27, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.MaxOmega, token);
                         break;
                     case McuMsgType.RobotWidthReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            28, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.RobotWidth, token);
                         break;
                     case McuMsgType.WheelRadiusReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            30, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.WheelRadius, token);
                         break;
                     case McuMsgType.CtrlPeriodReq:
-                        await PackRequestToSerialAsync(32, 0,
-                            31, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.CtrlPeriod, token);
                         break;
                 }
             }
@@ -271,14 +271,14 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
                         var state = (McuState) handcartMsg.Content == McuState.Stop
                             ? NodeState.Stop
                             : NodeState.Running;
-                        await PackDataFiledMessageToSerialAsync(32, 0,
-                            255, new byte[] {(byte) state, 0, 0, 0, 0, 0, 0, 0}, token);
+                        await PackDataFiledMessageToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.Emerge, new byte[] {(byte) state, 0, 0, 0, 0, 0, 0, 0}, token);
                         break;
                     // ResetOdom is also accepted with non-null Content; the content is ignored and
                     // a payloadless request is sent.
                     case McuMsgType.ResetOdom:
-                        await PackRequestToSerialAsync(32, 0,
-                            2, token);
+                        await PackRequestToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.ResetOdom, token);
                         break;
                     case McuMsgType.DifferenceMotionCtrl:
                         var differenceMotion = (RobotDifferenceMotion) handcartMsg.Content;
@@ -289,8 +289,8 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent {
                         var wBytes = BitConverter.GetBytes(differenceMotion.W);
                         var differenceDataBytes = vBytes.Concat(wBytes).ToArray();
 
-                        await PackDataFiledMessageToSerialAsync(32, 0,
-                            1, differenceDataBytes, token);
+                        await PackDataFiledMessageToSerialAsync(Autocan.DifferenceVcu.Type, 0,
+                            Autocan.DifferenceVcu.MotionCtrl, differenceDataBytes, token);
                         break;
                 }
             }

@@ -56,19 +56,19 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
 				// broadcast. Frames from any other node type are discarded without output.
 				switch (message.Header.NodeType)
 				{
-					case 16:
+					case Autocan.AckermanVcu.Type:
 						await DecodeAckermanVcuMsgAsync(message, token);
 						break;
-					case 17:
+					case Autocan.Ecu.Type:
 						await DecodeEcuMsgAsync(message, token);
 						break;
-					case 18:
+					case Autocan.Tcu.Type:
 						await DecodeTcuMsgAsync(message, token);
 						break;
-					case 32:
+					case Autocan.DifferenceVcu.Type:
 						await DecodeDiffVcuMsgAsync(message, token);
 						break;
-					case 63:
+					case Autocan.EveryType:
 						await DecodeBroadMsgAsync(message, token);
 						break;
 				}
@@ -79,7 +79,7 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
 		{
 			// On the broadcast node the data flag is not checked before reading Data[0]. A
 			// type-255 broadcast with no payload therefore throws instead of being ignored.
-			if (message.Header.MsgType == 255)
+			if (message.Header.MsgType == Autocan.Emerge)
 			{
 				McuState state = message.Data[0] == byte.MaxValue ? McuState.Stop : McuState.Running;
 				var msg = new BroadMsg<McuState>(BroadMsgType.SoftEmergencySet, state);
@@ -101,7 +101,7 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
 			// dropped without output.
 			switch (message.Header.MsgType)
 			{
-				case 1:
+				case Autocan.AckermanVcu.MotionCtrl:
 					if (dataField)
 					{
 						// The motion receives the whole data array as its first argument and a
@@ -115,89 +115,89 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
 					}
 
 					break;
-				case 2 when !dataField:
+				case Autocan.AckermanVcu.ResetOdom when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.ResetOdom)),
 						token);
 					break;
-				case 17 when !dataField:
+				case Autocan.AckermanVcu.BatteryPercent when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.BatteryPercentReq)),
 						token);
 					break;
-				case 18 when !dataField:
+				case Autocan.AckermanVcu.RemainSec when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.RemainSecReq)),
 						token);
 					break;
-				case 19 when !dataField:
+				case Autocan.AckermanVcu.RemainCapacity when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.RemainMAhReq)),
 						token);
 					break;
-				case 20 when !dataField:
+				case Autocan.AckermanVcu.BatteryVoltage when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.BatteryVoltageReq)),
 						token);
 					break;
-				case 21 when !dataField:
+				case Autocan.AckermanVcu.BatteryCurrent when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.BatteryCurrentReq)),
 						token);
 					break;
-				case 23 when !dataField:
+				case Autocan.AckermanVcu.HardEmergency when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.EmergencyButtonReq)),
 						token);
 					break;
-				case 24 when !dataField:
+				case Autocan.AckermanVcu.SoftEmergency when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.SoftEmergencyReq)),
 						token);
 					break;
-				case 25 when !dataField:
+				case Autocan.AckermanVcu.GamepadEmergency when !dataField:
 					await OutputAckermanMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.GamepadEmergencyReq)),
 						token);
 					break;
-				case 26 when !dataField:
+				case Autocan.AckermanVcu.MaxSpeed when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.MaxLinearVelocityReq)),
 						token);
 					break;
-				case 27 when !dataField:
+				case Autocan.AckermanVcu.MaxSteer when !dataField:
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.MaxSteerReq)),
 						token);
 					break;
-				case 28 when !dataField:
+				case Autocan.AckermanVcu.RobotWidth when !dataField:
 					await OutputAckermanMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.RobotWidthReq)),
 						token);
 					break;
-				case 29 when !dataField:
+				case Autocan.AckermanVcu.RobotLength when !dataField:
 					await OutputAckermanMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.RobotLengthReq)),
 						token);
 					break;
-				case 30 when !dataField:
+				case Autocan.AckermanVcu.WheelRadius when !dataField:
 					await OutputAckermanMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.WheelRadiusReq)),
 						token);
 					break;
-				case 128 when !dataField:
+				case Autocan.State when !dataField:
 					await OutputAckermanMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.StateReq)),
 						token);
 					break;
-				case 31 when !dataField:
+				case Autocan.AckermanVcu.CtrlPeriod when !dataField:
 					await OutputAckermanMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.CtrlPeriodReq)),
 						token);
 					break;
 				// Soft emergency: a first data byte of 255 means stop, and any other value means
 				// running. A frame flagged as carrying data with an empty payload throws here.
-				case 255 when dataField:
+				case Autocan.Emerge when dataField:
 					McuState state = message.Data[0] == byte.MaxValue ? McuState.Stop : McuState.Running;
 					var stateMsg = new McuMsg<McuState>(McuMsgType.SoftEmergencySet, state);
 					await OutputAckermanMsg.WriteAsync(StampFactory.Make<IAcMessage>(stateMsg), token);
@@ -210,7 +210,7 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
 			bool dataField = message.Header.DataField;
 			switch (message.Header.MsgType)
 			{
-				case 1:
+				case Autocan.DifferenceVcu.MotionCtrl:
 					if (dataField)
 					{
 						var motion = new RobotDifferenceMotion(message.Data,
@@ -220,82 +220,82 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
 					}
 
 					break;
-				case 2 when !dataField:
+				case Autocan.DifferenceVcu.ResetOdom when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.ResetOdom)),
 						token);
 					break;
-				case 17 when !dataField:
+				case Autocan.DifferenceVcu.BatteryPercent when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.BatteryPercentReq)),
 						token);
 					break;
-				case 18 when !dataField:
+				case Autocan.DifferenceVcu.RemainSec when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.RemainSecReq)),
 						token);
 					break;
-				case 19 when !dataField:
+				case Autocan.DifferenceVcu.RemainCapacity when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.RemainMAhReq)),
 						token);
 					break;
-				case 20 when !dataField:
+				case Autocan.DifferenceVcu.BatteryVoltage when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.BatteryVoltageReq)),
 						token);
 					break;
-				case 21 when !dataField:
+				case Autocan.DifferenceVcu.BatteryCurrent when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.BatteryCurrentReq)),
 						token);
 					break;
-				case 23 when !dataField:
+				case Autocan.DifferenceVcu.HardEmergency when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.EmergencyButtonReq)),
 						token);
 					break;
-				case 24 when !dataField:
+				case Autocan.DifferenceVcu.SoftEmergency when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.SoftEmergencyReq)),
 						token);
 					break;
-				case 25 when !dataField:
+				case Autocan.DifferenceVcu.GamepadEmergency when !dataField:
 					await OutputDiffMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.GamepadEmergencyReq)),
 						token);
 					break;
-				case 26 when !dataField:
+				case Autocan.DifferenceVcu.MaxSpeed when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.MaxLinearVelocityReq)),
 						token);
 					break;
-				case 27 when !dataField:
+				case Autocan.DifferenceVcu.MaxOmega when !dataField:
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(
 							new McuReqMsg(McuMsgType.MaxAngularVelocityReq)),
 						token);
 					break;
-				case 28 when !dataField:
+				case Autocan.DifferenceVcu.RobotWidth when !dataField:
 					await OutputDiffMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.RobotWidthReq)),
 						token);
 					break;
-				case 30 when !dataField:
+				case Autocan.DifferenceVcu.WheelRadius when !dataField:
 					await OutputDiffMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.WheelRadiusReq)),
 						token);
 					break;
-				case 128 when !dataField:
+				case Autocan.State when !dataField:
 					await OutputDiffMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.StateReq)),
 						token);
 					break;
-				case 31 when !dataField:
+				case Autocan.DifferenceVcu.CtrlPeriod when !dataField:
 					await OutputDiffMsg.WriteAsync(
 						StampFactory.Make<IAcMessage>(new McuReqMsg(McuMsgType.CtrlPeriodReq)),
 						token);
 					break;
-				case 255 when dataField:
+				case Autocan.Emerge when dataField:
 					McuState state = message.Data[0] == byte.MaxValue ? McuState.Stop : McuState.Running;
 					var stateMsg = new McuMsg<McuState>(McuMsgType.SoftEmergencySet, state);
 					await OutputDiffMsg.WriteAsync(StampFactory.Make<IAcMessage>(stateMsg), token);

@@ -91,95 +91,95 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
                                         (McuState)msg.Content == McuState.Stop ? Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState.Stop : Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState.Running;
                                     // The state frame always carries an 8-byte payload: the state
                                     // in byte 0 and zero padding after it.
-                                    await this.PackCommandToSerialAsync(16, 0, 128, new byte[] { (byte)mcuState, 0, 0, 0, 0, 0, 0, 0 }, token);
+                                    await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.State, new byte[] { (byte)mcuState, 0, 0, 0, 0, 0, 0, 0 }, token);
                                     break;
                                 }
                             case McuMsgType.BatteryPercentReq:
                                 // BitConverter uses the machine's byte order. On little-endian
                                 // x86, 85 percent becomes 55 00 00 00.
-                                await this.PackCommandToSerialAsync(16, 0, 17, BitConverter.GetBytes((int)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.BatteryPercent, BitConverter.GetBytes((int)msg.Content), token);
                                 break;
                             case McuMsgType.RemainSecReq:
-                                await this.PackCommandToSerialAsync(16, 0, 18, BitConverter.GetBytes((int)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.RemainSec, BitConverter.GetBytes((int)msg.Content), token);
                                 break;
                             case McuMsgType.RemainMAhReq:
-                                await this.PackCommandToSerialAsync(16, 0, 19, BitConverter.GetBytes((int)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.RemainCapacity, BitConverter.GetBytes((int)msg.Content), token);
                                 break;
                             case McuMsgType.BatteryVoltageReq:
                                 // Voltage is sent as a 2-byte short, not 4 bytes. Content must box
                                 // a short exactly, or the unboxing cast throws
                                 // InvalidCastException.
-                                await this.PackCommandToSerialAsync(16, 0, 20, BitConverter.GetBytes((short)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.BatteryVoltage, BitConverter.GetBytes((short)msg.Content), token);
                                 break;
                             case McuMsgType.BatteryCurrentReq:
-                                await this.PackCommandToSerialAsync(16, 0, 21, BitConverter.GetBytes((int)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.BatteryCurrent, BitConverter.GetBytes((int)msg.Content), token);
                                 break;
                             case McuMsgType.EmergencyButtonReq:
                                 {
                                     // Any nonzero emergency state becomes 1, so the payload is
                                     // always the int 0 or 1.
                                     var temp = (int)(EmergencyState)msg.Content == 0 ? 0 : 1;
-                                    await this.PackCommandToSerialAsync(16, 0, 23, BitConverter.GetBytes(temp), token);
+                                    await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.HardEmergency, BitConverter.GetBytes(temp), token);
                                     break;
                                 }
                             case McuMsgType.SoftEmergencyReq:
                                 {
                                     var temp = (int)(EmergencyState)msg.Content == 0 ? 0 : 1;
-                                    await this.PackCommandToSerialAsync(16, 0, 24, BitConverter.GetBytes(temp), token);
+                                    await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.SoftEmergency, BitConverter.GetBytes(temp), token);
                                     break;
                                 }
                             case McuMsgType.GamepadEmergencyReq:
                                 {
                                     var temp = (int)(EmergencyState)msg.Content == 0 ? 0 : 1;
-                                    await this.PackCommandToSerialAsync(16, 0, 25, BitConverter.GetBytes(temp), token);
+                                    await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.GamepadEmergency, BitConverter.GetBytes(temp), token);
                                     break;
                                 }
                             case McuMsgType.MaxLinearVelocityReq:
                                 // Float fields are 4-byte IEEE 754 singles. Content must box a
                                 // float, not a double, or the cast throws.
-                                await this.PackCommandToSerialAsync(16, 0, 26, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.MaxSpeed, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.MaxSteerReq:
-                                await this.PackCommandToSerialAsync(16, 0, 27, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.MaxSteer, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.RobotWidthReq:
-                                await this.PackCommandToSerialAsync(16, 0, 28, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.RobotWidth, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.RobotLengthReq:
-                                await this.PackCommandToSerialAsync(16, 0, 29, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.RobotLength, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.WheelRadiusReq:
-                                await this.PackCommandToSerialAsync(16, 0, 30, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.WheelRadius, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.CtrlPeriodReq:
-                                await this.PackCommandToSerialAsync(16, 0, 31, BitConverter.GetBytes((short)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.CtrlPeriod, BitConverter.GetBytes((short)msg.Content), token);
                                 break;
                             case McuMsgType.OdomXY:
                                 {
                                     var temp = (OdomXYData)msg.Content;
                                     // Odometry XY uses the byte layout produced by
                                     // OdomXYData.ToByteArray. The encoder adds no length checks.
-                                    await this.PackCommandToSerialAsync(16, 0, 33, temp.ToByteArray(), token);
+                                    await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.OdomXy, temp.ToByteArray(), token);
                                     break;
                                 }
                             case McuMsgType.OdomTheta:
-                                await this.PackCommandToSerialAsync(16, 0, 34, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.OdomTheta, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.CtrlTimeout:
                                 // The control timeout is sent as an info frame with no payload.
                                 // PackInfoToSerialAsync sets the command flag to false.
-                                await this.PackInfoToSerialAsync(16, 0, 36, token);
+                                await this.PackInfoToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.CtrlTimeout, token);
                                 break;
                             case McuMsgType.CtrlMonitor:
                                 {
                                     var temp = (CtrlMonitorMsg)msg.Content;
-                                    await this.PackCommandToSerialAsync(16, 0, 35, temp.ToByteArray(), token);
+                                    await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.ControllerMonitor, temp.ToByteArray(), token);
                                     break;
                                 }
                             case McuMsgType.AckermanMotionFeedback:
                                 {
                                     var temp = (RobotAckermanMotion)msg.Content;
-                                    await this.PackCommandToSerialAsync(16, 0, 32, temp.ToByteArray(), token);
+                                    await this.PackCommandToSerialAsync(Autocan.AckermanVcu.Type, 0, Autocan.AckermanVcu.VelFeedback, temp.ToByteArray(), token);
                                     break;
                                 }
                         }
@@ -205,70 +205,70 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
                                 {
                                     Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState mcuState =
                                         (McuState)msg.Content == McuState.Stop ? Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState.Stop : Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState.Running;
-                                    await this.PackCommandToSerialAsync(32, 0, 128, new byte[] { (byte)mcuState, 0, 0, 0, 0, 0, 0, 0 }, token);
+                                    await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.State, new byte[] { (byte)mcuState, 0, 0, 0, 0, 0, 0, 0 }, token);
                                     break;
                                 }
                             case McuMsgType.BatteryPercentReq:
-                                await this.PackCommandToSerialAsync(32, 0, 17, BitConverter.GetBytes((int)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.BatteryPercent, BitConverter.GetBytes((int)msg.Content), token);
                                 break;
                             case McuMsgType.RemainSecReq:
-                                await this.PackCommandToSerialAsync(32, 0, 18, BitConverter.GetBytes((int)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.RemainSec, BitConverter.GetBytes((int)msg.Content), token);
                                 break;
                             case McuMsgType.RemainMAhReq:
-                                await this.PackCommandToSerialAsync(32, 0, 19, BitConverter.GetBytes((int)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.RemainCapacity, BitConverter.GetBytes((int)msg.Content), token);
                                 break;
                             case McuMsgType.BatteryVoltageReq:
-                                await this.PackCommandToSerialAsync(32, 0, 20, BitConverter.GetBytes((short)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.BatteryVoltage, BitConverter.GetBytes((short)msg.Content), token);
                                 break;
                             case McuMsgType.BatteryCurrentReq:
-                                await this.PackCommandToSerialAsync(32, 0, 21, BitConverter.GetBytes((int)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.BatteryCurrent, BitConverter.GetBytes((int)msg.Content), token);
                                 break;
                             case McuMsgType.EmergencyButtonReq:
                                 {
                                     var temp = (int)(EmergencyState)msg.Content == 0 ? 0 : 1;
-                                    await this.PackCommandToSerialAsync(32, 0, 23, BitConverter.GetBytes(temp), token);
+                                    await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.HardEmergency, BitConverter.GetBytes(temp), token);
                                     break;
                                 }
                             case McuMsgType.SoftEmergencyReq:
                                 {
                                     var temp = (int)(EmergencyState)msg.Content == 0 ? 0 : 1;
-                                    await this.PackCommandToSerialAsync(32, 0, 24, BitConverter.GetBytes(temp), token);
+                                    await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.SoftEmergency, BitConverter.GetBytes(temp), token);
                                     break;
                                 }
                             case McuMsgType.GamepadEmergencyReq:
                                 {
                                     var temp = (int)(EmergencyState)msg.Content == 0 ? 0 : 1;
-                                    await this.PackCommandToSerialAsync(32, 0, 25, BitConverter.GetBytes(temp), token);
+                                    await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.GamepadEmergency, BitConverter.GetBytes(temp), token);
                                     break;
                                 }
                             case McuMsgType.MaxLinearVelocityReq:
-                                await this.PackCommandToSerialAsync(32, 0, 26, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.MaxSpeed, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.MaxAngularVelocityReq:
-                                await this.PackCommandToSerialAsync(32, 0, 27, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.MaxOmega, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.RobotWidthReq:
-                                await this.PackCommandToSerialAsync(32, 0, 28, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.RobotWidth, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.WheelRadiusReq:
-                                await this.PackCommandToSerialAsync(32, 0, 30, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.WheelRadius, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.CtrlPeriodReq:
-                                await this.PackCommandToSerialAsync(32, 0, 31, BitConverter.GetBytes((short)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.CtrlPeriod, BitConverter.GetBytes((short)msg.Content), token);
                                 break;
                             case McuMsgType.OdomXY:
                                 {
                                     var temp = (OdomXYData)msg.Content;
-                                    await this.PackCommandToSerialAsync(32, 0, 33, temp.ToByteArray(), token);
+                                    await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.OdomXy, temp.ToByteArray(), token);
                                     break;
                                 }
                             case McuMsgType.OdomTheta:
-                                await this.PackCommandToSerialAsync(32, 0, 34, BitConverter.GetBytes((float)msg.Content), token);
+                                await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.OdomTheta, BitConverter.GetBytes((float)msg.Content), token);
                                 break;
                             case McuMsgType.DifferenceMotionFeedback:
                                 {
                                     var temp = (RobotDifferenceMotion)msg.Content;
-                                    await this.PackCommandToSerialAsync(32, 0, 32, temp.ToByteArray(), token);
+                                    await this.PackCommandToSerialAsync(Autocan.DifferenceVcu.Type, 0, Autocan.DifferenceVcu.VelFeedback, temp.ToByteArray(), token);
                                     break;
                                 }
                         }
@@ -293,7 +293,7 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis
                                 {
                                     Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState mcuState =
                                         (McuState)msg.Content == McuState.Stop ? Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState.Stop : Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype.Autocan.NodeState.Running;
-                                    await this.PackCommandToSerialAsync(63, 0x0F, 255, new byte[] { (byte)mcuState, 0, 0, 0, 0, 0, 0, 0 }, token);
+                                    await this.PackCommandToSerialAsync(Autocan.EveryType, Autocan.EveryIndex, Autocan.Emerge, new byte[] { (byte)mcuState, 0, 0, 0, 0, 0, 0, 0 }, token);
                                     break;
                                 }
 
