@@ -65,6 +65,8 @@ namespace Norvilin.Robobase.Component.Driver
 
             var cmdConnectMonitor = new ConnectMonitor<CtrlCmd>();
             var cmdSwitcher = new SpdtSwitch<CtrlCmd>();
+            // An emergency stop cuts the motion commands before the encoder.
+            var stopSwitch = new NCSwitch<CtrlCmd>();
 
             var bmsFbMonitor = new ConnectMonitor<BmsFb>();
             var batteryJsonizer = new JsonTransformer<RobotBatteryInfo>();
@@ -112,7 +114,8 @@ namespace Norvilin.Robobase.Component.Driver
             cmdConnectMonitor.OutputConnectSignal.Connect(cmdSwitcher.InputSignal);
             motionController.OutputCtrlCmd.Connect(cmdSwitcher.Input2);
 
-            cmdSwitcher.Output.Connect(ctrlEncoder.InputCtrlCmd);
+            cmdSwitcher.Output.Connect(stopSwitch.Input);
+            stopSwitch.Output.Connect(ctrlEncoder.InputCtrlCmd);
 
             fbDecoder.OutputBmsFb.Connect(bmsFbMonitor.Input);
             fbDecoder.OutputBmsFb.Connect(fbBacker.InputBmsFb);
@@ -123,6 +126,7 @@ namespace Norvilin.Robobase.Component.Driver
 
             InputJoystickControl = joystickController.InputJoystickControl;
             InputTargetMotion = motionController.InputTargetMotion;
+            InputEmergencyStop = stopSwitch.InputSignal;
 
 
 
@@ -150,6 +154,7 @@ namespace Norvilin.Robobase.Component.Driver
 
             base.Add(cmdConnectMonitor);
             base.Add(cmdSwitcher);
+            base.Add(stopSwitch);
             base.Add(bmsFbMonitor);
             base.Add(batteryJsonizer);
             base.Add(odomSpeedLimiter2);

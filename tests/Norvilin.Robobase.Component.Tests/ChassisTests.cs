@@ -6,6 +6,7 @@ using Norvilin.Robobase.Component.Driver;
 using Norvilin.Robobase.Component.Driver.ChassisComponent.Datatype;
 using Norvilin.Robobase.Component.Driver.Joystick;
 using Norvilin.Robobase.Component.Simulator.Chassis;
+using Norvilin.Robobase.Component.Simulator.Chassis.Wellanix;
 using Norvilin.Robobase.Geometry;
 using Norvilin.Robobase.Host;
 using Xunit;
@@ -119,9 +120,25 @@ namespace Norvilin.Robobase.Component.Tests
         public async Task WellanixChassisFollowsJoystickOverCanFrames()
         {
             using var harness = new GraphHarness();
-            await RunExampleAsync(harness, "chassis-wellanix.graph.json", _ =>
-                harness.ReadLines("wellanix-motion.jsonl").Any(m => (double)m["V"] > 0) &&
-                harness.ReadLines("wellanix-battery.jsonl").Length > 0);
+            InputPort<Stamp<RobotDifferenceMotion>> commands = null;
+            var sinceStop = new Stopwatch();
+            var lateCommands = 0;
+            await RunExampleAsync(harness, "chassis-wellanix.graph.json", graph =>
+            {
+                commands ??= GraphHarness.Listen(((SimWellanixRpcServer)graph.Components["sim"]).OutputDiffMotion);
+                var sent = MotionTests.Drain(commands).Length;
+                if (!sinceStop.IsRunning && harness.ReadLines("wellanix-motion.jsonl").Any(m => (double)m["V"] > 0) &&
+                    harness.ReadLines("wellanix-battery.jsonl").Length > 0)
+                {
+                    // The joystick frames keep coming; an emergency stop cuts the commands to the chassis.
+                    Write(graph, "InputEmergencyStop", true);
+                    sinceStop.Start();
+                }
+                else if (sinceStop.ElapsedMilliseconds > 300)
+                    lateCommands += sent;
+                return sinceStop.ElapsedMilliseconds > 1000;
+            });
+            Assert.Equal(0, lateCommands);
 
             // Joystick 0.5 forward on a 0.25 m wide chassis: 0.5 m/s and the 1 rad/s turn limit,
             // sent in degrees per second and read back in radians.
@@ -206,6 +223,31 @@ namespace Norvilin.Robobase.Component.Tests
             finally
             {
                 encoder.Enable = decoder.Enable = false;
+            }
+        }
+
+        [Fact]
+        public async Task AckermanJoystickWaitsForACompleteParameterSet()
+        {
+            var controller = new Driver.ChassisComponent.AckermanModel.AckermanJoystickMotionController();
+            var motions = GraphHarness.Listen(controller.OutputJoystickMotion);
+            controller.Enable = true;
+            try
+            {
+                // Only the speed limit is known yet: the frame is dropped, not sent without a steer limit.
+                await controller.InputRobotParam.WriteAsync(StampFactory.Make(new RobotAckermanParameters { MaxSpeed = 2 }));
+                await controller.InputJoystickControl.WriteAsync(StampFactory.Make(new JoystickChassisControl(0.5, 0.5, 1)));
+                await Task.Delay(200);
+                await controller.InputRobotParam.WriteAsync(StampFactory.Make(new RobotAckermanParameters(2.0, 0.5, 0.1, 0.5, 1.0, 0.02)));
+                await Task.Delay(200);
+                await controller.InputJoystickControl.WriteAsync(StampFactory.Make(new JoystickChassisControl(0.25, 0.5, 1)));
+                var motion = await GraphHarness.NextAsync(motions);
+                Assert.Equal(0.5, motion.V, 3);
+                Assert.Equal(0.25, motion.Theta, 3);
+            }
+            finally
+            {
+                controller.Enable = false;
             }
         }
 

@@ -44,9 +44,9 @@ namespace Norvilin.Robobase.Component.Driver.ChassisComponent.AckermanModel
             {
                 Stamp<JoystickChassisControl> joystickControl =
                     await InputJoystickControl.ReadAsync(cancellationToken);
-                // Joystick frames that arrive before any parameters are still read and then
-                // dropped, so no motion is sent without speed and steer limits.
-                if (_parameters == null)
+                // Joystick frames that arrive before a complete parameter set are still read and
+                // then dropped, so no motion is sent without speed and steer limits.
+                if (_parameters == null || !_parameters.IsComplete)
                 {
                     return;
                 }
