@@ -69,6 +69,27 @@ namespace Norvilin.Robobase.Component.Tests
         }
 
         [Fact]
+        public async Task AirportClientSendsTheRtkReferenceSwitchAsGiven()
+        {
+            using var harness = new GraphHarness();
+            harness.WriteLines("refer.jsonl", false);
+            var graph = $$"""
+                { "components": [
+                    { "id": "client", "type": "{{Airport}}Client.PrjCommandClient",
+                      "properties": { "remote.port": 47605, "remote.ip": "127.0.0.1", "response.port": 47606 } },
+                    { "id": "robot", "type": "{{Ns}}Communication.Udp.UdpReceiver", "properties": { "listenPort": 47605, "outputType": "System.String" } },
+                    {{Io(harness, "commands", Recorder + "<string>", "commands.jsonl")}},
+                    {{Io(harness, "refer", Loader + "<bool>", "refer.jsonl")}} ],
+                  "connections": [ [ "refer.Output", "client.InputSetRtkRefer" ], [ "robot.OutputString", "commands.Input" ] ] }
+                """;
+            await harness.RunAsync(graph, () => harness.ReadLines("commands.jsonl").Length > 0);
+
+            var command = JObject.Parse((string)harness.ReadLines("commands.jsonl").Single());
+            Assert.Equal("setRtkRefer", (string)command["command"]);
+            Assert.False((bool)command["enable"]);
+        }
+
+        [Fact]
         public async Task AirportInterfaceIgnoresMalformedCommandsAndRefusesMotionWhileTheChassisFails()
         {
             using var harness = new GraphHarness();

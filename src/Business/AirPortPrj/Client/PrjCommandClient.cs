@@ -153,7 +153,7 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Client
         {
             var referCmd = await InputSetRtkRefer.ReadAsync(token);
 
-            await SendCmdSetRtkReferAsync();
+            await SendCmdSetRtkReferAsync(referCmd.Data);
         }
 
         private async Task HandleQueryRtkReferAsync(CancellationToken token)
@@ -279,13 +279,13 @@ namespace Norvilin.Robobase.Component.Business.AirPortPrj.Client
             return SendCmdAsync(jsonString);
         }
 
-        private Task SendCmdSetRtkReferAsync()
+        private Task SendCmdSetRtkReferAsync(bool enable)
         {
             var jObj = new JObject
             {
                 ["protocol"] = "robobase1.0",
                 ["command"] = "setRtkRefer",
-                ["enable"] = true
+                ["enable"] = enable
             };
             string jsonString = jObj.ToString(Formatting.Indented);
             return SendCmdAsync(jsonString);
