@@ -93,17 +93,17 @@ namespace Norvilin.Robobase.Component.Simulator.Lidar
         }
 
         /// <summary>
-        /// The connected signal is only lowered when the closing id is the active one. The
-        /// composite is disabled in every case, and the call always reports true.
+        /// The connected signal is lowered and the composite disabled only when the closing id is
+        /// the active one. The call always reports true.
         /// </summary>
         public async Task<bool> Stop(int id)
         {
             if (_rpcSessionController.CheckIsActiveClientClose(id))
             {
                 await OutputConnectSignal.WriteAsync(false.MakeStamp(), _globalTokenSource.Token);
+                DisableComposite();
             }
 
-            DisableComposite();
             return true;
         }
 

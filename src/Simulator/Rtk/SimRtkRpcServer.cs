@@ -204,7 +204,7 @@ namespace Norvilin.Robobase.Component.Simulator.Rtk
          }
          
          /// <summary>
-         /// Always answers true; the pipeline is released even when the id is not the active
+         /// Always answers true; the pipeline is released only when the id is the active
          /// session.
          /// </summary>
          public async Task<bool> Stop(int id)
@@ -212,9 +212,9 @@ namespace Norvilin.Robobase.Component.Simulator.Rtk
              if(_rpcSessionController.CheckIsActiveClientClose(id))
              {
                  await OutputConnectSignal.WriteAsync(StampFactory.Make<bool>(false), _globalTokenSource.Token);
+                 //关闭模拟系统
+                 ReleaseSimRtkComposite();
              }
-             //关闭模拟系统
-             ReleaseSimRtkComposite();
              return true;
          }
 

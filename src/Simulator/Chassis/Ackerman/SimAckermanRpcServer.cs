@@ -149,14 +149,14 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Ackerman
         /// <returns>停止成功或失败</returns>
         public async Task<bool> Stop(int id)
         {
-            // The disconnect signal goes out only when the id belongs to the active client, but
-            // the composite is disabled for any caller.
+            // The disconnect signal goes out and the composite is disabled only when the id
+            // belongs to the active client.
             if (_rpcSessionController.CheckIsActiveClientClose(id))
             {
                 await OutputConnectSignal.WriteAsync(StampFactory.Make(false), _globalTokenSource.Token);
+                if (_simAckermanComposite != null)
+                    _simAckermanComposite.Enable = false;
             }
-            if (_simAckermanComposite != null)
-                _simAckermanComposite.Enable = false;
 
             return true;
 

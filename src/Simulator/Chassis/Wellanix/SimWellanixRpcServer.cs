@@ -115,19 +115,18 @@ namespace Norvilin.Robobase.Component.Simulator.Chassis.Wellanix
         }
 
         /// <summary>
-        /// Always reports true. The disconnect signal is sent only if this id was the active
-        /// client, but the composite is disabled whichever id calls.
+        /// Always reports true. The disconnect signal is sent and the composite disabled only if
+        /// this id was the active client.
         /// </summary>
         public async Task<bool> Stop(int id)
         {
             if (_rpcSessionController.CheckIsActiveClientClose(id))
             {
                 await OutputConnectSignal.WriteAsync(StampFactory.Make(false), _globalTokenSource.Token);
-            }
-
-            if (_simWellanixComposite != null)
-            {
-                _simWellanixComposite.Enable = false;
+                if (_simWellanixComposite != null)
+                {
+                    _simWellanixComposite.Enable = false;
+                }
             }
 
             return true;
