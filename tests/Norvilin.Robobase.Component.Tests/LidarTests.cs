@@ -90,7 +90,7 @@ namespace Norvilin.Robobase.Component.Tests
         private static byte[] LivoxPacket(byte dataType, params byte[][] body) =>
             Bytes(new LivoxPointCloudFrameHeader
             {
-                DataType = dataType, DotNum = (ushort)(dataType == 1 ? body.Length : 1), Reserved = new byte[12],
+                DataType = dataType, DotNum = (ushort)(dataType == 1 ? body.Length : 1), Reserved = new byte[12], TimeInterval = 20000,
                 Timestamp = 5_000_000_000
             }).Concat(body.SelectMany(b => b)).ToArray();
 
@@ -141,6 +141,8 @@ namespace Norvilin.Robobase.Component.Tests
             Assert.Equal(2, points.Count());
             Assert.Equal(new[] { 1.0, -2.0, 0.5 }, new[] { "X", "Y", "Z" }.Select(a => (double)points[0]["Point"][a]));
             Assert.Equal(7, (int)points[1]["Intensity"]);
+            // The point interval is 20,000 tenths of a microsecond: the second point comes 2 ms later.
+            Assert.Equal(2, (long)points[1]["Timestamp"] - (long)points[0]["Timestamp"]);
         }
 
         [Fact]
@@ -346,6 +348,42 @@ namespace Norvilin.Robobase.Component.Tests
             finally
             {
                 foreach (var component in clients.Reverse().Append<BaseComponent>(scene).Append(tcp)) component.Enable = false;
+            }
+        }
+
+        [Fact]
+        public async Task LidarSimulatorKeepsScanningForItsClientWhenAnotherClientStops()
+        {
+            var tcp = new Simulator.SimulatorTcpServer();
+            var sim = new Simulator.Lidar.SimLidarRpcServer();
+            var client = new Simulator.Lidar.SimLidarRpcClient();
+            tcp.SetProperty("RpcPort", 47551);
+            sim.SetProperty("SendPort", 47552);
+            sim.SetProperty("LidarConfig", new Simulator.Lidar.SimLidarConfig(0.0, 2 * Math.PI, 0.0, false));
+            client.SetProperty("ServerIp", "127.0.0.1");
+            client.SetProperty("RpcPort", 47551);
+            client.SetProperty("TimeoutMs", 3000);
+            tcp.OutputTcpClient.Connect(sim.InputTcpClient);
+            using var scans = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 47552));
+            tcp.Enable = sim.Enable = true;
+            try
+            {
+                client.Enable = true;
+                // A second client that the simulator refused stops with its own session id.
+                using var other = new System.Net.Sockets.TcpClient("127.0.0.1", 47551);
+                int id;
+                using (var reader = new BinaryReader(other.GetStream(), System.Text.Encoding.UTF8, true)) id = reader.ReadInt32();
+                var rpc = StreamJsonRpc.JsonRpc.Attach<Communication.ISimulatorLidarRpc>(other.GetStream());
+                Assert.False(await rpc.Start(id));
+                Assert.True(await rpc.Stop(id));
+
+                await sim.InputPolarArray.WriteAsync(StampFactory.Make(Enumerable.Range(0, 360).Select(d => new PolarPoint(2.0, d * Math.PI / 180)).ToArray()));
+                var received = scans.ReceiveAsync();
+                Assert.Same(received, await Task.WhenAny(received, Task.Delay(5000)));
+            }
+            finally
+            {
+                foreach (var component in new BaseComponent[] { client, sim, tcp }) component.Enable = false;
             }
         }
 

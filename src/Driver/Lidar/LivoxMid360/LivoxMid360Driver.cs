@@ -89,9 +89,9 @@ public class LivoxMid360Driver : BaseComponent
 
         var pointCloud = new PointCloudFrame();
         pointCloud.Timestamp = _startTime + (long)frame.Timestamp / NsToMs;
-        // Integer ns-to-ms division: intervals under 1,000,000 ns become 0 and every point shares
-        // the frame time.
-        pointCloud.Interval = frame.TimeInterval / NsToMs;
+        // The interval is in 0.1 us units; in whole ms it is 0 below 1 ms, so each point's offset
+        // is taken from the raw interval.
+        pointCloud.Interval = frame.TimeInterval / TenthUsToMs;
         for (int i = 0; i < frame.DotNum; i++)
         {
             var pointSpan = lidarBytes.Data.AsSpan(index, _pointSize);
@@ -102,7 +102,7 @@ public class LivoxMid360Driver : BaseComponent
             {
                 Point = new Point3D(point.X / 1000.0, point.Y / 1000.0, point.Z / 1000.0),
                 Intensity = point.Reflectivity,
-                Timestamp = pointCloud.Timestamp + i * pointCloud.Interval
+                Timestamp = pointCloud.Timestamp + (long)i * frame.TimeInterval / TenthUsToMs
             };
             pointCloud.Points.Add(livoxPoint);
         }
@@ -111,4 +111,5 @@ public class LivoxMid360Driver : BaseComponent
     }
 
     private const int NsToMs = 1000000;
+    private const int TenthUsToMs = 10000;
 }
