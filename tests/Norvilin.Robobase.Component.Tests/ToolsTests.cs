@@ -99,8 +99,13 @@ namespace Norvilin.Robobase.Component.Tests
                 // Playing straight after recording closes the recording first, so every frame plays back.
                 recorder.Record();
                 using var again = new CancellationTokenSource(5000);
-                for (var i = 0; i < 3; i++) await recorder.Input.WriteAsync(StampFactory.Make(true));
-                for (var i = 0; i < 3; i++) await played.ReadAsync(again.Token);
+                for (var i = 0; i < 3; i++)
+                {
+                    // Frames 100 ms apart: the end of the playback stops the recorder, which drops what is unread.
+                    await recorder.Input.WriteAsync(StampFactory.Make(true));
+                    await played.ReadAsync(again.Token);
+                    await Task.Delay(100);
+                }
                 recorder.Play();
                 for (var i = 0; i < 3; i++) Assert.True((await played.ReadAsync(again.Token)).Data);
             }
